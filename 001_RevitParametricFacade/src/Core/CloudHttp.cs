@@ -53,13 +53,19 @@ namespace RevitParametricFacade.Core
                     {
                         // The three-minute pooled lifetime makes new connections pick up DNS
                         // changes. Connect replaces the handler's own dialling.
+#if NET
                         var f = new HttpClient(new SocketsHttpHandler {
                             ConnectTimeout = TimeSpan.FromSeconds(20),
                             PooledConnectionLifetime = TimeSpan.FromMinutes(3),
+#else
+                        var f = new HttpClient(new HttpClientHandler {
+#endif
                             UseProxy = true,
                             DefaultProxyCredentials = CredentialCache.DefaultCredentials,
                             AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
+#if NET
                             ConnectCallback = Connect
+#endif
                         });
                         // Per-request timeout via a CancellationTokenSource below.
                         f.Timeout = Timeout.InfiniteTimeSpan;
@@ -358,6 +364,7 @@ namespace RevitParametricFacade.Core
             public NotConnectedException(WebException inner) : base(inner.Message, inner) { }
         }
 
+#if NET
         static async ValueTask<System.IO.Stream> Connect(SocketsHttpConnectionContext ctx, CancellationToken ct)
         {
             // IPv4 addresses first, then IPv6, each with its own short connect timeout.
@@ -399,6 +406,7 @@ namespace RevitParametricFacade.Core
             // Only the last address's error is reported.
             throw last ?? new SocketException(10065);
         }
+#endif
 
         /// <summary>Messages a non-technical person can act on. An unmatched failure
         /// keeps the exception's own message.</summary>

@@ -12,7 +12,6 @@ namespace RevitParametricFacade.Core
         /// each other's state. On a new thread they start at default values.
         /// </summary>
         [ThreadStatic] static double aspectNow, heightNow;
-        [ThreadStatic] static List<Pt2> customShape;
         [ThreadStatic] static FacadeParameters closeFor;
         [ThreadStatic] static double closeL, closeH;
         [ThreadStatic] static ClosingLines.Field closeField;

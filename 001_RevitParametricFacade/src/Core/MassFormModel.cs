@@ -22,10 +22,6 @@ namespace RevitParametricFacade.Core
         static Dictionary<string, MassFormParameters> examples;
         static List<string> categories;
         const double BkCore = 13, BkWing = 60, BkHalfW = 14;
-        static readonly HashSet<WorldOrganic> Retired = new HashSet<WorldOrganic>
-        {
-            WorldOrganic.Boat, WorldOrganic.Coral, WorldOrganic.Sponge
-        };
         public static WorldOrganic[] OfferedKinds
         {
             get
@@ -40,10 +36,6 @@ namespace RevitParametricFacade.Core
                 return o.ToArray();
             }
         }
-        static readonly string[] Glassy = { "Generic - Silver",
-                                              "Revit Default/Glass • Dark", "Revit Default/Glass • Light", "Revit Default/Glass • Tinted" };
-        static readonly string[] SkinMats = { "Revit Default/Concrete", "Revit Default/Aluminum",
-                                                "Revit Default/Bronze", "Revit Default/Gold • 18K" };
 
         public static List<string> Categories { get { Init(); return categories; } }
         public static Dictionary<string, MassFormParameters> Examples { get { Init(); return examples; } }
