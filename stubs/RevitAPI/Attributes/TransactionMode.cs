@@ -3,5 +3,6 @@ namespace Autodesk.Revit.Attributes
 {
     public enum TransactionMode
     {
+        Manual
     }
 }
