@@ -22,15 +22,15 @@ namespace RevitParametricFacade.Core
         /// </summary>
         public static bool Preferred { get { return DateTime.UtcNow.Ticks < Interlocked.Read(ref preferUntil); } }
 
-        /// <summary>Where the installer put it: the user's local application data folder, else beside this assembly.</summary>
+        /// <summary>Where the installer put it: the user's application data folder (Pelvatra), else beside this assembly.</summary>
         public static string ExePath
         {
             get
             {
                 try
                 {
-                    // The LocalApplicationData copy wins over one beside the assembly.
-                    var p = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Pelvatra", LinkProtocol.ExeName);
+                    // The installed copy (the setup's Core.LinkExe) wins over one beside the assembly.
+                    var p = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Pelvatra", LinkProtocol.ExeName);
                     if (File.Exists(p)) return p;
                     // GetDirectoryName can return null, and ?? "" keeps Combine from throwing.
                     var beside = Path.Combine(Path.GetDirectoryName(typeof(LinkClient).Assembly.Location) ?? "", LinkProtocol.ExeName);
