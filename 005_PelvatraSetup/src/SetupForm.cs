@@ -333,7 +333,26 @@ class SetupForm : Form {
 		Spaced(g, s, fEyebrow, Color.FromArgb((int)(235 * alpha), 244, 238, 226), x, y, 2.2f * S);
 	}
 
+	// The film as numbered PNG frames at 30 per second, from its fade-in to its end.
 	public static void RenderVideo(string dir) {
+		const double Fps = 30;
+		Directory.CreateDirectory(dir);
+		if (ForceScale <= 0) ForceScale = 1;
+		using (var f = new SetupForm(false)) {
+			var side = f.R(0, 0, SIDE, H0);
+			int n = (int)Math.Ceiling(f.FilmLength * Fps);
+			for (int i = 0; i <= n; i++) {
+				f.film = i / Fps; f.filmTime = f.film;
+				using (var bmp = new Bitmap(side.Width, side.Height))
+				using (var g = Graphics.FromImage(bmp)) {
+					g.SmoothingMode = SmoothingMode.AntiAlias;
+					g.PixelOffsetMode = PixelOffsetMode.HighQuality;
+					g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
+					f.PaintSide(g);
+					bmp.Save(Path.Combine(dir, "frame-" + i.ToString("D4") + ".png"), ImageFormat.Png);
+				}
+			}
+		}
 	}
 
 	[DllImport("dwmapi.dll")]
@@ -1242,7 +1261,21 @@ class SetupForm : Form {
 		}
 	}
 
+	// One PNG per screen, drawn at the authored size unless ForceScale says otherwise.
 	public static void RenderScreens(string dir) {
+		Directory.CreateDirectory(dir);
+		if (ForceScale <= 0) ForceScale = 1;
+		using (var f = new SetupForm(false)) {
+			foreach (var y in f.versions.Where(v => v.Selected)) f.rowState[y.Year] = 0;
+			foreach (Screen s in Enum.GetValues(typeof(Screen))) {
+				f.screen = s;
+				using (var bmp = new Bitmap(f.D(W0), f.D(H0)))
+				using (var g = Graphics.FromImage(bmp)) {
+					f.PaintAll(g);
+					bmp.Save(Path.Combine(dir, s + ".png"), ImageFormat.Png);
+				}
+			}
+		}
 	}
 
 	/// <summary>
