@@ -328,7 +328,7 @@ namespace RevitParametricFacade.Core
             double inU = 0.062 / Math.Max(0.5, W), inV = 0.062 / Math.Max(0.5, D * (1 - v6));
             // Each tube runs from q down to the ground. Its second radius is rr plus the smaller
             // of 6 cm and half of rr. Example: rr 0.1 gives 0.15.
-            Action<P3, double> col = (q, rr) => r.Columns.Add(new Tube3(q, new P3(q.X, q.Y, 0), rr, rr + Math.Min(0.06, rr * 0.5)));
+            Action<P3, double> col = (q, rr) => r.Tubes.Add(new Tube3(q, new P3(q.X, q.Y, 0), rr, rr + Math.Min(0.06, rr * 0.5)));
             // Round forms always use 36 segments; other forms use one per post spacing, held to
             // 2..24.
             Func<double, int> segs = len => round ? 36 : Math.Max(2, Math.Min(24, (int)(len / post)));
@@ -772,6 +772,16 @@ namespace RevitParametricFacade.Core
 
                     break;
             }
+        }
+
+        // Which material a member takes: the canopy's own, the glass / cushion one, or the
+        // structure's. The value is the beam's Slot.
+        private enum MemberRoles { Main, Second, Structure }
+
+        // A straight rectangular member: th across it, pro along up.
+        private static void AddMember(OrganicResult r, P3 a, P3 b, P3 up, double th, double pro, MemberRoles role)
+        {
+            r.Beams.Add(new Beam3(a, b, up, th, pro, (int)role));
         }
     }
 }

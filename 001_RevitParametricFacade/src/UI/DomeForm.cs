@@ -350,7 +350,7 @@ namespace RevitParametricFacade.UI {
           bool panel = f[ii, j];
           // Open panels are drawn only when glazed, and then as glass.
           if (!panel && !p.Glaze) continue;
-          var p1 = P[ii, j], p2 = P[ii + 1, j], p3 = P[ii + 1, j + 1], p4 = P[ii, j + 1];
+          P3 p1 = P[ii, j], p2 = P[ii + 1, j], p3 = P[ii + 1, j + 1], p4 = P[ii, j + 1];
           var e1 = p3 - p1; var e2 = p4 - p2; var n3 = new P3(e1.Y * e2.Z - e1.Z * e2.Y, e1.Z * e2.X - e1.X * e2.Z, e1.X * e2.Y - e1.Y * e2.X); var nr = n3.Unit;
           // Abs lights both sides of a face alike, so brightness runs from 0.55 to 1.0.
           var cn = (p1 + p2 + p3 + p4) * .25; double br = Math.Max(0, Math.Abs(nr.X * L.X + nr.Y * L.Y + nr.Z * L.Z));
