@@ -1,8 +1,7 @@
 namespace RevitParametricFacade.Core
 {
     /// <summary>
-    /// The architectural canopy's roof form. The first twenty follow OrganicModel.FormNames; the
-    /// rest are surface forms the generator knows but the list does not offer.
+    /// The architectural canopy's roof form. The order follows OrganicModel.FormNames.
     /// </summary>
     public enum CanopyForm
     {
@@ -25,16 +24,6 @@ namespace RevitParametricFacade.Core
         Pillow,
         Freeform,
         Shell,
-        Origami,
-        Wing,
-        Mound,
-        Arch,
-        Wave3D,
-        Saddle,
-        SwissRoll,
-        OrigamiPlanes,
-        HyperboloidCanopy,
-        Catenary,
-        DifferentialZ
+        Origami
     }
 }

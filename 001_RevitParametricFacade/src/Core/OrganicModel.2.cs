@@ -16,51 +16,9 @@ namespace RevitParametricFacade.Core
             // plan. It uses S(0, 0) as the apex, skips the member at u = 1 and skips the ring at v
             // = 0.
             bool round = Round(p.Form);
-            // (u, v) -> surface point
-            Func<double, double, P3> S = (u, v) =>
-            {
-                // u and v in [0, 1] become xn and yn in [-1, 1], with u = v = 0.5 at the plan
-                // centre on the origin. Example: u = 0.25 with W 12 gives xn = -0.5 and x = -3.
-                double xn = (u - 0.5) * 2.0, yn = (v - 0.5) * 2.0;
-                double x = xn * p.Width / 2.0, y = yn * p.Depth / 2.0, z = 0;
-                switch (p.Form)
-                {
-                    case CanopyForm.Dome:
-                        { double w = round ? Math.Sqrt(xn * xn + yn * yn) : (Math.Abs(xn) + Math.Abs(yn)) / 2.0; z = p.Height * (1 - Smooth(w)); break; }
-                    // Ranges from 0 to Height; the u = v = 0 and u = v = 1 corners are high and
-                    // the other two are low.
-                    case CanopyForm.Hypar: z = p.Height * (xn * yn + 1) / 2.0; break;
-                    case CanopyForm.Wing: z = p.Height * (1 - Smooth(Math.Abs(xn))) * (u > 0.5 ? 1 : 0.8); break;
-                    case CanopyForm.Wave: z = p.Height * (0.55 + 0.45 * Math.Sin(xn * Math.PI * p.Waves / 2) * Math.Cos(yn * Math.PI * p.Waves / 2)); break;
-                    case CanopyForm.Mound:
-                        { double w = Math.Sqrt(xn * xn + yn * yn); z = w < 1 ? p.Height * (1 - Smooth(w)) : -p.Funnel * Math.Min(1, (w - 1) * 2); break; }
-                    case CanopyForm.Arch:
-                        { double a = xn * Math.PI / 2; z = p.Height * Math.Max(0, Math.Cos(a)) * (1 - Smooth(Math.Abs(Math.Sin(a * 0.45)))); break; }
-                    // Unlike Wave, this form can reach 1.35 Height and fall to -0.35 Height.
-                    case CanopyForm.Wave3D: z = p.Height * (0.5 + 0.5 * Math.Sin(xn * p.Waves * Math.PI) * Math.Cos(yn * p.Waves * Math.PI)) + 0.35 * p.Height * Math.Sin(xn * yn * p.Waves * 1.7 * Math.PI); break;
-                    // The v factor pins the v = 0 edge to z = 0.
-                    case CanopyForm.Folded: z = p.Height * (0.5 + 0.5 * Math.Abs(Math.Cos(xn * p.Waves * Math.PI / 2))) * (v); break;
-                    case CanopyForm.RidgeValley:
-                        { double r2 = Math.Sqrt(xn * xn + yn * yn); z = p.Height * (0.5 + 0.5 * Math.Cos(Math.Atan2(yn, xn) * p.Waves)) * (r2 < 1 ? 1 : Math.Max(0, 1 - (r2 - 1) * 1.5)); break; }
-                    case CanopyForm.Saddle: z = p.Height * (xn * xn - yn * yn + 1) / 2.0; break;
-                    case CanopyForm.Butterfly: z = p.Height * (1 - Smooth(Math.Abs(xn))) * (1 - Smooth(Math.Abs(yn))) * 0.55 + p.Height * 0.45 * (1 - Smooth((Math.Abs(xn) + 0.35) / 0.6)) * (1 - Smooth((Math.Abs(yn) + 0.35) / 0.6)); break;
-                    case CanopyForm.MultiPeak: z = p.Height * (0.5 + 0.5 * Math.Cos(xn * Math.PI * p.Waves) * Math.Cos(yn * Math.PI * p.Waves)); break;
-                    case CanopyForm.SwissRoll: z = p.Height * (0.5 + 0.5 * Math.Sin(v * p.Waves * 2 * Math.PI) * (0.55 + 0.45 * Math.Cos(u * Math.PI * p.Waves))); break;
-                    case CanopyForm.OrigamiPlanes: z = p.Height * ((((int)Math.Floor(u * p.Waves + 0.5) + (int)Math.Floor(v * p.Waves + 0.5)) % 2 == 0) ? 1.2 : 0.35); break;
-                    // At the corners the distance is about 0.71, so z falls to about -0.13 Height.
-                    case CanopyForm.HyperboloidCanopy: z = p.Height * (1 - Math.Sqrt((u - 0.5) * (u - 0.5) + (v - 0.5) * (v - 0.5)) * 1.6); break;
-                    // 1 - cos² equals sin², so z is 0 at xn = 0 and reaches the full height factor
-                    // at xn = ±1.
-                    case CanopyForm.Catenary: { double a = Math.Cos(Math.PI * xn / 2.0); z = p.Height * (p.Funnel > 0 ? 1 - 0.5 * Math.Abs(yn) : (yn > 0 ? 1 : 0.5)) * (1 - Math.Min(1, a * a)); break; }
-                    case CanopyForm.DifferentialZ: z = p.Height * (u > 0.5 ? 0.5 + 0.5 * Smooth(v) : 0.07 * v); break;
-                    // Cells alternate by the parity of column + row. A Funnel of 1 or more makes
-                    // sharp zero or negative.
-                    case CanopyForm.Origami:
-                        { int column = (int)Math.Floor(u * p.Waves + 0.5); int row = (int)Math.Floor(v * p.Waves + 0.5); bool anti = ((column + row) % 2) != 0; double sharp = p.Funnel > 0 ? 1 - p.Funnel : 1.0; bool point = anti || column % 2 != 0; z = p.Height * (point ? 1.35 * sharp : 0.35 * (anti ? 1 : sharp + 0.15)); if (anti && p.Funnel > 0) { x += 0.18 * p.Funnel; } break; }
-                    default: break; // Flat keeps z = 0
-                }
-                return new P3(x, y, z);
-            };
+            // (u, v) -> surface point: the form's own surface, which round forms lay out in polar
+            // coordinates round the centre
+            Func<double, double, P3> S = (u, v) => ArchSurface(p, u, v);
 
             double W = p.Width, D = p.Depth;
             // Height plus any positive Funnel; a negative Funnel adds nothing. Mast tops are
