@@ -324,7 +324,11 @@ namespace RevitParametricFacade.Core
                 {
                     // Downloads throw on any non-2xx status.
                     resp.EnsureSuccessStatusCode();
+#if NET
                     return resp.Content.ReadAsByteArrayAsync(cts.Token).ConfigureAwait(false).GetAwaiter().GetResult();
+#else
+                    return resp.Content.ReadAsByteArrayAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+#endif
                 }
             }
         }
@@ -349,7 +353,11 @@ namespace RevitParametricFacade.Core
                         status = (int)resp.StatusCode;
                         // "proxy-auth" is the marker NeverArrived and Explain look for.
                         if (status == 407) throw new WebException("proxy-auth");
+#if NET
                         return resp.Content.ReadAsStringAsync(cts.Token).ConfigureAwait(false).GetAwaiter().GetResult();
+#else
+                        return resp.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+#endif
                     }
                 }
                 catch (OperationCanceledException) when (cts.IsCancellationRequested)

@@ -26,6 +26,8 @@ namespace RevitParametricFacade.Core
         public static string Endpoint = "https://pelvatra-cloud.wellator.workers.dev";
         public static bool Enforce = true;
         public static string BuyUrl = "";
+        // The product name in window titles.
+        public const string Brand = "Pelvatra";
 
         // The Google sign-in always starts on the official worker.
         private const string BrowserBase = "https://pelvatra-cloud.wellator.workers.dev";
