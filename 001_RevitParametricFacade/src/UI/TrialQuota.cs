@@ -9,13 +9,15 @@ namespace RevitParametricFacade.UI
     /// <summary>
     /// The free trial's counts (1 facade, 1 floor pattern, 1 B.O.Q PDF, 1 Live Connect
     /// session...), kept by the cloud account: read with /v1/trial/quota, spent with
-    /// /v1/trial/use. A plan (or the owner) is never limited. Without an answer from the
-    /// cloud nothing is counted as left, so a trial tool refuses like for a user offline.
+    /// /v1/trial/use. A plan (or the owner) is never limited. Each use asks the cloud first,
+    /// so without an answer a trial tool refuses like for a user offline.
     /// </summary>
     public static class TrialQuota
     {
-        // Uses left by kind ("facade", "floor", "boq", "connect", ...); null until the cloud answered.
-        static volatile Dictionary<string, int> left;
+        // Uses left by kind ("facade", "floor", "boq", "connect", ...): the trial's allowance as
+        // its messages state it until the cloud answers; the cloud's count decides every use.
+        static volatile Dictionary<string, int> left = new Dictionary<string, int>
+            { { "facade", 1 }, { "floor", 1 }, { "boq", 1 }, { "connect", 1 } };
         // The facade types and opening shapes the trial opens (enum names); null until known.
         static volatile HashSet<string> types, shapes;
 
@@ -24,9 +26,8 @@ namespace RevitParametricFacade.UI
 
         public static int Left(string kind)
         {
-            var l = left;
             int n;
-            return l != null && kind != null && l.TryGetValue(kind, out n) ? n : 0;
+            return kind != null && left.TryGetValue(kind, out n) ? n : 0;
         }
 
         public static bool TypeOpen(FacadeType t) { var s = types; return s == null || s.Contains(t.ToString()); }
@@ -154,13 +155,9 @@ namespace RevitParametricFacade.UI
             else
             {
                 if (d != null) Log.Write("trial " + kind + ": " + MiniJson.Str(d, "error", "?"));
-                var l = left;
-                if (l != null)
-                {
-                    var m = new Dictionary<string, int>(l);
-                    m[kind] = Math.Max(0, Left(kind) - 1);
-                    left = m;
-                }
+                var m = new Dictionary<string, int>(left);
+                m[kind] = Math.Max(0, Left(kind) - 1);
+                left = m;
                 RibbonLook.Changed();
             }
             if (kind != "connect" && Left(kind) <= 0)
