@@ -71,7 +71,6 @@ namespace RevitParametricFacade.Core
             pAcct.Controls.AddRange(new Control[] { who, info, bPlans, bPortal, bOut });
 
             Controls.AddRange(new Control[] { logo, pIn, pAcct, status });
-            try { Theme.Hook(this); } catch { }
             HiDpi.Fit(this);
 
             bGoogle.Click += (a, b) => Google();

@@ -52,7 +52,6 @@ namespace RevitParametricFacade.Core
             var close = new Button { Text = "Close", Location = new Point(640, 416), Size = new Size(100, 32), FlatStyle = FlatStyle.Flat, BackColor = Color.White, DialogResult = DialogResult.Cancel };
             Controls.AddRange(new Control[] { pill, head, cards, status, page, close });
             CancelButton = close;
-            try { Theme.Hook(this); } catch { }
             HiDpi.Fit(this);
 
             page.LinkClicked += (a, b) => AccountWindow.Open(this, PelvatraCloud.BuyUrl);
