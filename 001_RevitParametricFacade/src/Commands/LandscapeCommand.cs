@@ -27,6 +27,7 @@ namespace RevitParametricFacade.Commands {
 						if (LandscapeService.Capture(uidoc.Document, el, init, out string _)) break;
 					}
 				} catch {}
+				Starter(init);
 				return Run(uidoc, init, null, null, ref message);
 			}
 			catch (Autodesk.Revit.Exceptions.OperationCanceledException) { return Result.Cancelled; }
