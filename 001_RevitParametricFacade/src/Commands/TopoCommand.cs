@@ -128,7 +128,7 @@ namespace RevitParametricFacade.Commands
                 case "elements":
                 {
                     List<Element> els = new List<Element>();
-                    foreach (Reference r in uidoc.Selection.PickObjects(ObjectType.Element, new AnyElementFilter(), "Pelvatra: click the masses, walls, floors... that sit on the terrain, then Finish"))
+                    foreach (Reference r in PickConfirm.Objects(uidoc, ObjectType.Element, new AnyElementFilter(), "Pelvatra: click the masses, walls, floors... that sit on the terrain, then Finish"))
                     {
                         Element e = doc.GetElement(r);
                         if (e != null && !TopoService.IsTopo(e)) els.Add(e);
