@@ -49,7 +49,7 @@ namespace RevitParametricFacade.Core
                 List<string> txt = new List<string>();
                 List<XYZ> pos = new List<XYZ>();
                 List<Action<XYZ>> move = new List<Action<XYZ>>();
-                XYZ o0 = ln.GetEndPoint(0);
+                XYZ o0 = ln.Origin;   // a dimension's line is unbound: it has an origin, no ends
                 if (dim.NumberOfSegments > 1)
                     foreach (DimensionSegment seg in dim.Segments)
                     {
