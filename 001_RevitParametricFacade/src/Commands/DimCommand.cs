@@ -6,6 +6,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RevitParametricFacade.Core;
 using RevitParametricFacade.UI;
+using View = Autodesk.Revit.DB.View;
 
 namespace RevitParametricFacade.Commands {
     [Transaction(TransactionMode.Manual)]
