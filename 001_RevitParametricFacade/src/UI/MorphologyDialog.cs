@@ -20,7 +20,7 @@ namespace RevitParametricFacade.UI
         /// </summary>
         public MorphologyParameters Result;       // what the dialog wants to convert into Revit
         /// <summary>
-        /// Read by the caller after a Retry close, to know whether to pick one mass or stages.
+        /// Read by the caller after a Yes close, to know whether to pick one mass or stages.
         /// </summary>
         public Pick PickRequest = Pick.None;
 
@@ -112,7 +112,8 @@ namespace RevitParametricFacade.UI
             new object[] { 0, 9, 0.9, 3, 0, 2, 35.0, "" }
         };
 
-        public MorphologyDialog(MorphologyParameters current)
+        public MorphologyDialog(MorphologyParameters current, List<MaterialInfo> mats = null, string title = null)
+            : base(title ?? "Concept morphology", "", "OK", mats)
         {
             Text = Loc.T("Pelvatra - morphology");
             Width = HiDpi.P(1160); Height = HiDpi.P(890);
@@ -820,9 +821,9 @@ namespace RevitParametricFacade.UI
             ReadInto();
             PickRequest = cStart.SelectedIndex != 2 ? Pick.Mass : Pick.Stages;
             Result = Copy(cur);
-            // Retry tells the caller to run the pick in Revit and reopen the dialog. Result
+            // Yes tells the caller to run the pick in Revit and reopen the dialog. Result
             // carries the study as it stands, and PickRequest what to pick.
-            DialogResult = DialogResult.Retry;
+            DialogResult = DialogResult.Yes;
             Close();
         }
 
