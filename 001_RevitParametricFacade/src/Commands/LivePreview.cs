@@ -133,7 +133,7 @@ namespace RevitParametricFacade.Commands {
 					// The preview is removed before picking, because the pick changes the hosts it
 					// was built on.
 					if (result == DialogResult.Yes && pick != null) { roll(); try { pick(); } catch (Autodesk.Revit.Exceptions.OperationCanceledException) {} catch (Exception ex) { MessageBox.Show(RevitOwner.Instance, ex.Message, "Pelvatra"); } continue; }
-					if (result == DialogResult.Help) {
+					if (result == DialogResult.Ignore) {
 						// PickObject only holds the dialog hidden while the user navigates; the
 						// picked element is not used.
 						try { uidoc.Selection.PickObject(ObjectType.Element, "Pelvatra: orbit, pan and zoom the view freely - press Esc to come back to the Pelvatra window"); }

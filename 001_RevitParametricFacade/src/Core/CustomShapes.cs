@@ -100,7 +100,7 @@ namespace RevitParametricFacade.Core
         // Split the mesh only while a bend is actually present; otherwise the mesh is used as stored.
         private static bool Bends(MassFormParameters p)
         {
-            return Math.Abs(p.Twist) > .01 || p.Profile != TopProfile.Flat
+            return Math.Abs(p.Twist) > .01 || p.Profile != MassProfile.Straight
                 || p.WaveAmp > .0001 || Math.Abs(p.LeanX) + Math.Abs(p.LeanY) > .01
                 || MassFormModel.HasSkirt(p);
         }

@@ -65,7 +65,7 @@ namespace RevitParametricFacade.UI {
       cs.Controls.Add(cats); T(cs).SetColumnSpan(cats, 2);
       // the grid replaces the preview
       thumbs = new ImageList { ImageSize = new Size(96, 96), ColorDepth = ColorDepth.Depth32Bit };
-      view = new ListView { Dock = DockStyle.Fill, View = View.LargeIcon, LargeImageList = thumbs,
+      view = new ListView { Dock = DockStyle.Fill, View = System.Windows.Forms.View.LargeIcon, LargeImageList = thumbs,
         BackColor = Color.FromArgb(250, 248, 243), BorderStyle = BorderStyle.None, MultiSelect = false, Font = new Font("Segoe UI", 8.5f) };
       view.DoubleClick += (a, b) => { if (view.SelectedItems.Count > 0) { Result = (string)view.SelectedItems[0].Tag; DialogResult = System.Windows.Forms.DialogResult.OK; Close(); } };
       view.SelectedIndexChanged += (a, b) => { if (view.SelectedItems.Count > 0) Info.Text = (string)view.SelectedItems[0].Tag; };

@@ -9,6 +9,9 @@ using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using RevitParametricFacade.Core;
 using RevitParametricFacade.UI;
+using Color = System.Drawing.Color;
+using Form = System.Windows.Forms.Form;
+using View = System.Windows.Forms.View;
 
 namespace RevitParametricFacade.UI
 {
