@@ -98,7 +98,7 @@ namespace RevitParametricFacade.Core
         /// <summary>楼板边界实体（复用与挤出相同的截面 / 块）。</summary>
         public static List<List<P3[]>> FloorSolids(MassFormParameters p)
         {
-            return p.Organic != OrganicStyle.Box
+            return p.Organic != WorldOrganic.None
                 ? WorldMassModel.Solids(World(p), p.FloorParts)
                 : SolidQuads(p);
         }
@@ -106,11 +106,11 @@ namespace RevitParametricFacade.Core
         /// <summary>实体部件：每个副本一份（镜像副本翻转），共享扩展形体追加一次。</summary>
         public static List<List<P3[]>> SolidQuads(MassFormParameters p)
         {
-            if (p.Organic != OrganicStyle.Box)
+            if (p.Organic != WorldOrganic.None)
                 return WorldMassModel.Solids(World(p));
             var raw = new List<List<P3[]>>();
             var parts = new List<List<P3[]>>();
-            if (p.Sculpt != SculptStyle.None)
+            if (p.Sculpt != SculptKind.None)
             {
                 Mesh3 m = SculptModel.Build(p);
                 var body = new List<P3[]>();
@@ -195,7 +195,7 @@ namespace RevitParametricFacade.Core
             // A custom shape replaces all other geometry, including copies and shared extras.
             if (!string.IsNullOrEmpty(p.CustomKey))
                 return CustomShapes.Quads(p, 9000);
-            if (p.Organic != OrganicStyle.Box)
+            if (p.Organic != WorldOrganic.None)
                 return WorldMassModel.Quads(World(p), 40);
             var raw = PreviewQuadsOne(p);
             var offs = CopyOffsets(p);
@@ -227,7 +227,7 @@ namespace RevitParametricFacade.Core
         public static List<Seg3> CurtainLines(MassFormParameters p, int max = 5000)
         {
             var lines = new List<Seg3>();
-            if (!p.CurtainWall || p.Sculpt != SculptStyle.None || p.Organic != OrganicStyle.Box) return lines;
+            if (!p.CurtainWall || p.Sculpt != SculptKind.None || p.Organic != WorldOrganic.None) return lines;
             double sp = Math.Max(0.5, p.MullionSpacing), ts = Math.Max(0.8, p.TransomSpacing);
 
             // 幕墙分隔块（体块 + 可选裙楼基座）。

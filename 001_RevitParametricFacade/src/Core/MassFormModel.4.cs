@@ -217,7 +217,7 @@ namespace RevitParametricFacade.Core;
         /// </summary>
         static bool BoxOk(MassFormParameters p)
         {
-            if (p.Sculpt != MassSculpt.None || p.Organic != OrganicMass.None) return false;
+            if (p.Sculpt != SculptKind.None || p.Organic != WorldOrganic.None) return false;
             if (p.Base != MassBase.Rectangle && p.Base != MassBase.Notched && p.Base != MassBase.LShape && p.Base != MassBase.UShape && p.Base != MassBase.Cross) return false;
             if (p.Roundness > 0.001 || Math.Abs(p.Twist) > 0.01 || Math.Abs(p.LeanX) > 0.01 || Math.Abs(p.LeanY) > 0.01 || p.Ripple > 0) return false;
             // A taper is only accepted when the mass is split into blocks.

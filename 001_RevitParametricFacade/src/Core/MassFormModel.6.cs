@@ -30,8 +30,8 @@ namespace RevitParametricFacade.Core
             double s = Math.Max(0.1, Math.Min(5, p.AddSize));
             m.Width *= s; m.Depth *= s; m.Height *= s;
             m.OSize *= s; m.OHeight *= s;
-            if (m.Podium != PodiumShape.None) m.PodiumHeight *= s;
-            if (m.Crown != CrownShape.None) m.CrownHeight *= s;
+            if (m.Podium != MassPodium.None) m.PodiumHeight *= s;
+            if (m.Crown != MassCrown.None) m.CrownHeight *= s;
             m.CopyGap *= s; m.SkirtShift *= s; m.LeanX *= s; m.LeanY *= s; m.BlockShift *= s;
             m.Rotation += p.AddRot;
             // Output settings and the base point follow the mother, not the example.
@@ -553,7 +553,7 @@ namespace RevitParametricFacade.Core
         public static List<double[]> VoidRanges(MassFormParameters p)
         {
             var r = new List<double[]>();
-            if (p.SkyGardens <= 0 || p.Sculpt != MassSculpt.None) return r;
+            if (p.SkyGardens <= 0 || p.Sculpt != SculptKind.None) return r;
             int n = Math.Min(6, p.SkyGardens);
             double bodyH = Math.Max(1, p.Height);
             // Band thickness in t is garden floors times floor height over body height, capped at
@@ -643,7 +643,7 @@ namespace RevitParametricFacade.Core
             var basePts = Resample(BaseOutline(p, out sharp), n);
             var ring = new List<P3>();
             double bodyTop = BodyTop(p);
-            if (p.Sculpt != MassSculpt.None)
+            if (p.Sculpt != SculptKind.None)
             {
                 // small round footprint at the top
                 double r = Math.Min(p.Width, p.Depth) * 0.18;

@@ -106,7 +106,7 @@ namespace RevitParametricFacade.Core
         {
             // A custom body, then an organic body, take precedence over the block stack and crown.
             if (!string.IsNullOrEmpty(p.CustomKey)) return CustomShapes.Top(p);
-            if (p.Organic != MassOrganic.None) return WorldMassModel.Top(World(p));
+            if (p.Organic != WorldOrganic.None) return WorldMassModel.Top(World(p));
             double b = BodyTop(p);
             // A negative CrownHeight adds nothing.
             if (p.Crown != MassCrown.Flat) b += Math.Max(0, p.CrownHeight);
@@ -272,7 +272,7 @@ namespace RevitParametricFacade.Core
         {
             var body = BodySkinMembers(p);
             // These bodies never get a crown skin; CrownSkinKind also returns None for them.
-            if (p.Organic != MassOrganic.None || p.Sculpt != MassSculpt.None || !string.IsNullOrEmpty(p.CustomKey)) return body;
+            if (p.Organic != WorldOrganic.None || p.Sculpt != SculptKind.None || !string.IsNullOrEmpty(p.CustomKey)) return body;
             var crown = CrownMembers(p);
             if (crown.Count == 0) return body;
             var all = new List<Seg3>(body);
@@ -286,7 +286,7 @@ namespace RevitParametricFacade.Core
         public static MassSkin CrownSkinKind(MassFormParameters p)
         {
             if (p.Crown == MassCrown.Flat || p.CrownHeight <= 0.5
-                || p.Organic != MassOrganic.None || p.Sculpt != MassSculpt.None
+                || p.Organic != WorldOrganic.None || p.Sculpt != SculptKind.None
                 || !string.IsNullOrEmpty(p.CustomKey)) return MassSkin.None;
             if (p.CrownSkin == 1) return p.Skin;
             // CrownSkin 1 mirrors the body skin; 2 and up select enum value CrownSkin - 1, capped
@@ -463,14 +463,14 @@ namespace RevitParametricFacade.Core
         {
             // The organic members are copied, so the caller's list never aliases World's own list.
             // An empty list is returned when OSkin is off.
-            if (p.Organic != MassOrganic.None)
+            if (p.Organic != WorldOrganic.None)
             {
                 // the organic blob's own skin members, when its skin is on —
                 // one member set for the bake and the live preview alike.
                 return p.OSkin ? new List<Seg3>(World(p).Members) : new List<Seg3>();
             }
             var members = new List<Seg3>();
-            if (p.Sculpt != MassSculpt.None)
+            if (p.Sculpt != SculptKind.None)
                 return SculptSkin(p);
             if (p.Skin == MassSkin.None)
                 return members;

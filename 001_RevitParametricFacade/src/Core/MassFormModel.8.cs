@@ -17,7 +17,7 @@ namespace RevitParametricFacade.Core
             // has.
             CrownPanels(p, m, ref count);               // the crown is the same lattice — it must be clad too
             // Only a panel skin on a plain swept body gets the lattice.
-            if (p.Skin != MassSkin.Panels || p.Sculpt != SculptLayout.None || p.Base == MassBase.BundledTubes) return m;
+            if (p.Skin != MassSkin.Panels || p.Sculpt != SculptKind.None || p.Base == MassBase.BundledTubes) return m;
             var ring = SkinRing(p);
             if (p.PanelCells == 1) { OrganicPanels(p, ring, m, ref count); return m; }
             int div = Math.Max(4, Math.Min(240, p.Divisions));
@@ -145,7 +145,7 @@ namespace RevitParametricFacade.Core
         {
             var quads = new List<P3[]>();
             foreach (var e in Extras(p)) AddPrism(quads, e.Bottom, e.Top);
-            if (p.Sculpt != SculptLayout.None)
+            if (p.Sculpt != SculptKind.None)
             {
                 var g = SculptModel.Build(p);
                 foreach (var t in g.F) quads.Add(new[] { g.V[t[0]], g.V[t[1]], g.V[t[2]] });
@@ -188,8 +188,8 @@ namespace RevitParametricFacade.Core
         public static double FootprintArea(MassFormParameters p)
         {
             if (!string.IsNullOrEmpty(p.CustomKey)) { CustomShapes.Extent(p, out double ew, out double ed); return ew * ed; }
-            if (p.Organic != OrganicShape.None) { WorldMeasures(p, out double og, out double _, out int _); return og; }   // the big body the rest hangs off
-            if (p.Sculpt != SculptLayout.None) return SculptModel.SliceArea(SculptModel.Build(p), 0.05);   // one 5 cm slice
+            if (p.Organic != WorldOrganic.None) { WorldMeasures(p, out double og, out double _, out int _); return og; }   // the big body the rest hangs off
+            if (p.Sculpt != SculptKind.None) return SculptModel.SliceArea(SculptModel.Build(p), 0.05);   // one 5 cm slice
             return Math.Abs(LayoutEngine.SignedArea(BaseOutline(p, out _)));
         }
 
@@ -202,7 +202,7 @@ namespace RevitParametricFacade.Core
             if (!string.IsNullOrEmpty(p.CustomKey)) { floors = Math.Max(1, (int)(p.Height / Math.Max(2, p.FloorHeight))); CustomShapes.Extent(p, out double cw, out double cd); return cw * cd * 0.75 * floors; }
             // Organic masses return the cached measure directly, with no podium area and no
             // copies.
-            if (p.Organic != OrganicShape.None) { WorldMeasures(p, out double oFoot, out double oGfa, out floors); return oGfa; }
+            if (p.Organic != WorldOrganic.None) { WorldMeasures(p, out double oFoot, out double oGfa, out floors); return oGfa; }
             double body = BodyArea(p, out int bodyFloors); floors = bodyFloors;
             double fh = Math.Max(1.5, p.FloorHeight);
             double foot = FootprintArea(p);
@@ -226,7 +226,7 @@ namespace RevitParametricFacade.Core
         {
             var plates = new List<double>();
             double fh = Math.Max(1.5, p.FloorHeight);
-            if (p.Sculpt != SculptLayout.None)
+            if (p.Sculpt != SculptKind.None)
             {
                 var g = SculptModel.Build(p);
                 double top = SculptModel.Top(g);
@@ -287,7 +287,7 @@ namespace RevitParametricFacade.Core
         /// <summary>The summed floor plates of the body alone, with its floor count.</summary>
         static double BodyArea(MassFormParameters p, out int floors)
         {
-            if (p.Sculpt != SculptLayout.None)
+            if (p.Sculpt != SculptKind.None)
             {
                 var g = SculptModel.Build(p);
                 double top = SculptModel.Top(g), fh = Math.Max(1.5, p.FloorHeight), sum = 0;
@@ -413,7 +413,7 @@ namespace RevitParametricFacade.Core
                 p.Podium = MassPodium.None; p.Crown = MassCrown.None;
                 make(p, i, r);
                 // Every odd index without a podium gets one, unless it is sculpted.
-                if (p.Podium == MassPodium.None && p.Sculpt == SculptLayout.None && i % 2 == 1)   // no podium? the facade never met the ground
+                if (p.Podium == MassPodium.None && p.Sculpt == SculptKind.None && i % 2 == 1)   // no podium? the facade never met the ground
                 {
                     p.Podium = Pick(r, MassPodium.Rectangle, MassPodium.Rounded, MassPodium.SameShape);
                     // Three to six whole storeys.
@@ -442,7 +442,7 @@ namespace RevitParametricFacade.Core
         /// <summary>Whether a generated tower stays within the range the geometry handles cleanly.</summary>
         public static bool Sane(MassFormParameters p)
         {
-            if (p.Sculpt != SculptLayout.None) return false;      // sculpted forms are not generated here
+            if (p.Sculpt != SculptKind.None) return false;      // sculpted forms are not generated here
             if (p.Base == MassBase.Blob || p.Base == MassBase.Kidney || p.Base == MassBase.Crescent || p.Base == MassBase.Leaf) return false;
             double minPlate = Math.Min(p.Width, p.Depth), hMax = Math.Max(1, p.Height);
             // Height over the narrower plan side must lie between 1.5 and 11: 300 m on 30 m gives

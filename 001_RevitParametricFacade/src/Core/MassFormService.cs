@@ -28,7 +28,7 @@ namespace RevitParametricFacade.Core
                 return null;
             }
             // the organic shapes are built from their own lofts and revolves
-            if (p.Organic != OrganicShape.None) return BuildWorld(doc, p, mats, out info);
+            if (p.Organic != WorldOrganic.None) return BuildWorld(doc, p, mats, out info);
             info = null;
             var b = new XYZ(p.BaseX, p.BaseY, p.BaseZ);
             MaterialInfo massMat = Mat(mats, p.MassMaterial), skin = Mat(mats, p.SkinMaterial);

@@ -15,7 +15,7 @@ namespace RevitParametricFacade.Core
         {
             names = new List<string>();
             List<List<MassPiece>> stages = new List<List<MassPiece>>();
-            if (p.Organic != OrgCategory.None)
+            if (p.Organic != WorldOrganic.None)
                 return World(p, names);
             // Working copy with every tool switched off. Each later step turns one tool back on
             // from p, so each stage shows its own tool plus all earlier ones. The serialize round
@@ -141,7 +141,7 @@ namespace RevitParametricFacade.Core
             foreach (P3 c in copies)
             {
                 List<MassPiece> part = new List<MassPiece>();
-                if (p.Sculpt != SculptStyle.None)
+                if (p.Sculpt != SculptKind.None)
                     part.AddRange(Slabs(SculptQuads(p), 16));
                 else if (MassFormModel.UsesBlocks(p))
                 {

@@ -14,7 +14,10 @@ namespace RevitParametricFacade.Core
         Star,
         Arc,
         Text,
-        CarPark
+        CarPark,
+        Polyline = Line,
+        Poly = Line,
+        Smooth = Spline
     }
 
     /// <summary>One shape in the sketch. Points are stored in metres, on the drawing plane.</summary>

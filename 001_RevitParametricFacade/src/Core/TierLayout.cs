@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
-using RevitParametricFacade.Generation;
 
 namespace RevitParametricFacade.Core
 {

@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using RevitParametricFacade.Geometry;
-using RevitParametricFacade.Geometry.BuildingShapes;
-using RevitParametricFacade.Geometry.Visualization;
 using Autodesk.Revit.UI;
 
 namespace RevitParametricFacade.Core

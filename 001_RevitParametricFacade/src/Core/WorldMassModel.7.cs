@@ -640,7 +640,7 @@ namespace RevitParametricFacade.Core
         // ------------------------------------------------------------------ helpers
 
         // Corners of a w x d rectangle centred on (cx, cy), rotated by rot radians.
-        private static List<Pt2> RectPts(double cx, double cy, double w, double d, double rot)
+        private static List<Pt2> RectPts(double cx, double cy, double w, double d, double rot = 0)
         {
             var pts = new List<Pt2>();
             double cos = Math.Cos(rot), sin = Math.Sin(rot);

@@ -346,7 +346,7 @@ namespace RevitParametricFacade.Core
                 s.Curves.Add(new OrgCurve((List<P3>)runs[i], (bool)runs[i + 1]));
             return s;
         }
-        static List<P3> SuperRing(double cx, double cy, double z, double a, double b, double e, int n, double rot)
+        static List<P3> SuperRing(double cx, double cy, double z, double a, double b, double e, int n, double rot = 0)
         {
             var p = new List<P3>(n);
             double cs = Math.Cos(rot), sn = Math.Sin(rot);
