@@ -30,12 +30,12 @@ namespace RevitParametricFacade.Core
             };
             // Bowl options always come first, so every form reads pitch length, pitch width, rows
             // and envelope height as Opt 0-3, and its own four options as Opt 4-7.
-            System.Func<OrgOption[], OrgOption[]> withBowl = (OrgOption[] extra) =>
+            OrgOption[] withBowl(params OrgOption[] extra)
             {
                 var all = new List<OrgOption>(bowl);
                 all.AddRange(extra);
                 return all.ToArray();
-            };
+            }
 
             // 0 - overlapping petals
             add(new OrgSpec { Kind = WorldOrganic.StadiumPetals, Name = "Stadium · Overlapping petal sails",

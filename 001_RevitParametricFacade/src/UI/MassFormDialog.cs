@@ -1764,7 +1764,7 @@ namespace RevitParametricFacade.UI
             Labels[nAddX].Text = Loc.T(cAddPlace.SelectedIndex == 1 ? "Gap along X (m, more or less)" : "Move it along X (m)");
             // Renumbers the headings over the shown cards in list order. A card never passed to
             // Show counts as shown.
-            int n = 0; foreach (KeyValuePair<Panel, string> p in titled) if (shown.GetValueOrDefault(p.Key, true) && p.Key is CardPanel && ((CardPanel)p.Key).Head != null) ((CardPanel)p.Key).Head.Text = (++n).ToString() + " · " + Loc.T(p.Value);
+            int n = 0; foreach (KeyValuePair<Panel, string> p in titled) if ((!shown.TryGetValue(p.Key, out bool sv) || sv) && p.Key is CardPanel && ((CardPanel)p.Key).Head != null) ((CardPanel)p.Key).Head.Text = (++n).ToString() + " · " + Loc.T(p.Value);
         }
         void OnChangedCore()
         {
