@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Clipper2Lib;
+using UV = RevitParametricFacade.Core.Mullions.UV;
 
 namespace RevitParametricFacade.Core
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using UV = RevitParametricFacade.Core.Mullions.UV;
 
 namespace RevitParametricFacade.Core
 {

@@ -4,6 +4,7 @@ using System.Linq;
 using Autodesk.Revit.Creation;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
+using Document = Autodesk.Revit.DB.Document;
 
 namespace RevitParametricFacade.Core
 {
