@@ -277,7 +277,7 @@ namespace RevitParametricFacade.UI
             gripTop = gripFoot = PointF.Empty;
             if (sel >= 0 && zones != null)
                 foreach (var z in zones)
-                    if (z.Shape == sel && (z.Role == ZoneRole.Cell || z.Role == ZoneRole.Bubble) && z.Fill.Count != 0)
+                    if (z.Shape == sel && (z.Role == ZoneRole.Zone || z.Role == ZoneRole.Bubble) && z.Fill.Count != 0)
                     {
                         var at = z.TextAt;
                         gripTop = pick.ToScreen(at.X, at.Y, ZoningIso.Top(p, z));
