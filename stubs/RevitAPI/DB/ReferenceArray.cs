@@ -1,7 +1,19 @@
 // Stand-in for the Revit API: only what the add-in calls, written from its callers.
+using System.Collections;
+using System.Collections.Generic;
+
 namespace Autodesk.Revit.DB
 {
-    public partial class ReferenceArray
+    /// <summary>References in order.</summary>
+    public partial class ReferenceArray : IEnumerable
     {
+        private readonly List<Reference> items = new List<Reference>();
+
+        public void Append(Reference item) => items.Add(item);
+        public int Size => items.Count;
+        public bool IsEmpty => items.Count == 0;
+        public Reference get_Item(int index) => items[index];
+
+        public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 }

@@ -1,7 +1,16 @@
 // Stand-in for the Revit API: only what the add-in calls, written from its callers.
+using System;
+
 namespace Autodesk.Revit.DB
 {
-    public partial class SolidOptions
+    /// <summary>The material and graphics style a created solid's faces take.</summary>
+    public partial class SolidOptions : IDisposable
     {
+        public SolidOptions(ElementId materialId, ElementId graphicsStyleId) { MaterialId = materialId; GraphicsStyleId = graphicsStyleId; }
+
+        public ElementId MaterialId { get; set; }
+        public ElementId GraphicsStyleId { get; set; }
+
+        public void Dispose() { }
     }
 }

@@ -3,5 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public enum TessellatedShapeBuilderFallback
     {
+        Mesh,
+        Abort,
+        Salvage
     }
 }

@@ -3,5 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public enum TessellatedShapeBuilderTarget
     {
+        AnyGeometry,
+        Solid,
+        Mesh
     }
 }
