@@ -18,7 +18,5 @@ namespace Autodesk.Revit.DB
             }
             Shape = GeometryCreationUtilities.CreateExtrusionGeometry(loops, depth < 0 ? normal.Negate() : normal, System.Math.Abs(depth));
         }
-
-        internal bool IsSolid { get; }
     }
 }

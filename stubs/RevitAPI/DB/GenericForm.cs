@@ -8,6 +8,9 @@ namespace Autodesk.Revit.DB
     {
         internal Solid Shape;
 
+        /// <summary>False makes the form a void.</summary>
+        public bool IsSolid { get; set; } = true;
+
         /// <summary>A closed loop of the curves the references point to, in order.</summary>
         internal static CurveLoop LoopOf(ReferenceArray refs)
         {

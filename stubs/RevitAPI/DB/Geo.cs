@@ -108,6 +108,9 @@ namespace Autodesk.Revit.DB
                     blocked = SegmentsCross(h, r, uv(ring[j]), uv(ring[(j + 1) % ring.Count]));
                 for (int j = 0; j < hole.Count && !blocked; j++)
                     blocked = SegmentsCross(h, r, uv(hole[j]), uv(hole[(j + 1) % hole.Count]));
+                // a bridge may not run through another corner either
+                foreach (XYZ v in ring) if (!blocked && v != ring[i]) blocked = OnSegment(uv(v), h, r);
+                foreach (XYZ v in hole) if (!blocked && v != hole[hi]) blocked = OnSegment(uv(v), h, r);
                 if (!blocked) { bd = d; ri = i; }
             }
             if (ri < 0) ri = 0;
@@ -158,6 +161,15 @@ namespace Autodesk.Revit.DB
                 }
             }
             if (idx.Count == 3 && Cross(p[idx[0]], p[idx[1]], p[idx[2]]) > 1e-14) tris.Add(new[] { ring[idx[0]], ring[idx[1]], ring[idx[2]] });
+        }
+
+        private static bool OnSegment(double[] p, double[] a, double[] b)
+        {
+            double dx = b[0] - a[0], dy = b[1] - a[1], l2 = dx * dx + dy * dy;
+            if (l2 < 1e-18) return false;
+            double t = ((p[0] - a[0]) * dx + (p[1] - a[1]) * dy) / l2;
+            if (t <= 1e-9 || t >= 1 - 1e-9) return false;
+            return Math.Abs((p[0] - a[0]) * dy - (p[1] - a[1]) * dx) / Math.Sqrt(l2) < 1e-9;
         }
 
         private static bool SamePoint(double[] a, double[] b) => Math.Abs(a[0] - b[0]) < 1e-9 && Math.Abs(a[1] - b[1]) < 1e-9;

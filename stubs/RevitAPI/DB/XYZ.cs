@@ -18,6 +18,8 @@ namespace Autodesk.Revit.DB
         public static XYZ BasisY => new XYZ(0, 1, 0);
         public static XYZ BasisZ => new XYZ(0, 0, 1);
 
+        public static XYZ operator +(XYZ a, XYZ b) => a.Add(b);
+
         public XYZ Add(XYZ o) => new XYZ(X + o.X, Y + o.Y, Z + o.Z);
         public XYZ Subtract(XYZ o) => new XYZ(X - o.X, Y - o.Y, Z - o.Z);
         public XYZ Multiply(double s) => new XYZ(X * s, Y * s, Z * s);
