@@ -14,9 +14,8 @@ namespace Autodesk.Revit.DB
 
         public XYZ Center { get; }
         public double Radius { get; }
-        public XYZ XDirection { get; }
-        public XYZ YDirection { get; }
-        public XYZ Normal => XDirection.CrossProduct(YDirection);
+        internal XYZ XDirection { get; }
+        internal XYZ YDirection { get; }
 
         /// <summary>The arc about a center from one angle to another, on the plane of two axes.</summary>
         public static Arc Create(XYZ center, double radius, double startAngle, double endAngle, XYZ xAxis, XYZ yAxis)

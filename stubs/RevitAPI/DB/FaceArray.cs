@@ -11,8 +11,6 @@ namespace Autodesk.Revit.DB
 
         public void Append(Face item) => items.Add(item);
         public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
-        public Face get_Item(int index) => items[index];
 
         public IEnumerator GetEnumerator() => items.GetEnumerator();
     }

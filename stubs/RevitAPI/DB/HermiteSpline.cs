@@ -20,9 +20,6 @@ namespace Autodesk.Revit.DB
             T0 = 0; T1 = periodic ? pts.Count : pts.Count - 1;
         }
 
-        public IList<XYZ> ControlPoints => pts.AsReadOnly();
-        public bool IsPeriodic => periodic;
-
         public static HermiteSpline Create(IList<XYZ> controlPoints, bool periodic)
         {
             if (controlPoints == null || controlPoints.Count < 2) throw new ArgumentException("A spline needs at least two points.");

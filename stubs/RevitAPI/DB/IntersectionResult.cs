@@ -6,7 +6,7 @@ namespace Autodesk.Revit.DB
     {
         public XYZ XYZPoint { get; internal set; }
         public double Parameter { get; internal set; }
-        public UV UVPoint { get; internal set; }
+        internal UV UVPoint { get; set; }
         public double Distance { get; internal set; }
     }
 }

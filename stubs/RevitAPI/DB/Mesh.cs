@@ -19,7 +19,7 @@ namespace Autodesk.Revit.DB
             this.material = material;
         }
 
-        public IList<XYZ> Vertices => vertices.AsReadOnly();
+        internal IList<XYZ> Vertices => vertices;
         public int NumTriangles => corners.Count / 3;
         public MeshTriangle get_Triangle(int index) => new MeshTriangle(vertices, corners, index);
         public ElementId MaterialElementId => material;

@@ -13,6 +13,5 @@ namespace Autodesk.Revit.DB
         internal MeshTriangle(List<XYZ> vertices, List<int> corners, int index) { this.vertices = vertices; this.corners = corners; this.index = index; }
 
         public XYZ get_Vertex(int idx) => vertices[corners[index * 3 + idx]];
-        public int get_Index(int idx) => corners[index * 3 + idx];
     }
 }

@@ -12,8 +12,8 @@ namespace Autodesk.Revit.DB
         }
 
         public XYZ Origin { get; private set; }
-        public XYZ XVector { get; private set; }
-        public XYZ YVector { get; private set; }
+        internal XYZ XVector { get; private set; }
+        internal XYZ YVector { get; private set; }
         /// <summary>The unit normal, pointing out of the solid.</summary>
         public XYZ FaceNormal { get; private set; }
 

@@ -3,22 +3,19 @@ using System;
 
 namespace Autodesk.Revit.DB
 {
-    /// <summary>A plane by origin, unit normal and two in-plane unit axes.</summary>
+    /// <summary>A plane by origin and unit normal.</summary>
     public partial class Plane : GeometryObject
     {
-        internal Plane(XYZ origin, XYZ xVec, XYZ yVec, XYZ normal) { Origin = origin; XVec = xVec; YVec = yVec; Normal = normal; }
+        private Plane(XYZ origin, XYZ normal) { Origin = origin; Normal = normal; }
 
         public XYZ Origin { get; }
         public XYZ Normal { get; }
-        public XYZ XVec { get; }
-        public XYZ YVec { get; }
 
         public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin)
         {
             XYZ n = normal.Normalize();
             if (n.GetLength() < 1e-9) throw new ArgumentException("The normal is a zero vector.");
-            XYZ x = Geo.AnyPerpendicular(n);
-            return new Plane(origin, x, n.CrossProduct(x), n);
+            return new Plane(origin, n);
         }
 
         /// <summary>Signed distance of a point above the plane (along the normal).</summary>

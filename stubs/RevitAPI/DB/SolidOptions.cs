@@ -8,8 +8,8 @@ namespace Autodesk.Revit.DB
     {
         public SolidOptions(ElementId materialId, ElementId graphicsStyleId) { MaterialId = materialId; GraphicsStyleId = graphicsStyleId; }
 
-        public ElementId MaterialId { get; set; }
-        public ElementId GraphicsStyleId { get; set; }
+        internal ElementId MaterialId { get; }
+        internal ElementId GraphicsStyleId { get; }
 
         public void Dispose() { }
     }

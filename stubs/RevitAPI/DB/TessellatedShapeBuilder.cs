@@ -23,7 +23,6 @@ namespace Autodesk.Revit.DB
 
         public TessellatedShapeBuilderTarget Target { get; set; } = TessellatedShapeBuilderTarget.Solid;
         public TessellatedShapeBuilderFallback Fallback { get; set; } = TessellatedShapeBuilderFallback.Mesh;
-        public ElementId GraphicsStyleId { get; set; }
 
         public void OpenConnectedFaceSet(bool isSolid)
         {
@@ -62,7 +61,7 @@ namespace Autodesk.Revit.DB
                         f.MaterialId = tf.MaterialId;
                         faces.Add(f);
                     }
-                    objs.Add(new Solid(faces) { GraphicsStyleId = GraphicsStyleId });
+                    objs.Add(new Solid(faces));
                     continue;
                 }
                 if (Target != TessellatedShapeBuilderTarget.Mesh && Fallback == TessellatedShapeBuilderFallback.Abort) continue;
@@ -70,7 +69,7 @@ namespace Autodesk.Revit.DB
                 var v = new List<XYZ>();
                 foreach (TessellatedFace tf in s.Faces)
                     for (int i = 1; i + 1 < tf.Points.Count; i++) { v.Add(tf.Points[0]); v.Add(tf.Points[i]); v.Add(tf.Points[i + 1]); }
-                if (v.Count > 0) objs.Add(new Mesh(v, null, s.Faces[0].MaterialId) { GraphicsStyleId = GraphicsStyleId });
+                if (v.Count > 0) objs.Add(new Mesh(v, null, s.Faces[0].MaterialId));
             }
             result = new TessellatedShapeBuilderResult(objs);
         }
