@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public enum ChangePriority
     {
+        FloorsRoofsStructuralWalls
     }
 }

@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public enum ElementTypeGroup
     {
+        WallType,
+        FloorType
     }
 }

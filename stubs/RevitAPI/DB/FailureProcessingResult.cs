@@ -3,5 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public enum FailureProcessingResult
     {
+        Continue,
+        ProceedWithCommit,
+        ProceedWithRollBack
     }
 }

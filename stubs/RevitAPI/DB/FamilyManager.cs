@@ -1,7 +1,58 @@
 // Stand-in for the Revit API: only what the add-in calls, written from its callers.
+using System;
+using System.Collections.Generic;
+
 namespace Autodesk.Revit.DB
 {
+    /// <summary>The types and parameters of a family document.</summary>
     public partial class FamilyManager
     {
+        readonly Document document;
+        internal readonly List<FamilyType> types = new List<FamilyType>();
+        internal readonly List<FamilyParameter> parameters = new List<FamilyParameter>();
+        // Element parameters bound to family parameters: (element id, parameter key) -> family parameter.
+        internal readonly Dictionary<string, FamilyParameter> associations = new Dictionary<string, FamilyParameter>();
+
+        internal FamilyManager(Document document) { this.document = document; }
+
+        public FamilyType CurrentType { get; private set; }
+
+        public FamilyType NewType(string typeName)
+        {
+            if (string.IsNullOrEmpty(typeName) || types.Exists(t => t.Name == typeName)) throw new ArgumentException("The type name is empty or in use.", "typeName");
+            FamilyType t = new FamilyType(typeName);
+            types.Add(t);
+            return CurrentType = t;
+        }
+
+        /// <summary>A new family parameter; a material spec makes an element-id parameter, any other a number.</summary>
+        public FamilyParameter AddParameter(string parameterName, ForgeTypeId groupTypeId, ForgeTypeId specTypeId, bool isInstance)
+        {
+            if (string.IsNullOrEmpty(parameterName) || parameters.Exists(p => p.Name == parameterName))
+                throw new ArgumentException("The parameter name is empty or in use.", "parameterName");
+            StorageType st = specTypeId != null && specTypeId.TypeId == SpecTypeId.Reference.Material.TypeId ? StorageType.ElementId : StorageType.Double;
+            FamilyParameter fp = new FamilyParameter(parameterName, st, isInstance);
+            parameters.Add(fp);
+            return fp;
+        }
+
+        public void Set(FamilyParameter familyParameter, ElementId value) { Put(familyParameter, StorageType.ElementId, value); }
+        public void Set(FamilyParameter familyParameter, double value) { Put(familyParameter, StorageType.Double, value); }
+        public void Set(FamilyParameter familyParameter, int value) { Put(familyParameter, StorageType.Integer, value); }
+        public void Set(FamilyParameter familyParameter, string value) { Put(familyParameter, StorageType.String, value); }
+
+        void Put(FamilyParameter p, StorageType st, object value)
+        {
+            if (CurrentType == null) throw new InvalidOperationException("The family has no current type.");
+            if (p == null || p.StorageType != st) throw new ArgumentException("The value does not suit the parameter.");
+            CurrentType.values[p.Name] = value;
+        }
+
+        public void AssociateElementParameterToFamilyParameter(Parameter elementParameter, FamilyParameter familyParameter)
+        {
+            if (elementParameter == null) throw new ArgumentNullException("elementParameter");
+            string key = elementParameter.Element.Id.Value + "|" + elementParameter.Key;
+            if (familyParameter == null) associations.Remove(key); else associations[key] = familyParameter;
+        }
     }
 }

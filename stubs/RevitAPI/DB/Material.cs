@@ -1,7 +1,43 @@
 // Stand-in for the Revit API: only what the add-in calls, written from its callers.
+using System;
+
 namespace Autodesk.Revit.DB
 {
+    /// <summary>A material: its colour, transparency, fill patterns and render appearance.</summary>
     public partial class Material : Element
     {
+        internal Color color = new Color(127, 127, 127);
+        internal int transparency, shininess, smoothness = 50;
+        internal ElementId appearanceAssetId = ElementId.InvalidElementId;
+        internal ElementId surfaceForegroundPatternId = ElementId.InvalidElementId, surfaceBackgroundPatternId = ElementId.InvalidElementId, cutForegroundPatternId = ElementId.InvalidElementId;
+        internal Color surfaceForegroundPatternColor = new Color(0, 0, 0), cutForegroundPatternColor = new Color(0, 0, 0);
+
+        internal Material() { categoryId = new ElementId(BuiltInCategory.OST_Materials); }
+
+        /// <summary>A new material; names are unique among materials.</summary>
+        public static ElementId Create(Document document, string name)
+        {
+            if (string.IsNullOrEmpty(name)) throw new ArgumentException("A material needs a name.", "name");
+            if (document.First<Material>(m => m.name == name) != null) throw new ArgumentException("The name is already in use: " + name, "name");
+            return document.AddElement(new Material { name = name }).Id;
+        }
+
+        public Color Color { get { return color; } set { color = value; } }
+
+        /// <summary>0 (opaque) to 100.</summary>
+        public int Transparency
+        {
+            get { return transparency; }
+            set { if (value < 0 || value > 100) throw new ArgumentOutOfRangeException("value"); transparency = value; }
+        }
+
+        public int Shininess { get { return shininess; } set { shininess = value; } }
+        public int Smoothness { get { return smoothness; } set { smoothness = value; } }
+        public ElementId AppearanceAssetId { get { return appearanceAssetId; } set { appearanceAssetId = value ?? ElementId.InvalidElementId; } }
+        public ElementId SurfaceForegroundPatternId { get { return surfaceForegroundPatternId; } set { surfaceForegroundPatternId = value; } }
+        public Color SurfaceForegroundPatternColor { get { return surfaceForegroundPatternColor; } set { surfaceForegroundPatternColor = value; } }
+        public ElementId SurfaceBackgroundPatternId { get { return surfaceBackgroundPatternId; } set { surfaceBackgroundPatternId = value; } }
+        public ElementId CutForegroundPatternId { get { return cutForegroundPatternId; } set { cutForegroundPatternId = value; } }
+        public Color CutForegroundPatternColor { get { return cutForegroundPatternColor; } set { cutForegroundPatternColor = value; } }
     }
 }

@@ -3,5 +3,10 @@ namespace Autodesk.Revit.DB
 {
     public enum StorageType
     {
+        None,
+        Integer,
+        Double,
+        String,
+        ElementId
     }
 }

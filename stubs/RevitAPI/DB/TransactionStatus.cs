@@ -3,5 +3,10 @@ namespace Autodesk.Revit.DB
 {
     public enum TransactionStatus
     {
+        Uninitialized,
+        Started,
+        RolledBack,
+        Committed,
+        Error
     }
 }

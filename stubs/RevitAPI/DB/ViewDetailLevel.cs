@@ -3,5 +3,8 @@ namespace Autodesk.Revit.DB
 {
     public enum ViewDetailLevel
     {
+        Coarse = 1,
+        Medium = 2,
+        Fine = 3
     }
 }

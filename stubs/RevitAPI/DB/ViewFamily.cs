@@ -3,5 +3,12 @@ namespace Autodesk.Revit.DB
 {
     public enum ViewFamily
     {
+        FloorPlan,
+        CeilingPlan,
+        Elevation,
+        Section,
+        Drafting,
+        ThreeDimensional,
+        Sheet
     }
 }

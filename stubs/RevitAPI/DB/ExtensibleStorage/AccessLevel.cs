@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 {
     public enum AccessLevel
     {
+        Public
     }
 }

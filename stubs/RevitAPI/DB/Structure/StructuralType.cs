@@ -3,5 +3,7 @@ namespace Autodesk.Revit.DB.Structure
 {
     public enum StructuralType
     {
+        NonStructural,
+        Column
     }
 }

@@ -1,0 +1,12 @@
+// Stand-in for the Revit API: only what the add-in calls, written from its callers.
+namespace Autodesk.Revit.DB
+{
+    public enum FamilyInstanceReferenceType
+    {
+        Left,
+        CenterLeftRight,
+        Right,
+        Bottom,
+        Top
+    }
+}

@@ -1,0 +1,14 @@
+// Stand-in for the Revit API: only what the add-in calls, written from its callers.
+namespace Autodesk.Revit.DB
+{
+    public enum ViewType
+    {
+        FloorPlan,
+        CeilingPlan,
+        Elevation,
+        Section,
+        DraftingView,
+        ThreeD,
+        DrawingSheet
+    }
+}
