@@ -30,6 +30,7 @@ namespace Autodesk.Revit.Creation
         T Made<T>(T form, bool isSolid) where T : GenericForm
         {
             form.categoryId = document.OwnerFamily.familyCategoryId;
+            form.IsSolid = isSolid;
             form.DefineParameter(BuiltInParameter.MATERIAL_ID_PARAM, StorageType.ElementId, ElementId.InvalidElementId);
             form.DefineParameter(BuiltInParameter.ELEMENT_IS_CUTTING, StorageType.Integer, isSolid ? 0 : 1);
             return document.AddElement(form);

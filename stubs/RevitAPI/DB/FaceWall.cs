@@ -19,10 +19,17 @@ namespace Autodesk.Revit.DB
             return f != null && Math.Abs(f.FaceNormal.Z) < 0.999;
         }
 
+        /// <summary>A basic wall type can be laid on faces.</summary>
+        public static bool IsWallTypeValidForFaceWall(Document document, ElementId wallTypeId)
+        {
+            WallType t = document.GetElement(wallTypeId) as WallType;
+            return t != null && t.Kind == WallKind.Basic;
+        }
+
         public static FaceWall Create(Document document, ElementId wallType, WallLocationLine locationLine, Reference faceReference)
         {
             WallType t = document.GetElement(wallType) as WallType;
-            if (t == null) throw new ArgumentException("The id is not a wall type.", "wallType");
+            if (!IsWallTypeValidForFaceWall(document, wallType)) throw new ArgumentException("The id is not a basic wall type.", "wallType");
             if (!IsValidFaceReferenceForFaceWall(document, faceReference)) throw new ArgumentException("A wall cannot be laid on this face.", "faceReference");
             FaceWall w = new FaceWall { typeId = t.Id, face = (PlanarFace)faceReference.Target, locationLine = locationLine, name = t.Name };
             w.DefineHostParameters();

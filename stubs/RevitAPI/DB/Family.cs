@@ -26,7 +26,6 @@ namespace Autodesk.Revit.DB
         }
 
         public FamilyPlacementType FamilyPlacementType { get { return FamilyPlacementType.OneLevelBased; } }
-        public bool IsInPlace { get { return false; } }
 
         public ISet<ElementId> GetFamilySymbolIds()
         {
@@ -60,7 +59,7 @@ namespace Autodesk.Revit.DB
             {
                 foreach (Element e in source.elements.Values)
                 {
-                    if (e is ElementType || e is Family || e.IntOf(BuiltInParameter.ELEMENT_IS_CUTTING) == 1) continue;
+                    if (e is ElementType || e is Family || e.IntOf(BuiltInParameter.ELEMENT_IS_CUTTING) == 1 || (e is GenericForm && !((GenericForm)e).IsSolid)) continue;
                     GeometryElement ge = e.get_Geometry(new Options());
                     if (ge != null) foreach (GeometryObject o in ge) f.symbolGeometry.Add(o);
                 }

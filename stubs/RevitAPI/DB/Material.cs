@@ -3,12 +3,11 @@ using System;
 
 namespace Autodesk.Revit.DB
 {
-    /// <summary>A material: its colour, transparency, fill patterns and render appearance.</summary>
+    /// <summary>A material: its colour, transparency and fill patterns.</summary>
     public partial class Material : Element
     {
         internal Color color = new Color(127, 127, 127);
-        internal int transparency, shininess, smoothness = 50;
-        internal ElementId appearanceAssetId = ElementId.InvalidElementId;
+        internal int transparency;
         internal ElementId surfaceForegroundPatternId = ElementId.InvalidElementId, surfaceBackgroundPatternId = ElementId.InvalidElementId, cutForegroundPatternId = ElementId.InvalidElementId;
         internal Color surfaceForegroundPatternColor = new Color(0, 0, 0), cutForegroundPatternColor = new Color(0, 0, 0);
 
@@ -31,9 +30,6 @@ namespace Autodesk.Revit.DB
             set { if (value < 0 || value > 100) throw new ArgumentOutOfRangeException("value"); transparency = value; }
         }
 
-        public int Shininess { get { return shininess; } set { shininess = value; } }
-        public int Smoothness { get { return smoothness; } set { smoothness = value; } }
-        public ElementId AppearanceAssetId { get { return appearanceAssetId; } set { appearanceAssetId = value ?? ElementId.InvalidElementId; } }
         public ElementId SurfaceForegroundPatternId { get { return surfaceForegroundPatternId; } set { surfaceForegroundPatternId = value; } }
         public Color SurfaceForegroundPatternColor { get { return surfaceForegroundPatternColor; } set { surfaceForegroundPatternColor = value; } }
         public ElementId SurfaceBackgroundPatternId { get { return surfaceBackgroundPatternId; } set { surfaceBackgroundPatternId = value; } }

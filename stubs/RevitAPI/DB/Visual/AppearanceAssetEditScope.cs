@@ -1,7 +1,0 @@
-// Stand-in for the Revit API: only what the add-in calls, written from its callers.
-namespace Autodesk.Revit.DB.Visual
-{
-    public partial class AppearanceAssetEditScope
-    {
-    }
-}
