@@ -34,6 +34,12 @@ namespace Autodesk.Revit.DB
             return list;
         }
 
+        internal override void Move(Transform t)
+        {
+            base.Move(t);
+            profile = profile.ConvertAll(l => CurveLoop.CreateViaTransform(l, t));
+        }
+
         internal override void CopiedFrom(Element original) { base.CopiedFrom(original); profile = new List<CurveLoop>(profile); }
     }
 }

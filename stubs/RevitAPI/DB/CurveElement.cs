@@ -6,7 +6,11 @@ namespace Autodesk.Revit.DB
     {
         internal ElementId lineStyleId = ElementId.InvalidElementId;
 
-        internal CurveElement() { categoryId = new ElementId(BuiltInCategory.OST_Lines); }
+        internal CurveElement()
+        {
+            categoryId = new ElementId(BuiltInCategory.OST_Lines);
+            DefineParameter(BuiltInParameter.CURVE_ELEM_LENGTH, StorageType.Double, 0.0, true);
+        }
 
         public Curve GeometryCurve { get { return locationCurve; } }
 
@@ -14,6 +18,11 @@ namespace Autodesk.Revit.DB
         {
             get { return document == null ? null : document.GetElement(lineStyleId); }
             set { lineStyleId = value == null ? ElementId.InvalidElementId : value.Id; }
+        }
+
+        internal override object Computed(BuiltInParameter parameterId)
+        {
+            return parameterId == BuiltInParameter.CURVE_ELEM_LENGTH && locationCurve != null ? (object)locationCurve.Length : null;
         }
 
         internal override System.Collections.Generic.List<GeometryObject> Build(Options options)

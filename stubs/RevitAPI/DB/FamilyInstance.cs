@@ -42,6 +42,13 @@ namespace Autodesk.Revit.DB
             fi.DefineParameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, StorageType.String, "");
             fi.DefineParameter(BuiltInParameter.ALL_MODEL_MARK, StorageType.String, "");
             if (host != null) fi.DefineParameter(BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM, StorageType.Double, location.Z - levelZ);
+            else if (structuralType == StructuralType.Column)
+            {
+                // A column stands from its level (plus the base offset) to its top level (plus the top offset).
+                fi.DefineParameter(BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM, StorageType.Double, location.Z - levelZ);
+                fi.DefineParameter(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM, StorageType.ElementId, fi.levelId);
+                fi.DefineParameter(BuiltInParameter.FAMILY_TOP_LEVEL_OFFSET_PARAM, StorageType.Double, 10.0);
+            }
             else fi.DefineParameter(BuiltInParameter.INSTANCE_FREE_HOST_OFFSET_PARAM, StorageType.Double, location.Z - levelZ);
             Family family = symbol.Family;
             if (family != null)
@@ -90,7 +97,7 @@ namespace Autodesk.Revit.DB
 
         internal override void ParameterChanged(BuiltInParameter parameterId)
         {
-            if (parameterId != BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM && parameterId != BuiltInParameter.INSTANCE_FREE_HOST_OFFSET_PARAM) return;
+            if (parameterId != BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM && parameterId != BuiltInParameter.INSTANCE_FREE_HOST_OFFSET_PARAM && parameterId != BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM) return;
             Level l = document == null ? null : document.GetElement(levelId) as Level;
             double z = (l != null ? l.Elevation : 0) + DoubleOf(parameterId);
             if (locationPoint != null) locationPoint = new XYZ(locationPoint.X, locationPoint.Y, z);

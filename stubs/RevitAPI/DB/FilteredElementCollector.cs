@@ -8,8 +8,8 @@ namespace Autodesk.Revit.DB
     /// <summary>
     /// Selects elements of a document by the conditions chained on it, in id order. The
     /// conditions are checked when the collector is read, against what the document holds then.
-    /// A collector for a view holds the elements seen there: model elements and those the view
-    /// owns, less the categories hidden in it.
+    /// A collector for a view holds the elements seen there: model elements, levels and grids, and
+    /// those the view owns, less the categories hidden in it.
     /// </summary>
     public partial class FilteredElementCollector : IEnumerable<Element>
     {
@@ -28,7 +28,7 @@ namespace Autodesk.Revit.DB
             if (view == null) throw new ArgumentException("The id is not a view of this document.", "viewId");
             long v = viewId.Value;
             tests.Add(e => !(e is ElementType) && !(e is View) && e.Category != null
-                && (e.ownerViewId.Value == v || (e.ownerViewId.Value == -1 && e.Category.CategoryType == CategoryType.Model))
+                && (e.ownerViewId.Value == v || (e.ownerViewId.Value == -1 && e.Category.CategoryType != CategoryType.Internal))
                 && !view.HidesCategory(e.categoryId));
         }
 

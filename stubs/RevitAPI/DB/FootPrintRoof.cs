@@ -72,6 +72,12 @@ namespace Autodesk.Revit.DB
             return list;
         }
 
+        internal override void Move(Transform t)
+        {
+            base.Move(t);
+            footprint = footprint.ConvertAll(c => c.CreateTransformed(t));
+        }
+
         internal override void CopiedFrom(Element original)
         {
             base.CopiedFrom(original);

@@ -32,7 +32,7 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public double AsDouble() { object v = Value; return v is double ? (double)v : v is int ? (int)v : 0; }
+        public double AsDouble() { object v = Value; return v is double ? (double)v : 0; }
         public int AsInteger() { object v = Value; return v is int ? (int)v : 0; }
         public string AsString() { return definition.Storage == StorageType.String ? Value as string : null; }
         public ElementId AsElementId() { return Value as ElementId ?? ElementId.InvalidElementId; }

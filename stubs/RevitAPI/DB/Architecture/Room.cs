@@ -23,6 +23,18 @@ namespace Autodesk.Revit.DB.Architecture
             return point != null && point.Z >= z0 - 1e-6 && point.Z <= z0 + DoubleOf(BuiltInParameter.ROOM_HEIGHT) && Inside(point);
         }
 
+        /// <summary>Area, perimeter and volume (area by the room's height) from its boundary.</summary>
+        internal override object Computed(BuiltInParameter parameterId)
+        {
+            if (parameterId == BuiltInParameter.ROOM_AREA) return Area;
+            if (parameterId == BuiltInParameter.ROOM_VOLUME) return Area * DoubleOf(BuiltInParameter.ROOM_HEIGHT);
+            if (parameterId != BuiltInParameter.ROOM_PERIMETER) return null;
+            double p = 0;
+            foreach (IList<BoundarySegment> loop in GetBoundarySegments(null))
+                foreach (BoundarySegment s in loop) p += s.GetCurve().Length;
+            return p;
+        }
+
         internal static Room Create(Document document, Level level, UV point)
         {
             if (level == null) throw new ArgumentNullException("level");
@@ -34,6 +46,10 @@ namespace Autodesk.Revit.DB.Architecture
             r.DefineParameter(BuiltInParameter.ROOM_NUMBER, StorageType.String, n.ToString());
             r.DefineParameter(BuiltInParameter.ROOM_HEIGHT, StorageType.Double, 8.0);
             r.DefineParameter(BuiltInParameter.ROOM_DEPARTMENT, StorageType.String, "");
+            foreach (BuiltInParameter p in new[] { BuiltInParameter.ROOM_FINISH_FLOOR, BuiltInParameter.ROOM_FINISH_WALL, BuiltInParameter.ROOM_FINISH_CEILING, BuiltInParameter.ROOM_FINISH_BASE })
+                r.DefineParameter(p, StorageType.String, "");
+            foreach (BuiltInParameter p in new[] { BuiltInParameter.ROOM_AREA, BuiltInParameter.ROOM_PERIMETER, BuiltInParameter.ROOM_VOLUME })
+                r.DefineParameter(p, StorageType.Double, 0.0, true);
             r.DefineParameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, StorageType.String, "");
             return document.AddElement(r);
         }
