@@ -11,6 +11,8 @@ namespace Autodesk.Revit.DB
             var pts = new List<XYZ>();
             foreach (ReferencePoint p in points) pts.Add(p.Position);
             GeometryCurve = pts.Count == 2 ? (Curve)Line.CreateBound(pts[0], pts[1]) : HermiteSpline.Create(pts, false);
+            Geo.Own(GeometryCurve, this);
+            shape = new List<GeometryObject> { GeometryCurve };
         }
 
         public Curve GeometryCurve { get; }

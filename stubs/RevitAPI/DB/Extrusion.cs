@@ -3,12 +3,11 @@ using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB
 {
-    /// <summary>A family extrusion: profile loops pushed along their plane's normal.</summary>
+    /// <summary>A family extrusion: profile loops pushed along their plane's normal (solid or void as the factory marks it).</summary>
     public partial class Extrusion : GenericForm
     {
         internal Extrusion(bool isSolid, CurveArrArray profile, XYZ normal, double depth)
         {
-            IsSolid = isSolid;
             var loops = new List<CurveLoop>();
             foreach (CurveArray ca in profile)
             {

@@ -76,7 +76,7 @@ namespace Autodesk.Revit.DB
             get { double a = 0; foreach (Tri t in Tris) a += Geo.TriArea(t.A, t.B, t.C); return a; }
         }
 
-        public ElementId MaterialElementId => MaterialId;
+        public ElementId MaterialElementId => MaterialId ?? ElementId.InvalidElementId;
 
         public Reference Reference => reference ?? (reference = new Reference(this));
 

@@ -4,13 +4,16 @@ namespace Autodesk.Revit.DB
     /// <summary>A free-form element of a family document, holding a copy of a solid.</summary>
     public partial class FreeFormElement : GenericForm
     {
-        private FreeFormElement(Solid solid) { Shape = SolidUtils.Clone(solid); }
-
+        /// <summary>A solid form of the family's category, with a material, added to the family document.</summary>
         public static FreeFormElement Create(Document document, Solid solid)
         {
-            var f = new FreeFormElement(solid);
-            // TODO document hook: add f to the document
-            return f;
+            if (document == null || !document.IsFamilyDocument) throw new System.ArgumentException("Free forms are made in family documents.", "document");
+            if (solid == null || solid.Volume <= 0) throw new System.ArgumentException("The solid is empty.", "solid");
+            var f = new FreeFormElement { Shape = SolidUtils.Clone(solid) };
+            f.categoryId = document.OwnerFamily.familyCategoryId;
+            f.DefineParameter(BuiltInParameter.MATERIAL_ID_PARAM, StorageType.ElementId, ElementId.InvalidElementId);
+            f.DefineParameter(BuiltInParameter.ELEMENT_IS_CUTTING, StorageType.Integer, 0);
+            return document.AddElement(f);
         }
     }
 }

@@ -27,6 +27,19 @@ namespace Autodesk.Revit.DB
             }
         }
 
+        /// <summary>Marks a geometry object and its faces and edges as the element's (for references).</summary>
+        internal static void Own(GeometryObject o, Element owner)
+        {
+            o.Owner = owner;
+            if (o is Solid s)
+                foreach (Face f in s.FaceList)
+                {
+                    f.Owner = owner;
+                    foreach (List<Edge> l in f.Loops) foreach (Edge e in l) { e.Owner = owner; e.AsCurve().Owner = owner; }
+                }
+            else if (o is GeometryElement ge) foreach (GeometryObject x in ge) Own(x, owner);
+        }
+
         /// <summary>Newell's normal of a polygon, its length twice the area.</summary>
         internal static XYZ AreaVector(IList<XYZ> loop)
         {

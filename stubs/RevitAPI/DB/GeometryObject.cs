@@ -4,6 +4,11 @@ namespace Autodesk.Revit.DB
     /// <summary>Any piece of geometry.</summary>
     public partial class GeometryObject
     {
-        public ElementId GraphicsStyleId { get; internal set; }
+        private ElementId graphicsStyleId;
+
+        public ElementId GraphicsStyleId { get => graphicsStyleId ?? ElementId.InvalidElementId; internal set => graphicsStyleId = value; }
+
+        /// <summary>The element the object belongs to, where it was given to one.</summary>
+        internal Element Owner { get; set; }
     }
 }

@@ -22,7 +22,7 @@ namespace Autodesk.Revit.DB
         internal IList<XYZ> Vertices => vertices;
         public int NumTriangles => corners.Count / 3;
         public MeshTriangle get_Triangle(int index) => new MeshTriangle(vertices, corners, index);
-        public ElementId MaterialElementId => material;
+        public ElementId MaterialElementId => material ?? ElementId.InvalidElementId;
 
         internal Mesh Transformed(Transform t)
         {
