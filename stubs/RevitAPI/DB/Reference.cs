@@ -21,7 +21,7 @@ namespace Autodesk.Revit.DB
 
         internal Reference(GeometryObject target) { Target = target; }
 
-        private Reference(Element element, GeometryObject target) { this.element = element; Target = target; }
+        internal Reference(Element element, GeometryObject target) { this.element = element; Target = target; }
 
         private Element Element => element ?? Target?.Owner;
 
