@@ -14,7 +14,8 @@ namespace Autodesk.Revit.DB
     {
         public static void ExecuteBooleanOperationModifyingOriginalSolid(Solid solid1, Solid solid2, BooleanOperationsType booleanType)
         {
-            Predicate<Face.Tri> outside2 = t => !Inside(solid2, t), inside1 = t => Inside(solid1, t);
+            BoundingBoxXYZ box1 = solid1.GetBoundingBox(), box2 = solid2.GetBoundingBox();
+            Predicate<Face.Tri> outside2 = t => !Inside(solid2, box2, t), inside1 = t => Inside(solid1, box1, t);
             var kept = new List<Face>();
             foreach (Face f in solid1.FaceList) kept.Add(f.Keep(outside2, false));
             var added = new List<Face>();
@@ -25,10 +26,9 @@ namespace Autodesk.Revit.DB
             solid1.FaceList.AddRange(added.FindAll(f => f.Tris.Count > 0));
         }
 
-        private static bool Inside(Solid s, Face.Tri t)
+        private static bool Inside(Solid s, BoundingBoxXYZ bb, Face.Tri t)
         {
             XYZ c = t.A.Add(t.B).Add(t.C).Divide(3);
-            BoundingBoxXYZ bb = s.GetBoundingBox();
             if (bb == null || c.X < bb.Min.X || c.Y < bb.Min.Y || c.Z < bb.Min.Z || c.X > bb.Max.X || c.Y > bb.Max.Y || c.Z > bb.Max.Z) return false;
             return s.Contains(c);
         }

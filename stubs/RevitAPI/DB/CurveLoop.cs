@@ -18,20 +18,8 @@ namespace Autodesk.Revit.DB
             return r;
         }
 
-        /// <summary>Points along the loop, each curve's end left out as the next one starts there.</summary>
-        internal List<XYZ> Points()
-        {
-            var pts = new List<XYZ>();
-            foreach (Curve c in curves)
-            {
-                IList<XYZ> p = c.Tessellate();
-                for (int i = 0; i < p.Count - 1; i++) pts.Add(p[i]);
-            }
-            if (IsOpen() && curves.Count > 0) pts.Add(curves[curves.Count - 1].GetEndPoint(1));
-            return pts;
-        }
-
-        public bool IsOpen() => curves.Count == 0 || curves[0].GetEndPoint(0).DistanceTo(curves[curves.Count - 1].GetEndPoint(1)) > 1e-6;
+        /// <summary>Whether the last curve ends away from the first one's start (further than Revit's vertex tolerance).</summary>
+        internal bool IsOpen() => curves.Count == 0 || curves[0].GetEndPoint(0).DistanceTo(curves[curves.Count - 1].GetEndPoint(1)) > 0.0005;
 
         public IEnumerator<Curve> GetEnumerator() => curves.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
