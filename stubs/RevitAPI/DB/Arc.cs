@@ -51,6 +51,8 @@ namespace Autodesk.Revit.DB
 
         internal override IList<XYZ> Points() => Sample(Math.Max(2, (int)Math.Ceiling(Math.Abs(T1 - T0) / (Math.PI / 24))));
 
+        internal override Curve Reversed() => new Arc(Center, Radius, XDirection, YDirection.Negate(), -T1, -T0);
+
         internal override Curve Transformed(Transform t)
         {
             XYZ x = t.OfVector(XDirection), y = t.OfVector(YDirection);

@@ -17,6 +17,8 @@ namespace Autodesk.Revit.DB
 
         internal virtual XYZ At(double t) { throw new NotSupportedException(); }
         internal virtual Curve Transformed(Transform t) { throw new NotSupportedException(); }
+        /// <summary>The same curve run from its end to its start.</summary>
+        internal virtual Curve Reversed() { throw new NotSupportedException(); }
         /// <summary>Points along the curve, ends included, close enough to stand for it.</summary>
         internal virtual IList<XYZ> Points() => Sample(24);
 

@@ -51,7 +51,13 @@ namespace Autodesk.Revit.DB
                 if (flip) f.AddTri(t.OfPoint(x.A), t.OfPoint(x.C), t.OfPoint(x.B), x.Ua, x.Uc, x.Ub);
                 else f.AddTri(t.OfPoint(x.A), t.OfPoint(x.B), t.OfPoint(x.C), x.Ua, x.Ub, x.Uc);
             }
-            foreach (List<Edge> l in Loops) f.AddLoop(l.ConvertAll(e => e.AsCurve().CreateTransformed(t)));
+            foreach (List<Edge> l in Loops)
+            {
+                List<Curve> c = l.ConvertAll(e => e.AsCurve().CreateTransformed(t));
+                // a mirror turns the loops round: run them back to keep them counterclockwise about the normal
+                if (flip) { c.Reverse(); c = c.ConvertAll(x => x.Reversed()); }
+                f.AddLoop(c);
+            }
             f.MaterialId = MaterialId;
             f.GraphicsStyleId = GraphicsStyleId;
         }
@@ -69,6 +75,10 @@ namespace Autodesk.Revit.DB
         internal virtual void Flip()
         {
             foreach (Tri x in Tris) { XYZ p = x.B; x.B = x.C; x.C = p; UV q = x.Ub; x.Ub = x.Uc; x.Uc = q; }
+            // the edge loops run the other way round too
+            var loops = Loops.ConvertAll(l => l.ConvertAll(e => e.AsCurve()));
+            Loops.Clear();
+            foreach (List<Curve> l in loops) { l.Reverse(); AddLoop(l.ConvertAll(c => c.Reversed())); }
         }
 
         public double Area

@@ -27,6 +27,7 @@ namespace Autodesk.Revit.DB
             public void Reverse()
             {
                 Curves.Reverse(); Pieces.Reverse();
+                Curves = Curves.ConvertAll(c => c.Reversed());
                 foreach (List<XYZ> p in Pieces) p.Reverse();
             }
         }
@@ -42,7 +43,7 @@ namespace Autodesk.Revit.DB
                 if (r.Pieces.Count > 0)
                 {
                     XYZ end = r.Pieces[r.Pieces.Count - 1][r.Pieces[r.Pieces.Count - 1].Count - 1];
-                    if (pts[0].DistanceTo(end) > pts[pts.Count - 1].DistanceTo(end)) pts.Reverse();
+                    if (pts[0].DistanceTo(end) > pts[pts.Count - 1].DistanceTo(end)) { pts.Reverse(); r.Curves.Add(c.Reversed()); r.Pieces.Add(pts); continue; }
                 }
                 r.Curves.Add(c); r.Pieces.Add(pts);
             }
@@ -180,7 +181,7 @@ namespace Autodesk.Revit.DB
                     List<XYZ> p = r.Pieces[k];
                     var g = new XYZ[2, p.Count];
                     for (int j = 0; j < p.Count; j++) { g[0, j] = p[j]; g[1, j] = p[j].Add(d); }
-                    faces.Add(Sheet(g, new List<Curve> { r.Curves[k], Line.Between(p[p.Count - 1], p[p.Count - 1].Add(d)), r.Curves[k].CreateTransformed(up), Line.Between(p[0].Add(d), p[0]) }));
+                    faces.Add(Sheet(g, new List<Curve> { r.Curves[k], Line.Between(p[p.Count - 1], p[p.Count - 1].Add(d)), r.Curves[k].CreateTransformed(up).Reversed(), Line.Between(p[0].Add(d), p[0]) }));
                 }
             faces.AddRange(Caps(rings, n.Negate(), Transform.Identity));
             faces.AddRange(Caps(rings, n, up));
@@ -229,8 +230,12 @@ namespace Autodesk.Revit.DB
                 List<XYZ>[] secs = cols[c];
                 var g = new XYZ[m, secs[0].Count];
                 for (int s = 0; s < m; s++) for (int j = 0; j < secs[s].Count; j++) g[s, j] = secs[s][j];
-                var edges = new List<Curve>(edgeCurves[c]);
-                for (int s = 0; s + 1 < m; s++) edges.Add(Line.Between(g[s, 0], g[s + 1, 0]));
+                // around the face: the first section's piece, up its far side, the last section's piece back, down its near side
+                int far = secs[0].Count - 1;
+                var edges = new List<Curve> { edgeCurves[c].Count > 0 ? edgeCurves[c][0] : null };
+                for (int s = 0; s + 1 < m; s++) edges.Add(Line.Between(g[s, far], g[s + 1, far]));
+                edges.Add(edgeCurves[c].Count > 0 ? edgeCurves[c][1].Reversed() : null);
+                for (int s = m - 1; s > 0; s--) edges.Add(Line.Between(g[s, 0], g[s - 1, 0]));
                 faces.Add(Sheet(g, edges));
             }
             // caps face away from the solid as the sections run: the first against its loop's turning
@@ -288,9 +293,10 @@ namespace Autodesk.Revit.DB
                     List<XYZ> p = r.Pieces[k];
                     var g = new XYZ[steps + 1, p.Count];
                     for (int s = 0; s <= steps; s++) for (int j = 0; j < p.Count; j++) g[s, j] = turns[s].OfPoint(p[j]);
-                    var edges = new List<Curve> { r.Curves[k].CreateTransformed(turns[0]) };
-                    if (!full) edges.Add(r.Curves[k].CreateTransformed(turns[steps]));
-                    foreach (XYZ q in new[] { p[0], p[p.Count - 1] }) edges.Add(Circle(q, o, axis, startAngle, endAngle));
+                    // around the face: the profile piece at the start, the end point's arc, the piece at the end back, the start point's arc back
+                    Curve back = Circle(p[0], o, axis, startAngle, endAngle);
+                    var edges = new List<Curve> { r.Curves[k].CreateTransformed(turns[0]), Circle(p[p.Count - 1], o, axis, startAngle, endAngle),
+                        full ? null : r.Curves[k].CreateTransformed(turns[steps]).Reversed(), back == null ? null : back.Reversed() };
                     faces.Add(Sheet(g, edges));
                 }
             if (!full)

@@ -60,6 +60,14 @@ namespace Autodesk.Revit.DB
                 .Add(b.Multiply(-2 * s3 + 3 * s2)).Add(tb.Multiply(s3 - s2));
         }
 
+        internal override Curve Reversed()
+        {
+            var p = new List<XYZ>(pts); var tg = tangents.ConvertAll(v => v.Negate());
+            p.Reverse(); tg.Reverse();
+            if (periodic) { p.Insert(0, p[p.Count - 1]); p.RemoveAt(p.Count - 1); tg.Insert(0, tg[tg.Count - 1]); tg.RemoveAt(tg.Count - 1); }
+            return new HermiteSpline(p, tg, periodic);
+        }
+
         internal override IList<XYZ> Points() => Sample(8 * (int)Math.Round(T1 - T0));
         internal override Curve Transformed(Transform t) => Mapped(t);
     }

@@ -29,6 +29,7 @@ namespace Autodesk.Revit.DB
         }
 
         internal override XYZ At(double t) => Origin.Add(Direction.Multiply(t));
+        internal override Curve Reversed() => Between(GetEndPoint(1), GetEndPoint(0));
         internal override IList<XYZ> Points() => new List<XYZ> { GetEndPoint(0), GetEndPoint(1) };
         internal override Curve Transformed(Transform t)
         {

@@ -28,8 +28,13 @@ namespace Autodesk.Revit.DB
             XYZ n = normal.Normalize();
             var f = new PlanarFace(loops[0][0], Geo.AnyPerpendicular(n), n);
             foreach (XYZ[] t in Geo.Triangulate(loops, n)) f.AddTri(t[0], t[1], t[2], f.ToUV(t[0]), f.ToUV(t[1]), f.ToUV(t[2]));
+            // the outline runs counterclockwise about the normal, holes clockwise
             for (int i = 0; i < loops.Count; i++)
-                f.AddLoop(edgeCurves != null && i < edgeCurves.Count && edgeCurves[i] != null ? edgeCurves[i] : Edge.Polyline(loops[i], true));
+            {
+                List<Curve> l = edgeCurves != null && i < edgeCurves.Count && edgeCurves[i] != null ? new List<Curve>(edgeCurves[i]) : Edge.Polyline(loops[i], true);
+                if ((Geo.AreaVector(loops[i]).DotProduct(n) > 0) != (i == 0)) { l.Reverse(); l = l.ConvertAll(c => c.Reversed()); }
+                f.AddLoop(l);
+            }
             return f;
         }
 
