@@ -153,7 +153,7 @@ private static List<Piece> Panel(FacadeParameters p, double w, double h, double 
         // Two squares of circumradius R, one turned 45 degrees, make the eight-point star.
         // Example: size 0.5 on a 1 x 2 panel gives R = 0.25.
         var med = Clipper.BooleanOp(ClipType.Union, new PathsD { EllP(w / 2, h / 2, R, R, 4, Math.PI / 4), EllP(w / 2, h / 2, R, R, 4, 0) }, null, FillRule.NonZero, 4);
-        var mbar = Clipper.Intersection(Clipper.InflatePaths(med, -bw / 2, JoinType.Miter, EndType.Polygon, 4, 4), region, FillRule.NonZero, 4);
+        var mbar = Clipper.Intersect(Clipper.InflatePaths(med, -bw / 2, JoinType.Miter, EndType.Polygon, 4, 4), region, FillRule.NonZero, 4);
         var medm = Sub(p, p.MedallionMotif, R * 0.75);
         difs.AddRange(RegionHoles(medm, mbar, w, h, ox, oy, L, H, rnd, w / 2, h / 2));
         // The star grown by half a bar, against the medallion cut shrunk by half a bar, leaves one
@@ -389,11 +389,11 @@ private static List<Pt2> ToPts(PathD p)
     var pts = new List<Pt2>(p.Count);
     foreach (var c in p)
     {
-        if (pts.Count > 0 && Math.Abs(pts[^1].X - c.x) + Math.Abs(pts[^1].Y - c.y) < 0.0016) continue;
+        if (pts.Count > 0 && Math.Abs(pts[pts.Count - 1].X - c.x) + Math.Abs(pts[pts.Count - 1].Y - c.y) < 0.0016) continue;
         pts.Add(new Pt2(c.x, c.y));
     }
     // Keeps at least three points while dropping a closing repeat of the first.
-    while (pts.Count > 3 && Math.Abs(pts[0].X - pts[^1].X) + Math.Abs(pts[0].Y - pts[^1].Y) < 0.0016)
+    while (pts.Count > 3 && Math.Abs(pts[0].X - pts[pts.Count - 1].X) + Math.Abs(pts[0].Y - pts[pts.Count - 1].Y) < 0.0016)
         pts.RemoveAt(pts.Count - 1);
     return pts;
 }
@@ -517,13 +517,13 @@ public static List<Pt2> Outline(ScreenOutline o, double w, double h)
     }
 }
 
-private static List<Pt2> Ell(double cx, double cy, double rx, double ry, int n, double a0)
+private static List<Pt2> Ell(double cx, double cy, double rx, double ry, int n, double a0 = 0)
 {
     var q = new List<Pt2>(n);
     for (int i = 0; i < n; i++) { double a = a0 + 2 * Math.PI * i / n; q.Add(new Pt2(cx + rx * Math.Cos(a), cy + ry * Math.Sin(a))); }
     return q;
 }
 
-private static PathD EllP(double cx, double cy, double rx, double ry, int n, double a0) =>
+private static PathD EllP(double cx, double cy, double rx, double ry, int n, double a0 = 0) =>
     ToPath(Ell(cx, cy, rx, ry, n, a0));
 }

@@ -25,7 +25,7 @@ namespace RevitParametricFacade.Core
             // Every stroke drawn through S or L has width W(1). Strokes built directly set their
             // own widths.
             void S(List<Pt2> pts, bool ring = false, bool round = false)
-                => o.Strokes.Add(new Stroke { Pts = pts, Ring = ring, Round = round, W = W(1) });
+                => o.Strokes.Add(new Stroke { Pts = pts, Closed = ring, Round = round, W = W(1) });
             void L(double ax, double ay, double bx, double by) => S(new List<Pt2> { new Pt2(ax, ay), new Pt2(bx, by) });
 
             // The cell index range is widened by one on each side. Shapes centred just outside the

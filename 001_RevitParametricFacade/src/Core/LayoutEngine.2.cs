@@ -482,7 +482,7 @@ namespace RevitParametricFacade.Core
                     double u = minor * s / samples;
                     double nx = v ? pos / L : u / L, ny = v ? u / H : pos / H;
                     double f;
-                    if (p.Surface == SurfaceType.Sinusoidal)
+                    if (p.Surface == KineticSurface.Sinusoidal)
                         f = 0.5 + 0.5 * Math.Sin(2 * Math.PI * p.Waves * u / minor + phase);
                     else f = SurfaceValue(p, nx, ny, p.PhaseStep * Math.PI / 180.0);
                     if (p.Pattern != PatternType.Uniform) f *= PatternValue(p, nx, ny, rnd);

@@ -400,7 +400,7 @@ namespace RevitParametricFacade.Core
                     var P = poly[i]; var Q = poly[(i + 1) % n]; var R = poly[(i + 2) % n];
                     var dPQ = Unit(Q.X - P.X, Q.Y - P.Y);
                     var dQR = Unit(R.X - Q.X, R.Y - Q.Y);
-                    var nPQ = new Pt2(-dPQ.Y, dPQ.X), nQR = new Pt2(-dQR.Y, dQR.X);
+                    Pt2 nPQ = new Pt2(-dPQ.Y, dPQ.X), nQR = new Pt2(-dQR.Y, dQR.X);
                     // Both start points are pushed from their edge midpoints toward the shared
                     // vertex Q by half the strap gap.
                     var pA = new Pt2((P.X + Q.X) / 2.0 + dPQ.X * setback, (P.Y + Q.Y) / 2.0 + dPQ.Y * setback);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using RevitParametricFacade.Core.Geometry;
 using Clipper2Lib;
 
 namespace RevitParametricFacade.Core

@@ -9,7 +9,7 @@ namespace RevitParametricFacade.Core
     /// the surface S(u,v) as 3-D rib segments for Revit to extrude. All built-in; one choice paints the
     /// entire skin.
     /// </summary>
-    public static class Mullions
+    public static partial class Mullions
     {
         /// <summary>Thread-local coarseness multiplier set by the self-throttler: when above 1, <see cref="Map"/> widens its subdivision step by this factor, giving longer straight pieces.</summary>
         [ThreadStatic] public static double Coarse;

@@ -56,7 +56,7 @@ namespace RevitParametricFacade.Core
                         // Map subtracts uc again, so each glyph keeps its absolute place and only
                         // the frame (tangent) is taken at its centre.
                         double uc = (u0 + v0) / 2.0 * Ft;
-                        if (tp.Mode == TextMode.Material)
+                        if (tp.Mode == TextMode.Raised)
                         {
                             XYZ o, T, U; path.Frame(uc, tp.Offset * Ft, out o, out T, out U);
                             // the outline is the outer loop, its holes are the inner loops

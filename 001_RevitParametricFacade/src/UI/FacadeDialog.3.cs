@@ -11,8 +11,8 @@ namespace RevitParametricFacade.UI
         private static Dictionary<string, FacadeParameters> FloorStyles()
         {
             // Floor presets go in first, so a wall preset with the same name never replaces one.
-            var all = new Dictionary<string, FacadeParameters>(LayoutEngine.FloorPresets);
-            foreach (var kv in LayoutEngine.Presets)
+            var all = new Dictionary<string, FacadeParameters>(Core.LayoutEngine.FloorPresets);
+            foreach (var kv in Core.LayoutEngine.Presets)
             {
                 var ft = kv.Value.Type;
                 if (ft == FacadeType.LaserScreen || ft == FacadeType.Kinetic || ft == FacadeType.BrickWave || ft == FacadeType.OrganicCells)
@@ -27,7 +27,7 @@ namespace RevitParametricFacade.UI
                     }
                 }
             }
-            var ls = LayoutEngine.PictureScreen();
+            var ls = Core.LayoutEngine.PictureScreen();
             ls.Offset = 0;
             ls.AvoidText = false;
             ls.Material = "Pelvatra - Bronze";
@@ -260,7 +260,7 @@ namespace RevitParametricFacade.UI
             drawn = 0;
             foreach (Piece pc in lay.Pieces)
             {
-                if (!LayoutEngine.IsSolid(p, pc)) continue;      // a window or a crevice is air, like in Revit
+                if (!Core.LayoutEngine.IsSolid(p, pc)) continue;      // a window or a crevice is air, like in Revit
                 if (pc.Outer == null || pc.Outer.Count < 3) continue;
                 // The count goes up before the cap test, so it reaches 9001 when pieces are cut
                 // off, and DrawOnMass tests for more than 9000 to show its note.

@@ -81,7 +81,7 @@ namespace RevitParametricFacade.UI
                 Set(nCellRound, p.Roundness * 100);
                 // A pave style that is not offered gives -1 from IndexOf, which becomes the first
                 // entry.
-                cPaveStyle.SelectedIndex = Math.Max(0, Array.IndexOf(LayoutEngine.PaveOffered, p.PaveStyle));
+                cPaveStyle.SelectedIndex = Math.Max(0, Array.IndexOf(Core.LayoutEngine.PaveOffered, p.PaveStyle));
                 Set(nJitter, p.Jitter * 100);
                 Set(nFrameW, p.FrameWidth);
                 Set(nDiagAngle, p.DiagridAngle);
@@ -271,7 +271,7 @@ namespace RevitParametricFacade.UI
                 PanelDepth = (double)nDepth.Value,
                 CellStyle = Math.Max(0, cCellStyle.SelectedIndex),
                 Roundness = (double)nCellRound.Value / 100.0,
-                PaveStyle = LayoutEngine.PaveOffered[Math.Max(0, Math.Min(LayoutEngine.PaveOffered.Length - 1, cPaveStyle.SelectedIndex))],
+                PaveStyle = Core.LayoutEngine.PaveOffered[Math.Max(0, Math.Min(Core.LayoutEngine.PaveOffered.Length - 1, cPaveStyle.SelectedIndex))],
                 Jitter = (double)nJitter.Value / 100.0,
                 FrameWidth = (double)nFrameW.Value,
                 DiagridAngle = (double)nDiagAngle.Value,

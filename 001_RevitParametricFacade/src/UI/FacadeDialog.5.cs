@@ -53,7 +53,7 @@ namespace RevitParametricFacade.UI
             bool drape = t == FacadeType.Drape;
             bool brick = t == FacadeType.BrickWave;
             bool laser = t == FacadeType.LaserScreen || arr;
-            bool motif = laser && !arr && LayoutEngine.IslamicMotif((ScreenMotif)Math.Max(0, cMotif.SelectedIndex));
+            bool motif = laser && !arr && Core.LayoutEngine.IslamicMotif((ScreenMotif)Math.Max(0, cMotif.SelectedIndex));
             bool tiles = laser && chkOneScreen.Checked;
 
             Vis(cSide, !floor);
@@ -66,7 +66,7 @@ namespace RevitParametricFacade.UI
             Show(secScreen, laser);
             Vis(cMotif, laser && !arr);
             Labels[nMotifSize].Text = arr ? "Repeat of your pattern (m)" : "Motif size (m)";
-            Vis(chkMirror, laser && !arr && !chkContinuous.Checked && LayoutEngine.MirrorMotif((ScreenMotif)Math.Max(0, cMotif.SelectedIndex)));
+            Vis(chkMirror, laser && !arr && !chkContinuous.Checked && Core.LayoutEngine.MirrorMotif((ScreenMotif)Math.Max(0, cMotif.SelectedIndex)));
             Vis(chkContinuous, laser && !tiles);
             Vis(cOutline, laser && !tiles);
             Vis(nBorderW, laser);
@@ -300,7 +300,7 @@ namespace RevitParametricFacade.UI
             // The combo index is clamped into the table (-1 becomes 0, anything past the end
             // becomes the last entry). The labels below switch on the table value p, not on the
             // combo index.
-            int p = LayoutEngine.PaveOffered[Math.Max(0, Math.Min(LayoutEngine.PaveOffered.Length - 1, cPaveStyle.SelectedIndex))];
+            int p = Core.LayoutEngine.PaveOffered[Math.Max(0, Math.Min(Core.LayoutEngine.PaveOffered.Length - 1, cPaveStyle.SelectedIndex))];
 
             // Reset: hide the settings no pavement uses, then show only what applies.
             foreach (Control c in new Control[] { cCellStyle, nCellH, nGapY, nCols, nRows, cShape, chkDense, nFrameW, nDiagAngle })

@@ -771,7 +771,7 @@ namespace RevitParametricFacade.UI
         // what the whole-picture tile recognition took
         private string PatternReading()
         {
-            var tile = LayoutEngine.PictureTileOf(patImg, chkImgSwap != null && chkImgSwap.Checked);
+            var tile = Core.LayoutEngine.PictureTileOf(patImg, chkImgSwap != null && chkImgSwap.Checked);
             if (tile == null)
                 return Loc.T(
                     "No clear pattern found in this picture - try one with clearer light and dark parts."
@@ -808,7 +808,7 @@ namespace RevitParametricFacade.UI
         // almost like the picture it was taken from
         private void FitPictureRepeat()
         {
-            var tile = LayoutEngine.PictureTileOf(
+            var tile = Core.LayoutEngine.PictureTileOf(
                 patImg,
                 chkImgSwap.Checked
             );

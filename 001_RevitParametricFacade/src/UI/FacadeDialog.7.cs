@@ -31,7 +31,7 @@ namespace RevitParametricFacade.UI
                 // per dialog.
                 if (!iconsQueued) {
                     iconsQueued = true;
-                    for (int i = 0; i < LayoutEngine.MotifNames.Length; i++)
+                    for (int i = 0; i < Core.LayoutEngine.MotifNames.Length; i++)
                         iconQueue.Add(i);
                 }
                 // The front move only happens for a picture not yet cached. Remove before Insert
@@ -160,7 +160,7 @@ namespace RevitParametricFacade.UI
                 }
                 // The layout spans a 1 by 1 square, so coordinates times size give pixels. With
                 // size 64, (0.25, 0.75) maps to (16, 16) after the y flip.
-                FacadeLayout lay = LayoutEngine.Build(lp, 1, 1);
+                FacadeLayout lay = Core.LayoutEngine.Build(lp, 1, 1);
                 using (Graphics g = Graphics.FromImage(bmp)) {
                     g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                     g.Clear(Color.FromArgb(40, 44, 52));
@@ -196,7 +196,7 @@ namespace RevitParametricFacade.UI
         }
 
         ComboBox MotifCombo(Panel sec, string label = "Motif") {
-            string[] names = LayoutEngine.MotifNames;
+            string[] names = Core.LayoutEngine.MotifNames;
             ComboBox c = Combo(sec, label, names, true);
             c.DrawMode = DrawMode.OwnerDrawFixed;
             c.ItemHeight = 40;
@@ -229,7 +229,7 @@ namespace RevitParametricFacade.UI
                         // Repeated paints add no duplicate waiter.
                         WarmMotifIcons(e.Index, c);
                     }
-                    ItemText(e, Loc.T(LayoutEngine.MotifNames[e.Index]),
+                    ItemText(e, Loc.T(Core.LayoutEngine.MotifNames[e.Index]),
                              e.Bounds.X + pad + 12,
                              sel ? SystemColors.HighlightText : Ink);
                 }
@@ -240,7 +240,7 @@ namespace RevitParametricFacade.UI
         }
 
         ComboBox OutlineCombo(Panel sec) {
-            ComboBox c = Combo(sec, "Panel outline", LayoutEngine.OutlineNames, true);
+            ComboBox c = Combo(sec, "Panel outline", Core.LayoutEngine.OutlineNames, true);
             c.DrawMode = DrawMode.OwnerDrawFixed;
             c.ItemHeight = 30;
             c.MaxDropDownItems = 10;
@@ -256,7 +256,7 @@ namespace RevitParametricFacade.UI
                     int size = r.Height / 2 + 2;
                     int width = e.Index == 6 || e.Index == 7 || e.Index == 8
                         ? size : r.Height;
-                    List<Pt2> o = LayoutEngine.Outline(
+                    List<Pt2> o = Core.LayoutEngine.Outline(
                         (ScreenOutline)e.Index, size, width);
                     // Outlines are placed with y measured up from 3 pixels above the row's bottom
                     // edge.
@@ -268,7 +268,7 @@ namespace RevitParametricFacade.UI
                     using (SolidBrush br = new SolidBrush(RowInk(e))) {
                         if (pts.Length >= 3) e.Graphics.FillPolygon(br, pts);
                     }
-                    ItemText(e, Loc.T(LayoutEngine.OutlineNames[e.Index]),
+                    ItemText(e, Loc.T(Core.LayoutEngine.OutlineNames[e.Index]),
                              e.Bounds.X + 8 + size + 12,
                              sel ? SystemColors.HighlightText : Ink);
                 }
@@ -290,7 +290,7 @@ namespace RevitParametricFacade.UI
                     Rectangle r = new Rectangle(e.Bounds.X + 6, e.Bounds.Y + 3,
                                                 e.Bounds.Height - 6,
                                                 e.Bounds.Height - 6);
-                    List<Pt2> poly = LayoutEngine.ShapePolygon(
+                    List<Pt2> poly = Core.LayoutEngine.ShapePolygon(
                         (ShapeType)e.Index, r.Width, r.Height, false, 0.65);
                     PointF[] pts = new PointF[poly.Count];
                     for (int i = 0; i < poly.Count; i++)
@@ -382,8 +382,8 @@ namespace RevitParametricFacade.UI
                 if (outer.Count == 0) continue;
                 // A piece depth of zero or less falls back to the layout thickness.
                 double drawDepth = pc.Depth > 0 ? pc.Depth : lay.Thickness;
-                bool solid = LayoutEngine.IsSolid(p, pc);
-                List<Pt2> void2 = LayoutEngine.VoidPolygon(p, pc);
+                bool solid = Core.LayoutEngine.IsSolid(p, pc);
+                List<Pt2> void2 = Core.LayoutEngine.VoidPolygon(p, pc);
                 if (solid) {
                     // One hole (Hole), or several (Holes).
                     var holeRuns = new List<double[]>();
@@ -493,7 +493,7 @@ namespace RevitParametricFacade.UI
                 inset.Readings.Add(Loc.T("voids cut through the host"));
             // How deep the openings are cut into the mass.
             if (onMass3D && p.MassCutDepth > 0
-                && LayoutEngine.HasVoids(p, lay))
+                && Core.LayoutEngine.HasVoids(p, lay))
                 inset.Readings.Add(Loc.T(
                     "openings cut into the mass") + " "
                     + SectionInset.Mm(p.MassCutDepth));

@@ -71,7 +71,7 @@ namespace RevitParametricFacade.UI
                 if (q.Outer == null || q.Outer.Count < 3) continue;
                 // Only pieces that are solid or have a void polygon leave something visible in
                 // section.
-                if (!LayoutEngine.IsSolid(p, q) && LayoutEngine.VoidPolygon(p, q) == null) continue;
+                if (!Core.LayoutEngine.IsSolid(p, q) && Core.LayoutEngine.VoidPolygon(p, q) == null) continue;
                 double lo = double.MaxValue, hi = double.MinValue;
                 foreach (Pt2 w in q.Outer) { double v = verticalCut ? w.X : w.Y; lo = Math.Min(lo, v); hi = Math.Max(hi, v); }
                 // Spans are stored as flat low/high pairs, which SectionCutHits reads two at a

@@ -139,7 +139,7 @@ namespace RevitParametricFacade.UI
 
                 foreach (Piece pc in show)
                 {
-                    if (LayoutEngine.IsSolid(p, pc))
+                    if (Core.LayoutEngine.IsSolid(p, pc))
                     {
                         drawn++;
                         bool alt = (pc.Mat == 1);
@@ -212,7 +212,7 @@ namespace RevitParametricFacade.UI
                         }
                     }
 
-                    List<Pt2> voidPoly = LayoutEngine.VoidPolygon(p, pc);
+                    List<Pt2> voidPoly = Core.LayoutEngine.VoidPolygon(p, pc);
                     if (voidPoly != null)
                     {
                         holes++;
@@ -518,7 +518,7 @@ namespace RevitParametricFacade.UI
                 {
                     // Solo lo geométrico: lo que se mide aparte es instantáneo y
                     // así su resultado siempre corresponde a la vista actual.
-                    resolved = LayoutEngine.Build(pp, l, h, null, rg);
+                    resolved = Core.LayoutEngine.Build(pp, l, h, null, rg);
                 }
                 catch (Exception ex)
                 {

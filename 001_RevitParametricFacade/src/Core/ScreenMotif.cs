@@ -1,0 +1,74 @@
+namespace RevitParametricFacade.Core
+{
+    /// <summary>Decorative screen motifs, in the order of LayoutEngine.MotifNames.</summary>
+    public enum ScreenMotif
+    {
+        IslamicStar8,
+        IslamicStar6,
+        IslamicRosette12,
+        IslamicOctagon,
+        IslamicGirih,
+        StarAndCross,
+        CircleLattice,
+        FlowerOfLife,
+        ChineseFret,
+        KeySpirals,
+        InterlockingSquares,
+        BasketWeave,
+        DiagonalLattice,
+        TriangleGrid,
+        Honeycomb,
+        TumblingCubes,
+        FishScales,
+        ArtDecoFans,
+        Waves,
+        BrickSlots,
+        VerticalBars,
+        BentBars,
+        BranchBars,
+        DashBars,
+        ArtDecoSlots,
+        Shattered,
+        MondrianBlocks,
+        VoronoiGradient,
+        Pebbles,
+        HalftoneDots,
+        HalftoneTriangles,
+        Leaves,
+        TreeBranches,
+        ArabesqueVines,
+        Swirls,
+        Bamboo,
+        Flowers,
+        HexTriangles,
+        CubeRhombi,
+        WovenCurves,
+        FlowingRibbons,
+        PeacockFans,
+        InterlockingCrosses,
+        RosettesCircles,
+        Asanoha,
+        OverlappingCircles,
+        BranchesLeaves,
+        LinkedRings,
+        RhombusStars,
+        SunburstRays,
+        Quatrefoils,
+        StripedCubes,
+        MoroccanTrellis
+    }
+
+    /// <summary>Outline of a screen panel, in the order of LayoutEngine.OutlineNames.</summary>
+    public enum ScreenOutline
+    {
+        Rectangle,
+        RoundArch,
+        PointedArch,
+        OgeeArch,
+        HorseshoeArch,
+        LobedArch,
+        Quatrefoil,
+        Circle,
+        Octagon
+    }
+}
