@@ -33,7 +33,8 @@ namespace RevitParametricFacade.Core
         /// </summary>
         public Bitmap ToBitmap(int module)
         {
-            using (var q = new QRCode(data)) return q.GetGraphic(module);
+            // Not disposed: disposing QRCoder's renderer disposes the code's data with it.
+            return new QRCode(data).GetGraphic(module);
         }
     }
 }

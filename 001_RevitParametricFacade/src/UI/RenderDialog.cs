@@ -6,7 +6,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Windows.Forms;
 using RevitParametricFacade.Core;
-using MS = RevitParametricFacade.Core.MiniJson;
 
 namespace RevitParametricFacade.UI
 {
@@ -442,7 +441,7 @@ namespace RevitParametricFacade.UI
             // key, so rewording those lists changes the request. People and cars send an explicit
             // "no ..." for index 0, while context and greenery send an empty string. Width and
             // height fall back to 16 × 9 when there is no source.
-            var o = MS.Obj(
+            var o = MiniJson.Obj(
                 "engine", engine == 0 ? "auto" : EngKey[engine],
                 "resolution", new[] { "1K", "2K", "4K" }[Math.Max(0, cRes.SelectedIndex)],
                 "style", ThemeKey(),
