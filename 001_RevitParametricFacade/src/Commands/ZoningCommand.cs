@@ -7,6 +7,7 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using RevitParametricFacade.Core;
 using RevitParametricFacade.UI;
+using View = Autodesk.Revit.DB.View;
 
 namespace RevitParametricFacade.Commands {
     /// <summary>Zoning &amp; Bubbles: a zoning or bubble diagram drawn into a plan (filled regions, detail lines, text) or as 3D massing.</summary>

@@ -2143,6 +2143,47 @@ namespace RevitParametricFacade.Core
             { "اصغر", "smallest" }, { "أصغر", "smallest" }, { "عشوائي", "random" }, { "ارضي", "ground" }, { "أرضي", "ground" }
         };
 
+        /// <summary>The example groups: each example's title up to its " · ".</summary>
+        public static readonly string[] Categories = BuildCategories();
+
+        static string[] BuildCategories()
+        {
+            List<string> cats = new List<string>();
+            foreach (string ex in MorphologyExamples.All)
+            {
+                int dot = ex.IndexOf(" · ");
+                int bar = ex.IndexOf('|');
+                if (dot <= 0 || (bar >= 0 && dot > bar)) continue;
+                string c = ex.Substring(0, dot).Trim();
+                if (!cats.Contains(c)) cats.Add(c);
+            }
+            return cats.ToArray();
+        }
+
+        /// <summary>Smoothing 1, 2 and 3 (MorphologyParameters.Smooth), in that order.</summary>
+        public static readonly string[] Smoothings = new string[] { "Stepped", "Smooth", "Very smooth" };
+
+        /// <summary>The materials the main-mass and accent lists stand for, in their order.</summary>
+        public static readonly string[] MassMaterials = new string[] {
+            "Pelvatra - White Composite", "Pelvatra - Fair-faced Concrete", "Pelvatra - Glass",
+            "Pelvatra - Tinted Glass", "Pelvatra - Bronze", "Pelvatra - Brushed Aluminium" };
+        public static readonly string[] AccentMaterials = new string[] {
+            "Pelvatra - Terracotta", "Pelvatra - Arrow Red", "Pelvatra - Charcoal Metal", "Pelvatra - Brass",
+            "Pelvatra - Arrow Green", "Pelvatra - Water (blue)", "Pelvatra - Copper Patina", "Pelvatra - Corten Steel",
+            "Pelvatra - White Composite" };
+
+        /// <summary>
+        /// Where a value stands in a list: an int is taken as the position itself, anything else is
+        /// looked up by name. A position outside the list, or a name it does not hold, gives the
+        /// fallback.
+        /// </summary>
+        public static int IndexOf(string[] list, object value, int fallback)
+        {
+            if (value is int) { int i = (int)value; return i >= 0 && i < list.Length ? i : fallback; }
+            int k = Array.IndexOf(list, value as string);
+            return k >= 0 ? k : fallback;
+        }
+
         public static readonly string[] Intents = new string[]
         {
             "Tower", "Office building", "Housing", "Cultural landmark / museum",

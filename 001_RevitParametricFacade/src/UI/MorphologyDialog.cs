@@ -171,7 +171,7 @@ namespace RevitParametricFacade.UI
             qs.Controls.Add(Row(Loc.T("Group:"), cCat, Hint("Pick a group, then an example. Use the text box below to change it.")));
             qs.Controls.Add(Row(Loc.T("Example:"), cPreset, load));
 
-            cShape = Combo(Loc.Labels(MorphologyModel.Shapes), 0);
+            cShape = Combo(Loc.Labels(MorphologyModel.ShapeNames), 0);
             nW = Num(1, 500, 24, 1); nD = Num(1, 500, 18, 1); nH = Num(1, 1000, 9, 1);
             cShape.SelectedIndexChanged += new EventHandler(RedrawNeeded);
             qs.Controls.Add(Row(Loc.T("Bare shape:"), cShape, Hint("Used when you click Reset text, and to start a mass picked from Revit.")));
@@ -356,7 +356,7 @@ namespace RevitParametricFacade.UI
             Header(ls, "3. PICTURE LABELS");
             cFont = Combo(Fonts, 0);
             nLabelSize = Num(0.5m, 2.5m, 1.0m, 0.05m);
-            cNumStyle = Combo(Loc.Labels(MorphologyModel.NumberStyles), 0);
+            cNumStyle = Combo(Loc.Labels(MorphologyModel.NumberStyleNames), 0);
             cLabelPlace = Combo(Loc.Labels(new string[] { Loc.T("Above (on the building)"), Loc.T("Below (floating)"), Loc.T("Off (no numbers)") }), 0);
             cAlign = Combo(Loc.Labels(new string[] { Loc.T("Centre"), Loc.T("Left edge") }), 0);
             nLabelGap = Num(0.5m, 20m, 7m, 0.5m);
@@ -371,7 +371,7 @@ namespace RevitParametricFacade.UI
             ls.Controls.Add(Row("", Flow(chkBold, Mt("   "), chkUpper), Hint("")));
 
             Header(ls, "4. MARKERS ON EACH STEP");
-            cMarker = Combo(Loc.Labels(MorphologyModel.Markers), 0);
+            cMarker = Combo(Loc.Labels(MorphologyModel.MarkerNames), 0);
             cMarkerPlace = Combo(Loc.Labels(new string[] { Loc.T("Above the label"), Loc.T("On the building") }), 1);
             nMarkerSize = Num(0.1m, 2m, 0.6m, 0.1m);
             ls.Controls.Add(Row(Loc.T("Symbol:"), cMarker, Hint("")));
