@@ -182,10 +182,10 @@ namespace RevitParametricFacade.Commands
                     System.Action apply = delegate
                     {
                         // drop the ARRAYed copies being replaced first, never the source element itself
-                        if (replace != null) foreach (ElementId id in replace)
+                        if (replace != null) using (Transaction tx = new Transaction(doc, "Pelvatra - array")) { Quiet.Apply(tx); tx.Start(); foreach (ElementId id in replace)
                         {
                             try { if (doc.GetElement(id) != null) { if (src == null || !RevitCompat.Same(id, src.Id)) doc.Delete(id); } } catch { }
-                        }
+                        } tx.Commit(); }
                         // remember what already existed in the source's category, so the new clones can be found
                         HashSet<string> usedBefore = new HashSet<string>();
                         Category refCat = src != null ? src.Category : null;
@@ -221,6 +221,7 @@ namespace RevitParametricFacade.Commands
                             if (refCat != null && !arrGroup)
                             {
                                 string tag = SettingsStore.Serialize(d.Result);
+                                using (Transaction tx = new Transaction(doc, "Pelvatra - array")) { tx.Start();
                                 foreach (Element clone in new FilteredElementCollector(doc).WhereElementIsNotElementType().OfCategoryId(refCat.Id).ToElements())
                                 {
                                     if (usedBefore.Contains(clone.Id.ToString())) continue;
@@ -231,6 +232,7 @@ namespace RevitParametricFacade.Commands
                                     try { SettingsStore.Save(clone, new PelvatraRecord { Kind = Kind, Settings = tag, WallId = src.UniqueId, Sig = group }); }
                                     catch { }
                                 }
+                                tx.Commit(); }
                             }
                         }
                         catch (Exception qx) { Log.Write("array record: " + qx.Message); }

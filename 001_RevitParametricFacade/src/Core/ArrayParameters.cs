@@ -16,7 +16,7 @@ namespace RevitParametricFacade.Core
         public double RotateStep;          // degrees added per copy
         public double RandomRotation;      // ± degrees
         public double RandomOffset;        // ± metres
-        public ScaleMode Scale = ScaleMode.None;
+        public ScaleMode Scale = ScaleMode.Off;
         public string ScaleParam = "";
         public double ScaleMin = 0.8, ScaleMax = 1.2;
         public int Seed = 3;

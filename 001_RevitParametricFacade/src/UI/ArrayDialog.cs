@@ -626,7 +626,7 @@ namespace RevitParametricFacade.UI
                     case ArrayMode.PolygonArena: Set(nStageL, 24); Set(nPolySides, 8); break;
                     case ArrayMode.Horseshoe: Set(nStageL, 16); Set(nStageW, 12); break;
                     case ArrayMode.CornerStand: Set(nStageL, 24); Set(nStageW, 16); break;
-                    case ArrayMode.WaveTiers: Set(nStageL, 36); Set(nStageW, 10); Set(nAmp, 1.2); Set(nLen, 24); break;
+                    case ArrayMode.Organic: Set(nStageL, 36); Set(nStageW, 10); Set(nAmp, 1.2); Set(nLen, 24); break;
                 }
                 if (mode == ArrayMode.RoundArena || mode == ArrayMode.Colosseum || mode == ArrayMode.PolygonArena) Set(nAisles, 8);
                 Loading = wasLoading;
@@ -711,12 +711,12 @@ namespace RevitParametricFacade.UI
             Vis(nPolySides, mode == ArrayMode.PolygonArena);
             if (contour)
             {
-                Labels[nStageL].Text = mode == ArrayMode.WaveTiers ? "Length of the rows (m)"
+                Labels[nStageL].Text = mode == ArrayMode.Organic ? "Length of the rows (m)"
                     : mode == ArrayMode.CornerStand ? "Pitch length (m)"
                     : mode == ArrayMode.Horseshoe ? "Horseshoe depth (m)"
                     : mode == ArrayMode.PolygonArena ? "Arena size, corner to corner (m)"
                     : mode == ArrayMode.Colosseum ? "Arena length (m)" : "Stage / floor length (m)";
-                Labels[nStageW].Text = mode == ArrayMode.WaveTiers ? "Distance to the stage (m)"
+                Labels[nStageW].Text = mode == ArrayMode.Organic ? "Distance to the stage (m)"
                     : mode == ArrayMode.CornerStand ? "Pitch width (m)"
                     : mode == ArrayMode.Horseshoe ? "Horseshoe width (m)"
                     : mode == ArrayMode.Colosseum ? "Arena width (m)" : "Stage / floor width (m)";
@@ -728,7 +728,7 @@ namespace RevitParametricFacade.UI
                 Vis(nX, false); Vis(nY, true); Vis(nSX, true); Vis(nSY, true); Vis(nSZ, true); Vis(nZ, false);
                 Vis(nR, mode == ArrayMode.Amphitheater || mode == ArrayMode.RoundArena);
                 Vis(nAng, mode == ArrayMode.Amphitheater); Vis(chkFace, false);
-                Vis(nAmp, mode == ArrayMode.WaveTiers); Vis(nLen, mode == ArrayMode.WaveTiers);
+                Vis(nAmp, mode == ArrayMode.Organic); Vis(nLen, mode == ArrayMode.Organic);
                 Labels[nY].Text = "Rows";
                 Labels[nSX].Text = clear ? "Gap between seats (m)" : "Seat spacing along the row (m)";
                 Labels[nSY].Text = clear ? "Gap between rows (m)" : "Row depth (m)";
