@@ -38,10 +38,7 @@ namespace RevitParametricFacade.UI
             cKind = Combo(k, "What the room is", FurnitureModel.KindNames, true);
             cDensity = Combo(k, "How full", FurnitureModel.DensityNames, true);
             Panel g = Section("Pieces");
-            for (int i = 0; i < 6; i++)
-            {
-                chkGroups.Add(Check(g, ""));
-            }
+            for (int i = 0; i < 6; i++) chkGroups.Add(Check(g, ""));
             chkRug = Check(g, "Rugs");
             chkPlants = Check(g, "Plants in free corners");
             Panel m = Section("Look");
