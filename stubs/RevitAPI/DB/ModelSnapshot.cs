@@ -2,6 +2,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq.Expressions;
 using System.Reflection;
 
 namespace Autodesk.Revit.DB
@@ -31,7 +32,8 @@ namespace Autodesk.Revit.DB
         {
             doc.elements.Clear();
             foreach (KeyValuePair<long, Element> kv in elements) doc.elements[kv.Key] = kv.Value;
-            foreach (KeyValuePair<object, object[]> kv in states) Put(kv.Key, kv.Value);
+            foreach (KeyValuePair<object, object[]> kv in states)
+                if (!Same(kv.Value, Read(kv.Key))) Put(kv.Key, kv.Value);
             foreach (long k in new List<long>(doc.categories.Keys))
                 if (!states.ContainsKey(doc.categories[k])) doc.categories.Remove(k);
         }
@@ -43,7 +45,7 @@ namespace Autodesk.Revit.DB
             {
                 Element was;
                 if (!elements.TryGetValue(kv.Key, out was) || !ReferenceEquals(was, kv.Value)) { added.Add(kv.Value); continue; }
-                if (!Same(states[was], Capture(was))) modified.Add(was);
+                if (!Same(states[was], Read(was))) modified.Add(was);
             }
             foreach (KeyValuePair<long, Element> kv in elements)
                 if (!doc.elements.ContainsKey(kv.Key)) deleted.Add(kv.Value);
@@ -63,27 +65,72 @@ namespace Autodesk.Revit.DB
             }
         }
 
+        // A field declared as a read-only collection is replaced on change, never changed in place, so it is kept as it is.
         static object[] Capture(object o)
         {
             FieldInfo[] f = Fields(o.GetType());
-            object[] v = new object[f.Length];
-            for (int i = 0; i < f.Length; i++) v[i] = Copy(f[i].GetValue(o));
+            object[] v = Read(o);
+            for (int i = 0; i < v.Length; i++) if (!ReadOnly(f[i].FieldType)) v[i] = Copy(v[i]);
             return v;
+        }
+
+        static bool ReadOnly(Type t)
+        {
+            if (!t.IsGenericType) return false;
+            Type g = t.GetGenericTypeDefinition();
+            return g == typeof(IReadOnlyDictionary<,>) || g == typeof(IReadOnlyList<>);
+        }
+
+        static readonly Dictionary<Type, Func<object, object[]>> readers = new Dictionary<Type, Func<object, object[]>>();
+
+        // All fields of the object in one compiled step (reading them one by one through reflection is slow).
+        static object[] Read(object o)
+        {
+            Type t = o.GetType();
+            Func<object, object[]> r;
+            lock (readers)
+                if (!readers.TryGetValue(t, out r))
+                {
+                    ParameterExpression p = Expression.Parameter(typeof(object), "o");
+                    Expression typed = Expression.Convert(p, t);
+                    List<Expression> values = new List<Expression>();
+                    foreach (FieldInfo f in Fields(t)) values.Add(Expression.Convert(Expression.Field(typed, f), typeof(object)));
+                    r = readers[t] = Expression.Lambda<Func<object, object[]>>(Expression.NewArrayInit(typeof(object), values), p).Compile();
+                }
+            return r(o);
         }
 
         static void Put(object o, object[] v)
         {
             FieldInfo[] f = Fields(o.GetType());
-            for (int i = 0; i < f.Length; i++) f[i].SetValue(o, Copy(v[i]));
+            for (int i = 0; i < f.Length; i++) f[i].SetValue(o, ReadOnly(f[i].FieldType) ? v[i] : Copy(v[i]));
         }
+
+        static readonly Dictionary<Type, Func<object, object>> copiers = new Dictionary<Type, Func<object, object>>();
 
         // Lists, dictionaries and sets are copied one level deep; everything else is kept as it is.
         static object Copy(object v)
         {
-            if (v == null || v is string || v.GetType().IsValueType || !(v is IEnumerable)) return v;
+            if (v == null || v is string || !(v is IEnumerable)) return v;
             Type t = v.GetType();
-            if (!t.IsGenericType || t.Namespace != "System.Collections.Generic") return v;
-            return Activator.CreateInstance(t, v);
+            Func<object, object> copy;
+            lock (copiers)
+                if (!copiers.TryGetValue(t, out copy))
+                {
+                    copy = null;
+                    if (t.IsGenericType && t.Namespace == "System.Collections.Generic")
+                    {
+                        // new T(source) through the constructor that takes the collection's own interface
+                        Type arg = t.GetGenericTypeDefinition() == typeof(Dictionary<,>) || t.GetGenericTypeDefinition() == typeof(SortedDictionary<,>)
+                            ? typeof(IDictionary<,>).MakeGenericType(t.GetGenericArguments())
+                            : typeof(IEnumerable<>).MakeGenericType(t.GetGenericArguments());
+                        ConstructorInfo c = t.GetConstructor(new[] { arg });
+                        ParameterExpression p = Expression.Parameter(typeof(object), "v");
+                        copy = Expression.Lambda<Func<object, object>>(Expression.Convert(Expression.New(c, Expression.Convert(p, arg)), typeof(object)), p).Compile();
+                    }
+                    copiers[t] = copy;
+                }
+            return copy == null ? v : copy(v);
         }
 
         static bool Same(object[] a, object[] b)
@@ -95,7 +142,8 @@ namespace Autodesk.Revit.DB
 
         static bool SameValue(object a, object b)
         {
-            if (a == null || b == null) return a == b;
+            if (ReferenceEquals(a, b)) return true;
+            if (a == null || b == null) return false;
             if (a is IDictionary && b is IDictionary)
             {
                 IDictionary da = (IDictionary)a, db = (IDictionary)b;

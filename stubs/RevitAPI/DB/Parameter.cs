@@ -46,7 +46,7 @@ namespace Autodesk.Revit.DB
         {
             if (definition.ReadOnly) throw new InvalidOperationException("The parameter is read-only.");
             if (storage != definition.Storage) return false;
-            element.parameterValues[definition.Key] = value;
+            element.SetValue(definition.Key, value);
             element.ParameterChanged(definition.BuiltIn);
             return true;
         }
