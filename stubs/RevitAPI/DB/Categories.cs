@@ -6,8 +6,8 @@ using System.Collections.Generic;
 namespace Autodesk.Revit.DB
 {
     /// <summary>
-    /// The categories of a document. A built-in category comes into being the first time it is
-    /// asked for (named after its enum name without "OST_"); subcategories are made by the add-in.
+    /// The categories of a document: the built-in ones (named after their enum names without
+    /// "OST_"), made with the document, and the subcategories the add-in makes.
     /// </summary>
     public partial class Categories : IEnumerable<Category>
     {

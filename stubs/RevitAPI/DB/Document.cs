@@ -36,7 +36,9 @@ namespace Autodesk.Revit.DB
         {
             Application = application ?? new Application();
             IsFamilyDocument = family;
-            title = family ? "Family" + (++application.familyCount) : "Project" + (++application.projectCount);
+            // Every built-in category exists from the start, so transactions see them all.
+            foreach (Category c in Settings.Categories) { }
+            title = family ? "Family" + (++Application.familyCount) : "Project" + (++Application.projectCount);
             if (family)
             {
                 Family owner = new Family();
