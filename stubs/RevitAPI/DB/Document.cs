@@ -106,6 +106,11 @@ namespace Autodesk.Revit.DB
             return null;
         }
 
+        public Element GetElement(Reference reference)
+        {
+            return reference == null ? null : GetElement(reference.ElementId);
+        }
+
         /// <summary>Deletes the element and what depends on it (its instances, hosted and view-owned elements).</summary>
         public ICollection<ElementId> Delete(ElementId elementId)
         {
