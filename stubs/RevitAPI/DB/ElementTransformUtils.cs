@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB
 {
-    /// <summary>Moves and turns elements: their location and the shape they store.</summary>
+    /// <summary>Moves, turns and copies elements: their location and the shape they store.</summary>
     public static class ElementTransformUtils
     {
         public static void MoveElement(Document document, ElementId elementToMove, XYZ translation)
@@ -15,6 +15,16 @@ namespace Autodesk.Revit.DB
         public static void MoveElements(Document document, ICollection<ElementId> elementsToMove, XYZ translation)
         {
             Apply(document, elementsToMove, Transform.CreateTranslation(translation));
+        }
+
+        /// <summary>A copy of the element (and what it owns is not copied), moved by the translation.</summary>
+        public static ICollection<ElementId> CopyElement(Document document, ElementId elementToCopy, XYZ translation)
+        {
+            Element e = document.GetElement(elementToCopy);
+            if (e == null) throw new ArgumentException("The id is not an element of this document.", "elementToCopy");
+            Element c = e.CopyInto(document);
+            c.Move(Transform.CreateTranslation(translation));
+            return new List<ElementId> { c.Id };
         }
 
         public static void RotateElement(Document document, ElementId elementToRotate, Line axis, double angle)

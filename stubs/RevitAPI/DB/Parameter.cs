@@ -18,6 +18,7 @@ namespace Autodesk.Revit.DB
         internal Element Element { get { return element; } }
         internal string Key { get { return definition.Key; } }
 
+        public Definition Definition { get { return new Definition(definition.Name); } }
         public StorageType StorageType { get { return definition.Storage; } }
         public bool IsReadOnly { get { return definition.ReadOnly; } }
         public bool HasValue { get { return Value != null; } }
