@@ -12,6 +12,8 @@ namespace Autodesk.Revit.DB
     {
         internal Line line;
         internal List<double> stations = new List<double>();
+        // Where each value's text was moved to (the whole string's first when it has no segments); null where it was not.
+        internal List<XYZ> textPositions = new List<XYZ>();
 
         internal Dimension() { categoryId = new ElementId(BuiltInCategory.OST_Dimensions); }
 
@@ -28,10 +30,13 @@ namespace Autodesk.Revit.DB
                 XYZ p = PointOf(document, r);
                 if (p == null) throw new ArgumentException("A reference has no geometry to measure to.", "references");
                 d.stations.Add(p.Subtract(o).DotProduct(dir));
+                d.textPositions.Add(null);
             }
             return document.AddElement(d);
         }
 
+        // A point of what the reference points to: a face, an edge or curve, or a whole element
+        // (a level at its height, a grid on its line, anything else at its location).
         internal static XYZ PointOf(Document document, Reference r)
         {
             GeometryObject g = r == null ? null : r.Target;
@@ -39,6 +44,10 @@ namespace Autodesk.Revit.DB
             if (g is Curve) return ((Curve)g).GetEndPoint(0);
             if (g is Edge) return ((Edge)g).AsCurve().GetEndPoint(0);
             if (g is Face) return ((Face)g).Evaluate(new UV(0, 0));
+            Element e = r == null || g != null ? null : document.GetElement(r.ElementId);
+            if (e is Level) return new XYZ(0, 0, ((Level)e).Elevation);
+            if (e != null && e.locationCurve != null) return e.locationCurve.GetEndPoint(0);
+            if (e != null && e.locationPoint != null) return e.locationPoint;
             return null;
         }
 
@@ -51,16 +60,32 @@ namespace Autodesk.Revit.DB
             {
                 DimensionSegmentArray a = new DimensionSegmentArray();
                 if (stations.Count > 2)
-                    for (int i = 0; i + 1 < stations.Count; i++) a.Append(new DimensionSegment(line, stations[i], stations[i + 1]));
+                    for (int i = 0; i + 1 < stations.Count; i++) a.Append(new DimensionSegment(this, i));
                 return a;
             }
         }
 
-        DimensionSegment Whole { get { return stations.Count < 2 ? null : new DimensionSegment(line, stations[0], stations[stations.Count - 1]); } }
+        public DimensionType DimensionType { get { return document == null ? null : document.GetElement(typeId) as DimensionType; } }
+
+        // The whole string, measured from its first station to its last.
+        DimensionSegment Whole { get { return stations.Count < 2 ? null : new DimensionSegment(this, -1); } }
 
         public virtual double? Value { get { DimensionSegment w = Whole; return w == null ? null : w.Value; } }
         public virtual XYZ Origin { get { DimensionSegment w = Whole; return w == null ? null : w.Origin; } }
         public virtual string ValueString { get { DimensionSegment w = Whole; return w == null ? null : w.ValueString; } }
-        public XYZ TextPosition { get { return Origin; } }
+
+        public XYZ TextPosition
+        {
+            get { return Whole == null ? Origin : Whole.TextPosition; }
+            set { if (Whole != null) Whole.TextPosition = value; }
+        }
+
+        public bool IsTextPositionAdjustable() { return Whole != null; }
+
+        internal override void CopiedFrom(Element original)
+        {
+            stations = new List<double>(stations);
+            textPositions = new List<XYZ>(textPositions);
+        }
     }
 }
