@@ -64,7 +64,7 @@ namespace Autodesk.Revit.DB
         public bool IsModifiable { get { return open.Exists(t => t is Transaction || t is SubTransaction); } }
         /// <summary>The view the host shows; set by the host (UIDocument).</summary>
         public View ActiveView { get; set; }
-        public Family OwnerFamily { get; }
+        public Family OwnerFamily { get; private set; }
         public FamilyManager FamilyManager { get { return familyManager; } }
         public Settings Settings { get { return settings ?? (settings = new Settings(this)); } }
         public Creation.Document Create { get { return IsFamilyDocument ? null : (create ?? (create = new Creation.Document(this))); } }
@@ -164,6 +164,43 @@ namespace Autodesk.Revit.DB
             if (!IsFamilyDocument) throw new InvalidOperationException("Only a family document can be loaded into another document.");
             return Family.Load(this, targetDocument, title);
         }
+
+        /// <summary>Loads this family document; a family of the same name already there is replaced only when the options say so.</summary>
+        public Family LoadFamily(Document targetDocument, IFamilyLoadOptions familyLoadOptions)
+        {
+            Family there = targetDocument.First<Family>(f => f.name == title);
+            bool overwrite;
+            if (there != null && familyLoadOptions != null && !familyLoadOptions.OnFamilyFound(true, out overwrite)) return there;
+            return LoadFamily(targetDocument);
+        }
+
+        /// <summary>A family document to edit a loaded family in: a copy of the document it was loaded from.</summary>
+        public Document EditFamily(Family loadedFamily)
+        {
+            if (loadedFamily == null || !ReferenceEquals(loadedFamily.document, this)) throw new ArgumentException("The family is not loaded in this document.", "loadedFamily");
+            Document fd = new Document(Application, true, KindOf(loadedFamily.familyCategoryId));
+            fd.title = loadedFamily.Name;
+            if (loadedFamily.source != null)
+            {
+                fd.elements.Clear();
+                foreach (Element e in loadedFamily.source.elements.Values)
+                {
+                    Element c = e.CopyInto(fd);
+                    // the copy keeps its id, so the elements' references to one another hold
+                    fd.elements.Remove(c.id.Value);
+                    c.id = e.id; c.uniqueId = e.uniqueId;
+                    fd.elements[c.id.Value] = c;
+                }
+                fd.nextId = loadedFamily.source.nextId;
+                fd.OwnerFamily = fd.First<Family>();
+                fd.familyManager.CopyFrom(loadedFamily.source.familyManager);
+            }
+            fd.OwnerFamily.name = loadedFamily.Name;
+            fd.OwnerFamily.familyCategoryId = loadedFamily.familyCategoryId;
+            return fd;
+        }
+
+        static string KindOf(ElementId category) { return category != null && category.Value == (long)BuiltInCategory.OST_Mass ? "mass" : "generic"; }
 
         /// <summary>Loads a family file: one saved in this session brings its model, any other file an empty family named after it.</summary>
         public bool LoadFamily(string filename, out Family family)

@@ -16,6 +16,8 @@ namespace Autodesk.Revit.DB
         // Instance parameters: name, kind of value, starting value.
         internal List<FamilyParameter> instanceParameters = new List<FamilyParameter>();
         internal Dictionary<string, object> instanceDefaults = new Dictionary<string, object>();
+        // The family document it was loaded from, for editing it again (none for a family that came without one).
+        internal Document source;
 
         internal Family() { }
 
@@ -26,6 +28,8 @@ namespace Autodesk.Revit.DB
         }
 
         public FamilyPlacementType FamilyPlacementType { get { return FamilyPlacementType.OneLevelBased; } }
+        public bool IsEditable { get { return true; } }
+        public bool IsInPlace { get { return false; } }
 
         public ISet<ElementId> GetFamilySymbolIds()
         {
@@ -51,6 +55,7 @@ namespace Autodesk.Revit.DB
                 f.categoryId = f.familyCategoryId;
                 target.AddElement(f);
             }
+            f.source = source;
             f.symbolGeometry = new List<GeometryObject>();
             f.instanceParameters = new List<FamilyParameter>();
             f.instanceDefaults = new Dictionary<string, object>();

@@ -17,6 +17,19 @@ namespace Autodesk.Revit.DB
 
         public FamilyType CurrentType { get; private set; }
 
+        internal void CopyFrom(FamilyManager other)
+        {
+            foreach (FamilyType t in other.types)
+            {
+                FamilyType c = new FamilyType(t.Name);
+                foreach (KeyValuePair<string, object> kv in t.values) c.values[kv.Key] = kv.Value;
+                types.Add(c);
+                if (ReferenceEquals(t, other.CurrentType)) CurrentType = c;
+            }
+            parameters.AddRange(other.parameters);
+            foreach (KeyValuePair<string, FamilyParameter> kv in other.associations) associations[kv.Key] = kv.Value;
+        }
+
         public FamilyType NewType(string typeName)
         {
             if (string.IsNullOrEmpty(typeName) || types.Exists(t => t.Name == typeName)) throw new ArgumentException("The type name is empty or in use.", "typeName");
