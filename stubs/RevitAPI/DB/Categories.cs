@@ -1,7 +1,5 @@
 // Stand-in for the Revit API: only what the add-in calls, written from its callers.
 using System;
-using System.Collections;
-using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB
 {
@@ -9,7 +7,7 @@ namespace Autodesk.Revit.DB
     /// The categories of a document: the built-in ones (named after their enum names without
     /// "OST_"), made with the document, and the subcategories the add-in makes.
     /// </summary>
-    public partial class Categories : IEnumerable<Category>
+    public partial class Categories
     {
         readonly Document document;
 
@@ -49,11 +47,11 @@ namespace Autodesk.Revit.DB
             return sub;
         }
 
-        public IEnumerator<Category> GetEnumerator()
+        /// <summary>Makes every built-in category (a new document calls it).</summary>
+        internal void MakeBuiltIn()
         {
             foreach (BuiltInCategory b in Enum.GetValues(typeof(BuiltInCategory)))
-                if (b != BuiltInCategory.INVALID) yield return Find(new ElementId(b));
+                if (b != BuiltInCategory.INVALID) Find(new ElementId(b));
         }
-        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 }

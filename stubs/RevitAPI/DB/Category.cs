@@ -59,11 +59,7 @@ namespace Autodesk.Revit.DB
 
         public Color LineColor { get { return lineColor; } set { lineColor = value; } }
 
-        public Material Material
-        {
-            get { return document.GetElement(materialId) as Material; }
-            set { materialId = value == null ? ElementId.InvalidElementId : value.Id; }
-        }
+        public Material Material { get { return document.GetElement(materialId) as Material; } }
 
         public void SetLineWeight(int lineWeight, GraphicsStyleType graphicsStyleType) { this.lineWeight = lineWeight; }
         public void SetLinePatternId(ElementId linePatternId, GraphicsStyleType graphicsStyleType) { this.linePatternId = linePatternId; }

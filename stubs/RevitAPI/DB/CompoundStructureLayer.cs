@@ -9,8 +9,8 @@ namespace Autodesk.Revit.DB
             Width = width; Function = function; MaterialId = materialId ?? ElementId.InvalidElementId;
         }
 
-        public double Width { get; set; }
-        public MaterialFunctionAssignment Function { get; set; }
-        public ElementId MaterialId { get; set; }
+        public double Width { get; internal set; }
+        public MaterialFunctionAssignment Function { get; }
+        public ElementId MaterialId { get; internal set; }
     }
 }

@@ -8,7 +8,6 @@ namespace Autodesk.Revit.DB
     {
         readonly List<DimensionSegment> items = new List<DimensionSegment>();
 
-        public int Size { get { return items.Count; } }
         internal void Append(DimensionSegment item) { items.Add(item); }
         public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
     }

@@ -37,7 +37,7 @@ namespace Autodesk.Revit.DB
             Application = application ?? new Application();
             IsFamilyDocument = family;
             // Every built-in category exists from the start, so transactions see them all.
-            foreach (Category c in Settings.Categories) { }
+            Settings.Categories.MakeBuiltIn();
             title = family ? "Family" + (++Application.familyCount) : "Project" + (++Application.projectCount);
             if (family)
             {

@@ -61,11 +61,7 @@ namespace Autodesk.Revit.DB
             return document.AddElement(fi);
         }
 
-        public FamilySymbol Symbol
-        {
-            get { return document == null ? null : document.GetElement(typeId) as FamilySymbol; }
-            set { if (value != null) ChangeTypeId(value.Id); }
-        }
+        public FamilySymbol Symbol { get { return document == null ? null : document.GetElement(typeId) as FamilySymbol; } }
 
         public Element Host { get { return document == null ? null : document.GetElement(hostId); } }
         public Element SuperComponent { get { return document == null ? null : document.GetElement(superComponentId); } }

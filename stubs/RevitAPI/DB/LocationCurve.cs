@@ -6,10 +6,6 @@ namespace Autodesk.Revit.DB
     {
         internal LocationCurve(Element element) : base(element) { }
 
-        public Curve Curve
-        {
-            get { return element.locationCurve; }
-            set { if (value != null) element.locationCurve = value; }
-        }
+        public Curve Curve { get { return element.locationCurve; } }
     }
 }

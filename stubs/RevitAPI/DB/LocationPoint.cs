@@ -6,11 +6,7 @@ namespace Autodesk.Revit.DB
     {
         internal LocationPoint(Element element) : base(element) { }
 
-        public XYZ Point
-        {
-            get { return element.locationPoint; }
-            set { if (value != null) element.locationPoint = value; }
-        }
+        public XYZ Point { get { return element.locationPoint; } }
 
         public double Rotation { get { return element.locationRotation; } }
     }

@@ -30,10 +30,10 @@ namespace Autodesk.Revit.DB
             set { if (value < 0 || value > 100) throw new ArgumentOutOfRangeException("value"); transparency = value; }
         }
 
-        public ElementId SurfaceForegroundPatternId { get { return surfaceForegroundPatternId; } set { surfaceForegroundPatternId = value; } }
-        public Color SurfaceForegroundPatternColor { get { return surfaceForegroundPatternColor; } set { surfaceForegroundPatternColor = value; } }
-        public ElementId SurfaceBackgroundPatternId { get { return surfaceBackgroundPatternId; } set { surfaceBackgroundPatternId = value; } }
-        public ElementId CutForegroundPatternId { get { return cutForegroundPatternId; } set { cutForegroundPatternId = value; } }
-        public Color CutForegroundPatternColor { get { return cutForegroundPatternColor; } set { cutForegroundPatternColor = value; } }
+        public ElementId SurfaceForegroundPatternId { get { return surfaceForegroundPatternId; } }
+        public Color SurfaceForegroundPatternColor { get { return surfaceForegroundPatternColor; } }
+        public ElementId SurfaceBackgroundPatternId { get { return surfaceBackgroundPatternId; } }
+        public ElementId CutForegroundPatternId { get { return cutForegroundPatternId; } }
+        public Color CutForegroundPatternColor { get { return cutForegroundPatternColor; } }
     }
 }

@@ -8,7 +8,6 @@ namespace Autodesk.Revit.DB
     {
         readonly List<ModelCurveArray> items = new List<ModelCurveArray>();
 
-        public int Size { get { return items.Count; } }
         public void Append(ModelCurveArray item) { items.Add(item); }
         public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
     }

@@ -8,7 +8,6 @@ namespace Autodesk.Revit.DB
     {
         readonly List<ModelCurve> items = new List<ModelCurve>();
 
-        public int Size { get { return items.Count; } }
         public void Append(ModelCurve item) { items.Add(item); }
         public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
     }

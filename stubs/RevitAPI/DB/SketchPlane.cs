@@ -16,7 +16,5 @@ namespace Autodesk.Revit.DB
             if (plane == null) throw new ArgumentNullException("plane");
             return document.AddElement(new SketchPlane { plane = plane });
         }
-
-        public Plane GetPlane() { return plane; }
     }
 }

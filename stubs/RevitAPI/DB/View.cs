@@ -58,8 +58,8 @@ namespace Autodesk.Revit.DB
         public XYZ RightDirection { get { return right; } }
         public XYZ UpDirection { get { return up; } }
         public XYZ ViewDirection { get { return toward; } }
-        public bool CropBoxActive { get { return cropBoxActive; } set { cropBoxActive = value; } }
-        public BoundingBoxXYZ CropBox { get { return Copy(cropBox); } set { cropBox = Copy(value); } }
+        public bool CropBoxActive { get { return cropBoxActive; } }
+        public BoundingBoxXYZ CropBox { get { return Copy(cropBox); } }
         public ViewDetailLevel DetailLevel { get { return (ViewDetailLevel)IntOf(BuiltInParameter.VIEW_DETAIL_LEVEL); } set { SetValue(BuiltInParameter.VIEW_DETAIL_LEVEL, (int)value); } }
         public DisplayStyle DisplayStyle { get { return displayStyle; } set { displayStyle = value; } }
 
