@@ -49,16 +49,12 @@ namespace Autodesk.Revit.DB
             return fp;
         }
 
-        public void Set(FamilyParameter familyParameter, ElementId value) { Put(familyParameter, StorageType.ElementId, value); }
-        public void Set(FamilyParameter familyParameter, double value) { Put(familyParameter, StorageType.Double, value); }
-        public void Set(FamilyParameter familyParameter, int value) { Put(familyParameter, StorageType.Integer, value); }
-        public void Set(FamilyParameter familyParameter, string value) { Put(familyParameter, StorageType.String, value); }
-
-        void Put(FamilyParameter p, StorageType st, object value)
+        /// <summary>Sets the current type's value of the parameter.</summary>
+        public void Set(FamilyParameter familyParameter, ElementId value)
         {
             if (CurrentType == null) throw new InvalidOperationException("The family has no current type.");
-            if (p == null || p.StorageType != st) throw new ArgumentException("The value does not suit the parameter.");
-            CurrentType.values[p.Name] = value;
+            if (familyParameter == null || familyParameter.StorageType != StorageType.ElementId) throw new ArgumentException("The value does not suit the parameter.");
+            CurrentType.values[familyParameter.Name] = value;
         }
 
         public void AssociateElementParameterToFamilyParameter(Parameter elementParameter, FamilyParameter familyParameter)

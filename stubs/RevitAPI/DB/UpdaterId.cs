@@ -15,8 +15,6 @@ namespace Autodesk.Revit.DB
             guid = updaterGuid;
         }
 
-        public Guid GetGUID() { return guid; }
-
         public override bool Equals(object obj)
         {
             UpdaterId o = obj as UpdaterId;
