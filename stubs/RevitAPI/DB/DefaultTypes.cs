@@ -6,7 +6,7 @@ namespace Autodesk.Revit.DB
     /// type of each kind the add-in builds with, a door and a window family, the solid fill, a few
     /// line patterns and the line styles.
     /// </summary>
-    internal static class DefaultTypes
+    internal static partial class DefaultTypes
     {
         const double Mm = 1 / 304.8;
 

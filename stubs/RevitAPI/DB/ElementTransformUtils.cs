@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace Autodesk.Revit.DB
 {
     /// <summary>Moves, turns and copies elements: their location and the shape they store.</summary>
-    public static class ElementTransformUtils
+    public static partial class ElementTransformUtils
     {
         public static void MoveElement(Document document, ElementId elementToMove, XYZ translation)
         {

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace Autodesk.Revit.DB
 {
     /// <summary>The faces of a host's body: its sides (by the wall's orientation), its top and its bottom.</summary>
-    public static class HostObjectUtils
+    public static partial class HostObjectUtils
     {
         public static IList<Reference> GetSideFaces(HostObject hostObject, ShellLayerType shellLayerType)
         {

@@ -4,7 +4,7 @@ using System;
 namespace Autodesk.Revit.DB
 {
     /// <summary>Records which instances' voids cut which hosts (the body itself is not cut).</summary>
-    public static class InstanceVoidCutUtils
+    public static partial class InstanceVoidCutUtils
     {
         public static bool CanBeCutWithVoid(Element element) { return element is HostObject; }
 

@@ -12,7 +12,7 @@ namespace Autodesk.Revit.DB
     /// and category (collections copied, so later edits do not reach the copy). Transactions take
     /// one on Start and put it back on RollBack; Commit compares against it to find what changed.
     /// </summary>
-    internal sealed class ModelSnapshot
+    internal sealed partial class ModelSnapshot
     {
         static readonly Dictionary<Type, FieldInfo[]> fieldsOf = new Dictionary<Type, FieldInfo[]>();
 

@@ -2,7 +2,7 @@
 namespace Autodesk.Revit.DB
 {
     /// <summary>What a parameter is (its key, name, built-in id, kind of value); its value lives on the element.</summary>
-    internal sealed class ParameterDefinition
+    internal sealed partial class ParameterDefinition
     {
         internal readonly string Key;
         internal readonly string Name;

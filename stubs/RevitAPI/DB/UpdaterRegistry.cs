@@ -8,7 +8,7 @@ namespace Autodesk.Revit.DB
     /// The registered updaters and their triggers. After each committed transaction every updater
     /// whose triggers match an added, changed or deleted element runs once with those elements.
     /// </summary>
-    public static class UpdaterRegistry
+    public static partial class UpdaterRegistry
     {
         sealed class Entry
         {

@@ -2,7 +2,7 @@
 namespace Autodesk.Revit.DB.Analysis
 {
     /// <summary>The add-in imports this namespace and uses none of its types; this keeps the namespace in the assembly.</summary>
-    internal static class AnalysisNamespace
+    internal static partial class AnalysisNamespace
     {
     }
 }
