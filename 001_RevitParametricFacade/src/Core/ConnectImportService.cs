@@ -254,7 +254,7 @@ namespace RevitParametricFacade.Core
                                     // below puts its top at sl.Top.
                                     Level lv = am(sl.Top);
                                     Element ft = HostTypeFor<FloorType>(doc, "Floor", th, sl.Mat, s, Mat, hostTypes);
-                                    Floor flr = RevitCompat.CreateFloor(doc, Loops(sl.Outline, lv.ProjectElevation),
+                                    Element flr = RevitCompat.CreateFloor(doc, Loops(sl.Outline, lv.ProjectElevation),
                                         ft.Id, lv.Id, lv);
                                     SetParam(flr, "FLOOR_HEIGHTABOVELEVEL_PARAM", sl.Top * Ft - lv.ProjectElevation);
                                     nFl++; continue;

@@ -9,6 +9,18 @@ namespace RevitParametricFacade.Core
         public double X, Y, Z;
         public V3(double x, double y, double z) { X = x; Y = y; Z = z; }
         public static V3 Zero = new V3(0, 0, 0);
+
+        public double Len { get { return Math.Sqrt(X * X + Y * Y + Z * Z); } }
+        /// <summary>
+        /// The direction at length 1; a zero length gives Zero.
+        /// </summary>
+        public V3 Unit { get { double l = Len; return l > 1e-12 ? this * (1.0 / l) : Zero; } }
+        public double Dot(V3 b) { return X * b.X + Y * b.Y + Z * b.Z; }
+        public V3 Cross(V3 b) { return new V3(Y * b.Z - Z * b.Y, Z * b.X - X * b.Z, X * b.Y - Y * b.X); }
+
+        public static V3 operator +(V3 a, V3 b) { return new V3(a.X + b.X, a.Y + b.Y, a.Z + b.Z); }
+        public static V3 operator -(V3 a, V3 b) { return new V3(a.X - b.X, a.Y - b.Y, a.Z - b.Z); }
+        public static V3 operator *(V3 a, double k) { return new V3(a.X * k, a.Y * k, a.Z * k); }
     }
 
     public class CxMat
