@@ -336,10 +336,10 @@ namespace RevitParametricFacade.UI
             // ---------- 10: trees ----------
             secTrees = Section("10   Tree spots · planters");
             nTSp = Num(secTrees, "Tree spots every (m, 0 = none)", 0, 60, 1, 0.5m);
-            cTLayout = Combo(secTrees, "Layout", LayoutEngine.TreeLayoutNames, true);
+            cTLayout = Combo(secTrees, "Layout", Core.LayoutEngine.TreeLayoutNames, true);
             cTWhere = Combo(secTrees, "Where", LandscapeModel.TreeWhereNames, true);
             nTEdge = Num(secTrees, "Clear of the edges (m)", 0, 50, 1, 0.1m);
-            cTShape = Combo(secTrees, "Planter shape", LayoutEngine.TreePitShapeNames, true);
+            cTShape = Combo(secTrees, "Planter shape", Core.LayoutEngine.TreePitShapeNames, true);
             nTSize = Num(secTrees, "Planter size (m)", 0.4m, 12, 1, 0.1m);
             nTVary = Num(secTrees, "Size change at random (± %)", 0, 60, 0, 5);
             nTAngle = Num(secTrees, "Turn (°)", -180, 180, 0, 5);
@@ -347,7 +347,7 @@ namespace RevitParametricFacade.UI
             nTWall = Num(secTrees, "Planter wall (m)", 0.03m, 1, 2, 0.01m);
             nTH0 = Num(secTrees, "Lowest planter height (m, 0 = flush kerb)", 0, 3, 2, 0.05m);
             nTH1 = Num(secTrees, "Highest planter height (m)", 0, 3, 2, 0.05m);
-            cTHBy = Combo(secTrees, "Heights follow", LayoutEngine.TreeHeightByNames, true);
+            cTHBy = Combo(secTrees, "Heights follow", Core.LayoutEngine.TreeHeightByNames, true);
             nTSoil = Num(secTrees, "Soil below the planter top (m)", 0, 1, 2, 0.01m);
             nTTiers = Num(secTrees, "Stepped tiers around it", 1, 5, 0, 1);
             nTStep = Num(secTrees, "Tier step width (m)", 0.1m, 3, 2, 0.05m);

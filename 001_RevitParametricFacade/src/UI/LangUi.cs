@@ -237,6 +237,14 @@ namespace RevitParametricFacade.UI
                 }
         }
 
+        /// <summary>Each entry of a list through T, for a drop-down.</summary>
+        public static string[] Labels(string[] en)
+        {
+            var r = new string[en.Length];
+            for (int i = 0; i < en.Length; i++) r[i] = T(en[i]);
+            return r;
+        }
+
         /// <summary>Translates one string. English falls back unchanged and the string is queued for
         /// a background request so it is translated next time without blocking the dialog.</summary>
         public static string T(string en)
