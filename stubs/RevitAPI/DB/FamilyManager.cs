@@ -17,6 +17,19 @@ namespace Autodesk.Revit.DB
 
         public FamilyType CurrentType { get; private set; }
 
+        internal void CopyFrom(FamilyManager other)
+        {
+            foreach (FamilyType t in other.types)
+            {
+                FamilyType c = new FamilyType(t.Name);
+                foreach (KeyValuePair<string, object> kv in t.values) c.values[kv.Key] = kv.Value;
+                types.Add(c);
+                if (ReferenceEquals(t, other.CurrentType)) CurrentType = c;
+            }
+            parameters.AddRange(other.parameters);
+            foreach (KeyValuePair<string, FamilyParameter> kv in other.associations) associations[kv.Key] = kv.Value;
+        }
+
         public FamilyType NewType(string typeName)
         {
             if (string.IsNullOrEmpty(typeName) || types.Exists(t => t.Name == typeName)) throw new ArgumentException("The type name is empty or in use.", "typeName");
@@ -36,16 +49,12 @@ namespace Autodesk.Revit.DB
             return fp;
         }
 
-        public void Set(FamilyParameter familyParameter, ElementId value) { Put(familyParameter, StorageType.ElementId, value); }
-        public void Set(FamilyParameter familyParameter, double value) { Put(familyParameter, StorageType.Double, value); }
-        public void Set(FamilyParameter familyParameter, int value) { Put(familyParameter, StorageType.Integer, value); }
-        public void Set(FamilyParameter familyParameter, string value) { Put(familyParameter, StorageType.String, value); }
-
-        void Put(FamilyParameter p, StorageType st, object value)
+        /// <summary>Sets the current type's value of the parameter.</summary>
+        public void Set(FamilyParameter familyParameter, ElementId value)
         {
             if (CurrentType == null) throw new InvalidOperationException("The family has no current type.");
-            if (p == null || p.StorageType != st) throw new ArgumentException("The value does not suit the parameter.");
-            CurrentType.values[p.Name] = value;
+            if (familyParameter == null || familyParameter.StorageType != StorageType.ElementId) throw new ArgumentException("The value does not suit the parameter.");
+            CurrentType.values[familyParameter.Name] = value;
         }
 
         public void AssociateElementParameterToFamilyParameter(Parameter elementParameter, FamilyParameter familyParameter)
