@@ -22,14 +22,14 @@ namespace RevitParametricFacade.Commands {
 		/// preview instead of building it again.</param>
 		/// <param name="build">Called inside the open transaction group; may throw to report an error.</param>
 		public static Result Run(UIDocument uidoc, System.Windows.Forms.Form dlg, string name, Func<string> key,
-		                         Action build, Action prepare = null, Action pick = null,
+		                         Action build, Action prepare = null, Action placeBase = null,
 		                         Func<bool> allowCreate = null) {
 			// Done runs in finally on every path, and ok is true only for a successful result, so
 			// a held operation is released on cancel or exception.
 			LiveGate gate = LiveGate.For(name, allowCreate, dlg);
-			if (gate == null) return RunCore(uidoc, dlg, name, key, build, prepare, pick, allowCreate);
+			if (gate == null) return RunCore(uidoc, dlg, name, key, build, prepare, placeBase, allowCreate);
 			bool ok = false;
-			try { Result r = RunCore(uidoc, dlg, name, key, build, prepare, pick, gate.Allow);
+			try { Result r = RunCore(uidoc, dlg, name, key, build, prepare, placeBase, gate.Allow);
 				ok = r == Result.Succeeded; return r; }
 			finally { gate.Done(ok); }
 		}
