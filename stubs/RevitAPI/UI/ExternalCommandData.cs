@@ -3,5 +3,9 @@ namespace Autodesk.Revit.UI
 {
     public partial class ExternalCommandData
     {
+        /// <summary>The host hands the running application to each command it runs.</summary>
+        public ExternalCommandData(UIApplication application) { Application = application; }
+
+        public UIApplication Application { get; }
     }
 }

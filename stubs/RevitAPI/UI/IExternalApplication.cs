@@ -3,5 +3,7 @@ namespace Autodesk.Revit.UI
 {
     public interface IExternalApplication
     {
+        Result OnStartup(UIControlledApplication application);
+        Result OnShutdown(UIControlledApplication application);
     }
 }

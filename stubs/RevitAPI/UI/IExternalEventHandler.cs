@@ -3,5 +3,7 @@ namespace Autodesk.Revit.UI
 {
     public interface IExternalEventHandler
     {
+        void Execute(UIApplication app);
+        string GetName();
     }
 }

@@ -3,5 +3,8 @@ namespace Autodesk.Revit.UI
 {
     public enum Result
     {
+        Failed = -1,
+        Succeeded = 0,
+        Cancelled = 1
     }
 }

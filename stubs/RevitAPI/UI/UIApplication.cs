@@ -3,5 +3,9 @@ namespace Autodesk.Revit.UI
 {
     public partial class UIApplication
     {
+        /// <summary>The host opens one document and hands it in.</summary>
+        public UIApplication(UIDocument activeUIDocument) { ActiveUIDocument = activeUIDocument; }
+
+        public UIDocument ActiveUIDocument { get; }
     }
 }

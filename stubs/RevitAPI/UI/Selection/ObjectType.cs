@@ -3,5 +3,8 @@ namespace Autodesk.Revit.UI.Selection
 {
     public enum ObjectType
     {
+        Element = 1,
+        PointOnElement = 2,
+        Face = 4
     }
 }
