@@ -30,6 +30,7 @@ namespace RevitHost
         private bool busy;
         private bool syncing, selectionPending;
         private int listed = -1;
+        private string lastIdleError;
 
         public HostWindow(string manifest, string press)
         {
@@ -165,6 +166,8 @@ namespace RevitHost
                 if (r == Result.Failed)
                     MessageBox.Show(this, string.IsNullOrEmpty(message) ? "The command failed." : message, item.ItemText, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
+            // Revit takes a pick the user cancelled, left to fly out of the command, as a cancelled run.
+            catch (Autodesk.Revit.Exceptions.OperationCanceledException) { Say(item.Name + ": " + Result.Cancelled); }
             catch (Exception ex)
             {
                 Say(item.Name + ": " + ex.GetType().Name + ": " + ex.Message);
@@ -190,7 +193,9 @@ namespace RevitHost
                 foreach (KeyValuePair<Button, PushButton> b in buttons) Update(b.Key, b.Value);
             }
             finally { busy = false; }
-            foreach (Exception ex in errors) Say("Idling: " + ex.Message);
+            // A handler that fails on every tick is told once.
+            foreach (Exception ex in errors)
+                if (ex.Message != lastIdleError) { lastIdleError = ex.Message; Say("Idling: " + ex.Message); }
             if (Starter.Elements(uidoc.Document).Count != listed) ListElements();
         }
 

@@ -37,10 +37,12 @@ namespace RevitHost
                 {
                     row.Controls.Add(new Label { Text = "XYZ"[i] + " (ft)", AutoSize = true, Margin = new Padding(8, 6, 2, 0) });
                     boxes[i] = new NumericUpDown { Minimum = -100000, Maximum = 100000, DecimalPlaces = 3, Width = 90 };
+                    boxes[i].Enter += (s, e) => ((NumericUpDown)s).Select(0, 32);
                     row.Controls.Add(boxes[i]);
                 }
                 f.Controls.Add(row);
                 row.BringToFront();
+                f.ActiveControl = boxes[0];
                 if (f.ShowDialog(owner) != DialogResult.OK) return null;
                 return new[] { (double)boxes[0].Value, (double)boxes[1].Value, (double)boxes[2].Value };
             }
