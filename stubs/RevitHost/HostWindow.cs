@@ -17,12 +17,12 @@ namespace RevitHost
         private readonly UIDocument uidoc;
         private readonly UIApplication uiapp;
         private IExternalApplication addin;
-        private readonly TabControl ribbon = new TabControl { Dock = DockStyle.Top, Height = 184 };
+        private readonly TabControl ribbon = new TabControl { Dock = DockStyle.Top, Height = 204 };
         private readonly ListView list = new ListView { Dock = DockStyle.Fill, View = System.Windows.Forms.View.Details,
             FullRowSelect = true, HideSelection = false, MultiSelect = true };
         private readonly ToolStripComboBox views = new ToolStripComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 200 };
         private readonly ToolStripStatusLabel status = new ToolStripStatusLabel { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
-        private readonly ToolTip tips = new ToolTip { AutoPopDelay = 30000 };
+        private readonly ToolTip tips = new ToolTip { AutoPopDelay = 30000, ShowAlways = true };
         private readonly Timer timer = new Timer { Interval = 250 };
         /// <summary>Each shown button with the ribbon item it stands for.</summary>
         private readonly Dictionary<Button, PushButton> buttons = new Dictionary<Button, PushButton>();
@@ -137,13 +137,32 @@ namespace RevitHost
         /// <summary>Shows what the add-in has set on the item (it changes labels, tooltips and icons while idle).</summary>
         private void Update(Button b, PushButton item)
         {
-            string text = (bool)b.Tag ? item.ItemText : (item.ItemText ?? "").Replace("\n", " ");
+            // "&&" shows an "&" (a single one would mark a shortcut key).
+            string text = (item.ItemText ?? "").Replace("&", "&&");
+            if (!(bool)b.Tag) text = text.Replace("\n", " ");
             if (b.Text != text) b.Text = text;
             // Revit takes WPF images; only an image this host can draw is shown.
             Image img = ((bool)b.Tag ? item.LargeImage : item.Image) as Image;
             if (b.Image != img) b.Image = img;
-            string tip = item.ToolTip + (string.IsNullOrEmpty(item.LongDescription) ? "" : "\n\n" + item.LongDescription);
+            string tip = Wrap(item.ToolTip) + (string.IsNullOrEmpty(item.LongDescription) ? "" : "\n\n" + Wrap(item.LongDescription));
             if (tips.GetToolTip(b) != tip) tips.SetToolTip(b, tip);
+        }
+
+        /// <summary>Breaks a long tooltip into lines of about 90 characters, at spaces.</summary>
+        private static string Wrap(string text)
+        {
+            if (text == null) return "";
+            var sb = new System.Text.StringBuilder();
+            int line = 0;
+            foreach (string word in text.Split(' '))
+            {
+                if (line > 0 && line + word.Length > 90) { sb.Append('\n'); line = 0; }
+                else if (line > 0) { sb.Append(' '); line++; }
+                sb.Append(word);
+                int nl = word.LastIndexOf('\n');
+                line = nl >= 0 ? word.Length - nl - 1 : line + word.Length;
+            }
+            return sb.ToString();
         }
 
         private void Press(string name)
