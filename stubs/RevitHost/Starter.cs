@@ -56,11 +56,12 @@ namespace RevitHost
             throw new InvalidOperationException("The project has no " + family + " view type.");
         }
 
-        /// <summary>Every element of the document, types included.</summary>
+        /// <summary>Every element of the document, types included, by id.</summary>
         public static List<Element> Elements(Document doc)
         {
             var all = new List<Element>(new FilteredElementCollector(doc).WhereElementIsElementType().ToElements());
             all.AddRange(new FilteredElementCollector(doc).WhereElementIsNotElementType().ToElements());
+            all.Sort((a, b) => a.Id.Value.CompareTo(b.Id.Value));
             return all;
         }
 
