@@ -13,7 +13,7 @@ namespace RevitHost
 {
     internal class HostWindow : Form
     {
-        private readonly UIControlledApplication uicapp = new UIControlledApplication();
+        private readonly UIControlledApplication uicapp;
         private readonly UIDocument uidoc;
         private readonly UIApplication uiapp;
         private IExternalApplication addin;
@@ -67,12 +67,11 @@ namespace RevitHost
             Controls.Add(ribbon);
             Controls.Add(bar);
 
-            try
-            {
-                addin = Manifest.Load(manifest);
-                Result r = addin.OnStartup(uicapp);
-                Say("Add-in started: " + r);
-            }
+            Guid addInId = Guid.Empty;
+            try { addin = Manifest.Load(manifest, out addInId); }
+            catch (Exception ex) { Say(ex.Message); }
+            uicapp = new UIControlledApplication(Starter.Session(uidoc.Document), new AddInId(addInId));
+            try { if (addin != null) Say("Add-in started: " + addin.OnStartup(uicapp)); }
             catch (Exception ex) { addin = null; Say(ex.Message); }
             ShowRibbon();
             ListElements();
@@ -231,6 +230,8 @@ namespace RevitHost
             list.EndUpdate();
             syncing = false;
             ShowSelection();
+            // The selection stays in sight when the list is made again.
+            if (list.SelectedItems.Count > 0) list.SelectedItems[0].EnsureVisible();
         }
 
         private void TakeListSelection()

@@ -11,7 +11,7 @@ namespace RevitHost
     internal static class Manifest
     {
         /// <summary>Loads the add-in named by the manifest and creates its application class; throws with what went wrong.</summary>
-        public static IExternalApplication Load(string manifestPath)
+        public static IExternalApplication Load(string manifestPath, out Guid addInId)
         {
             var xml = new XmlDocument();
             xml.Load(manifestPath);
@@ -19,6 +19,8 @@ namespace RevitHost
             if (entry == null) throw new Exception(manifestPath + " has no AddIn entry of Type=\"Application\".");
             string asmName = entry.SelectSingleNode("Assembly")?.InnerText.Trim();
             string cls = entry.SelectSingleNode("FullClassName")?.InnerText.Trim();
+            if (!Guid.TryParse(entry.SelectSingleNode("AddInId")?.InnerText.Trim(), out addInId))
+                throw new Exception(manifestPath + ": the Application entry needs an AddInId (a GUID).");
             if (string.IsNullOrEmpty(asmName) || string.IsNullOrEmpty(cls))
                 throw new Exception(manifestPath + ": the Application entry needs an Assembly and a FullClassName.");
             // A relative Assembly path is read from the manifest's folder, as Revit does.

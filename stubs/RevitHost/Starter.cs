@@ -1,10 +1,9 @@
-// Stand-in for the Revit program: the starter project it opens (made in code) and all the window
-// reads of the document. The only file of the host that calls the document's own members.
-// STARTER_PROJECT (RevitHost.csproj) is set once the stand-in document can make and list elements;
-// until then the host opens an empty document.
+// Stand-in for the Revit program: the starter project it opens (made in code) and what the window
+// reads of the document.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
@@ -13,7 +12,6 @@ namespace RevitHost
 {
     internal static class Starter
     {
-#if STARTER_PROJECT
         /// <summary>Two levels, four walls around a room, a floor, a plan view and a 3D view; the plan view is active.</summary>
         public static UIDocument Open()
         {
@@ -64,6 +62,9 @@ namespace RevitHost
             all.Sort((a, b) => a.Id.Value.CompareTo(b.Id.Value));
             return all;
         }
+
+        /// <summary>The session the document belongs to, as an add-in sees it at start-up.</summary>
+        public static ControlledApplication Session(Document doc) { return new ControlledApplication(doc.Application); }
 
         public static ElementId Id(Element e) { return e.Id; }
 
@@ -142,18 +143,5 @@ namespace RevitHost
             }
             return items;
         }
-#else
-        public static UIDocument Open() { return new UIDocument(new Document()); }
-        public static List<Element> Elements(Document doc) { return new List<Element>(); }
-        public static ElementId Id(Element e) { throw new NotSupportedException("The stand-in document lists no elements yet."); }
-        public static string Name(Element e) { return e.GetType().Name; }
-        public static View ViewOf(Document doc, ElementId id) { return null; }
-        public static XYZ Point(double x, double y, double z) { return null; }
-        public static string[] Row(Element e) { return new[] { "", "", e.GetType().Name, "", "" }; }
-        public static IList<KeyValuePair<string, Reference>> Pickable(Document doc, ObjectType type, ISelectionFilter filter)
-        {
-            return new List<KeyValuePair<string, Reference>>();
-        }
-#endif
     }
 }

@@ -1,6 +1,8 @@
 // Stand-in for the Revit API: only what the add-in calls, written from its callers.
 using System;
 using System.Collections.Generic;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
 using Autodesk.Revit.UI.Events;
 
 namespace Autodesk.Revit.UI
@@ -8,6 +10,16 @@ namespace Autodesk.Revit.UI
     /// <summary>What the add-in sees at start-up; it keeps the tabs and panels made, for the host to show.</summary>
     public partial class UIControlledApplication
     {
+        /// <summary>The host hands in the session and the id of the add-in it loads.</summary>
+        public UIControlledApplication(ControlledApplication controlledApplication, AddInId activeAddInId)
+        {
+            ControlledApplication = controlledApplication;
+            ActiveAddInId = activeAddInId;
+        }
+
+        public ControlledApplication ControlledApplication { get; }
+        public AddInId ActiveAddInId { get; }
+
         public List<string> Tabs { get; } = new List<string>();
         public List<RibbonPanel> Panels { get; } = new List<RibbonPanel>();
 

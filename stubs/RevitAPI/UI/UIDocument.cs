@@ -12,7 +12,7 @@ namespace Autodesk.Revit.UI
 
         public Document Document { get; }
         public Selection.Selection Selection { get; } = new Selection.Selection();
-        public View ActiveView { get; set; }
+        public View ActiveView { get { return Document.ActiveView; } set { Document.ActiveView = value; } }
         /// <summary>The views open in the host's window; the host adds them.</summary>
         public List<UIView> OpenViews { get; } = new List<UIView>();
 
