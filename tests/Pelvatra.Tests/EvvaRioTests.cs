@@ -1,9 +1,10 @@
+extern alias evva;
 using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Reflection;
 using System.Threading;
-using RevitParametricFacade.Core;
+using evva::RevitParametricFacade.Core;
 using Xunit;
 
 namespace Pelvatra.Tests

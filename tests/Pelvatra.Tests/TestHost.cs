@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Form = System.Windows.Forms.Form;
+
+namespace Pelvatra.Tests
+{
+    /// <summary>
+    /// The stand-in Revit as the tests drive it: the host's own starter project, picks answered as
+    /// the host would answer them, and a window answered once it shows.
+    /// </summary>
+    internal static class TestHost
+    {
+        /// <summary>The host's starter project: two levels, four walls around a room, a floor, a plan and a 3D view.</summary>
+        public static UIDocument Starter() { return RevitHost.Starter.Open(); }
+
+        public static ExternalCommandData Command(UIDocument uidoc) { return new ExternalCommandData(new UIApplication(uidoc)); }
+
+        public static T First<T>(Document doc) where T : Element
+        {
+            return new FilteredElementCollector(doc).OfClass(typeof(T)).Cast<T>().First();
+        }
+
+        public static List<Element> All(Document doc) { return RevitHost.Starter.Elements(doc); }
+
+        /// <summary>Every pick is answered with these elements (the ones the filter lets through); a point pick with the point.</summary>
+        public static void AnswerPicks(UIDocument uidoc, IEnumerable<Element> elements, XYZ point = null)
+        {
+            uidoc.Selection.Picker = (type, filter, prompt, many) =>
+                elements.Where(e => filter == null || filter.AllowElement(e)).Select(e => new Reference(e)).ToList();
+            uidoc.Selection.PointPicker = prompt => point ?? XYZ.Zero;
+        }
+
+        /// <summary>
+        /// Runs <paramref name="answer"/> on the first window of type T that shows (on its own
+        /// thread, through BeginInvoke), as a user would answer it; gives up after the timeout.
+        /// </summary>
+        public static Thread OnShown<T>(Action<T> answer, int timeoutMs = 60000) where T : Form
+        {
+            var th = new Thread(() =>
+            {
+                var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+                while (DateTime.UtcNow < end)
+                {
+                    T f = null;
+                    try { f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible && x.IsHandleCreated); } catch { }
+                    if (f != null) { Thread.Sleep(300); f.BeginInvoke(new Action(() => answer(f))); return; }
+                    Thread.Sleep(50);
+                }
+            }) { IsBackground = true };
+            th.Start();
+            return th;
+        }
+
+        /// <summary>Closes a window with the result given, as its button would.</summary>
+        public static void Close(Form f, DialogResult result) { f.DialogResult = result; }
+    }
+}
