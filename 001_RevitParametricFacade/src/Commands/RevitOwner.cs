@@ -7,7 +7,7 @@ namespace RevitParametricFacade.Commands
     /// <summary>
     /// The host program's main window, as the owner of every dialog and message box, so they
     /// open over Revit and stay in front of it. The handle is read from the running process on
-    /// each use; a process without a main window gives a zero handle, which owns nothing.
+    /// each use; a process without a main window gives no owner (null), as a zero handle owns nothing.
     /// </summary>
     internal sealed class RevitOwner : IWin32Window
     {
@@ -22,7 +22,7 @@ namespace RevitParametricFacade.Commands
             {
                 IntPtr h = IntPtr.Zero;
                 try { using (Process p = Process.GetCurrentProcess()) h = p.MainWindowHandle; } catch { }
-                return new RevitOwner(h);
+                return h == IntPtr.Zero ? null : new RevitOwner(h);
             }
         }
     }
