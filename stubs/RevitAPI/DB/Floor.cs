@@ -44,10 +44,14 @@ namespace Autodesk.Revit.DB
 
         internal override void CopiedFrom(Element original) { base.CopiedFrom(original); profile = new List<CurveLoop>(profile); }
 
+        /// <summary>A move up or down is a change of the height offset from the level, as in Revit.</summary>
         internal override void Move(Transform t)
         {
             base.Move(t);
-            profile = profile.ConvertAll(l => CurveLoop.CreateViaTransform(l, t));
+            double dz = t.Origin.Z;
+            Transform plan = Transform.CreateTranslation(new XYZ(0, 0, -dz)).Multiply(t);
+            profile = profile.ConvertAll(l => CurveLoop.CreateViaTransform(l, plan));
+            if (Math.Abs(dz) > 1e-9) SetValue(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM, DoubleOf(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM) + dz);
         }
     }
 }
