@@ -191,10 +191,13 @@ namespace Pelvatra.Tests
                 }
                 Assert.Equal(4, s.Data.Ways.Count(w => w.Kind == "building"));
                 List<Element> made = TestHost.All(doc).Skip(before).ToList();
-                Element terrain = made.OfType<TopographySurface>().Single();
-                BoundingBoxXYZ box = terrain.get_BoundingBox(null);
+                // the terrain first, then the street and the water marked out on it
+                List<TopographySurface> ground = made.OfType<TopographySurface>().ToList();
+                BoundingBoxXYZ box = ground[0].get_BoundingBox(null);
                 Assert.True(box.Max.Z - box.Min.Z > 3 * Ft, "the ground rises eastwards as the tiles say");
-                Assert.Contains(made, e => e is DirectShape || e is FamilyInstance);
+                Assert.Equal(3, ground.Count);
+                Assert.Contains(made, e => e is FamilyInstance && e.Category.Name == "Generic Models");
+                Assert.Contains(made, e => e is DirectShape && e.Name == "Trees");
             }
             finally
             {

@@ -21,6 +21,26 @@ namespace Autodesk.Revit.DB.Architecture
             return document.AddElement(t);
         }
 
+        /// <summary>The surface's height over a plan point, NaN off it.</summary>
+        internal double HeightAt(double x, double y)
+        {
+            foreach (GeometryObject o in shape)
+            {
+                Mesh m = o as Mesh;
+                if (m == null) continue;
+                for (int i = 0; i < m.NumTriangles; i++)
+                {
+                    MeshTriangle t = m.get_Triangle(i);
+                    XYZ a = t.get_Vertex(0), b = t.get_Vertex(1), c = t.get_Vertex(2);
+                    double d = (b.Y - c.Y) * (a.X - c.X) + (c.X - b.X) * (a.Y - c.Y);
+                    if (Math.Abs(d) < 1e-12) continue;
+                    double u = ((b.Y - c.Y) * (x - c.X) + (c.X - b.X) * (y - c.Y)) / d, v = ((c.Y - a.Y) * (x - c.X) + (a.X - c.X) * (y - c.Y)) / d;
+                    if (u >= -1e-9 && v >= -1e-9 && u + v <= 1 + 1e-9) return u * a.Z + v * b.Z + (1 - u - v) * c.Z;
+                }
+            }
+            return double.NaN;
+        }
+
         /// <summary>Bowyer-Watson in plan: corner indexes, three a triangle, counter-clockwise.</summary>
         static List<int> Triangulate(List<XYZ> v)
         {
