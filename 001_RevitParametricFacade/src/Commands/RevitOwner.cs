@@ -7,7 +7,8 @@ namespace RevitParametricFacade.Commands
     /// <summary>
     /// The host program's main window, as the owner of every dialog and message box, so they
     /// open over Revit and stay in front of it. The handle is read from the running process on
-    /// each use; a process without a main window gives a zero handle, which owns nothing.
+    /// each use. Where the process reports no main window (Mono reports none), the first window
+    /// the host opened is the owner, and with no window at all there is no owner.
     /// </summary>
     internal sealed class RevitOwner : IWin32Window
     {
@@ -22,7 +23,8 @@ namespace RevitParametricFacade.Commands
             {
                 IntPtr h = IntPtr.Zero;
                 try { using (Process p = Process.GetCurrentProcess()) h = p.MainWindowHandle; } catch { }
-                return new RevitOwner(h);
+                if (h != IntPtr.Zero) return new RevitOwner(h);
+                return Application.OpenForms.Count > 0 ? Application.OpenForms[0] : null;
             }
         }
     }
