@@ -559,8 +559,9 @@ namespace RevitParametricFacade.UI
                 return;
             }
             Instance = new AiChatWindow();
-            // Owned by the Revit main window.
-            Instance.Show(Commands.RevitOwner.Instance);
+            // Owned by the Revit main window; a zero handle owns nothing.
+            IWin32Window owner = Commands.RevitOwner.Instance;
+            if (owner.Handle == IntPtr.Zero) Instance.Show(); else Instance.Show(owner);
         }
     }
 }

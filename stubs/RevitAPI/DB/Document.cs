@@ -239,7 +239,22 @@ namespace Autodesk.Revit.DB
 
         static List<ElementId> Ids(List<Element> list) { return list.ConvertAll(e => e.Id); }
 
-        /// <summary>Nothing is drawn here, so no image file is written.</summary>
-        public void ExportImage(ImageExportOptions options) { }
+        /// <summary>
+        /// Nothing is drawn here: each view is written as a plain white PNG of the asked size,
+        /// named as Revit names it (the path, a dash and the view's name).
+        /// </summary>
+        public void ExportImage(ImageExportOptions options)
+        {
+            foreach (ElementId id in options.views)
+            {
+                Element v = GetElement(id);
+                int w = Math.Max(1, options.PixelSize), h = w;
+                using (var bmp = new System.Drawing.Bitmap(w, h))
+                {
+                    using (var g = System.Drawing.Graphics.FromImage(bmp)) g.Clear(System.Drawing.Color.White);
+                    bmp.Save(options.FilePath + " - " + (v != null ? v.Name : id.ToString()) + ".png", System.Drawing.Imaging.ImageFormat.Png);
+                }
+            }
+        }
     }
 }

@@ -1,0 +1,221 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Color = System.Drawing.Color;
+using View = Autodesk.Revit.DB.View;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using RevitParametricFacade.Commands;
+using RevitParametricFacade.Core;
+using RevitParametricFacade.UI;
+using Xunit;
+
+namespace Pelvatra.Tests
+{
+    /// <summary>
+    /// Pelvatra AI (the chat's build tools), AI Render, Image to 3D and Plan to 3D, each behind the
+    /// AI gate and the network: what the model or the reader would answer is handed in here.
+    /// </summary>
+    public class AiTests
+    {
+        static Dictionary<string, object> Json(string s) { return (Dictionary<string, object>)MiniJson.Parse(s.Replace('\'', '"')); }
+
+        static int Count(Document doc) { return TestHost.All(doc).Count; }
+
+        static Dictionary<string, object> Script(UIDocument ui, string code)
+        {
+            return (Dictionary<string, object>)AiBuild.Run(ui, "run_csharp", new Dictionary<string, object> { { "title", "t" }, { "code", code } });
+        }
+
+        // ---- Pelvatra AI ----
+
+        [Fact]
+        public void ChatOpensBehindTheGate()
+        {
+            TestHost.Starter();
+            RevitBridge.Init();
+            AiChatWindow.Open();
+            try { Assert.True(AiChatWindow.Instance.Visible); }
+            finally { AiChatWindow.Instance.Close(); }
+        }
+
+        [Fact]
+        public void BuildMassingBuildsItsPieces()
+        {
+            UIDocument ui = TestHost.Starter();
+            int before = Count(ui.Document);
+            var r = (Dictionary<string, object>)AiBuild.Run(ui, "build_massing", Json(
+                "{'step':'Podium','layer':'Podium','parts':[{'shape':'prism','rect':[0,0,10,8],'height':4},{'shape':'tube','points':[[0,0,4],[5,0,8]],'radius':0.2}]}"));
+            Assert.Equal(2, Convert.ToInt32(r["pieces"]));
+            Assert.True(Count(ui.Document) > before);
+            Assert.Contains("2 pieces", AiBuild.Describe("build_massing", Json("{'step':'Podium','layer':'Podium'}"), r));
+        }
+
+        [Fact]
+        public void RunCsharpMakesAndReportsItsElements()
+        {
+            UIDocument ui = TestHost.Starter();
+            var r = Script(ui,
+                "var lv = kit.Level();\n" +
+                "var loop = new CurveLoop();\n" +
+                "loop.Append(Line.CreateBound(kit.P(0,0,0), kit.P(2,0,0))); loop.Append(Line.CreateBound(kit.P(2,0,0), kit.P(2,2,0)));\n" +
+                "loop.Append(Line.CreateBound(kit.P(2,2,0), kit.P(0,2,0))); loop.Append(Line.CreateBound(kit.P(0,2,0), kit.P(0,0,0)));\n" +
+                "var s = GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { loop }, XYZ.BasisZ, kit.M(3));\n" +
+                "var ds = kit.Shape(new List<GeometryObject> { s }, \"box\");\n" +
+                "kit.Log(\"on \" + lv.Name);\n" +
+                "return ds;");
+            Assert.Equal(1, Convert.ToInt32(r["new_elements"]));
+            long id = Convert.ToInt64(r["result"]);
+            Assert.IsType<DirectShape>(ui.Document.GetElement(RevitCompat.Id(id)));
+            Assert.StartsWith("on ", (string)((List<object>)r["log"])[0]);
+        }
+
+        [Fact]
+        public void RunCsharpRefusesAndUndoes()
+        {
+            UIDocument ui = TestHost.Starter();
+            int before = Count(ui.Document);
+            // files are refused by the compiler, with its message
+            var e = Assert.Throws<InvalidOperationException>(() => Script(ui, "System.IO.File.WriteAllText(\"x.txt\", \"x\");"));
+            Assert.Contains("nothing was changed", e.Message);
+            Assert.Contains("System.IO", e.Message);
+            // a compile error is given in the code's own line
+            e = Assert.Throws<InvalidOperationException>(() => Script(ui, "int a = 1;\nint b = ;"));
+            Assert.Contains("line 2:", e.Message);
+            // an endless loop is stopped and what it made is undone
+            e = Assert.Throws<InvalidOperationException>(() => Script(ui,
+                "kit.Level(\"Loop\", 9);\nwhile (true) { }"));
+            Assert.Contains("ran too long", e.Message);
+            Assert.Contains("undone", e.Message);
+            Assert.Equal(before, Count(ui.Document));
+        }
+
+        /// <summary>
+        /// Mono reads HOME (its Documents folder) once, at start: the tool runs in a child process
+        /// whose HOME is a temp folder, never the user's.
+        /// </summary>
+        [Fact]
+        public void SaveDynamoWritesThePythonGraph()
+        {
+            string home = Path.Combine(Path.GetTempPath(), "pelvatra-ai-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(home);
+            try
+            {
+                string addin = typeof(AiScript).Assembly.Location, exe = Path.Combine(home, "dyn.exe");
+                var cp = new System.CodeDom.Compiler.CompilerParameters(new[] { "System.dll", "System.Core.dll", addin }, exe) { GenerateExecutable = true };
+                var built = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(cp,
+                    "class P { static void Main() { System.Console.Write(((System.Collections.Generic.Dictionary<string, object>)" +
+                    "RevitParametricFacade.Core.AiScript.SaveDynamo(RevitParametricFacade.Core.MiniJson.Obj(\"name\", \"Grid\", \"python\", \"OUT = 42\")))[\"path\"]); } }");
+                Assert.False(built.Errors.HasErrors);
+                var psi = new System.Diagnostics.ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+                psi.EnvironmentVariables["HOME"] = home;
+                psi.EnvironmentVariables["MONO_PATH"] = Path.GetDirectoryName(addin) + Path.PathSeparator + Path.GetDirectoryName(typeof(Document).Assembly.Location);
+                string path;
+                using (var p = System.Diagnostics.Process.Start(psi)) { path = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd(); p.WaitForExit(); }
+                Assert.True(path == Path.Combine(home, "Pelvatra", "Dynamo", "Grid.dyn"), path);
+                var g = (Dictionary<string, object>)MiniJson.Parse(File.ReadAllText(path));
+                Assert.Equal("OUT = 42", ((Dictionary<string, object>)((List<object>)g["Nodes"])[0])["Code"]);
+            }
+            finally { Directory.Delete(home, true); }
+        }
+
+        // ---- AI Render ----
+
+        [Fact]
+        public void RenderCapturesTheViewIntoTheWindow()
+        {
+            UIDocument ui = TestHost.Starter();
+            View view = ui.ActiveView;
+            string png = RenderCapture.Capture(ui.Document, view, 2048);
+            using (var img = Image.FromFile(png)) Assert.Equal(2048, img.Width);
+            TestHost.OnShown<RenderDialog>(f => f.Close());
+            using (var dlg = new RenderDialog(ui.Document, png, view.Name)) dlg.ShowDialog();
+        }
+
+        // ---- Image to 3D ----
+
+        const string Chair =
+            "{'name':'Chair','parts':[" +
+            "{'type':'box','name':'seat','material':'Wood','x':0,'y':0,'z':0.45,'width':0.5,'depth':0.5,'height':0.05}," +
+            "{'type':'cylinder','name':'leg','material':'Steel','x':0.2,'y':0.2,'z':0,'radius':0.02,'height':0.45}]," +
+            "'materials':{'Wood':'Oak','Steel':'Steel'}}";
+
+        [Fact]
+        public void ImageTo3DBuildsTheObjectAndExportsItsGlbAndQr()
+        {
+            UIDocument ui = TestHost.Starter();
+            Document doc = ui.Document;
+            ModelSpec spec = ModelSpec.FromJson(Json(Chair));
+            FamilyInstance fi = ObjectService.Build(doc, spec, XYZ.Zero, FacadeRunner.CollectMaterials(doc));
+            Assert.Equal(ObjectService.KindModel, SettingsStore.Load(fi).Kind);
+
+            double w, d, h; int tris;
+            List<GlbPart> parts = ArExport.Collect(doc, new List<ElementId> { fi.Id }, out w, out d, out h, out tris);
+            Assert.Equal(0.475, h, 3);   // the seat's box is centred on its point
+            byte[] glb = GlbWriter.Write(parts);
+            var model = SharpGLTF.Schema2.ModelRoot.ParseGLB(new ArraySegment<byte>(glb));
+            Assert.Equal(tris, model.LogicalMeshes.SelectMany(m => m.Primitives).Sum(p => p.GetIndices().Count / 3));
+
+            QrCode q = QrCode.Encode("https://example.org/ar/chair");
+            using (Bitmap b = q.ToBitmap(4))
+            {
+                Assert.Equal((q.Size + 8) * 4, b.Width);
+                Assert.Equal(Color.Black.ToArgb(), b.GetPixel(16, 16).ToArgb());   // the finder's corner
+            }
+        }
+
+        // ---- Plan to 3D ----
+
+        // A 10 x 6 m room at 0.02 m a pixel (a 100 px scale bar of 2 m), a door in its south wall.
+        const string Plan =
+            "{'scale':{'x1':0,'y1':380,'x2':100,'y2':380,'meters':2}," +
+            "'walls':[{'x1':50,'y1':50,'x2':550,'y2':50,'kind':'exterior','thickness':10}," +
+            "{'x1':550,'y1':50,'x2':550,'y2':350,'kind':'exterior','thickness':10}," +
+            "{'x1':550,'y1':350,'x2':50,'y2':350,'kind':'exterior','thickness':10}," +
+            "{'x1':50,'y1':350,'x2':50,'y2':50,'kind':'exterior','thickness':10}]," +
+            "'openings':[{'kind':'door','x':300,'y':350,'width':45}]," +
+            "'rooms':[{'name':'Living','x':300,'y':200}]}";
+
+        static void LoadDoorFamily(Document doc)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "pelvatra-ai-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string template = Path.Combine(dir, "Door.rft");
+            File.WriteAllText(template, "");
+            Document fd = doc.Application.NewFamilyDocument(template);
+            fd.OwnerFamily.FamilyCategory = fd.Settings.Categories.get_Item(BuiltInCategory.OST_Doors);
+            fd.SaveAs(Path.Combine(dir, "Door.rfa"));
+            fd.LoadFamily(doc);
+        }
+
+        [Fact]
+        public void PlanTo3DBuildsTheReadingWithItsDoorOnStackedStoreys()
+        {
+            UIDocument ui = TestHost.Starter();
+            Document doc = ui.Document;
+            LoadDoorFamily(doc);
+            var before = new HashSet<long>(TestHost.All(doc).Select(x => x.Id.Value));
+            PlanReading reading = PlanReading.FromJson(Json(Plan), 600, 400);
+            Assert.Equal(0.02, reading.ReadScale, 6);
+            PlanBuild b = PlanTo3D.Build(reading, reading.ReadScale);
+            Assert.Equal(4, b.Walls.Count);
+            Assert.True(b.Openings.Single().Wall >= 0);
+
+            var s = new PlanSettings { ExtraStoreys = 1, Furniture = false, Stairs = false };
+            PlanTo3DService.BuildStoreys(doc, b, s, XYZ.Zero, FacadeRunner.CollectMaterials(doc));
+
+            // the plan's walls stand on two levels, a wall height apart
+            var levels = new FilteredElementCollector(doc).OfClass(typeof(Wall)).Cast<Wall>().Where(x => !before.Contains(x.Id.Value))
+                .GroupBy(x => ((Level)doc.GetElement(x.LevelId)).Elevation).OrderBy(g => g.Key).ToList();
+            Assert.Equal(new[] { 4, 4 }, levels.Select(g => g.Count()));
+            Assert.Equal(3.0 / 0.3048, levels[1].Key - levels[0].Key, 3);
+            var doors = new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).OfCategory(BuiltInCategory.OST_Doors)
+                .Cast<FamilyInstance>().ToList();
+            Assert.Equal(2, doors.Count);
+            Assert.All(doors, x => Assert.IsType<Wall>(x.Host));
+        }
+    }
+}
