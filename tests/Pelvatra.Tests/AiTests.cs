@@ -148,6 +148,9 @@ namespace Pelvatra.Tests
         {
             UIDocument ui = TestHost.Starter();
             Document doc = ui.Document;
+            // the photo window opens with its defaults (the reading itself is the cloud's)
+            TestHost.OnShown<ImageModelDialog>(f => TestHost.Close(f, DialogResult.Cancel));
+            using (var dlg = new ImageModelDialog(FacadeRunner.CollectMaterials(doc))) Assert.Equal(DialogResult.Cancel, dlg.ShowDialog());
             ModelSpec spec = ModelSpec.FromJson(Json(Chair));
             FamilyInstance fi = ObjectService.Build(doc, spec, XYZ.Zero, FacadeRunner.CollectMaterials(doc));
             Assert.Equal(ObjectService.KindModel, SettingsStore.Load(fi).Kind);
@@ -197,6 +200,8 @@ namespace Pelvatra.Tests
             UIDocument ui = TestHost.Starter();
             Document doc = ui.Document;
             LoadDoorFamily(doc);
+            TestHost.OnShown<PlanTo3DDialog>(f => TestHost.Close(f, DialogResult.Cancel));
+            using (var dlg = new PlanTo3DDialog(PlanTo3DService.Choices(doc), FacadeRunner.CollectMaterials(doc))) Assert.Equal(DialogResult.Cancel, dlg.ShowDialog());
             var before = new HashSet<long>(TestHost.All(doc).Select(x => x.Id.Value));
             PlanReading reading = PlanReading.FromJson(Json(Plan), 600, 400);
             Assert.Equal(0.02, reading.ReadScale, 6);

@@ -984,7 +984,7 @@ namespace RevitParametricFacade.UI
         /// </summary>
         protected override void OnChanged()
         {
-            if (cScale == null) return;
+            if (cView == null) return;   // the window is still being built
             bool pdf = file.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase);
             Vis(nPage, pdf);
             // lastPage keeps a page change from loading the same page again on the next change. A
@@ -1555,7 +1555,7 @@ namespace RevitParametricFacade.UI
         // Show only what the chosen scale mode needs, so the box stays uncluttered.
         private void ScaleUi()
         {
-            if (nScaleN == null || cScale == null) return;
+            if (nScaleN == null || cScale == null || lblPaper == null) return;
             int k = cScale.SelectedIndex;
             Vis(nScaleN, k == 2);
             Vis(nDist, k == 3);
