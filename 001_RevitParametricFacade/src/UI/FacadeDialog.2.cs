@@ -33,6 +33,8 @@ namespace RevitParametricFacade.UI
             System.Collections.Generic.List<System.Collections.Generic.List<Core.Pt2>> regionLoops, FacadeContext ctx, bool canSelect)
             : base(title ?? (ctx == FacadeContext.Floor ? "Floor pattern" : "Facade"), ctx == FacadeContext.Floor ? "Tiles, pavers, inlays and gratings on floors, roofs and ceilings" : "Parametric facades on walls and faces", title == "Edit facade" ? "Update" : "Create", materials)
         {
+            // Held until every control exists: the changes made while building raise no layout.
+            Loading = true;
             Context = ctx;
             // Floors use their own style list. Walls and faces use the engine presets.
             presets = ctx == FacadeContext.Floor ? FloorStyles() : Core.LayoutEngine.Presets;
@@ -488,6 +490,7 @@ namespace RevitParametricFacade.UI
             if (title != "Edit facade") start.Offset = 0;
             // Controls are filled before MatchStyle runs. The change handlers check Loading, so
             // filling them does not trigger style or type changes.
+            Loading = false;
             LoadP(start);
             MatchStyle(init);
         }
