@@ -31,7 +31,12 @@ namespace Pelvatra.Tests
         // The window's own Create / Update button, as the user presses it.
         static void OkOn<T>() where T : Form
         {
-            TestHost.OnShown<T>(f => ((Button)typeof(DialogBase).GetField("go", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f)).PerformClick());
+            TestHost.OnShown<T>(f => Go(f));
+        }
+
+        static void Go(Form f)
+        {
+            ((Button)typeof(DialogBase).GetField("go", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f)).PerformClick();
         }
 
         [Fact]
@@ -46,6 +51,139 @@ namespace Pelvatra.Tests
             Assert.NotEmpty(made);
             Assert.All(made, m => Assert.Equal(wall.UniqueId, m.Value.WallId));
             Assert.NotNull(SettingsStore.Deserialize(made[0].Value.Settings));
+
+            // Edit reopens the stored settings on the same host and replaces the facade.
+            OkOn<FacadeDialog>();
+            Assert.Equal(Result.Succeeded, EditFacadeCommand.Edit(uidoc, made[0].Key, made[0].Value, ref msg));
+            var again = Made(doc, "Facade");
+            Assert.Equal(made.Count, again.Count);
+            Assert.DoesNotContain(again, a => made.Any(m => m.Key.Id == a.Key.Id));
+            Assert.Equal(SettingsStore.Serialize(SettingsStore.Deserialize(made[0].Value.Settings)), SettingsStore.Serialize(SettingsStore.Deserialize(again[0].Value.Settings)));
+        }
+
+        [Fact]
+        public void Floor_pattern_builds_on_the_top_of_the_floor()
+        {
+            UIDocument uidoc = TestHost.Starter(); Document doc = uidoc.Document;
+            Floor floor = TestHost.First<Floor>(doc);
+            string msg = null;
+            OkOn<FacadeDialog>();
+            Assert.Equal(Result.Succeeded, FacadeRunner.Run(uidoc, new List<string> { HostRef.TopOf(floor) }, new FacadeParameters(), null, ref msg, FacadeContext.Floor));
+            var made = Made(doc, "Facade");
+            Assert.NotEmpty(made);
+            Assert.All(made, m => Assert.Equal(HostRef.TopOf(floor), m.Value.WallId));
+        }
+
+        // Behind the kinetic gate: the window's defaults built by the service on the wall; Edit's
+        // rebuild from the stored settings replaces the fins.
+        [Fact]
+        public void Kinetic_fins_build_on_a_wall_and_rebuild_from_their_settings()
+        {
+            UIDocument uidoc = TestHost.Starter(); Document doc = uidoc.Document;
+            Wall wall = TestHost.First<Wall>(doc);
+            var mats = FacadeRunner.CollectMaterials(doc);
+            KineticFinParameters p;
+            using (var d = new KineticDialog(KineticFinsModel.DefaultShape(), 12, 4.8, 1, mats, "Kinetic facade"))
+            {
+                OkOn<KineticDialog>();
+                Assert.Equal(DialogResult.OK, d.ShowDialog());
+                p = d.Result;
+            }
+            Assert.NotNull(KineticFinService.Build(doc, wall.UniqueId, p, mats, out _));
+            var made = Made(doc, "KineticFins");
+            Assert.Single(made);
+            Assert.Equal(wall.UniqueId, made[0].Value.WallId);
+            var stored = SettingsStore.Deserialize<KineticFinParameters>(made[0].Value.Settings);
+            Assert.Equal(SettingsStore.Serialize(p), SettingsStore.Serialize(stored));
+            KineticFinService.Rebuild(doc, made[0].Value.WallId, stored, made[0].Key, mats);
+            var again = Made(doc, "KineticFins");
+            Assert.Single(again);
+            Assert.NotEqual(made[0].Key.Id, again[0].Key.Id);
+        }
+
+        [Fact]
+        public void Text_builds_letters_on_a_wall_and_rebuilds_from_its_settings()
+        {
+            UIDocument uidoc = TestHost.Starter(); Document doc = uidoc.Document;
+            Wall wall = TestHost.First<Wall>(doc);
+            var mats = FacadeRunner.CollectMaterials(doc);
+            TextParameters p;
+            using (var d = new TextDialog(new TextParameters(), 10, 3, mats, "Facade text", true))
+            {
+                OkOn<TextDialog>();
+                Assert.Equal(DialogResult.OK, d.ShowDialog());
+                p = d.Result;
+            }
+            string why;
+            Assert.NotNull(TextService.Create(doc, wall.UniqueId, p, out why));
+            var made = Made(doc, TextService.KindText);
+            Assert.Single(made);
+            Assert.Equal(wall.UniqueId, made[0].Value.WallId);
+            var stored = SettingsStore.Deserialize<TextParameters>(made[0].Value.Settings);
+            Assert.Equal(SettingsStore.Serialize(p), SettingsStore.Serialize(stored));
+            TextService.Rebuild(doc, made[0].Value.WallId, stored, made[0].Key);
+            var again = Made(doc, TextService.KindText);
+            Assert.Single(again);
+            Assert.NotEqual(made[0].Key.Id, again[0].Key.Id);
+        }
+
+        [Fact]
+        public void Cornice_runs_along_both_faces_of_a_wall_and_rebuilds_from_its_settings()
+        {
+            UIDocument uidoc = TestHost.Starter(); Document doc = uidoc.Document;
+            Wall wall = TestHost.First<Wall>(doc);
+            var mats = FacadeRunner.CollectMaterials(doc);
+            CorniceParameters p;
+            using (var d = new CorniceDialog(new CorniceParameters(), 3, mats, "Cornices"))
+            {
+                d.SetWalls(1, 3, "1 wall");
+                OkOn<CorniceDialog>();
+                Assert.Equal(DialogResult.OK, d.ShowDialog());
+                p = d.Result;
+            }
+            p.Side = CorniceSide.Both;
+            string err;
+            foreach (string spec in CorniceService.Specs(wall, p.Side)) Assert.NotNull(CorniceService.Build(doc, spec, p, mats, out err));
+            var made = Made(doc, "Cornice");
+            Assert.Equal(new[] { wall.UniqueId, HostRef.OtherSide(wall.UniqueId) }, made.Select(m => m.Value.WallId).OrderBy(x => x == wall.UniqueId ? 0 : 1));
+            var stored = SettingsStore.Deserialize<CorniceParameters>(made[0].Value.Settings);
+            Assert.Equal(SettingsStore.Serialize(p), SettingsStore.Serialize(stored));
+            CorniceService.Rebuild(doc, made[0].Value.WallId, stored, made[0].Key, mats);
+            Assert.Equal(2, Made(doc, "Cornice").Count);
+        }
+
+        // Openings stay free of panels, on a plain elevation and on a mirrored one (laid out
+        // mirrored, then turned back, as the build does for an inner face).
+        [Fact]
+        public void Layout_leaves_openings_free_also_when_mirrored()
+        {
+            var opening = new Rect2(3, 5, 1, 2.5);
+            var p = new FacadeParameters { Type = FacadeType.Panels };
+            var plain = LayoutEngine.Build(p, 10, 4, new List<Rect2> { opening });
+            var mirrored = LayoutEngine.Build(p, 10, 4, LayoutEngine.MirrorRects(new List<Rect2> { opening }, 10));
+            LayoutEngine.MirrorU(mirrored, 10);
+            foreach (var lay in new[] { plain, mirrored })
+            {
+                Assert.NotEmpty(lay.Pieces);
+                foreach (var pc in lay.Pieces)
+                {
+                    double x0, x1, y0, y1;
+                    LayoutEngine.Bounds(pc.Outer, out x0, out x1, out y0, out y1);
+                    Assert.False(opening.Overlaps(x0 + 1e-6, x1 - 1e-6, y0 + 1e-6, y1 - 1e-6), x0 + ".." + x1 + " x " + y0 + ".." + y1);
+                }
+            }
+        }
+
+        // Text and cornices count on the trial quota (LiveGate asks it on OK): offline the quota
+        // cannot be read, the user is told why and the build is refused.
+        [Fact]
+        public void Trial_quota_refuses_text_and_cornice_offline()
+        {
+            foreach (string kind in new[] { "text", "cornice" })
+            {
+                TestHost.OnShown<Form>(m => m.Close());
+                Assert.False(TrialQuota.MayCreate(null, kind));
+            }
         }
     }
 }
