@@ -52,6 +52,8 @@ namespace RevitParametricFacade.Commands
                 {
                     XYZ p = FacadeRunner.PickBase(uidoc, "Pelvatra: pick the base point of the mass (plan view)");
                     d.SetBase(p.X, p.Y, p.Z);
+                    // OK has read the window before this pick: the point goes into that result too.
+                    if (d.Result != null) { d.Result.BaseX = p.X; d.Result.BaseY = p.Y; d.Result.BaseZ = p.Z; }
                 };
                 // Yes with PickShape asks for your own shape; any other Yes picks the base point.
                 Action pick = () =>

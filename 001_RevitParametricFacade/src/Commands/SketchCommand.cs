@@ -68,6 +68,8 @@ namespace RevitParametricFacade.Commands
                 {
                     XYZ p = FacadeRunner.PickBase(uidoc, "Pelvatra: pick the insertion point of the drawing (plan view)");
                     d.SetBase(p.X, p.Y, p.Z);
+                    // OK has read the window before this pick: the point goes into that result too.
+                    if (d.Result != null) { d.Result.BaseX = p.X; d.Result.BaseY = p.Y; d.Result.BaseZ = p.Z; }
                 };
                 // The new build runs before the old element is deleted, so a Build that throws
                 // leaves the old element in place.

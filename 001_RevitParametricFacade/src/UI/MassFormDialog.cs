@@ -144,6 +144,8 @@ namespace RevitParametricFacade.UI
             // SetCustom change it.
             basis = init ?? new MassFormParameters();
             matsKept = mats;
+            // The cards are made and filled by code: none of that is the user's change (LoadP below makes the one Changed).
+            Loading = true;
 
             Panel c = Section("1 · What to make");
             cKind = Combo(c, "Make", KindNames, true);
@@ -485,6 +487,7 @@ namespace RevitParametricFacade.UI
             // the selection.
             chkPlan.CheckedChanged += delegate { orbit.Enabled = !chkPlan.Checked; selKind = 0; Redraw(); };
             // The example is selected after loading, so FillExamples sees the final kind.
+            Loading = false;
             LoadP(basis); FillExamples(basis.Example);
         }
 
