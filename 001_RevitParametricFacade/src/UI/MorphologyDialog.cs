@@ -760,8 +760,8 @@ namespace RevitParametricFacade.UI
             {
                 // The redraw is posted rather than run at once, so StepsFocused reads the focus
                 // after it has moved. Only controls on the page at hook time get the handlers.
-                c.Enter += delegate { BeginInvoke(new Action(Redraw)); };
-                c.Leave += delegate { BeginInvoke(new Action(Redraw)); };
+                c.Enter += delegate { if (IsHandleCreated) BeginInvoke(new Action(Redraw)); };
+                c.Leave += delegate { if (IsHandleCreated) BeginInvoke(new Action(Redraw)); };
                 foreach (Control k in c.Controls) hook(k);
             };
             hook(page);
