@@ -117,5 +117,91 @@ namespace Pelvatra.Tests
             Assert.Empty(again.Select(e => e.Id).Intersect(first.Select(e => e.Id)));
             Assert.Equal(rec.WallId, SettingsStore.Load(again[0]).WallId);
         }
+
+        // The morphology video as its dialog exports it: an MP4 where an encoder is at hand, else
+        // the PNG frames it falls back to.
+        [Fact]
+        public void Morphology_video_exports_its_frames()
+        {
+            var p = new MorphologyParameters { Steps = { new MorphStep(MorphOp.Split, 2, 3) } };
+            var s = new MorphVideoSettings { Width = 160, Height = 90, Fps = 2 };
+            string dir = Path.Combine(Home, "video-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string path = Path.Combine(dir, "Morphology.mp4"), why, pngDir = null;
+            Mp4Writer mp4;
+            if (!Mp4Writer.TryOpen(path, s.Width, s.Height, s.Fps, out mp4, out why))
+            {
+                Assert.NotNull(why);
+                pngDir = Path.Combine(dir, "Morphology frames");
+                Directory.CreateDirectory(pngDir);
+            }
+            using (var ex = new VideoExporter(p, s))
+                ex.Run(3, c => false,
+                    (bmp, i) => { if (mp4 != null) mp4.AddFrame(bmp); else bmp.Save(Path.Combine(pngDir, "frame_" + i.ToString("00000") + ".png"), System.Drawing.Imaging.ImageFormat.Png); },
+                    null);
+            if (mp4 != null) { mp4.Close(); mp4.Dispose(); Assert.True(new FileInfo(path).Length > 0); }
+            else Assert.Equal(3, Directory.GetFiles(pngDir, "frame_*.png").Length);
+        }
+
+        // A step sequence: each step is one more state, and each state's figures (floor area from
+        // the volume, height, change against the step before).
+        [Fact]
+        public void Morphology_steps_give_states_and_volume_figures()
+        {
+            var p = new MorphologyParameters { Width = 30, Depth = 20, Height = 40 };
+            p.Steps.Add(new MorphStep(MorphOp.Scale, 0.5, 1));
+            p.Steps.Add(new MorphStep(MorphOp.Mirror, 6, 1));
+            List<List<MassPiece>> states = MorphologyModel.Evolve(p);
+            Assert.Equal(3, states.Count);
+            Assert.Empty(MorphologyModel.Problems);
+            double vol, ground, height;
+            MorphologyModel.Metrics(states[0], out vol, out ground, out height);
+            Assert.Equal(24000, vol, 0);
+            Assert.Equal(600, ground, 0);
+            Assert.Equal(40, height, 6);
+            Assert.Equal("≈ 6,667 m²  ·  40 m", MorphDrivers.Metrics(states, 0));
+            Assert.Equal("≈ 1,667 m²  ·  40 m  ·  ▼ -75 %", MorphDrivers.Metrics(states, 1));
+            Assert.Equal("≈ 3,333 m²  ·  40 m  ·  ▲ +100 %", MorphDrivers.Metrics(states, 2));
+        }
+
+        // A zone half on the land: kept to the land (its area label too), or drawn whole.
+        [Fact]
+        public void Zones_are_kept_inside_the_land_or_not()
+        {
+            var zone = SketchShape.FromPoints(SketchKind.Polygon,
+                new List<Pt2> { new Pt2(10, 10), new Pt2(30, 10), new Pt2(30, 30), new Pt2(10, 30) }, true);
+            var p = new ZoningParameters { Shapes = { zone }, Site = { new double[] { 0, 0, 20, 0, 20, 20, 0, 20 } } };
+            Func<ZoneDraw> main = () => ZoningModel.Draw(p).Single(d => d.Role == ZoneRole.Zone && !d.Layer);
+            ZoneDraw inside = main();
+            Assert.Equal(100, ZoningModel.Area(inside.Fill), 3);
+            Assert.Equal("100 m²", inside.Text);
+            p.ClipToSite = false;
+            ZoneDraw whole = main();
+            Assert.Equal(400, ZoningModel.Area(whole.Fill), 3);
+            Assert.Equal("400 m²", whole.Text);
+        }
+
+        // A room list as the window reads it (bad lines left out), made into bubbles sized by area
+        // on the land, tied where the rooms want to be near.
+        [Fact]
+        public void Bubble_diagram_from_a_room_list()
+        {
+            List<PlanRoom> rooms = ZoningDialog.ParseRooms("Living, 40, public\nno area\nBath, 10, wet\nStore, -2\nHall, 12, nonsense");
+            Assert.Equal(new[] { "Living", "Bath", "Hall" }, rooms.Select(r => r.Name));
+            Assert.Equal(PlanZone.Wet, rooms[1].Zone);
+            Assert.Equal(PlanZone.Private, rooms[2].Zone);
+            var land = new List<List<Pt2>> { new List<Pt2> { new Pt2(0, 0), new Pt2(40, 0), new Pt2(40, 30), new Pt2(0, 30) } };
+            List<SketchShape> made = ZoningModel.Bubbles(rooms, land, 0, 0);
+            // a bubble a room, then the one tie strong enough to draw: wet and private, in bold
+            Assert.Equal(4, made.Count);
+            Assert.All(made.Take(3), b => Assert.Equal(ZoneRole.Bubble, ZoningModel.RoleOf(b)));
+            Assert.Equal(ZoneRole.Line, ZoningModel.RoleOf(made[3]));
+            Assert.Equal(1, made[3].Style);
+            Assert.Equal("Living", made[0].Name);
+            double a0 = Math.Abs(SketchModel.SignedArea(SketchModel.Outline(made[0], 0.08)));
+            double a1 = Math.Abs(SketchModel.SignedArea(SketchModel.Outline(made[1], 0.08)));
+            Assert.Equal(4.0, a0 / a1, 1);
+            Assert.All(made.Take(3), b => Assert.True(SketchModel.Inside(land[0], SketchModel.Centroid(SketchModel.Outline(b, 0.08)))));
+        }
     }
 }
