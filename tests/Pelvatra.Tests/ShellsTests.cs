@@ -39,7 +39,7 @@ namespace Pelvatra.Tests
             return TestHost.All(doc).OfType<FamilyInstance>().Where(e => { var r = SettingsStore.Load(e); return r != null && r.Kind == kind; }).ToList();
         }
 
-        // The slot's solids of a built family, by its material parameter name.
+        // The solids a built instance shows.
         static int Solids(FamilyInstance fi)
         {
             GeometryElement ge = fi.get_Geometry(new Options());
