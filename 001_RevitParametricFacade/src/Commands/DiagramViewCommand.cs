@@ -26,7 +26,12 @@ namespace RevitParametricFacade.Commands
             if (ComingSoon.Blocked(RevitOwner.Instance, "Diagram View")) return RevitEnums.Cancelled;
             // Entry door, before any model object is created.
             if (!PelvatraCloud.Ensure(RevitOwner.Instance)) return RevitEnums.Cancelled;
-            var uidoc = commandData.Application.ActiveUIDocument;
+            return Run(commandData.Application.ActiveUIDocument);
+        }
+
+        /// <summary>What the tool does behind its gates: colours a copy of the active 3D view (or the diagram view itself, reopened).</summary>
+        public static Result Run(UIDocument uidoc)
+        {
             Document doc = uidoc.Document;
             var v = uidoc.ActiveView as View3D;
             if (v == null || v.IsTemplate)
