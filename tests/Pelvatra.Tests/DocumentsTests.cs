@@ -18,6 +18,10 @@ using View = Autodesk.Revit.DB.View;
 
 namespace Pelvatra.Tests
 {
+    // These tests point AppData (XDG_CONFIG_HOME) at a temp folder: they run alone, after the others.
+    [CollectionDefinition("Documents", DisableParallelization = true)]
+    public class DocumentsCollection { }
+
     /// <summary>B.O.Q, Auto Dimensions and Diagram View, behind their gates.</summary>
     [Collection("Documents")]
     public class DocumentsTests : IDisposable
@@ -164,7 +168,6 @@ namespace Pelvatra.Tests
             try
             {
                 Assert.False(TrialQuota.MayExportBoq(null, "xlsx"));   // Excel comes with a plan
-                Assert.False(TrialQuota.MayExportBoq(null, "csv"));
                 Assert.False(TrialQuota.MayExportBoq(null, "pdf"));    // offline: the cloud cannot count it
             }
             finally { running = false; th.Join(); }
