@@ -7,6 +7,9 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Form = System.Windows.Forms.Form;
 
+// The add-in's windows are modal and share one WinForms driver under Mono: one test at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Pelvatra.Tests
 {
     /// <summary>
