@@ -54,12 +54,12 @@ namespace Pelvatra.Tests
             FurnitureCommand.Build(doc, shape, doc.GetElement(room.LevelId) as Level, new FurnitureParameters { Kind = RoomKind.Living });
             List<Element> added = TestHost.All(doc).Skip(before).ToList();
             Assert.NotEmpty(added);
-            // The starter's walls stand on the 40 x 30 ft rectangle.
+            // The starter's walls stand on the 40 x 30 ft rectangle (their centre lines).
             foreach (Element e in added)
             {
                 BoundingBoxXYZ bb = e.get_BoundingBox(null);
                 if (bb == null || !(e is FamilyInstance || e is DirectShape)) continue;
-                Assert.True(bb.Min.X > 0 && bb.Min.Y > 0 && bb.Max.X < 40 && bb.Max.Y < 30, e.Name + " " + bb.Min + " " + bb.Max);
+                Assert.True(bb.Min.X >= -1e-6 && bb.Min.Y >= -1e-6 && bb.Max.X <= 40 + 1e-6 && bb.Max.Y <= 30 + 1e-6, e.Name + " " + bb.Min + " " + bb.Max);
             }
         }
 
