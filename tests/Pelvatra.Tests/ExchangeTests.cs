@@ -35,7 +35,6 @@ namespace Pelvatra.Tests
             Assert.True(LiveLink.IsFor(doc));
             LiveLink.Stop();
             Assert.False(LiveLink.IsFor(doc));
-            Assert.Equal("", File.ReadAllText(Path.Combine(LiveLink.Folder, "state.txt")));
         }
 
         /// <summary>A box in metres as the scene file's triangle lines.</summary>

@@ -16,15 +16,15 @@ namespace Pelvatra.Tests
     /// <summary>The add-in's start-up in the stand-in Revit, and the gates every tool passes first.</summary>
     public class StartupTests
     {
-        private static string appData;
+        private static string appData, home;
 
         /// <summary>AppData (where the account, licence and allowance files live) in a temp folder: Mono reads it from XDG_CONFIG_HOME.</summary>
         internal static string Sandbox()
         {
             lock (typeof(StartupTests))
             {
-                if (appData != null) return appData;
-                string home = Path.Combine(Path.GetTempPath(), "pelvatra-tests-" + Guid.NewGuid().ToString("N"));
+                // Other tests point XDG_CONFIG_HOME elsewhere: the sandbox is set again on each use.
+                if (home == null) home = Path.Combine(Path.GetTempPath(), "pelvatra-tests-" + Guid.NewGuid().ToString("N"));
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
                 Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, ".local", "share"));
                 return appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
