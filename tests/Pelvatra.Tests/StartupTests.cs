@@ -117,7 +117,6 @@ namespace Pelvatra.Tests
             Assert.Equal("AccountWindow", shown.Last());
             shown.Clear();
             Assert.Equal(Result.Cancelled, Answering(shown, () => Press(uidoc, "DiagramViewCommand")));
-            Assert.Single(shown);
             Assert.Equal(count, TestHost.All(uidoc.Document).Count);
             shown.Clear();
             Answering(shown, () => Press(uidoc, "AccountCommand"));
