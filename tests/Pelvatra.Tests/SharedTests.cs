@@ -14,6 +14,7 @@ using Xunit;
 namespace Pelvatra.Tests
 {
     /// <summary>The shared pieces the tools stand on: the live preview, MiniJson and SettingsStore.</summary>
+    [Collection("Pelvatra start-up")]
     public class SharedTests
     {
         public SharedTests() { StartupTests.Sandbox(); }

@@ -14,6 +14,8 @@ using Xunit;
 namespace Pelvatra.Tests
 {
     /// <summary>The add-in's start-up in the stand-in Revit, and the gates every tool passes first.</summary>
+    // One collection with SharedTests: Mono draws two test threads' windows at once badly (the test host crashed).
+    [Collection("Pelvatra start-up")]
     public class StartupTests
     {
         private static string appData;

@@ -8,7 +8,7 @@ namespace RevitParametricFacade.Commands
     /// The host program's main window, as the owner of every dialog and message box, so they
     /// open over Revit and stay in front of it. The handle is read from the running process on
     /// each use. Where the process reports no main window (Mono reports none), the first window
-    /// the host opened is the owner, and with no window at all there is no owner.
+    /// the host opened on the calling thread is the owner, and with no such window there is no owner.
     /// </summary>
     internal sealed class RevitOwner : IWin32Window
     {
@@ -24,7 +24,9 @@ namespace RevitParametricFacade.Commands
                 IntPtr h = IntPtr.Zero;
                 try { using (Process p = Process.GetCurrentProcess()) h = p.MainWindowHandle; } catch { }
                 if (h != IntPtr.Zero) return new RevitOwner(h);
-                return Application.OpenForms.Count > 0 ? Application.OpenForms[0] : null;
+                // Only a window of this thread can own this thread's dialogs.
+                try { foreach (Form f in Application.OpenForms) if (!f.InvokeRequired) return f; } catch { }
+                return null;
             }
         }
     }
