@@ -83,5 +83,51 @@ namespace Pelvatra.Tests
             Assert.True(r == Result.Succeeded, msg);
             Assert.All(copies, id => Assert.Null(doc.GetElement(id)));
         }
+
+        /// <summary>The middle of an element's box in plan, and its bottom (feet).</summary>
+        static XYZ Mid(Element e) { BoundingBoxXYZ b = e.get_BoundingBox(null); return new XYZ((b.Min.X + b.Max.X) / 2, (b.Min.Y + b.Max.Y) / 2, b.Min.Z); }
+
+        [Fact]
+        public void Array_linear_radial_spiral_place_copies_by_their_rule()
+        {
+            const double Ft = 1 / 0.3048;
+            UIDocument uidoc = TestHost.Starter();
+            Document doc = uidoc.Document;
+            Element src = TestHost.First<Floor>(doc);
+            XYZ o = Mid(src);
+            Func<ArrayParameters, List<XYZ>> run = p =>
+            {
+                int before = TestHost.All(doc).Count;
+                string msg = "";
+                TestHost.OnShown<ArrayDialog>(Ok);
+                Result r;
+                using (Boxes()) r = ArrayCommand.Run(uidoc, src, p, null, ref msg);
+                Assert.True(r == Result.Succeeded, msg);
+                return TestHost.All(doc).Skip(before).OfType<Floor>().Select(Mid).ToList();
+            };
+            // Linear: one SpacingX apart along X; the source is the first copy.
+            List<XYZ> lin = run(new ArrayParameters { Mode = ArrayMode.Linear, CountX = 3, SpacingX = 2 });
+            Assert.Equal(2, lin.Count);
+            for (int i = 0; i < 2; i++) Assert.True(lin[i].DistanceTo(o.Add(new XYZ((i + 1) * 2 * Ft, 0, 0))) < 1e-6, lin[i].ToString());
+            // Radial: on a circle of the radius through the source, 60 degrees apart.
+            XYZ centre = o.Subtract(new XYZ(6 * Ft, 0, 0));
+            List<XYZ> rad = run(new ArrayParameters { Mode = ArrayMode.Radial, CountX = 6, Radius = 6, TotalAngle = 360 });
+            Assert.Equal(5, rad.Count);
+            for (int i = 0; i < 5; i++)
+            {
+                double a = Math.Atan2(rad[i].Y - centre.Y, rad[i].X - centre.X) * 180 / Math.PI;
+                Assert.Equal(6 * Ft, Math.Sqrt(Math.Pow(rad[i].X - centre.X, 2) + Math.Pow(rad[i].Y - centre.Y, 2)), 6);
+                Assert.Equal(0, Math.IEEERemainder(a - 60 * (i + 1), 360), 6);
+                Assert.Equal(o.Z, rad[i].Z, 6);
+            }
+            // Spiral: the same circle, rising SpacingZ per copy.
+            List<XYZ> sp = run(new ArrayParameters { Mode = ArrayMode.Spiral, CountX = 4, Radius = 6, TotalAngle = 360, SpacingZ = 3 });
+            Assert.Equal(3, sp.Count);
+            for (int i = 0; i < 3; i++)
+            {
+                Assert.Equal(6 * Ft, Math.Sqrt(Math.Pow(sp[i].X - centre.X, 2) + Math.Pow(sp[i].Y - centre.Y, 2)), 6);
+                Assert.Equal(o.Z + (i + 1) * 3 * Ft, sp[i].Z, 6);
+            }
+        }
     }
 }
