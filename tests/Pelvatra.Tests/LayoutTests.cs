@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -82,6 +83,60 @@ namespace Pelvatra.Tests
             using (Boxes()) r = ArrayCommand.Run(uidoc, src, new ArrayParameters { Mode = ArrayMode.Linear, CountX = 2 }, copies, ref msg);
             Assert.True(r == Result.Succeeded, msg);
             Assert.All(copies, id => Assert.Null(doc.GetElement(id)));
+        }
+
+        [Fact]
+        public void Library_lists_the_folder_families_and_places_one()
+        {
+            // The library's folder list lives in AppData, which Mono takes from XDG_CONFIG_HOME.
+            string home = Path.Combine(Path.GetTempPath(), "pelvatra-layout-" + Guid.NewGuid().ToString("N"));
+            string lib = Path.Combine(home, "families");
+            string oldXdg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            try
+            {
+                Directory.CreateDirectory(Path.Combine(home, "Pelvatra"));
+                File.WriteAllText(Path.Combine(home, "Pelvatra", "library.ini"), lib + "\n");
+                foreach (string f in new[] { "Furniture/Armchair.rfa", "Furniture/Armchair.0001.rfa", "Lighting/Lamp.rfa" })
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(lib, f)));
+                    File.WriteAllBytes(Path.Combine(lib, f), new byte[0]);
+                }
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+                UIDocument uidoc = TestHost.Starter();
+                Document doc = uidoc.Document;
+                List<string> cats = null, shown = null;
+                string pick;
+                TestHost.OnShown<FurnitureBrowser>(b =>
+                {
+                    Func<string, object> field = n => typeof(FurnitureBrowser).GetField(n, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(b);
+                    ListView view = (ListView)field("view");
+                    cats = ((ListBox)field("cats")).Items.Cast<object>().Select(x => x.ToString()).ToList();
+                    shown = view.Items.Cast<ListViewItem>().Select(i => i.Text).ToList();
+                    view.Items[0].Selected = true;
+                    Ok(b);
+                });
+                using (FurnitureBrowser b = new FurnitureBrowser())
+                {
+                    Assert.Equal(DialogResult.OK, b.ShowDialog(RevitOwner.Instance));
+                    pick = b.Result;
+                }
+                // The backup copy is left out; the list opens on the Furniture category.
+                Assert.Equal(new[] { "All (2)", "Furniture (1)", "Lighting (1)" }, cats);
+                Assert.Equal(new[] { "Armchair" }, shown);
+                Assert.Equal(Path.Combine(lib, "Furniture", "Armchair.rfa"), pick);
+
+                TestHost.AnswerPicks(uidoc, new Element[0], new XYZ(5, 7, 0));
+                int before = TestHost.All(doc).Count;
+                Assert.Equal(Result.Succeeded, FurnitureCommand.Place(uidoc, pick));
+                FamilyInstance fi = TestHost.All(doc).Skip(before).OfType<FamilyInstance>().Single();
+                Assert.Equal("Armchair", fi.Symbol.FamilyName);
+                Assert.True(((LocationPoint)fi.Location).Point.DistanceTo(new XYZ(5, 7, 0)) < 1e-9);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", oldXdg);
+                try { Directory.Delete(home, true); } catch { }
+            }
         }
 
         /// <summary>The middle of an element's box in plan, and its bottom (feet).</summary>
