@@ -139,6 +139,93 @@ namespace Pelvatra.Tests
             }
         }
 
+        static RoomShape Rect(double w, double d, params RoomOpening[] doors)
+        {
+            RoomShape r = new RoomShape { Area = w * d };
+            r.Loops.Add(new List<Pt2> { new Pt2(0, 0), new Pt2(w, 0), new Pt2(w, d), new Pt2(0, d) });
+            r.Doors.AddRange(doors);
+            return r;
+        }
+
+        [Fact]
+        public void Furnish_keeps_clearances_and_drops_what_does_not_fit()
+        {
+            string note;
+            // A roomy and a small room, each with a door in its bottom wall; and one too narrow.
+            List<FurnPlace> big = FurnitureModel.Layout(Rect(6, 5, new RoomOpening(5.2, 0, 0.9)), new FurnitureParameters(), out note);
+            List<FurnPlace> small = FurnitureModel.Layout(Rect(3.2, 2.8, new RoomOpening(2.6, 0, 0.9)), new FurnitureParameters(), out note);
+            Assert.True(small.Count < big.Count, small.Count + " of " + big.Count);
+            foreach (var l in new[] { Tuple.Create(big, 6.0, 5.2), Tuple.Create(small, 3.2, 2.6) })
+            {
+                // Plan boxes (the rug lies under the rest); the door's swing stays free.
+                var boxes = l.Item1.Where(f => f.Key != "rug").Select(f =>
+                {
+                    bool vert = Math.Abs(Math.Sin(f.Rot)) > .5;
+                    double bw = (vert ? f.D : f.W) / 2, bd = (vert ? f.W : f.D) / 2;
+                    return new[] { f.X - bw, f.X + bw, f.Y - bd, f.Y + bd };
+                }).ToList();
+                Func<double[], double[], bool> hits = (a, b) => a[0] < b[1] - .005 && b[0] < a[1] - .005 && a[2] < b[3] - .005 && b[2] < a[3] - .005;
+                double[] swing = { l.Item3 - .57, l.Item3 + .57, 0, 1.2 };
+                for (int i = 0; i < boxes.Count; i++)
+                {
+                    Assert.True(boxes[i][0] >= -1e-9 && boxes[i][1] <= l.Item2 + 1e-9 && boxes[i][2] >= -1e-9 && !hits(boxes[i], swing), string.Join(",", boxes[i]));
+                    for (int k = i + 1; k < boxes.Count; k++) Assert.False(hits(boxes[i], boxes[k]), i + " " + k);
+                }
+            }
+            Assert.Empty(FurnitureModel.Layout(Rect(1.2, 3), new FurnitureParameters(), out note));
+            Assert.Equal("The room is too small to furnish.", note);
+        }
+
+        [Fact]
+        public void Array_variation_stays_within_its_bounds()
+        {
+            ArrayParameters p = new ArrayParameters { Mode = ArrayMode.Linear, CountX = 40, SpacingX = 2, RandomRotation = 20, RandomOffset = 0.3, Scale = ScaleMode.Random, ScaleMin = 0.8, ScaleMax = 1.2 };
+            List<Placement> pl = ArrayModel.Array(p);
+            Assert.Equal(40, pl.Count);
+            Assert.Equal(0, pl[0].X); Assert.Equal(0, pl[0].Y);
+            for (int i = 0; i < 40; i++)
+            {
+                Assert.InRange(pl[i].Rot, -20 * Math.PI / 180, 20 * Math.PI / 180);
+                Assert.InRange(pl[i].Scale, 0.8, 1.2);
+                Assert.InRange(pl[i].X - 2 * i, -0.3, 0.3);
+                Assert.InRange(pl[i].Y, -0.3, 0.3);
+            }
+            // They do vary, and the seed gives the same plan again.
+            Assert.True(pl.Max(e => e.Scale) - pl.Min(e => e.Scale) > 0.2 && pl.Max(e => e.Rot) - pl.Min(e => e.Rot) > 0.35);
+            Assert.Equal(pl.Select(e => e.Rot + e.Scale + e.X), ArrayModel.Array(p).Select(e => e.Rot + e.Scale + e.X));
+            // A gradient runs from the smallest size to the largest.
+            p.Scale = ScaleMode.Gradient;
+            pl = ArrayModel.Array(p);
+            Assert.Equal(0.8, pl[0].Scale, 9); Assert.Equal(1.2, pl[39].Scale, 9);
+            for (int i = 1; i < 40; i++) Assert.True(pl[i].Scale > pl[i - 1].Scale);
+        }
+
+        [Fact]
+        public void Seats_fill_each_step_of_a_tier()
+        {
+            // Three steps 8 m wide and 0.9 m deep, 0.4 m apart, rising towards +Y.
+            var tiers = new List<TierFace>();
+            for (int t = 2; t >= 0; t--)
+            {
+                var tf = new TierFace { Z = 0.4 * t };
+                tf.Loops.Add(new List<Pt2> { new Pt2(0, 0.9 * t), new Pt2(0, 0.9 * t + 0.9), new Pt2(8, 0.9 * t + 0.9), new Pt2(8, 0.9 * t) });
+                tiers.Add(tf);
+            }
+            tiers = TierSeating.Clean(tiers);
+            string note;
+            List<TierSeat> seats = TierSeating.Seats(tiers, new ArrayParameters { Mode = ArrayMode.OnTiers, SpacingX = 0.6 }, Footprint.Box(0.5, 0.5, 0.9), out note);
+            Assert.Equal(new[] { 0, 1, 2 }, seats.Select(q => q.Tier).Distinct().OrderBy(t => t));
+            foreach (TierSeat q in seats)
+            {
+                // On its own step, the whole seat on the tread, facing down the rake.
+                Assert.Equal(0.4 * q.Tier, q.Z, 9);
+                Assert.InRange(q.Y, 0.9 * q.Tier + 0.25, 0.9 * q.Tier + 0.65);
+                Assert.InRange(q.X, 0.25, 7.75);
+                Assert.Equal(-Math.PI / 2, q.Face, 6);
+                Assert.DoesNotContain(seats, o => o != q && o.Tier == q.Tier && Math.Abs(o.X - q.X) < 0.6 - 1e-9);
+            }
+        }
+
         /// <summary>The middle of an element's box in plan, and its bottom (feet).</summary>
         static XYZ Mid(Element e) { BoundingBoxXYZ b = e.get_BoundingBox(null); return new XYZ((b.Min.X + b.Max.X) / 2, (b.Min.Y + b.Max.Y) / 2, b.Min.Z); }
 
