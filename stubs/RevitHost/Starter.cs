@@ -12,7 +12,7 @@ namespace RevitHost
 {
     internal static class Starter
     {
-        /// <summary>Two levels, four walls around a room, a floor, a plan view and a 3D view; the plan view is active.</summary>
+        /// <summary>Two levels, four walls around a room (a door in one), a floor, a plan view and a 3D view; the plan view is active.</summary>
         public static UIDocument Open()
         {
             var doc = new Document();
@@ -29,12 +29,17 @@ namespace RevitHost
                 XYZ[] c = { new XYZ(0, 0, 0), new XYZ(40, 0, 0), new XYZ(40, 30, 0), new XYZ(0, 30, 0) };
                 ElementId wallType = doc.GetDefaultElementTypeId(ElementTypeGroup.WallType);
                 var loop = new CurveLoop();
+                var walls = new List<Wall>();
                 for (int i = 0; i < 4; i++)
                 {
                     Line edge = Line.CreateBound(c[i], c[(i + 1) % 4]);
-                    Wall.Create(doc, edge, wallType, l1.Id, 10, 0, false, false);
+                    walls.Add(Wall.Create(doc, edge, wallType, l1.Id, 10, 0, false, false));
                     loop.Append(edge);
                 }
+                // A door in the back wall, near its corner with the right-hand wall.
+                var door = (FamilySymbol)new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).OfCategory(BuiltInCategory.OST_Doors).FirstElement();
+                door.Activate();
+                doc.Create.NewFamilyInstance(new XYZ(37, 30, 0), door, walls[2], l1, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
                 Floor.Create(doc, new List<CurveLoop> { loop }, doc.GetDefaultElementTypeId(ElementTypeGroup.FloorType), l1.Id);
                 doc.Create.NewRoom(l1, new UV(20, 15));
                 plan = ViewPlan.Create(doc, ViewType(doc, ViewFamily.FloorPlan), l1.Id);

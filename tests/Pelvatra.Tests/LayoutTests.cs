@@ -45,22 +45,26 @@ namespace Pelvatra.Tests
         }
 
         [Fact]
-        public void Furnish_places_pieces_inside_the_room()
+        public void Furnish_places_pieces_inside_the_room_clear_of_walls_and_door()
         {
             UIDocument uidoc = TestHost.Starter();
             Document doc = uidoc.Document;
             Room room = TestHost.First<Room>(doc);
             int before = TestHost.All(doc).Count;
             RoomShape shape = FurnitureCommand.ShapeOf(doc, room);
+            Assert.Single(shape.Doors);
             FurnitureCommand.Build(doc, shape, doc.GetElement(room.LevelId) as Level, new FurnitureParameters { Kind = RoomKind.Living });
             List<Element> added = TestHost.All(doc).Skip(before).ToList();
             Assert.NotEmpty(added);
-            // The starter's walls stand on the 40 x 30 ft rectangle (their centre lines).
+            // The starter's walls stand on the 40 x 30 ft rectangle (their centre lines); the door
+            // is in the back wall (y = 30) at x = 37 and swings its width into the room.
+            double h = TestHost.First<Wall>(doc).Width / 2, dw = 0.9 / 0.3048;
             foreach (Element e in added)
             {
                 BoundingBoxXYZ bb = e.get_BoundingBox(null);
                 if (bb == null || !(e is FamilyInstance || e is DirectShape)) continue;
-                Assert.True(bb.Min.X >= -1e-6 && bb.Min.Y >= -1e-6 && bb.Max.X <= 40 + 1e-6 && bb.Max.Y <= 30 + 1e-6, e.Name + " " + bb.Min + " " + bb.Max);
+                Assert.True(bb.Min.X >= h - 1e-6 && bb.Min.Y >= h - 1e-6 && bb.Max.X <= 40 - h + 1e-6 && bb.Max.Y <= 30 - h + 1e-6, e.Name + " " + bb.Min + " " + bb.Max);
+                Assert.False(bb.Max.X > 37 - dw / 2 && bb.Min.X < 37 + dw / 2 && bb.Max.Y > 30 - h - dw, e.Name + " " + bb.Min + " " + bb.Max);
             }
         }
 

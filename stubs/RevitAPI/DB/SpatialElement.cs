@@ -7,7 +7,7 @@ namespace Autodesk.Revit.DB
     /// <summary>
     /// A room-like element at a point of its level. Its boundary is worked out when asked for: the
     /// smallest region around its point closed by the level's room-bounding walls (their location
-    /// lines), each boundary segment naming its wall.
+    /// lines, or their faces for a boundary asked at the finish), each boundary segment naming its wall.
     /// </summary>
     public partial class SpatialElement : Element
     {
@@ -24,17 +24,46 @@ namespace Autodesk.Revit.DB
             }
         }
 
+        /// <summary>The boundary along the walls' location lines, or (options at Finish) along their faces inside the room.</summary>
         public IList<IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions options)
         {
             List<IList<BoundarySegment>> result = new List<IList<BoundarySegment>>();
+            bool finish = options != null && options.SpatialElementBoundaryLocation == SpatialElementBoundaryLocation.Finish;
             foreach (List<KeyValuePair<XYZ, ElementId>> loop in Region())
             {
+                List<XYZ> pts = finish ? Inset(loop) : loop.ConvertAll(v => v.Key);
                 List<BoundarySegment> segs = new List<BoundarySegment>();
                 for (int i = 0; i < loop.Count; i++)
-                    segs.Add(new BoundarySegment(Line.CreateBound(loop[i].Key, loop[(i + 1) % loop.Count].Key), loop[i].Value));
+                    segs.Add(new BoundarySegment(Line.CreateBound(pts[i], pts[(i + 1) % loop.Count]), loop[i].Value));
                 result.Add(segs);
             }
             return result;
+        }
+
+        // The counterclockwise loop with each edge moved to its left (into the room) by half its wall's width.
+        List<XYZ> Inset(List<KeyValuePair<XYZ, ElementId>> loop)
+        {
+            int n = loop.Count;
+            XYZ[] at = new XYZ[n], dir = new XYZ[n];
+            for (int i = 0; i < n; i++)
+            {
+                XYZ a = loop[i].Key, d = loop[(i + 1) % n].Key.Subtract(a).Normalize();
+                Wall w = document.GetElement(loop[i].Value) as Wall;
+                double h = w == null ? 0 : w.Width / 2;
+                at[i] = a.Add(new XYZ(-d.Y, d.X, 0).Multiply(h));
+                dir[i] = d;
+            }
+            List<XYZ> pts = new List<XYZ>();
+            for (int i = 0; i < n; i++)
+            {
+                // Where the previous edge's moved line meets this one's; a straight run keeps the moved point.
+                int j = (i + n - 1) % n;
+                double den = dir[j].X * dir[i].Y - dir[j].Y * dir[i].X;
+                if (Math.Abs(den) < 1e-9) { pts.Add(at[i]); continue; }
+                double t = ((at[i].X - at[j].X) * dir[i].Y - (at[i].Y - at[j].Y) * dir[i].X) / den;
+                pts.Add(at[j].Add(dir[j].Multiply(t)));
+            }
+            return pts;
         }
 
         internal bool Inside(XYZ p)
