@@ -218,7 +218,7 @@ namespace Pelvatra.Tests
             Assert.Equal(new[] { 4, 4 }, levels.Select(g => g.Count()));
             Assert.Equal(3.0 / 0.3048, levels[1].Key - levels[0].Key, 3);
             var doors = new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).OfCategory(BuiltInCategory.OST_Doors)
-                .Cast<FamilyInstance>().ToList();
+                .Cast<FamilyInstance>().Where(x => !before.Contains(x.Id.Value)).ToList();
             Assert.Equal(2, doors.Count);
             Assert.All(doors, x => Assert.IsType<Wall>(x.Host));
         }
