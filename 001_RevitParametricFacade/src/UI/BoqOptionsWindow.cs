@@ -23,26 +23,10 @@ namespace RevitParametricFacade.UI
             // Holds back changed while the controls are created and filled. It is cleared just
             // before the dialog is shown.
             bool loading = true;
-            using (var f = new Form())
+            Func<float, int> P;
+            TableLayoutPanel t;
+            using (var f = Window(Loc.T("Summary and measurement"), 400f, out P, out t))
             {
-                Theme.Hook(f);
-                f.Text = "Pelvatra - " + Loc.T("Summary and measurement");
-                f.FormBorderStyle = FormBorderStyle.FixedDialog;
-                f.MinimizeBox = f.MaximizeBox = false;
-                f.ShowIcon = false;
-                f.StartPosition = FormStartPosition.CenterParent;
-                f.BackColor = Bg; f.ForeColor = Ink;
-                f.Font = new Font("Segoe UI", 9.5f);
-                f.AutoScaleMode = AutoScaleMode.None;
-                f.KeyPreview = true;
-                float dpi = 1f;
-                try { using (var g0 = f.CreateGraphics()) dpi = Math.Max(1f, g0.DpiX / 96f); } catch { }
-                Func<float, int> P = v => (int)Math.Round(v * dpi);
-
-                var t = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
-                                               Location = new Point(P(24f), P(16f)), BackColor = Bg };
-                t.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, P(400f)));
-                t.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
                 Action fire = () => { if (!loading) changed?.Invoke(); };
 
                 Action<string> Heading = txt =>
@@ -131,24 +115,53 @@ namespace RevitParametricFacade.UI
                 done.Click += (a, b) => f.Close();
                 f.KeyDown += (o, e) => { if (e.KeyCode == Keys.Escape || e.KeyCode == Keys.Enter) f.Close(); };
 
-                f.Controls.Add(t);
-                // The window height is capped at the working area less 90, but never below 360. A
-                // 1040-pixel working area at 96 DPI gives 950.
-                int maxH = Math.Max(P(360f), Screen.FromControl(f).WorkingArea.Height - P(90f));
-                Action size = () =>
-                {
-                    // Scrolls only when the content plus 36 of margin is taller than the cap. The
-                    // width then adds the scroll bar so it does not cover the inputs.
-                    f.AutoScroll = t.PreferredSize.Height + P(36f) > maxH;
-                    f.ClientSize = new Size(t.PreferredSize.Width + P(48f) + (f.AutoScroll ? SystemInformation.VerticalScrollBarWidth : 0),
-                                            Math.Min(maxH, t.PreferredSize.Height + P(36f)));
-                };
-                size();
-                t.SizeChanged += (a, b) => size();
+                Fit(f, t, P);
+                t.SizeChanged += (a, b) => Fit(f, t, P);
                 // From here on, every edit raises changed.
                 loading = false;
                 f.ShowDialog(owner);
             }
+        }
+
+        /// <summary>The fixed dialog both bill windows open: its font and colours, the screen's
+        /// scale P, and the two-column table whose first column is firstColumn wide.</summary>
+        internal static Form Window(string title, float firstColumn, out Func<float, int> P, out TableLayoutPanel t)
+        {
+            var f = new Form();
+            Theme.Hook(f);
+            f.Text = "Pelvatra - " + title;
+            f.FormBorderStyle = FormBorderStyle.FixedDialog;
+            f.MinimizeBox = f.MaximizeBox = false;
+            f.ShowIcon = false;
+            f.StartPosition = FormStartPosition.CenterParent;
+            f.BackColor = Bg; f.ForeColor = Ink;
+            f.Font = new Font("Segoe UI", 9.5f);
+            f.AutoScaleMode = AutoScaleMode.None;
+            f.KeyPreview = true;
+            float dpi = 1f;
+            try { using (var g0 = f.CreateGraphics()) dpi = Math.Max(1f, g0.DpiX / 96f); } catch { }
+            Func<float, int> p = v => (int)Math.Round(v * dpi);
+            P = p;
+
+            t = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
+                                       Location = new Point(p(24f), p(16f)), BackColor = Bg };
+            t.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, p(firstColumn)));
+            t.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            f.Controls.Add(t);
+            return f;
+        }
+
+        /// <summary>Sizes the window to its table.</summary>
+        internal static void Fit(Form f, TableLayoutPanel t, Func<float, int> P)
+        {
+            // The window height is capped at the working area less 90, but never below 360. A
+            // 1040-pixel working area at 96 DPI gives 950.
+            int maxH = Math.Max(P(360f), Screen.FromControl(f).WorkingArea.Height - P(90f));
+            // Scrolls only when the content plus 36 of margin is taller than the cap. The
+            // width then adds the scroll bar so it does not cover the inputs.
+            f.AutoScroll = t.PreferredSize.Height + P(36f) > maxH;
+            f.ClientSize = new Size(t.PreferredSize.Width + P(48f) + (f.AutoScroll ? SystemInformation.VerticalScrollBarWidth : 0),
+                                    Math.Min(maxH, t.PreferredSize.Height + P(36f)));
         }
     }
 }

@@ -24,26 +24,10 @@ namespace RevitParametricFacade.UI
         public static bool Edit(IWin32Window owner, BoqStyle s, Control currency, Action changed)
         {
             bool loading = true, ok = false;
-            using (var f = new Form())
+            Func<float, int> P;
+            TableLayoutPanel t;
+            using (var f = BoqOptionsWindow.Window(Loc.T("Table style"), 240f, out P, out t))
             {
-                Theme.Hook(f);
-                f.Text = "Pelvatra - " + Loc.T("Table style");
-                f.FormBorderStyle = FormBorderStyle.FixedDialog;
-                f.MinimizeBox = f.MaximizeBox = false;
-                f.ShowIcon = false;
-                f.StartPosition = FormStartPosition.CenterParent;
-                f.BackColor = Bg; f.ForeColor = Ink;
-                f.Font = new Font("Segoe UI", 9.5f);
-                f.AutoScaleMode = AutoScaleMode.None;
-                f.KeyPreview = true;
-                float dpi = 1f;
-                try { using (var g0 = f.CreateGraphics()) dpi = Math.Max(1f, g0.DpiX / 96f); } catch { }
-                Func<float, int> P = v => (int)Math.Round(v * dpi);
-
-                var t = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
-                                               Location = new Point(P(24f), P(16f)), BackColor = Bg };
-                t.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, P(240f)));
-                t.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
                 // Only the first word of the currency box is the code, as the bill reads it.
                 Func<string> code = () =>
                 {
@@ -170,12 +154,7 @@ namespace RevitParametricFacade.UI
                 cancel.Click += (a, b) => f.Close();
                 f.KeyDown += (o, e) => { if (e.KeyCode == Keys.Escape) f.Close(); else if (e.KeyCode == Keys.Enter) { ok = true; f.Close(); } };
 
-                f.Controls.Add(t);
-                // Scrolls when the content is taller than the working area less 90.
-                int maxH = Math.Max(P(360f), Screen.FromControl(f).WorkingArea.Height - P(90f));
-                f.AutoScroll = t.PreferredSize.Height + P(36f) > maxH;
-                f.ClientSize = new Size(t.PreferredSize.Width + P(48f) + (f.AutoScroll ? SystemInformation.VerticalScrollBarWidth : 0),
-                                        Math.Min(maxH, t.PreferredSize.Height + P(36f)));
+                BoqOptionsWindow.Fit(f, t, P);
                 loading = false;
                 f.ShowDialog(owner);
             }
