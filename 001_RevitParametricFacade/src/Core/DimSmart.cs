@@ -134,7 +134,7 @@ namespace RevitParametricFacade.Core
                     GeometryElement g = null;
                     try { g = e.get_Geometry(opts); } catch { }
                     if (g == null) continue;
-                    foreach (Solid s in Solids(g))
+                    foreach (Solid s in DimViewService.Solids(g))
                         foreach (Face fo in s.Faces)
                         {
                             PlanarFace pf = fo as PlanarFace;
@@ -188,30 +188,6 @@ namespace RevitParametricFacade.Core
             if (dim == null) { err = "Revit refused the references along this line."; return null; }
             if (smartText) TryFix(dim, view);
             return dim;
-        }
-
-        /// <summary>The solids of an element, those of its family instance geometry included.</summary>
-        private static List<Solid> Solids(GeometryElement g)
-        {
-            List<Solid> solids = new List<Solid>();
-            foreach (GeometryObject go in g)
-            {
-                Solid s = go as Solid;
-                // Solids with no volume carry no usable faces.
-                if (s != null && s.Volume > 0.000000001) { solids.Add(s); continue; }
-                GeometryInstance gi = go as GeometryInstance;
-                if (gi == null) continue;
-                try
-                {
-                    foreach (GeometryObject go2 in gi.GetInstanceGeometry())
-                    {
-                        Solid s2 = go2 as Solid;
-                        if (s2 != null && s2.Volume > 0.000000001) solids.Add(s2);
-                    }
-                }
-                catch { }
-            }
-            return solids;
         }
     }
 }

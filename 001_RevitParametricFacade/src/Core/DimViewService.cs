@@ -173,24 +173,7 @@ namespace RevitParametricFacade.Core
                         // are inside a geometry *instance* (stored in the
                         // family's own coordinates), so read it through its
                         // transform.
-                        List<Solid> solids = new List<Solid>();
-                        foreach (GeometryObject go in g)
-                        {
-                            Solid s = go as Solid;
-                            // Solids with no volume carry no usable faces.
-                            if (s != null && s.Volume > 0.000000001) { solids.Add(s); continue; }
-                            GeometryInstance gi = go as GeometryInstance;
-                            if (gi == null) continue;
-                            try
-                            {
-                                foreach (GeometryObject go2 in gi.GetInstanceGeometry())
-                                {
-                                    Solid s2 = go2 as Solid;
-                                    if (s2 != null && s2.Volume > 0.000000001) solids.Add(s2);
-                                }
-                            }
-                            catch { }
-                        }
+                        List<Solid> solids = Solids(g);
                         foreach (Solid solid in solids)
                             foreach (Face fo in solid.Faces)
                             {
@@ -642,6 +625,30 @@ namespace RevitParametricFacade.Core
                       tops.Count + " tops, " + ops.Count + " openings");
             // Spot elevations are counted apart from strings, and both are returned together.
             return made + spots;
+        }
+
+        /// <summary>The solids of an element, those of its family instance geometry included.</summary>
+        internal static List<Solid> Solids(GeometryElement g)
+        {
+            List<Solid> solids = new List<Solid>();
+            foreach (GeometryObject go in g)
+            {
+                Solid s = go as Solid;
+                // Solids with no volume carry no usable faces.
+                if (s != null && s.Volume > 0.000000001) { solids.Add(s); continue; }
+                GeometryInstance gi = go as GeometryInstance;
+                if (gi == null) continue;
+                try
+                {
+                    foreach (GeometryObject go2 in gi.GetInstanceGeometry())
+                    {
+                        Solid s2 = go2 as Solid;
+                        if (s2 != null && s2.Volume > 0.000000001) solids.Add(s2);
+                    }
+                }
+                catch { }
+            }
+            return solids;
         }
     }
 }
