@@ -27,19 +27,23 @@ namespace Pelvatra.Tests
         /// <summary>Answers every message box with OK as it shows, until disposed.</summary>
         static IDisposable Boxes()
         {
-            var stop = new CancellationTokenSource();
+            var stop = new ManualResetEvent(false);
             new Thread(() =>
             {
-                while (!stop.IsCancellationRequested)
+                try
                 {
-                    try
+                    while (!stop.WaitOne(50))
                     {
-                        foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
-                            if (f.GetType().Name.Contains("MessageBox") && f.Visible) { f.BeginInvoke(new Action(() => f.DialogResult = DialogResult.OK)); Thread.Sleep(300); }
+                        try
+                        {
+                            foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                                if (f.GetType().Name.Contains("MessageBox") && f.Visible) { f.BeginInvoke(new Action(() => f.DialogResult = DialogResult.OK)); Thread.Sleep(300); }
+                        }
+                        catch { }
                     }
-                    catch { }
-                    Thread.Sleep(50);
                 }
+                // Disposed: the run is over and the watch ends.
+                catch (ObjectDisposedException) { }
             }) { IsBackground = true }.Start();
             return stop;
         }
