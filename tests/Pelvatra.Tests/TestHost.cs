@@ -18,7 +18,7 @@ namespace Pelvatra.Tests
     /// </summary>
     internal static class TestHost
     {
-        /// <summary>The host's starter project: two levels, four walls around a room, a floor, a plan and a 3D view.</summary>
+        /// <summary>The host's starter project: two levels, four walls around a room (a door in the back one), a floor, a plan and a 3D view.</summary>
         public static UIDocument Starter() { return RevitHost.Starter.Open(); }
 
         public static ExternalCommandData Command(UIDocument uidoc) { return new ExternalCommandData(new UIApplication(uidoc)); }
