@@ -222,5 +222,38 @@ namespace Pelvatra.Tests
             Assert.Equal(2, doors.Count);
             Assert.All(doors, x => Assert.IsType<Wall>(x.Host));
         }
+
+        // A 12 x 8 m outline (a closed polyline) with a wall line across it, drawn in metres.
+        const string Dxf =
+            "0\nSECTION\n2\nHEADER\n9\n$INSUNITS\n70\n6\n0\nENDSEC\n0\nSECTION\n2\nENTITIES\n" +
+            "0\nLWPOLYLINE\n8\nWALLS\n90\n4\n70\n1\n10\n2\n20\n1\n10\n14\n20\n1\n10\n14\n20\n9\n10\n2\n20\n9\n" +
+            "0\nLINE\n8\nWALLS\n10\n8\n20\n1\n30\n0\n11\n8\n21\n9\n31\n0\n0\nENDSEC\n0\nEOF\n";
+
+        [Fact]
+        public void PlanTo3DReadsTheScaleOfACadPlan()
+        {
+            UIDocument ui = TestHost.Starter();
+            Document doc = ui.Document;
+            string file = Path.Combine(Path.GetTempPath(), "pelvatra-ai-" + Guid.NewGuid().ToString("N") + ".dxf");
+            File.WriteAllText(file, Dxf);
+            try
+            {
+                PlanTo3DService.Choices(doc);
+                int before = Count(doc);
+                double mpp, w, d;
+                // the file's own units: metres
+                using (Bitmap b = PlanTo3DService.RenderDwg(file, "Default", out mpp, out w, out d))
+                {
+                    Assert.Equal(12, w, 6);
+                    Assert.Equal(8, d, 6);
+                    Assert.Equal(12.0 / 3200, mpp, 9);          // the longer side drawn at 3200 px
+                    Assert.Equal(3280, b.Width);
+                }
+                Assert.Equal(before, Count(doc));               // the import is rolled back
+                // the units the user chose instead
+                using (PlanTo3DService.RenderDwg(file, "Millimeter", out mpp, out w, out d)) Assert.Equal(0.012, w, 9);
+            }
+            finally { File.Delete(file); }
+        }
     }
 }

@@ -240,6 +240,18 @@ namespace Autodesk.Revit.DB
         static List<ElementId> Ids(List<Element> list) { return list.ConvertAll(e => e.Id); }
 
         /// <summary>
+        /// Imports a CAD file (read as the import instance says) at the origin, into the view alone
+        /// where the options ask for it.
+        /// </summary>
+        public bool Import(string file, DWGImportOptions options, View pDBView, out ElementId elementId)
+        {
+            ImportInstance inst = ImportInstance.Read(file, options ?? new DWGImportOptions());
+            if (options != null && options.ThisViewOnly && pDBView != null) inst.ownerViewId = pDBView.Id;
+            elementId = AddElement(inst).Id;
+            return true;
+        }
+
+        /// <summary>
         /// Nothing is drawn here: each view is written as a plain white PNG of the asked size,
         /// named as Revit names it (the path, a dash and the view's name).
         /// </summary>

@@ -21,6 +21,7 @@ namespace Autodesk.Revit.DB
                 case Solid s: return s.Transformed(t);
                 case Mesh m: return m.Transformed(t);
                 case Curve c: return c.CreateTransformed(t);
+                case PolyLine pl: return pl.Transformed(t);
                 case GeometryInstance gi: return new GeometryInstance(gi.GetSymbolGeometry(), t.Multiply(gi.Transform));
                 case GeometryElement ge: return ge.Transformed(t);
                 default: return o;
