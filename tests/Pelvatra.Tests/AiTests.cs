@@ -131,9 +131,35 @@ namespace Pelvatra.Tests
             View view = ui.ActiveView;
             string png = RenderCapture.Capture(ui.Document, view, 2048);
             using (var img = Image.FromFile(png)) Assert.Equal(2048, img.Width);
-            TestHost.OnShown<RenderDialog>(f => f.Close());
+            // a render handed back (red) shows beside the captured view (white), split at the middle
+            int white = -1, red = -1;
+            string info = null;
+            TestHost.OnShown<RenderDialog>(f =>
+            {
+                var render = new Bitmap(2048, 2048);
+                using (var g = Graphics.FromImage(render)) g.Clear(Color.Red);
+                f.Rendered(new List<Image> { render }, null, 40);
+                info = f.Controls.OfType<Control>().SelectMany(Descendants).OfType<Label>().Select(l => l.Text).FirstOrDefault(t => t.Contains("render(s)"));
+                Control canvas = f.Controls.OfType<Control>().SelectMany(Descendants).First(c => c.GetType().Name == "PreviewCanvas");
+                using (var shot = new Bitmap(canvas.Width, canvas.Height))
+                {
+                    canvas.DrawToBitmap(shot, new Rectangle(0, 0, shot.Width, shot.Height));
+                    int y = (shot.Height - 74) * 3 / 4;
+                    for (int x = 0; x < shot.Width; x++)
+                    {
+                        int c = shot.GetPixel(x, y).ToArgb();
+                        if (white < 0 && c == Color.White.ToArgb()) white = x;
+                        if (red < 0 && c == Color.Red.ToArgb()) red = x;
+                    }
+                }
+                f.Close();
+            });
             using (var dlg = new RenderDialog(ui.Document, png, view.Name)) dlg.ShowDialog();
+            Assert.True(white >= 0 && red > white, white + " " + red);
+            Assert.Contains("40 credits left", info);
         }
+
+        static IEnumerable<Control> Descendants(Control c) { return new[] { c }.Concat(c.Controls.OfType<Control>().SelectMany(Descendants)); }
 
         // ---- Image to 3D ----
 

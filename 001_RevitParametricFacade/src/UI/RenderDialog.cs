@@ -519,30 +519,33 @@ namespace RevitParametricFacade.UI
                 // is then dropped quietly.
                 try
                 {
-                    BeginInvoke(new Action(delegate
-                    {
-                        busy = false; GoButton.Enabled = true; tick.Stop();
-                        // Any error discards the whole batch, including images already downloaded.
-                        if (err != null)
-                        {
-                            MessageBox.Show(this, err, "Pelvatra render");
-                            Redraw();
-                            return;
-                        }
-                        results.AddRange(got);
-                        // Selects the first image of the new batch. Earlier results stay in the
-                        // list.
-                        current = results.Count - got.Count;
-                        split = 0.5f;
-                        // A negative remaining leaves out the credit balance. The folder named
-                        // here must match SaveDir.
-                        Info.Text = got.Count + " render(s) · saved in Pictures\\Pelvatra Renders" + (remaining >= 0 ? " · " + remaining + " credits left" : "") + " · drag on the image to compare";
-                        Redraw();
-                    }));
+                    BeginInvoke(new Action(delegate { Rendered(got, err, remaining); }));
                 }
                 catch { }
             })).Start();
             return false; // stay open while rendering in the background
+        }
+
+        // The renders handed back (or the error), shown on the UI thread: the first new one beside the view.
+        internal void Rendered(List<System.Drawing.Image> got, string err, int remaining)
+        {
+            busy = false; GoButton.Enabled = true; tick.Stop();
+            // Any error discards the whole batch, including images already downloaded.
+            if (err != null)
+            {
+                MessageBox.Show(this, err, "Pelvatra render");
+                Redraw();
+                return;
+            }
+            results.AddRange(got);
+            // Selects the first image of the new batch. Earlier results stay in the
+            // list.
+            current = results.Count - got.Count;
+            split = 0.5f;
+            // A negative remaining leaves out the credit balance. The folder named
+            // here must match SaveDir.
+            Info.Text = got.Count + " render(s) · saved in Pictures\\Pelvatra Renders" + (remaining >= 0 ? " · " + remaining + " credits left" : "") + " · drag on the image to compare";
+            Redraw();
         }
 
         private void SendToMidjourney()
