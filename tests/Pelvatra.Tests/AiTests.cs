@@ -255,31 +255,57 @@ namespace Pelvatra.Tests
             "0\nLWPOLYLINE\n8\nWALLS\n90\n4\n70\n1\n10\n2\n20\n1\n10\n14\n20\n1\n10\n14\n20\n9\n10\n2\n20\n9\n" +
             "0\nLINE\n8\nWALLS\n10\n8\n20\n1\n30\n0\n11\n8\n21\n9\n31\n0\n0\nENDSEC\n0\nEOF\n";
 
+        // A 10 x 5 inch page (720 x 360 pt) with a rectangle outlined 10 pt thick.
+        static string Pdf()
+        {
+            string draw = "10 w 100 100 m 620 100 l 620 260 l 100 260 l h S";
+            string[] objs = { "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 720 360] /Contents 4 0 R >>",
+                "<< /Length " + draw.Length + " >>\nstream\n" + draw + "\nendstream" };
+            var pdf = new System.Text.StringBuilder("%PDF-1.4\n");
+            var at = new List<int>();
+            for (int i = 0; i < objs.Length; i++) { at.Add(pdf.Length); pdf.Append(i + 1).Append(" 0 obj\n").Append(objs[i]).Append("\nendobj\n"); }
+            int xref = pdf.Length;
+            pdf.Append("xref\n0 5\n0000000000 65535 f \n");
+            foreach (int a in at) pdf.Append(a.ToString("D10")).Append(" 00000 n \n");
+            return pdf.Append("trailer\n<< /Size 5 /Root 1 0 R >>\nstartxref\n").Append(xref).Append("\n%%EOF\n").ToString();
+        }
+
         [Fact]
-        public void PlanTo3DReadsTheScaleOfACadPlan()
+        public void PlanTo3DReadsTheScaleOfItsCadAndPdfPlans()
         {
             UIDocument ui = TestHost.Starter();
             Document doc = ui.Document;
-            string file = Path.Combine(Path.GetTempPath(), "pelvatra-ai-" + Guid.NewGuid().ToString("N") + ".dxf");
-            File.WriteAllText(file, Dxf);
+            string file = Path.Combine(Path.GetTempPath(), "pelvatra-ai-" + Guid.NewGuid().ToString("N"));
+            File.WriteAllText(file + ".dxf", Dxf);
+            File.WriteAllText(file + ".pdf", Pdf());
             try
             {
-                PlanTo3DService.Choices(doc);
+                PlanChoices ch = PlanTo3DService.Choices(doc);
                 int before = Count(doc);
                 double mpp, w, d;
                 // the file's own units: metres
-                using (Bitmap b = PlanTo3DService.RenderDwg(file, "Default", out mpp, out w, out d))
+                using (Bitmap b = PlanTo3DService.RenderDwg(file + ".dxf", "Default", out mpp, out w, out d))
                 {
                     Assert.Equal(12, w, 6);
                     Assert.Equal(8, d, 6);
                     Assert.Equal(12.0 / 3200, mpp, 9);          // the longer side drawn at 3200 px
                     Assert.Equal(3280, b.Width);
                 }
-                Assert.Equal(before, Count(doc));               // the import is rolled back
                 // the units the user chose instead
-                using (PlanTo3DService.RenderDwg(file, "Millimeter", out mpp, out w, out d)) Assert.Equal(0.012, w, 9);
+                using (PlanTo3DService.RenderDwg(file + ".dxf", "Millimeter", out mpp, out w, out d)) Assert.Equal(0.012, w, 9);
+
+                // the PDF page at 200 dpi: its print size (what the 1:N mode scales) is the page's
+                using (Bitmap b = ch.RenderPdf(file + ".pdf", 1))
+                {
+                    Assert.Equal(200, b.HorizontalResolution);
+                    Assert.Equal(0.254, 0.0254 / b.HorizontalResolution * b.Width, 3);
+                    Assert.Equal(0.127, 0.0254 / b.VerticalResolution * b.Height, 3);
+                    Assert.True(b.GetPixel(1000, 278).GetBrightness() < 0.2f && b.GetPixel(1000, 500).GetBrightness() > 0.9f);
+                }
+                Assert.Equal(before, Count(doc));               // the import and the image type are rolled back
             }
-            finally { File.Delete(file); }
+            finally { File.Delete(file + ".dxf"); File.Delete(file + ".pdf"); }
         }
     }
 }
