@@ -287,6 +287,12 @@ namespace RevitParametricFacade.Core
                 RevitParametricFacade.UI.TrialQuota.ConnectEnded(RevitParametricFacade.Commands.RevitOwner.Instance);
                 return 0;
             }
+            return Send(doc, full, showProgress);
+        }
+
+        /// <summary>The push itself, once the trial and its session time allow it.</summary>
+        internal static int Send(Document doc, bool full, bool showProgress)
+        {
             pushing = true;
             var sw = Stopwatch.StartNew();
             try
