@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using PelvatraSetup;
@@ -53,6 +54,37 @@ namespace Pelvatra.Tests
             Assert.True(File.Exists(Path.Combine(AppHome, "Pelvatra Uninstall.exe")));
             Assert.Equal(Core.HasRes("link.exe"), File.Exists(Path.Combine(AppHome, "EvvaRio.exe")));
             Assert.Matches("name=\"PelvatraBuild\"\\s+type=\"int\">" + Product.Build + "<", File.ReadAllText(Entry));
+        }
+
+        /// <summary>The host in a domain of its own (a Revit where no other copy is loaded): the tab an add-in's manifest starts.</summary>
+        public class Host : MarshalByRefObject
+        {
+            public string[] Tab(string manifest)
+            {
+                StartupTests.Sandbox();
+                return StartupTests.Items(StartupTests.Start(manifest))
+                    .Select(b => string.Join("|", b.Name, b.ClassName, b.ItemText, b.ToolTip, b.AssemblyName)).ToArray();
+            }
+
+            public static string[] In(string manifest)
+            {
+                AppDomain d = AppDomain.CreateDomain("revit", null, AppDomain.CurrentDomain.SetupInformation);
+                try { return ((Host)d.CreateInstanceAndUnwrap(typeof(Host).Assembly.FullName, typeof(Host).FullName)).Tab(manifest); }
+                finally { AppDomain.Unload(d); }
+            }
+        }
+
+        [Fact]
+        public void SilentInstall_TheHostStartsTheInstalledManifestWithTheBuildsTab()
+        {
+            Assert.Equal(0, Run(SetupExe, "/silent /versions=2024"));
+            string[] built = Host.In(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Pelvatra.addin"));
+            string[] installed = Host.In(Path.Combine(Addins, "2024", "Pelvatra.addin"));
+            Assert.Equal(31, built.Length);
+            // The same buttons, labels and tooltips; each command comes from the installed Pelvatra.dll.
+            Func<string, string> look = b => b.Substring(0, b.LastIndexOf('|'));
+            Assert.Equal(built.Select(look), installed.Select(look));
+            Assert.All(installed, b => Assert.EndsWith("|" + Pkg(2024, "Pelvatra.dll"), b));
         }
 
         [Fact]

@@ -45,16 +45,29 @@ namespace Pelvatra.Tests
             "ConnectStart ConnectStartCommand,ConnectPush ConnectPushCommand,ConnectSync ConnectSyncCommand," +
             "ConnectStop ConnectStopCommand,ConnectReceive ConnectReceiveCommand,Older TransferCommand,Account AccountCommand").Split(',');
 
+        /// <summary>Starts the add-in a manifest names, as the host does: its application's OnStartup on a new session.</summary>
+        internal static UIControlledApplication Start(string manifest)
+        {
+            Guid id;
+            IExternalApplication app = RevitHost.Manifest.Load(manifest, out id);
+            var ui = new UIControlledApplication(RevitHost.Starter.Session(TestHost.Starter().Document), new Autodesk.Revit.DB.AddInId(id));
+            Assert.Equal(Result.Succeeded, app.OnStartup(ui));
+            return ui;
+        }
+
+        /// <summary>The tab's buttons, panel by panel, as the host shows them.</summary>
+        internal static List<PushButton> Items(UIControlledApplication ui)
+        {
+            return ui.Panels.SelectMany(p => p.Slots).SelectMany(s => s).Cast<PushButton>().ToList();
+        }
+
         [Fact]
         public void OnStartupThroughTheHostRegistersEveryButtonOnceWithItsCommand()
         {
             string manifest = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Pelvatra.addin");
             Guid id;
-            IExternalApplication app = RevitHost.Manifest.Load(manifest, out id);
-            var ui = new UIControlledApplication(RevitHost.Starter.Session(TestHost.Starter().Document), new Autodesk.Revit.DB.AddInId(id));
-            Assert.Equal(Result.Succeeded, app.OnStartup(ui));
-
-            Func<List<PushButton>> items = () => ui.Panels.SelectMany(p => p.Slots).SelectMany(s => s).Cast<PushButton>().ToList();
+            UIControlledApplication ui = Start(manifest);
+            Func<List<PushButton>> items = () => Items(ui);
             Assert.Equal(new[] { "Pelvatra" }, ui.Tabs);
             Assert.Equal(10, ui.Panels.Count);
             Assert.Equal(Buttons.Select(b => "Pelvatra_" + b.Split(' ')[0]), items().Select(b => b.Name));
@@ -67,6 +80,15 @@ namespace Pelvatra.Tests
             // Label_ keeps a two-line label's break.
             Assert.Equal("Site\nfrom Map", items().First(b => b.Name == "Pelvatra_Site").ItemText);
             Assert.Equal("Smart\nArray", items().First(b => b.Name == "Pelvatra_Array").ItemText);
+
+            // Idling (raised as the host does) runs every handler App hooked without an error, and RibbonLook's pass
+            // sets the Account button's label from the trial state: a countdown left from an ended trial goes.
+            PushButton account = items().Last();
+            account.ItemText = "5 Days\nRemaining";
+            var errors = new List<Exception>();
+            ui.RaiseIdling(new UIApplication(TestHost.Starter()), errors);
+            Assert.Empty(errors);
+            Assert.Equal("Account", account.ItemText);
 
             // A second copy (an old folder beside the new one) starts and adds nothing.
             Assert.Equal(Result.Succeeded, RevitHost.Manifest.Load(manifest, out id).OnStartup(ui));
@@ -108,21 +130,27 @@ namespace Pelvatra.Tests
             Assert.False(PelvatraCloud.SignedIn);
             Assert.False(Ticket.Valid);
             var shown = new List<string>();
-            // Gated tools' buttons show their gate's refusal and build nothing: Mass (Ensure: the plans),
-            // Facade (EnsureTrial: a note, then sign-in), Diagram View (coming soon). Account opens the account window.
+            // Every button's command runs once, its windows answered as a user would: the gated tools show their gate's
+            // refusal and build nothing, e.g. Mass (Ensure: the plans), Facade (EnsureTrial: a note, then sign-in),
+            // Diagram View (coming soon). Account opens the account window.
             UIDocument uidoc = TestHost.Starter();
             int count = TestHost.All(uidoc.Document).Count;
-            Assert.Equal(Result.Cancelled, Answering(shown, () => Press(uidoc, "MassFormCommand")));
-            Assert.Equal(new[] { "PlansWindow" }, shown);
-            shown.Clear();
-            Assert.Equal(Result.Cancelled, Answering(shown, () => Press(uidoc, "GenerateFacadeCommand")));
-            Assert.Equal("AccountWindow", shown.Last());
-            shown.Clear();
-            Assert.Equal(Result.Cancelled, Answering(shown, () => Press(uidoc, "DiagramViewCommand")));
+            var gates = new Dictionary<string, string>();
+            foreach (string b in Buttons)
+            {
+                shown.Clear();
+                string cls = b.Split(' ')[1];
+                Result r = Answering(shown, () => Press(uidoc, cls));
+                // Stop Connect, not running, says so; only it and Account pass no gate.
+                Assert.True(r == (cls == "AccountCommand" || cls == "ConnectStopCommand" ? Result.Succeeded : Result.Cancelled), cls + ": " + r);
+                Assert.NotEmpty(shown);
+                gates[cls] = string.Join(",", shown);
+            }
+            Assert.Equal("PlansWindow", gates["MassFormCommand"]);
+            Assert.Equal("MessageBoxForm,AccountWindow", gates["GenerateFacadeCommand"]);
+            Assert.Equal("MessageBoxForm", gates["DiagramViewCommand"]);
+            Assert.Equal("AccountWindow", gates["AccountCommand"]);
             Assert.Equal(count, TestHost.All(uidoc.Document).Count);
-            shown.Clear();
-            Answering(shown, () => Press(uidoc, "AccountCommand"));
-            Assert.Equal(new[] { "AccountWindow" }, shown);
 
             IWin32Window owner = null;
             Assert.False(ConnectTrial.Allowed);
