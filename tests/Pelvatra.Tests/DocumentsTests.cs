@@ -203,6 +203,47 @@ namespace Pelvatra.Tests
         }
 
         [Fact]
+        public void DimsView_EditReopensASectionsStringsWithTheirSettings()
+        {
+            var ui = TestHost.Starter(); var doc = ui.Document;
+            ViewSection sec;
+            using (var t = new Transaction(doc, "section"))
+            {
+                // Across the starter building, looking north.
+                t.Start();
+                Transform tr = Transform.Identity;
+                tr.Origin = new XYZ(20, 15, 0); tr.BasisX = XYZ.BasisX; tr.BasisY = XYZ.BasisZ; tr.BasisZ = XYZ.BasisY.Negate();
+                var type = new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().First(v => v.ViewFamily == ViewFamily.Section);
+                sec = ViewSection.CreateSection(doc, type.Id, new BoundingBoxXYZ { Transform = tr, Min = new XYZ(-25, -2, -20), Max = new XYZ(25, 30, 20) });
+                t.Commit();
+            }
+            var accept = typeof(DimViewsWindow).GetMethod("Accept", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            Action<DimViewsWindow> go = f => { if ((bool)accept.Invoke(f, null)) f.DialogResult = DialogResult.OK; };
+            string message = null; bool running = true;
+            var th = AnswerMessages(() => running, DialogResult.OK);
+            try
+            {
+                // The section's strings, made from the window with settings of its own.
+                string made = SettingsStore.Serialize(new DimViewOptions { Side = "Both", Spots = false });
+                TestHost.OnShown(go);
+                Assert.Equal(Result.Succeeded, DimCommand.EditView(ui, sec.UniqueId, made));
+                var first = DimViewService.Previous(doc, sec);
+                Assert.NotEmpty(first);
+                var rec = SettingsStore.Load(first[0]);
+                Assert.Equal("Both", SettingsStore.Deserialize<DimViewOptions>(rec.Settings).Side);
+
+                // Edit (behind its gate) on one string: the window reopens with the stored settings and replaces them.
+                TestHost.OnShown(go);
+                Assert.Equal(Result.Succeeded, EditFacadeCommand.Reopen(ui, first[0], rec, ref message));
+                var second = DimViewService.Previous(doc, sec);
+                Assert.NotEmpty(second);
+                Assert.DoesNotContain(second, d => first.Any(x => x.Id == d.Id));
+                Assert.Equal(rec.Settings, SettingsStore.Load(second[0]).Settings);
+            }
+            finally { running = false; th.Join(); }
+        }
+
+        [Fact]
         public void Dims_OpeningsAndGridsInTheOutsideStrings()
         {
             var ui = TestHost.Starter();

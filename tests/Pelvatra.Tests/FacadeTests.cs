@@ -46,7 +46,7 @@ namespace Pelvatra.Tests
             Wall wall = TestHost.First<Wall>(doc);
             string msg = null;
             OkOn<FacadeDialog>();
-            Assert.Equal(Result.Succeeded, FacadeRunner.Run(uidoc, new List<string> { wall.UniqueId }, new FacadeParameters(), null, ref msg, FacadeContext.Facade));
+            Assert.Equal(Result.Succeeded, FacadeRunner.Run(uidoc, new List<string> { wall.UniqueId }, LayoutEngine.Presets["Signature · Bubble skin (ETFE cells + glass)"], null, ref msg, FacadeContext.Facade));
             var made = Made(doc, "Facade");
             Assert.NotEmpty(made);
             Assert.All(made, m => Assert.Equal(wall.UniqueId, m.Value.WallId));
@@ -59,6 +59,16 @@ namespace Pelvatra.Tests
             Assert.Equal(made.Count, again.Count);
             Assert.DoesNotContain(again, a => made.Any(m => m.Key.Id == a.Key.Id));
             Assert.Equal(SettingsStore.Serialize(SettingsStore.Deserialize(made[0].Value.Settings)), SettingsStore.Serialize(SettingsStore.Deserialize(again[0].Value.Settings)));
+
+            // Edit on the facade's glass part (a record without settings) reopens the facade on its host
+            // with that facade's settings, not the last ones used.
+            var glass = Assert.Single(Made(doc, "FacadeGlass"));
+            FacadeRunner.Last = new FacadeParameters { Stagger = true };
+            OkOn<FacadeDialog>();
+            Assert.Equal(Result.Succeeded, EditFacadeCommand.Edit(uidoc, glass.Key, glass.Value, ref msg));
+            var third = Made(doc, "Facade");
+            Assert.DoesNotContain(third, a => again.Any(m => m.Key.Id == a.Key.Id));
+            Assert.Equal(SettingsStore.Serialize(SettingsStore.Deserialize(made[0].Value.Settings)), SettingsStore.Serialize(SettingsStore.Deserialize(third[0].Value.Settings)));
         }
 
         [Fact]

@@ -53,7 +53,7 @@ namespace Pelvatra.Tests
         }
 
         [Fact]
-        public void MassBuildsOneElementAndEditReopensIt()
+        public void MassBuildsOneElementAndEditOnItsSkinReopensIt()
         {
             var uidoc = TestHost.Starter();
             var doc = uidoc.Document;
@@ -61,18 +61,20 @@ namespace Pelvatra.Tests
             AnswerMessages(new List<string>());
             TestHost.OnShown<MassFormDialog>(Ok);
             string msg = null;
-            Assert.Equal(Result.Succeeded, MassFormCommand.Run(uidoc, new MassFormParameters(), null, null, ref msg));
+            Assert.Equal(Result.Succeeded, MassFormCommand.Run(uidoc, new MassFormParameters { Skin = MassSkin.Mullions }, null, null, ref msg));
             var first = Assert.Single(Made(doc, MassFormService.Kind));
-
-            // Edit, as EditFacadeCommand reopens a mass: the stored settings go back into the window.
             var mp = SettingsStore.Deserialize<MassFormParameters>(SettingsStore.Load(first).Settings);
             Assert.Equal(10, mp.BaseX, 6);
-            mp.Height = 80;
-            TestHost.OnShown<MassFormDialog>(Ok);
-            Assert.Equal(Result.Succeeded, MassFormCommand.Run(uidoc, mp, (FamilyInstance)first, "Edit mass", ref msg));
+
+            // Edit (behind its gate) on the mass's skin: the skin's record leads to its mass, whose stored
+            // settings reopen the window; the height changed there rebuilds the mass and its skin.
+            var skin = Assert.Single(Made(doc, "MassFormSkin"));
+            TestHost.OnShown<MassFormDialog>(d => { ((NumericUpDown)typeof(MassFormDialog).GetField("nH", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(d)).Value = 80; Ok(d); });
+            Assert.Equal(Result.Succeeded, EditFacadeCommand.Reopen(uidoc, skin, SettingsStore.Load(skin), ref msg));
             var again = Assert.Single(Made(doc, MassFormService.Kind));
             Assert.NotEqual(first.Id, again.Id);
             Assert.Equal(80, SettingsStore.Deserialize<MassFormParameters>(SettingsStore.Load(again).Settings).Height, 6);
+            Assert.Equal(again.UniqueId, SettingsStore.Load(Assert.Single(Made(doc, "MassFormSkin"))).WallId);
         }
 
         [Fact]

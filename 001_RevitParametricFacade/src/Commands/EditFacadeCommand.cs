@@ -133,6 +133,14 @@ namespace RevitParametricFacade.Commands
         /// <param name="message">Revit's failure message, filled on <see cref="Result.Failed"/>.</param>
         public static Result Edit(UIDocument uidoc, Element picked, PelvatraRecord rec, ref string message)
         {
+            if (Array.IndexOf(TrialKinds, rec.Kind) < 0
+                && !PelvatraCloud.Ensure(RevitOwner.Instance)) { return Result.Cancelled; }
+            return Reopen(uidoc, picked, rec, ref message);
+        }
+
+        /// <summary>Edit behind its gate: the kind's window reopened with its stored settings.</summary>
+        internal static Result Reopen(UIDocument uidoc, Element picked, PelvatraRecord rec, ref string message)
+        {
             Document doc = uidoc.Document;
             List<MaterialInfo> mats = FacadeRunner.CollectMaterials(doc);
             FamilyInstance inst = picked as FamilyInstance;
@@ -141,9 +149,6 @@ namespace RevitParametricFacade.Commands
             // preview rebuild deletes and recreates elements. After a deletion, or when the pick
             // was not a FamilyInstance (InvalidElementId), this yields null.
             Func<FamilyInstance> cur = () => doc.GetElement(instId) as FamilyInstance;
-
-            if (Array.IndexOf(TrialKinds, rec.Kind) < 0
-                && !PelvatraCloud.Ensure(RevitOwner.Instance)) { return Result.Cancelled; }
 
             switch (rec.Kind)
             {
