@@ -105,7 +105,10 @@ namespace Pelvatra.Tests
             Assert.Equal(wall.UniqueId, made[0].Value.WallId);
             var stored = SettingsStore.Deserialize<KineticFinParameters>(made[0].Value.Settings);
             Assert.Equal(SettingsStore.Serialize(p), SettingsStore.Serialize(stored));
-            KineticFinService.Rebuild(doc, made[0].Value.WallId, stored, made[0].Key, mats);
+            // Edit (behind its gate) reopens the window with the stored settings and rebuilds the fins.
+            string msg = null;
+            OkOn<KineticDialog>();
+            Assert.Equal(Result.Succeeded, EditFacadeCommand.Reopen(uidoc, made[0].Key, made[0].Value, ref msg));
             var again = Made(doc, "KineticFins");
             Assert.Single(again);
             Assert.NotEqual(made[0].Key.Id, again[0].Key.Id);
