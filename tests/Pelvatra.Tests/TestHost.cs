@@ -18,8 +18,11 @@ namespace Pelvatra.Tests
     /// </summary>
     internal static class TestHost
     {
-        /// <summary>The host's starter project: two levels, four walls around a room, a floor, a plan and a 3D view.</summary>
-        public static UIDocument Starter() { return RevitHost.Starter.Open(); }
+        /// <summary>The host's starter project: two levels, four walls around a room, a floor, a plan and a 3D view.
+        /// A new starter also ends the answerers an earlier test left waiting for a window that never showed.</summary>
+        public static UIDocument Starter() { Interlocked.Increment(ref generation); return RevitHost.Starter.Open(); }
+
+        static int generation;
 
         public static ExternalCommandData Command(UIDocument uidoc) { return new ExternalCommandData(new UIApplication(uidoc)); }
 
@@ -44,10 +47,11 @@ namespace Pelvatra.Tests
         /// </summary>
         public static Thread OnShown<T>(Action<T> answer, int timeoutMs = 60000) where T : Form
         {
+            int gen = generation;
             var th = new Thread(() =>
             {
                 var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-                while (DateTime.UtcNow < end)
+                while (DateTime.UtcNow < end && gen == Volatile.Read(ref generation))
                 {
                     T f = null;
                     try { f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible && x.IsHandleCreated); } catch { }

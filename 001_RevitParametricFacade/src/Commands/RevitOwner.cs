@@ -24,8 +24,8 @@ namespace RevitParametricFacade.Commands
                 IntPtr h = IntPtr.Zero;
                 try { using (Process p = Process.GetCurrentProcess()) h = p.MainWindowHandle; } catch { }
                 if (h != IntPtr.Zero) return new RevitOwner(h);
-                // Only a window of this thread can own this thread's dialogs.
-                try { foreach (Form f in Application.OpenForms) if (!f.InvokeRequired) return f; } catch { }
+                // Only a shown window of this thread can own this thread's dialogs.
+                try { foreach (Form f in Application.OpenForms) if (!f.InvokeRequired && f.Visible) return f; } catch { }
                 return null;
             }
         }
