@@ -37,9 +37,14 @@ namespace Pelvatra.Tests
         {
             TestHost.Starter();
             RevitBridge.Init();
-            AiChatWindow.Open();
-            try { Assert.True(AiChatWindow.Instance.Visible); }
-            finally { AiChatWindow.Instance.Close(); }
+            // Revit's main window, which owns the chat
+            using (var main = new System.Windows.Forms.Form())
+            {
+                main.Show();
+                AiChatWindow.Open();
+                try { Assert.True(AiChatWindow.Instance.Visible); }
+                finally { AiChatWindow.Instance.Close(); }
+            }
         }
 
         [Fact]
