@@ -30,10 +30,11 @@ namespace Pelvatra.Tests
         /// <summary>Answers every message box the run shows with OK (Mono's message box is a form).</summary>
         static void AnswerMessages(List<string> seen)
         {
+            int gen = TestHost.Generation;
             var th = new Thread(() =>
             {
                 var end = DateTime.UtcNow.AddSeconds(60);
-                while (DateTime.UtcNow < end)
+                while (DateTime.UtcNow < end && gen == TestHost.Generation)
                 {
                     Form f = null;
                     try { f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.GetType().Name == "MessageBoxForm" && x.Visible && x.IsHandleCreated); } catch { }

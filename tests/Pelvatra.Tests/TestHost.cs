@@ -24,6 +24,9 @@ namespace Pelvatra.Tests
 
         static int generation;
 
+        /// <summary>Changes with each new starter: an answerer that outlives its test stops when it does.</summary>
+        public static int Generation { get { return Volatile.Read(ref generation); } }
+
         public static ExternalCommandData Command(UIDocument uidoc) { return new ExternalCommandData(new UIApplication(uidoc)); }
 
         public static T First<T>(Document doc) where T : Element
@@ -51,7 +54,7 @@ namespace Pelvatra.Tests
             var th = new Thread(() =>
             {
                 var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-                while (DateTime.UtcNow < end && gen == Volatile.Read(ref generation))
+                while (DateTime.UtcNow < end && gen == Generation)
                 {
                     T f = null;
                     try { f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible && x.IsHandleCreated); } catch { }
