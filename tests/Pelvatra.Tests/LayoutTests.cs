@@ -21,8 +21,6 @@ namespace Pelvatra.Tests
     /// </summary>
     public class LayoutTests
     {
-        /// <summary>The window's OK button: its settings are read, then it closes with OK.</summary>
-        static void Ok(DialogBase f) { typeof(DialogBase).GetMethod("Go", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null); }
 
         /// <summary>Answers every message box with OK as it shows, until disposed.</summary>
         static IDisposable Boxes()
@@ -80,14 +78,14 @@ namespace Pelvatra.Tests
             Element src = TestHost.First<Floor>(doc);
             int before = TestHost.All(doc).Count;
             string msg = "";
-            TestHost.OnShown<ArrayDialog>(Ok);
+            TestHost.OnShown<ArrayDialog>(TestHost.Ok);
             Result r;
             using (Boxes()) r = ArrayCommand.Run(uidoc, src, new ArrayParameters { Mode = ArrayMode.Grid, CountX = 2, CountY = 2 }, null, ref msg);
             Assert.True(r == Result.Succeeded, msg);
             List<ElementId> copies = TestHost.All(doc).Skip(before).Select(e => e.Id).ToList();
             Assert.True(copies.Count >= 3, msg);
 
-            TestHost.OnShown<ArrayDialog>(Ok);
+            TestHost.OnShown<ArrayDialog>(TestHost.Ok);
             using (Boxes()) r = ArrayCommand.Run(uidoc, src, new ArrayParameters { Mode = ArrayMode.Linear, CountX = 2 }, copies, ref msg);
             Assert.True(r == Result.Succeeded, msg);
             Assert.All(copies, id => Assert.Null(doc.GetElement(id)));
@@ -121,7 +119,7 @@ namespace Pelvatra.Tests
                     cats = ((ListBox)field("cats")).Items.Cast<object>().Select(x => x.ToString()).ToList();
                     shown = view.Items.Cast<ListViewItem>().Select(i => i.Text).ToList();
                     view.Items[0].Selected = true;
-                    Ok(b);
+                    TestHost.Ok(b);
                 });
                 using (FurnitureBrowser b = new FurnitureBrowser())
                 {
@@ -249,7 +247,7 @@ namespace Pelvatra.Tests
             {
                 int before = TestHost.All(doc).Count;
                 string msg = "";
-                TestHost.OnShown<ArrayDialog>(Ok);
+                TestHost.OnShown<ArrayDialog>(TestHost.Ok);
                 Result r;
                 using (Boxes()) r = ArrayCommand.Run(uidoc, src, p, null, ref msg);
                 Assert.True(r == Result.Succeeded, msg);

@@ -45,9 +45,6 @@ namespace Pelvatra.Tests
             th.Start();
         }
 
-        /// <summary>Presses the window's OK (Create / Update) button, as the user would.</summary>
-        static void Ok(DialogBase f) { typeof(DialogBase).GetMethod("Go", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null); }
-
         static List<Element> Made(Document doc, string kind)
         {
             return TestHost.All(doc).Where(e => { var r = SettingsStore.Load(e); return r != null && r.Kind == kind; }).ToList();
@@ -60,7 +57,7 @@ namespace Pelvatra.Tests
             var doc = uidoc.Document;
             TestHost.AnswerPicks(uidoc, new Element[0], new XYZ(10, 20, 0));
             AnswerMessages(new List<string>());
-            TestHost.OnShown<MassFormDialog>(Ok);
+            TestHost.OnShown<MassFormDialog>(TestHost.Ok);
             string msg = null;
             Assert.Equal(Result.Succeeded, MassFormCommand.Run(uidoc, new MassFormParameters { Skin = MassSkin.Mullions }, null, null, ref msg));
             var first = Assert.Single(Made(doc, MassFormService.Kind));
@@ -70,7 +67,7 @@ namespace Pelvatra.Tests
             // Edit (behind its gate) on the mass's skin: the skin's record leads to its mass, whose stored
             // settings reopen the window; the height changed there rebuilds the mass and its skin.
             var skin = Assert.Single(Made(doc, "MassFormSkin"));
-            TestHost.OnShown<MassFormDialog>(d => { ((NumericUpDown)typeof(MassFormDialog).GetField("nH", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(d)).Value = 80; Ok(d); });
+            TestHost.OnShown<MassFormDialog>(d => { ((NumericUpDown)typeof(MassFormDialog).GetField("nH", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(d)).Value = 80; TestHost.Ok(d); });
             Assert.Equal(Result.Succeeded, EditFacadeCommand.Reopen(uidoc, skin, SettingsStore.Load(skin), ref msg));
             var again = Assert.Single(Made(doc, MassFormService.Kind));
             Assert.NotEqual(first.Id, again.Id);
@@ -88,14 +85,14 @@ namespace Pelvatra.Tests
             var p = new SketchParameters();
             p.Shapes.Add(SketchShape.FromPoints(SketchKind.Polygon, new List<Pt2> { new Pt2(0, 0), new Pt2(10, 0), new Pt2(10, 8), new Pt2(0, 8) }, true));
             p.Shapes[0].Height = 12;
-            TestHost.OnShown<SketchDialog>(Ok);
+            TestHost.OnShown<SketchDialog>(TestHost.Ok);
             string msg = null;
             Assert.Equal(Result.Succeeded, SketchCommand.Run(uidoc, p, null, null, ref msg));
             var first = Assert.Single(Made(doc, SketchService.Kind));
             var sk = SettingsStore.Deserialize<SketchParameters>(SettingsStore.Load(first).Settings);
             Assert.Single(sk.Shapes);
             Assert.Equal(5, sk.BaseX, 6);
-            TestHost.OnShown<SketchDialog>(Ok);
+            TestHost.OnShown<SketchDialog>(TestHost.Ok);
             Assert.Equal(Result.Succeeded, SketchCommand.Run(uidoc, sk, first, "Edit sketch", ref msg));
             Assert.NotEqual(first.Id, Assert.Single(Made(doc, SketchService.Kind)).Id);
         }
@@ -114,7 +111,7 @@ namespace Pelvatra.Tests
             var first = Assert.Single(Made(doc, RoofService.Kind));
             var rp = SettingsStore.Deserialize<RoofParameters>(SettingsStore.Load(first).Settings);
             Assert.Equal(4, rp.WallIds.Count);
-            TestHost.OnShown<RoofDialog>(Ok);
+            TestHost.OnShown<RoofDialog>(TestHost.Ok);
             Assert.Equal(Result.Succeeded, RoofCommand.Run(uidoc, rp, first, "Edit roof", ref msg));
             Assert.NotEqual(first.Id, Assert.Single(Made(doc, RoofService.Kind)).Id);
         }
@@ -134,7 +131,7 @@ namespace Pelvatra.Tests
             ElementId oldId = first.Id;
             using (var d = new FreeFormDialog(p, mats, "Edit free-form"))
             {
-                TestHost.OnShown<FreeFormDialog>(Ok);
+                TestHost.OnShown<FreeFormDialog>(TestHost.Ok);
                 Assert.Equal(Result.Succeeded, LivePreview.Run(uidoc, d, "Pelvatra - edit form", () => SettingsStore.Serialize(d.Result),
                     () => { string w; MassService.BuildFree(doc, d.Result, mats, out w); MassService.Delete(doc, doc.GetElement(oldId) as FamilyInstance); }));
             }

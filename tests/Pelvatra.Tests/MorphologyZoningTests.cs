@@ -27,12 +27,6 @@ namespace Pelvatra.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local"));
         }
 
-        // the window's own OK button (DialogBase.Go: OnGo, OnAccept, then OK)
-        static void Ok(DialogBase f)
-        {
-            typeof(DialogBase).GetMethod("Go", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null);
-        }
-
         static List<Element> Made(Document doc, string kind)
         {
             return TestHost.All(doc).Where(e => { var r = SettingsStore.Load(e); return r != null && r.Kind == kind; }).ToList();
@@ -51,7 +45,7 @@ namespace Pelvatra.Tests
             MorphologyParameters mp;
             using (var dialog = new MorphologyDialog(new MorphologyParameters(), mats, "Concept morphology"))
             {
-                TestHost.OnShown<MorphologyDialog>(Ok);
+                TestHost.OnShown<MorphologyDialog>(TestHost.Ok);
                 Assert.Equal(DialogResult.OK, dialog.ShowDialog());
                 mp = dialog.Result;
             }
@@ -70,7 +64,7 @@ namespace Pelvatra.Tests
             pm.Height = 55;
             using (var dialog = new MorphologyDialog(pm, mats, "Edit morphology"))
             {
-                TestHost.OnShown<MorphologyDialog>(Ok);
+                TestHost.OnShown<MorphologyDialog>(TestHost.Ok);
                 Assert.Equal(DialogResult.OK, dialog.ShowDialog());
                 MorphologyParameters fresh = dialog.Result;
                 fresh.BaseX = pm.BaseX; fresh.BaseY = pm.BaseY; fresh.BaseZ = pm.BaseZ;
@@ -96,7 +90,7 @@ namespace Pelvatra.Tests
             TestHost.OnShown<ZoningDialog>(f =>
             {
                 typeof(ZoningDialog).GetMethod("MakeBubbles", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null);
-                Ok(f);
+                TestHost.Ok(f);
             });
             string msg = null;
             Assert.Equal(Result.Succeeded, ZoningCommand.Run(uidoc, null, "Zoning & Bubbles", ref msg));
@@ -110,7 +104,7 @@ namespace Pelvatra.Tests
 
             // Edit's zoning pass (after its gate): the stored settings, on the same group
             zp.Group = rec.WallId;
-            TestHost.OnShown<ZoningDialog>(Ok);
+            TestHost.OnShown<ZoningDialog>(TestHost.Ok);
             Assert.Equal(Result.Succeeded, ZoningCommand.Run(uidoc, zp, "Edit zoning", ref msg));
             List<Element> again = Made(doc, "Zoning");
             Assert.NotEmpty(again);

@@ -28,12 +28,6 @@ namespace Pelvatra.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local"));
         }
 
-        // the window's own OK button (DialogBase.Go: OnGo, OnAccept, then OK)
-        static void Ok(DialogBase f)
-        {
-            typeof(DialogBase).GetMethod("Go", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null);
-        }
-
         static List<FamilyInstance> Made(Document doc, string kind)
         {
             return TestHost.All(doc).OfType<FamilyInstance>().Where(e => { var r = SettingsStore.Load(e); return r != null && r.Kind == kind; }).ToList();
@@ -63,7 +57,7 @@ namespace Pelvatra.Tests
             string info = null;
             using (DomeForm form = new DomeForm(new DomeParameters(), mats, "New dome"))
             {
-                TestHost.OnShown<DomeForm>(Ok);
+                TestHost.OnShown<DomeForm>(TestHost.Ok);
                 Result res = LivePreview.Run(uidoc, form, "Pelvatra - dome",
                     () => SettingsStore.Serialize(form.Result),
                     () =>
@@ -87,7 +81,7 @@ namespace Pelvatra.Tests
             p.Ribs = 12;
             using (DomeForm dialog = new DomeForm(p, mats, "Edit dome"))
             {
-                TestHost.OnShown<DomeForm>(Ok);
+                TestHost.OnShown<DomeForm>(TestHost.Ok);
                 Assert.Equal(Result.Succeeded, LivePreview.Run(uidoc, dialog, "Pelvatra - edit dome",
                     () => SettingsStore.Serialize(dialog.Result),
                     () => { string why; MassService.BuildDome(doc, dialog.Result, mats, out why); MassService.Delete(doc, doc.GetElement(dome.Id) as FamilyInstance); }));
@@ -122,7 +116,7 @@ namespace Pelvatra.Tests
             string info = null;
             using (var d = new SpaceFrameDialog(init, pre.Count, mats, "Space frame", SpaceFrameService.Samples(doc, pre, 24)))
             {
-                TestHost.OnShown<SpaceFrameDialog>(Ok);
+                TestHost.OnShown<SpaceFrameDialog>(TestHost.Ok);
                 Assert.Equal(Result.Succeeded, LivePreview.Run(uidoc, d, "Pelvatra - space frame",
                     () => SettingsStore.Serialize(d.Result),
                     () => SpaceFrameService.Build(doc, d.Result, mats, out info), null, null, null));
@@ -143,7 +137,7 @@ namespace Pelvatra.Tests
                     var picks = (List<string>)typeof(SpaceFrameCommand).GetMethod("PickSurfaces", BindingFlags.NonPublic | BindingFlags.Static)
                         .Invoke(null, new object[] { uidoc, doc });
                     dlg.SetSurfaces(picks, SpaceFrameService.Samples(doc, picks, 24));
-                    Ok(dlg);
+                    TestHost.Ok(dlg);
                 });
                 Assert.Equal(Result.Succeeded, LivePreview.Run(uidoc, dialog, "Pelvatra - edit space frame",
                     () => SettingsStore.Serialize(dialog.Result),
@@ -167,7 +161,7 @@ namespace Pelvatra.Tests
             OrganicParameters op;
             using (var dialog = new OrganicDialog(new OrganicParameters(), mats, "Canopies"))
             {
-                TestHost.OnShown<OrganicDialog>(Ok);
+                TestHost.OnShown<OrganicDialog>(TestHost.Ok);
                 Assert.Equal(DialogResult.OK, dialog.ShowDialog());
                 op = dialog.Result;
             }
@@ -183,7 +177,7 @@ namespace Pelvatra.Tests
             p.Kind = OrganicKind.HaloRing;
             using (var dialog = new OrganicDialog(p, mats, "Edit canopy"))
             {
-                TestHost.OnShown<OrganicDialog>(Ok);
+                TestHost.OnShown<OrganicDialog>(TestHost.Ok);
                 Assert.Equal(DialogResult.OK, dialog.ShowDialog());
                 OrganicService.Build(doc, dialog.Result, mats, out info);
                 MassService.Delete(doc, made);

@@ -147,9 +147,6 @@ namespace Pelvatra.Tests
             public void Dispose() { stop = true; }
         }
 
-        /// <summary>The window's OK button: its settings are read, then it closes with OK.</summary>
-        static void Ok(DialogBase f) { typeof(DialogBase).GetMethod("Go", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null); }
-
         // ---- Site from Map
 
         [Fact]
@@ -282,7 +279,7 @@ namespace Pelvatra.Tests
             init.Pads = TopoService.PadsOf(doc, new List<Element>(new FilteredElementCollector(doc).OfClass(typeof(Wall)).ToElements()) { floor });
             Assert.NotEmpty(init.Pads);
 
-            TestHost.OnShown<TopoDialog>(Ok);
+            TestHost.OnShown<TopoDialog>(TestHost.Ok);
             Assert.Equal(Result.Succeeded, TopoCommand.Run(uidoc, init, topo.Id, null, ref message));
 
             // the graded terrain replaces the old one and keeps the settings
@@ -302,7 +299,7 @@ namespace Pelvatra.Tests
             Assert.True(TopoCommand.Capture(doc, graded, dp, out why), why);
             Assert.Equal(saved.Group, dp.Group);
             Assert.Equal(saved.Pads.Count, dp.Pads.Count);
-            TestHost.OnShown<TopoDialog>(Ok);
+            TestHost.OnShown<TopoDialog>(TestHost.Ok);
             Assert.Equal(Result.Succeeded, TopoCommand.Run(uidoc, dp, graded.Id, "Edit topography", ref message));
             Assert.Equal(saved.Group, SettingsStore.Deserialize<TopoParameters>(SettingsStore.Load(
                 new FilteredElementCollector(doc).OfClass(typeof(TopographySurface)).ToElements().Single()).Settings).Group);
@@ -344,7 +341,7 @@ namespace Pelvatra.Tests
             int before = TestHost.All(doc).Count;
             using (new Boxes())
             {
-                TestHost.OnShown<LandscapeDialog>(Ok);
+                TestHost.OnShown<LandscapeDialog>(TestHost.Ok);
                 Assert.Equal(Result.Succeeded, LandscapeCommand.Run(uidoc, init, null, null, ref message));
             }
             FamilyInstance main = new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>()
@@ -357,7 +354,7 @@ namespace Pelvatra.Tests
             // Edit: the landscape's kind reopens Landscape with its settings and replaces it
             using (new Boxes())
             {
-                TestHost.OnShown<LandscapeDialog>(Ok);
+                TestHost.OnShown<LandscapeDialog>(TestHost.Ok);
                 Assert.Equal(Result.Succeeded, LandscapeCommand.Run(uidoc, saved, main, "Edit landscape", ref message));
             }
             Assert.False(main.IsValidObject);

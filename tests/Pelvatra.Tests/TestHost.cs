@@ -66,6 +66,12 @@ namespace Pelvatra.Tests
             return th;
         }
 
+        /// <summary>The window's own OK button (DialogBase.Go: OnGo, OnAccept, then OK), as the user presses it.</summary>
+        public static void Ok(RevitParametricFacade.UI.DialogBase f)
+        {
+            typeof(RevitParametricFacade.UI.DialogBase).GetMethod("Go", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(f, null);
+        }
+
         /// <summary>Closes a window with the result given, as its button would.</summary>
         public static void Close(Form f, DialogResult result) { f.DialogResult = result; }
     }
