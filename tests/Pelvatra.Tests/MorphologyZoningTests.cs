@@ -77,6 +77,26 @@ namespace Pelvatra.Tests
             Assert.Equal(55, SettingsStore.Deserialize<MorphologyParameters>(SettingsStore.Load(now[0]).Settings).Height);
         }
 
+        // Edit (behind its gate) on a morphology with steps: its stored study reopens the window,
+        // which shows each step with its hints, and OK builds the mass again in place.
+        [Fact]
+        public void Morphology_with_steps_reopens_in_edit_and_is_rebuilt()
+        {
+            UIDocument uidoc = TestHost.Starter();
+            Document doc = uidoc.Document;
+            var mp = new MorphologyParameters { BaseX = 10, Steps = { new MorphStep(MorphOp.Split, 2, 3) } };
+            string info;
+            FamilyInstance made = MorphologyService.Build(doc, mp, FacadeRunner.CollectMaterials(doc), out info);
+            TestHost.OnShown<MorphologyDialog>(TestHost.Ok);
+            string msg = null;
+            Assert.Equal(Result.Succeeded, EditFacadeCommand.Reopen(uidoc, made, SettingsStore.Load(made), ref msg));
+            Element again = Assert.Single(Made(doc, "Morphology"));
+            Assert.NotEqual(made.Id, again.Id);
+            MorphologyParameters back = SettingsStore.Deserialize<MorphologyParameters>(SettingsStore.Load(again).Settings);
+            Assert.Equal(MorphOp.Split, Assert.Single(back.Steps).Op);
+            Assert.Equal(10, back.BaseX, 6);
+        }
+
         // ZoningCommand.Run as the button calls it (after its gate), on the plan with the floor
         // selected as the land; then Edit's pass reopens the diagram and replaces its pieces.
         [Fact]
