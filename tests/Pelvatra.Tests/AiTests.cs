@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Color = System.Drawing.Color;
 using View = Autodesk.Revit.DB.View;
@@ -96,6 +99,68 @@ namespace Pelvatra.Tests
             Assert.Contains("ran too long", e.Message);
             Assert.Contains("undone", e.Message);
             Assert.Equal(before, Count(ui.Document));
+        }
+
+        /// <summary>The cloud's chat answers, in its own format, handed in turn to the add-in's HTTP client; what the add-in sent is kept.</summary>
+        sealed class ChatAnswers : HttpMessageHandler
+        {
+            public readonly List<Dictionary<string, object>> Sent = new List<Dictionary<string, object>>();
+            readonly Queue<object> answers;
+            public ChatAnswers(params object[] a) { answers = new Queue<object>(a); }
+
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage rq, CancellationToken ct)
+            {
+                bool chat = rq.RequestUri.AbsolutePath == "/v1/chat";
+                if (chat) Sent.Add((Dictionary<string, object>)MiniJson.Parse(rq.Content.ReadAsStringAsync().Result));
+                return Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK)
+                    { Content = new StringContent(MiniJson.Write(chat ? answers.Dequeue() : MiniJson.Obj("ok", false))) });
+            }
+        }
+
+        static object Answer(string stop, params object[] blocks) { return MiniJson.Obj("ok", true, "stop_reason", stop, "content", blocks.ToList()); }
+
+        static object Text(string t) { return MiniJson.Obj("type", "text", "text", t); }
+
+        /// <summary>A chat turn whose first answer calls run_csharp goes on to a second round with the tool's result,
+        /// and the next message of the same chat is sent too.</summary>
+        [Fact]
+        public void ChatTurnSendsItsToolResultsBackAndTheNextMessage()
+        {
+            UIDocument ui = TestHost.Starter();
+            RevitBridge.Init();
+            int walls = new FilteredElementCollector(ui.Document).OfClass(typeof(Wall)).Count();
+            string code = "var t = doc.GetDefaultElementTypeId(ElementTypeGroup.WallType); var lv = kit.Level();\n" +
+                "Wall.Create(doc, Line.CreateBound(kit.P(0,-5,0), kit.P(4,-5,0)), t, lv.Id, kit.M(3), 0, false, false);\n" +
+                "Wall.Create(doc, Line.CreateBound(kit.P(4,-5,0), kit.P(4,-9,0)), t, lv.Id, kit.M(3), 0, false, false);";
+            var cloud = new ChatAnswers(
+                Answer("tool_use", Text("Two walls."), MiniJson.Obj("type", "tool_use", "id", "w1", "name", "run_csharp", "input", MiniJson.Obj("title", "Two walls", "code", code))),
+                Answer("end_turn", Text("Both walls stand.")),
+                Answer("end_turn", Text("Nothing more to do.")));
+            var session = new AiSession();
+            var said = new List<string>();
+            session.Said += said.Add;
+            var http = typeof(CloudHttp).GetField("client", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            object own = http.GetValue(null);
+            http.SetValue(null, new HttpClient(cloud));
+            try
+            {
+                // each request on the chat's worker thread, Revit's main thread running what it raises
+                foreach (string text in new[] { "Two walls south of the room", "Thanks" })
+                {
+                    Exception error = null;
+                    var worker = new Thread(() => { try { session.Ask(text, null); } catch (Exception ex) { error = ex; } });
+                    worker.Start();
+                    while (!worker.Join(20)) ExternalEvent.RunRaised(new UIApplication(ui));
+                    Assert.Null(error);
+                }
+            }
+            finally { http.SetValue(null, own); }
+            Assert.Equal(walls + 2, new FilteredElementCollector(ui.Document).OfClass(typeof(Wall)).Count());
+            Assert.Equal(3, cloud.Sent.Count);
+            var back = (Dictionary<string, object>)((List<object>)((Dictionary<string, object>)((List<object>)cloud.Sent[1]["messages"]).Last())["content"])[0];
+            Assert.Equal("w1", back["tool_use_id"]);
+            Assert.Contains("\"new_elements\":2", (string)back["content"]);
+            Assert.Equal(new[] { "Two walls.", "Both walls stand.", "Nothing more to do." }, said);
         }
 
         /// <summary>

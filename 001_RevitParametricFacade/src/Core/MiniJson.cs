@@ -238,7 +238,7 @@ namespace RevitParametricFacade.Core
         }
 
         /// <summary>The text under key; a number or true/false reads as its JSON text; missing or null gives def.</summary>
-        public static string Str(Dictionary<string, object> d, string key, string def = null)
+        public static string Str(Dictionary<string, object> d, string key, string def = "")
         {
             object v = Get(d, key);
             if (v is string) return (string)v;
