@@ -551,7 +551,7 @@ namespace RevitParametricFacade.UI
             }
             double mn0, mn1, mn2, mm0, mm1, mm2;
             // The size label comes from the model bounds in metres, not from the projection.
-            ImageTo3D.Bounds(model, out mn0, out mn1, out mn2, out mm0, out mm1, out mm2);
+            ImageTo3D.Bounds(model, out mn0, out mm0, out mn1, out mm1, out mn2, out mm2);
             using (var f = new Font("Segoe UI", 9)) using (var b = new SolidBrush(Color.FromArgb(180, Cream)))
                 g.DrawString(string.Format("{0:0.00} × {1:0.00} × {2:0.00} m", mm0 - mn0, mm1 - mn1, mm2 - mn2), f, b, x0, h - 30);
         }
