@@ -136,6 +136,57 @@ namespace Pelvatra.Tests
             finally { LiveLink.Stop(); }
         }
 
+        /// <summary>
+        /// Start puts the SketchUp plugin where LoadLine says; run in the stand-in SketchUp
+        /// (stubs/SketchUp/example.rb) on a Start and a Push, it builds, replaces and removes those
+        /// elements, and the scene its Send to Revit wrote is what Receive builds.
+        /// </summary>
+        [Fact]
+        public void SketchUp_plugin_follows_start_and_push_and_sends_back()
+        {
+            Document doc = Linked();
+            try
+            {
+                Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SketchUp", "SketchUp 2024"));
+                LiveLink.AppInfo su = LiveLink.FindSketchUp(true);
+                string plugin = LiveLink.LoadLine(su).Split('\'')[1];
+                Assert.True(File.Exists(plugin), plugin);
+                string[] s0 = State("");
+                Wall w = TestHost.First<Wall>(doc), added = null;
+                Floor f = TestHost.First<Floor>(doc);
+                Edit(doc, () =>
+                {
+                    added = Wall.Create(doc, Line.CreateBound(XYZ.Zero, new XYZ(5, 5, 0)), w.GetTypeId(), w.LevelId, 10, 0, false, false);
+                    w.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).Set(14.0);
+                    doc.Delete(f.Id);
+                });
+                Assert.Equal(3, LiveLink.Send(doc, false, false));
+                State(s0[1]);
+
+                string root = AppDomain.CurrentDomain.BaseDirectory;
+                while (!File.Exists(Path.Combine(root, "Pelvatra.sln"))) root = Path.GetDirectoryName(root);
+                var psi = new System.Diagnostics.ProcessStartInfo("ruby", "\"" + Path.Combine(root, "stubs", "SketchUp", "example.rb") + "\" \""
+                    + LiveLink.Folder + "\" \"" + plugin + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+                string output;
+                using (var p = System.Diagnostics.Process.Start(psi)) { output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd(); p.WaitForExit(); }
+                // What each step did, as "built 34": the key is the [id] that ends an element's name.
+                Func<string, string[]> did = step => output.Split(new[] { "== " }, StringSplitOptions.None).Single(x => x.StartsWith(step + ":"))
+                    .Split('\n').Skip(1).Where(l => l.Contains("[")).Select(l => l.Split(' ')[0] + " " + l.Substring(l.LastIndexOf('[') + 1).TrimEnd(']')).OrderBy(x => x).ToArray();
+                Assert.Equal(Keys(s0[2], "E").Select(k => "built " + k).OrderBy(x => x), did("start"));
+                Assert.Equal(new[] { "built " + K(added), "removed " + K(f), "replaced " + K(w) }, did("push"));
+                Assert.True(LiveLink.Listening(su), output);
+
+                string path = ConnectReceive.Take();
+                Assert.True(path != null, output);
+                CxScene s = ConnectReceive.Read(path);
+                Assert.Equal(5, s.Objects.Count);
+                int walls = N(doc, typeof(Wall));
+                string done = ConnectImportService.Build(doc, s, new ConnectImportOptions());
+                Assert.True(N(doc, typeof(Wall)) == walls + 5, done);
+            }
+            finally { LiveLink.Stop(); }
+        }
+
         /// <summary>A box in metres as the scene file's triangle lines (in feet); without an id it goes into the object before.</summary>
         static void Box(StringBuilder sb, string id, string name, double x0, double y0, double z0, double x1, double y1, double z1)
         {
