@@ -11,7 +11,7 @@ namespace RevitParametricFacade.UI
     /// <summary>
     /// Dialog for every array type. Most types are chosen from the list. OnTiers and AlongPath are
     /// never chosen there: the tiersMode and pathMode flags stand for them, and they win over the
-    /// list. Picking in the model closes the dialog with Retry, and the caller reopens it with
+    /// list. Picking in the model closes the dialog with Yes, and the caller reopens it with
     /// Result.
     /// </summary>
     public class ArrayDialog : DialogBase
@@ -89,7 +89,7 @@ namespace RevitParametricFacade.UI
             btnSrc.FlatAppearance.BorderColor = Gold;
             // Result is stored before closing, so the settings survive the pick and come back on
             // reopen.
-            btnSrc.Click += delegate { OnAccept(); PickSource = true; DialogResult = DialogResult.Retry; Close(); };
+            btnSrc.Click += delegate { OnAccept(); PickSource = true; DialogResult = DialogResult.Yes; Close(); };
             T(s1).Controls.Add(btnSrc);
             T(s1).SetColumnSpan(btnSrc, 2);
             cMode = Combo(s1, "Array type", ArrayModel.ModeNames, true);
@@ -101,7 +101,7 @@ namespace RevitParametricFacade.UI
             btnPickTiers = new Button { Text = "Pick the tiers in the model...", Width = 292, Height = 32,
                 FlatStyle = FlatStyle.Flat, BackColor = Color.White, Margin = new Padding(0, 2, 0, 4), Font = new Font("Segoe UI Semibold", 9F) };
             btnPickTiers.FlatAppearance.BorderColor = Gold;
-            btnPickTiers.Click += delegate { OnAccept(); PickTiers = true; DialogResult = DialogResult.Retry; Close(); };
+            btnPickTiers.Click += delegate { OnAccept(); PickTiers = true; DialogResult = DialogResult.Yes; Close(); };
             SelectBar("Pick the element", "", BarPick, "Pick another element", BarAlt);
             lblTiers = new Label { Text = "Nothing picked yet: click the stepped floors / generic models / in-place tiers, then Finish.",
                 AutoSize = false, Width = 292, Height = 46, ForeColor = Muted, Font = new Font("Segoe UI", 8.5F), Margin = new Padding(0, 0, 0, 4) };
@@ -229,7 +229,7 @@ namespace RevitParametricFacade.UI
             else if (tiersMode) { PickTiers = true; }
             else if (pathMode) { PickPath = true; }
             else { tiersMode = true; PickTiers = true; }
-            DialogResult = DialogResult.Retry;
+            DialogResult = DialogResult.Yes;
             Close();
         }
         /// <summary>
@@ -241,7 +241,7 @@ namespace RevitParametricFacade.UI
             OnAccept();
             if (HasElement && !tiersMode && !pathMode) { pathMode = true; PickPath = true; }
             else PickSource = true;
-            DialogResult = DialogResult.Retry;
+            DialogResult = DialogResult.Yes;
             Close();
         }
         private void UpdateBar()
@@ -793,7 +793,7 @@ namespace RevitParametricFacade.UI
         }
 
         /// <summary>
-        /// Without an element, the dialog closes with Retry to pick one. Tier and path picks are
+        /// Without an element, the dialog closes with Yes to pick one. Tier and path picks are
         /// queued only when none exist yet.
         /// </summary>
         protected override bool OnGo()
@@ -804,7 +804,7 @@ namespace RevitParametricFacade.UI
                 PickSource = true;
                 PickTiers = tiersMode && (tiers == null || tiers.Count == 0);
                 PickPath = pathMode && (path == null || path.Count < 2);
-                DialogResult = DialogResult.Retry; Close(); return false;
+                DialogResult = DialogResult.Yes; Close(); return false;
             }
             if (tiersMode && (tiers == null || tiers.Count == 0))
             { System.Windows.Forms.MessageBox.Show(this, "Pick the tiers in the model first (the button at the top).", "Pelvatra"); return false; }

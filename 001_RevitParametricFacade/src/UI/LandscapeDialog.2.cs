@@ -46,12 +46,12 @@ namespace RevitParametricFacade.UI
             // Edit mode is told apart only by this exact title, which also makes the accept button
             // read "Update".
             editing = title == "Edit landscape";
-            // Picking the floor accepts the dialog straight away. OnAccept runs before the result
-            // is set and the dialog is closed.
+            // Picking the floor closes the dialog with Yes for the caller's floor pick. OnAccept
+            // runs first, so the drawing survives the pick and comes back on reopen.
             SelectBar("Select the floor", "", () =>
             {
                 OnAccept();
-                DialogResult = DialogResult.OK;
+                DialogResult = DialogResult.Yes;
                 Close();
             });
             UpdateStatus();
