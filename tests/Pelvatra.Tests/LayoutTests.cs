@@ -92,6 +92,23 @@ namespace Pelvatra.Tests
         }
 
         [Fact]
+        public void Array_with_nothing_selected_asks_for_the_element_then_arrays_it()
+        {
+            UIDocument uidoc = TestHost.Starter();
+            Document doc = uidoc.Document;
+            Element floor = TestHost.First<Floor>(doc);
+            int before = TestHost.All(doc).Count;
+            string msg = "";
+            TestHost.AnswerPicks(uidoc, new[] { floor });
+            // "Create array" without an element closes the window to pick one; it comes back with it.
+            TestHost.OkAfterPick<ArrayDialog>(uidoc, TestHost.Ok);
+            Result r;
+            using (Boxes()) r = ArrayCommand.Run(uidoc, null, new ArrayParameters { Mode = ArrayMode.Grid, CountX = 2, CountY = 2 }, null, ref msg);
+            Assert.True(r == Result.Succeeded, r + " " + msg);
+            Assert.True(TestHost.All(doc).Count - before >= 3, msg);
+        }
+
+        [Fact]
         public void Library_lists_the_folder_families_and_places_one()
         {
             // The library's folder list lives in AppData, which Mono takes from XDG_CONFIG_HOME.

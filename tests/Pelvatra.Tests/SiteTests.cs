@@ -363,6 +363,25 @@ namespace Pelvatra.Tests
         }
 
         [Fact]
+        public void Landscape_WithNothingSelected_AsksForTheFloorAndBuildsOnIt()
+        {
+            UIDocument uidoc = TestHost.Starter();
+            Document doc = uidoc.Document;
+            Floor floor = TestHost.First<Floor>(doc);
+            // a zone given its height before the floor is picked: the bare floor alone has nothing to build
+            LandscapeParameters init = new LandscapeParameters();
+            init.Zones.Add(new LandZone { Profile = LandProfile.Mound, Peak = 3 });
+            string message = null;
+            TestHost.AnswerPicks(uidoc, new[] { floor });
+            TestHost.OkAfterPick<LandscapeDialog>(uidoc, f => ((Action)typeof(DialogBase).GetField("selPrimaryAction", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f))());
+            using (new Boxes())
+                Assert.Equal(Result.Succeeded, LandscapeCommand.Run(uidoc, init, null, null, ref message));
+            FamilyInstance main = new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>()
+                .Single(e => SettingsStore.Load(e) != null && SettingsStore.Load(e).Kind == LandscapeService.Kind);
+            Assert.Equal(floor.UniqueId, SettingsStore.Deserialize<LandscapeParameters>(SettingsStore.Load(main).Settings).FloorId);
+        }
+
+        [Fact]
         public void LandscapeProfile_RisesOrDipsInsideItsZone()
         {
             LandscapeParameters p = new LandscapeParameters { Floor = new List<double[]> { new double[] { -5, -5, 5, -5, 5, 5, -5, 5 } } };

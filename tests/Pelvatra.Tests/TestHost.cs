@@ -72,6 +72,23 @@ namespace Pelvatra.Tests
             typeof(RevitParametricFacade.UI.DialogBase).GetMethod("Go", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(f, null);
         }
 
+        /// <summary>
+        /// For a window that closes to pick: answers its first showing with <paramref name="first"/>, and each
+        /// later showing with OK once the host has answered a pick, or with Cancel when it came back without one.
+        /// Call after AnswerPicks.
+        /// </summary>
+        public static void OkAfterPick<T>(UIDocument uidoc, Action<T> first) where T : RevitParametricFacade.UI.DialogBase
+        {
+            bool picked = false;
+            var answer = uidoc.Selection.Picker;
+            uidoc.Selection.Picker = (type, filter, prompt, many) => { picked = true; return answer(type, filter, prompt, many); };
+            OnShown<T>(f =>
+            {
+                f.VisibleChanged += delegate { if (f.Visible) f.BeginInvoke(new Action(() => { if (picked) Ok(f); else Close(f, DialogResult.Cancel); })); };
+                first(f);
+            });
+        }
+
         /// <summary>Closes a window with the result given, as its button would.</summary>
         public static void Close(Form f, DialogResult result) { f.DialogResult = result; }
     }
