@@ -71,7 +71,7 @@ namespace RevitParametricFacade.Core
         static string OverpassPost(string q, int timeout)
         {
             List<string> hosts = new List<string>();
-            // The "pelvatra:" prefix (8 characters, stripped with Substring(8)) marks the host that
+            // The "pelvatra:" prefix (9 characters, stripped with Substring(9)) marks the host that
             // takes a JSON body. If reading its configuration fails, that host is only skipped.
             try { if (PelvatraCloud.Configured) hosts.Add("pelvatra:" + PelvatraCloud.Endpoint + "/v1/osm"); }
             catch { }
@@ -89,7 +89,7 @@ namespace RevitParametricFacade.Core
                     {
                         // our own Overpass answers in seconds what the public mirrors take 15-50 to read
                         string a = url.StartsWith("pelvatra:")
-                            ? PostJson(url.Substring(8), MiniJson.Write(MiniJson.Obj("q", q)), timeout)
+                            ? PostJson(url.Substring(9), MiniJson.Write(MiniJson.Obj("q", q)), timeout)
                             : Post(url, "data=" + Uri.EscapeDataString(q), timeout);
                         // Overpass can return well-formed JSON whose "remark" reports a runtime
                         // error such as a timeout or out of memory, with the elements cut short.
