@@ -34,7 +34,7 @@ namespace Pelvatra.Tests
                 var t = new Thread(() => { server.WaitForConnection(); Call("Serve", server); });
                 t.Start();
                 client.Connect(5000);
-                LinkProtocol.Write(client, new LinkProtocol.Request { Method = "POST", Url = "http://panel-service.example/x", Body = new byte[] { 1 } });
+                LinkProtocol.Write(client, new LinkProtocol.Request { Method = "POST", Url = "http://facade-tools.example/x", Body = new byte[] { 1 } });
                 var a = LinkProtocol.ReadResponse(client);
                 Assert.True(t.Join(5000));
                 Assert.False(a.Ok);
@@ -44,8 +44,8 @@ namespace Pelvatra.Tests
         }
 
         [Theory]
-        [InlineData("http://panel-service.example/")]
-        [InlineData("https://panel-service.example:8443/")]
+        [InlineData("http://facade-tools.example/")]
+        [InlineData("https://facade-tools.example:8443/")]
         [InlineData("https://other.example/")]
         [InlineData("https://evilfacade-tools.example/")]
         [InlineData("https://facade-tools.example.evil.example/")]
@@ -58,9 +58,10 @@ namespace Pelvatra.Tests
         }
 
         [Fact]
-        public void Handle_refuses_other_methods_and_reports_an_unreachable_host_as_never_arrived()
+        public void Handle_takes_the_cloud_refuses_other_methods_and_reports_an_unreachable_host_as_never_arrived()
         {
-            var m = Handle("https://panel-service.example/", "PATCH");
+            // The add-in's own cloud passes the address check; the method is refused after it, before connecting.
+            var m = Handle(RevitParametricFacade.Core.PelvatraCloud.Endpoint + "/v1/osm", "PATCH");
             Assert.Equal("method not allowed", m.Error);
             Assert.True(m.NeverArrived);
             // .example names never resolve. A timeout of 0 is clamped to 1 s: left at 0 it would time out
