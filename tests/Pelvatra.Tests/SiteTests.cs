@@ -289,7 +289,11 @@ namespace Pelvatra.Tests
             Assert.Equal(TopoService.Kind, rec.Kind);
             TopoParameters saved = SettingsStore.Deserialize<TopoParameters>(rec.Settings);
             // the building sits on the average ground under it: lifted off the level, which lies below
-            Assert.True(doc.GetElement(floor.Id).get_BoundingBox(null).Min.Z > floorZ + 1, "the building is set on the slope");
+            BoundingBoxXYZ set = doc.GetElement(floor.Id).get_BoundingBox(null);
+            Assert.True(set.Min.Z > floorZ + 1, "the building is set on the slope");
+            // the walls rise with it and keep standing on the floor
+            foreach (Element w in new FilteredElementCollector(doc).OfClass(typeof(Wall)).ToElements())
+                Assert.Equal(set.Max.Z, w.get_BoundingBox(null).Min.Z, 3);
             double cut, fill;
             TopoModel.Volumes(saved, out cut, out fill);
             Assert.True(cut > 1 && fill > 1, "a pad on a slope is cut uphill and filled downhill");
@@ -301,6 +305,8 @@ namespace Pelvatra.Tests
             Assert.Equal(saved.Pads.Count, dp.Pads.Count);
             TestHost.OnShown<TopoDialog>(TestHost.Ok);
             Assert.Equal(Result.Succeeded, TopoCommand.Run(uidoc, dp, graded.Id, "Edit topography", ref message));
+            // re-graded on the same pad: the building is not lifted again
+            Assert.Equal(set.Min.Z, doc.GetElement(floor.Id).get_BoundingBox(null).Min.Z, 3);
             Assert.Equal(saved.Group, SettingsStore.Deserialize<TopoParameters>(SettingsStore.Load(
                 new FilteredElementCollector(doc).OfClass(typeof(TopographySurface)).ToElements().Single()).Settings).Group);
         }

@@ -100,6 +100,14 @@ namespace Autodesk.Revit.DB
             return list;
         }
 
+        /// <summary>A move up or down is a change of the base offset, as in Revit: the curve stays at the level, an unconnected height is kept and a top tied to a level stays.</summary>
+        internal override void Move(Transform t)
+        {
+            double dz = t.Origin.Z;
+            base.Move(Transform.CreateTranslation(new XYZ(0, 0, -dz)).Multiply(t));
+            if (Math.Abs(dz) > 1e-9) SetValue(BuiltInParameter.WALL_BASE_OFFSET, DoubleOf(BuiltInParameter.WALL_BASE_OFFSET) + dz);
+        }
+
         internal override void ParameterChanged(BuiltInParameter parameterId)
         {
             if (parameterId == BuiltInParameter.WALL_BASE_CONSTRAINT) levelId = IdOf(BuiltInParameter.WALL_BASE_CONSTRAINT);
