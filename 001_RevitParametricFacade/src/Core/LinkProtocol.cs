@@ -53,7 +53,7 @@ namespace RevitParametricFacade.Core
             var h = u.Host.ToLowerInvariant();
             // The dot before the suffix is required. A host that merely ends in the same letters
             // without that dot fails.
-            return h == "pelvatra-cloud.wellator.workers.dev"
+            return h == "panel-service.example" || h == "pelvatra-cloud.wellator.workers.dev"
                    || h == "facade-tools.example" || h.EndsWith(".facade-tools.example");
         }
 
