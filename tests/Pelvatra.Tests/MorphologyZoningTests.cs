@@ -16,11 +16,12 @@ namespace Pelvatra.Tests
     /// <summary>Concept Morphology and Zoning &amp; Bubbles, behind their gates.</summary>
     public class MorphologyZoningTests
     {
-        static readonly string Home = Path.Combine(Path.GetTempPath(), "pelvatra-morph-tests");
+        static readonly string Home = Path.Combine(Path.GetTempPath(), "pelvatra-morph-tests-" + Guid.NewGuid().ToString("N"));
 
         static MorphologyZoningTests()
         {
-            // the add-in's settings and exports land in a temp home, never the user's own
+            // the add-in's settings and exports land in a temp home, never the user's own; a new one
+            // each run, so Edit's offline uses of the month's grace are never spent by an earlier run
             Directory.CreateDirectory(Home);
             Environment.SetEnvironmentVariable("HOME", Home);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
