@@ -413,7 +413,8 @@ namespace RevitParametricFacade.Commands
                             if (!byType.TryGetValue(tk, out lst)) { lst = new List<ElementId>(); byType[tk] = lst; typeCat[tk] = c.Name; }
                             lst.Add(e.Id);
                         }
-                        // Floors are tested first, so a floor is never also listed as ground.
+                        // Floors are tested first, so a floor is listed as ground only when it
+                        // belongs to a ground group.
                         if (cid == floorsCat)
                         {
                             string lvl = "";
@@ -428,6 +429,8 @@ namespace RevitParametricFacade.Commands
                             floorEls.Add(new KeyValuePair<ElementId, string>(e.Id, lvl));
                         }
                         else if (groundCats.Contains(cid)) groundEls.Add(e.Id);
+                        string gk = GroundKind(e, cid);
+                        if (gk != null) { groundKind[RevitCompat.Value(e.Id)] = gk; if (cid == floorsCat) groundEls.Add(e.Id); }
                     }
                     catch { }
                 }
