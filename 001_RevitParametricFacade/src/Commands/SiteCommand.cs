@@ -218,7 +218,7 @@ namespace RevitParametricFacade.Commands
                                 + Loc.T("Retry = ask the map servers again (recommended)\nIgnore = continue with what was read\nAbort = cancel"),
                                 "Pelvatra - Site from Map", MessageBoxButtons.AbortRetryIgnore, MessageBoxIcon.Warning);
                             // Returning false here makes Import release the held credits.
-                            if (ans == DialogResult.Abort) return false;
+                            if (ans == DialogResult.Abort) { s.Data = null; return false; }
                             if (ans == DialogResult.Retry) { Busy.Show("Reading the buildings, streets and trees around the land (OpenStreetMap)..."); Busy.Percent(0.02, null); continue; }
                             // Ignore keeps whatever Data holds: a partial answer, or null after an
                             // exception.
