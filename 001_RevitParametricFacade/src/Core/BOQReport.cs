@@ -301,7 +301,7 @@ namespace RevitParametricFacade.Core
             // Rebuild.
             BoqRow f = Pool.Find(x => x.Derived && x.Kind == kind && x.Section == section && x.Desc == desc && x.Unit == unit);
             if (f == null) { f = new BoqRow { Derived = true, Kind = kind, Section = section, Desc = desc, Unit = unit, Family = desc, Type = "" }; Pool.Add(f); }
-            f.Fixed = 0.0;
+            if (double.IsNaN(f.Fixed)) f.Fixed = 0.0;
             return f;
         }
 
