@@ -18,6 +18,8 @@ namespace RevitParametricFacade.Core
         /// Loaded once per process on the first All() call and shared by Apply and Remember.
         /// </summary>
         static Dictionary<string, double> cache;
+        /// <summary>True while the file could not be read; All() tries it again on the next call.</summary>
+        static bool unread;
         static string FilePath { get { return Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "Pelvatra", "boq-rates.txt"); } }
         /// <summary>The key a rate is stored under: what the element is (kind, category, family, type) and
         /// how it is measured (unit – the same object counted in nos may cost differently from a measured m²).
@@ -31,8 +33,9 @@ namespace RevitParametricFacade.Core
         /// </summary>
         static Dictionary<string, double> All()
         {
-            if (cache != null) return cache;
-            cache = new Dictionary<string, double>();
+            if (cache != null && !unread) return cache;
+            if (cache == null) cache = new Dictionary<string, double>();
+            var loaded = new Dictionary<string, double>();
             try
             {
                 if (File.Exists(FilePath))
@@ -42,12 +45,14 @@ namespace RevitParametricFacade.Core
                         // spaces. Lines without a key or a readable number are skipped.
                         int i = ln.LastIndexOf('\t');
                         double d;
-                        if (i > 0 && double.TryParse(ln.Substring(i + 1), NumberStyles.Float, CultureInfo.InvariantCulture, out d)) cache[ln.Substring(0, i)] = d;
+                        if (i > 0 && double.TryParse(ln.Substring(i + 1), NumberStyles.Float, CultureInfo.InvariantCulture, out d)) loaded[ln.Substring(0, i)] = d;
                     }
+                unread = false;
             }
-            catch { }
-            // A read failure keeps whatever was parsed so far, and the file is not read again this
-            // session.
+            catch { unread = true; }
+            // A read failure keeps whatever was parsed so far, and the file is read again on the next
+            // call. Rates already in the cache (typed this session) win over those read from the file.
+            foreach (var kv in loaded) if (!cache.ContainsKey(kv.Key)) cache[kv.Key] = kv.Value;
             return cache;
         }
         /// <summary>
@@ -73,6 +78,8 @@ namespace RevitParametricFacade.Core
             // The cache is updated first, so Apply sees the new rates even if the file cannot be
             // written.
             foreach (var r in rows) if (!r.Manual && r.Rate > 0) d[Key(r)] = r.Rate;
+            // While the file cannot be read it is left alone, so the rates stored in it are kept.
+            if (unread) return;
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
