@@ -482,7 +482,11 @@ public class BuildingFrame
             for (double r = g; r <= reach + 0.01; r += g)
             {
                 int step = 1;
-                while (2 * Math.PI * r / rings * step < 0.6 * g && step < rings) step *= 2;
+                while (2 * Math.PI * r / rings * step < 0.6 * g && step < rings)
+                {
+                    // The step always divides the spoke count, so the spacing is even round the ring.
+                    do step++; while (rings % step != 0);
+                }
                 for (int i = 0; i < rings; i += step)
                 {
                     double th = ang + 2 * Math.PI * i / rings;
