@@ -89,6 +89,7 @@ namespace RevitParametricFacade.Core
         {
             NetTls.Setup();
             Exception first = null;
+            bool mayHaveArrived = false;
             bool resendSafe = SafeToRepeat(method, url);
             var urls = Mirrors(url);
             // EvvaRio - usable when the endpoint is allowed and the messenger is available.
@@ -143,12 +144,12 @@ namespace RevitParametricFacade.Core
                     try { Log.Write("cloud " + method + " " + Path(u) + " (" + Host(u) + "): " + Explain(ex) + " | " + Flat(ex)); } catch { }
                     // Same rule as the link: stop once a non-repeatable call may have been
                     // delivered.
-                    if (!resendSafe && !NeverArrived(ex)) break;
+                    if (!resendSafe && !NeverArrived(ex)) { mayHaveArrived = true; break; }
                 }
             }
-            // Only the first failure decides whether the link may resend a non-repeatable call.
+            // The link may resend a non-repeatable call only when no direct attempt may have reached the server.
             if (canLink && first != null &&
-                (resendSafe || NeverArrived(first)))
+                (resendSafe || !mayHaveArrived))
             {
                 try
                 {
