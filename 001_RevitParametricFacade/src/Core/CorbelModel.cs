@@ -471,7 +471,7 @@ namespace RevitParametricFacade.Core
                     new Pt2(-w / 2 + ch, dep), new Pt2(-w / 2, dep - ch)
                 };
                 // Each tier below the first reaches 0.0005 into the one above.
-                l.Add(Extrude('P', front, top, baseTop - (k == 0 ? 0 : 0.0005)));
+                l.Add(Extrude('P', front, top, baseTop + (k == 0 ? 0 : 0.0005)));
                 baseTop = top;
             }
             double rb = Math.Min(W, D) * 0.20;
