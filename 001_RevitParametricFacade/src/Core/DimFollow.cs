@@ -82,8 +82,13 @@ namespace RevitParametricFacade.Core
                         }
                         // Old strings go before building, or the rebuilt set would sit beside
                         // them; a failed delete is ignored.
-                        foreach (Element x in kv.Value) { try { doc.Delete(x.Id); } catch { } }
-                        strings += DimService.Build(doc, v, DimService.Read(doc, v, selIds), dp, out string msg);
+                        using (SubTransaction st = new SubTransaction(doc))
+                        {
+                            st.Start();
+                            foreach (Element x in kv.Value) { try { doc.Delete(x.Id); } catch { } }
+                            strings += DimService.Build(doc, v, DimService.Read(doc, v, selIds), dp, out string msg);
+                            st.Commit();
+                        }
                         sets++;
                     }
                     catch (System.Exception ex) { Log.Write("dims follow (plan): " + ex.Message); }
@@ -96,8 +101,13 @@ namespace RevitParametricFacade.Core
                         if (v == null || !DimViewService.IsSectionOrElevation(v)) continue;
                         if (!all && !Shows(doc, v, changed)) continue;
                         DimViewOptions o = SettingsStore.Deserialize<DimViewOptions>(settingsView[kv.Key]) ?? new DimViewOptions();
-                        foreach (Element x in kv.Value) { try { doc.Delete(x.Id); } catch { } }
-                        strings += DimViewService.Build(doc, v, o, out string msg);
+                        using (SubTransaction st = new SubTransaction(doc))
+                        {
+                            st.Start();
+                            foreach (Element x in kv.Value) { try { doc.Delete(x.Id); } catch { } }
+                            strings += DimViewService.Build(doc, v, o, out string msg);
+                            st.Commit();
+                        }
                         sets++;
                     }
                     catch (System.Exception ex) { Log.Write("dims follow (view): " + ex.Message); }
