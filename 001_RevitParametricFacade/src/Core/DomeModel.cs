@@ -70,7 +70,7 @@ namespace RevitParametricFacade.Core
                     // Six tiers. Each keeps its radius for the first 75% of the tier, then
                     // smoothsteps in to the next tier's radius over the last 25%.
                     int nSteps = 6;
-                    double st = t * nSteps, step = Math.Floor(st), sf = st - step;
+                    double st = t * nSteps, step = Math.Min(nSteps - 1, Math.Floor(st)), sf = st - step;
                     double rs = sf < .75 ? 0 : (sf - .75) / .25;
                     rs = rs * rs * (3 - 2 * rs);
                     double pos = Math.Min(1, (step + rs) / nSteps);
