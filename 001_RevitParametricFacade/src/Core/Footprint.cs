@@ -206,7 +206,8 @@ public class Footprint {
   public Footprint Rotated(double rot) {
     // Front and Side are the same list objects as in the source, so changing one footprint's lists
     // changes the other's.
-    var f = new Footprint { MinZ = MinZ, MaxZ = MaxZ, Real = Real, Name = Name, Front = Front,
+    var f = new Footprint { MinX = MinX, MaxX = MaxX, MinY = MinY, MaxY = MaxY,
+                            MinZ = MinZ, MaxZ = MaxZ, Real = Real, Name = Name, Front = Front,
                             Side = Side, FrontAngle = double.IsNaN(FrontAngle) ? double.NaN : FrontAngle + rot };
     double c = Math.Cos(rot), s = Math.Sin(rot);
     foreach (var lp in Plan) {
