@@ -21,7 +21,7 @@ public static class HeightField
   if(subj.Count==0)return mesh;
   // dissolve overlapping profiles into non-overlapping regions so shared
   // boundaries do not produce double cells and duplicate faces
-  subj=Clipper.Union(subj,FillRule.EvenOdd);
+  subj=Clipper.Union(subj,FillRule.NonZero);
   // rotated bbox; choose cell size so grid stays under maxCells
   double gw=raMaxX-raMinX,gh=raMaxY-raMinY; cell=Math.Max(minCell,cell);
   while((gw/cell+1)*(gh/cell+1)>maxCells) cell*=1.15;
