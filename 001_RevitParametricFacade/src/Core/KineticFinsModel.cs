@@ -342,7 +342,7 @@ namespace RevitParametricFacade.Core
                 // This runs before ToRelative, while values are still metres. A curve that is 11.9
                 // m or more everywhere, such as the 12 m curves of the horizontal presets, becomes
                 // a fill-height preset. Rib presets added above go through the same conversion.
-                bool sky = kk.Height.Points.TrueForAll(delegate(double[] p) { return p[1] >= 11.9; });
+                bool sky = !kk.HeightRelative && kk.Height.Points.TrueForAll(delegate(double[] p) { return p[1] >= 11.9; });
                 // With the 4.8 m design height, 3.7 m becomes 77.1 %, and anything above 4.8 m
                 // clamps to 100 %.
                 ToRelative(kk, 4.8);
