@@ -689,10 +689,10 @@ namespace RevitParametricFacade.Core
                 lp.Add(lp[0]);
                 floorLoops.Add(lp);
             }
-            // planters and voids already placed count as obstacles
+            // planters, seat rings, benches, pattern cells and voids already placed count as obstacles
             var keep = new List<List<Pt2>>();
             foreach (var c in cells)
-                if (c.Mat == 3 || c.Mat == 4 || c.Kind == 2) keep.Add(c.Outer);
+                if (c.Mat == 3 || c.Mat == 4 || c.Mat == 5 || c.Mat == 0 || c.Kind == 2) keep.Add(c.Outer);
             // Seats and lamps placed below are added to keep as they go, so later ones avoid them.
             Func<List<Pt2>, bool> fits = o =>
             {
