@@ -23,12 +23,13 @@ private static void BuildScreen(FacadeParameters p, double L, double H, FacadeLa
     if (p.OneScreen) { nx = ny = 1; x0 = y0 = 0; }
     else if (p.FitToWall) { nx = Math.Max(1, (int)Math.Round((L + gx) / (pw + gx))); ny = Math.Max(1, (int)Math.Round((H + gy) / (ph + gy))); pw = (L - (nx - 1) * gx) / nx; ph = (H - (ny - 1) * gy) / ny; x0 = y0 = 0; }
     else { nx = Math.Max(1, (int)Math.Floor((L + gx) / (pw + gx) + 1e-6)); ny = Math.Max(1, (int)Math.Floor((H + gy) / (ph + gy) + 1e-6)); x0 = (L - (nx * pw + (nx - 1) * gx)) / 2; y0 = (H - (ny * ph + (ny - 1) * gy)) / 2; }
-    // Caps the grid at 500 panels by merging pairs: a merged panel spans two old panels plus the
-    // gap between them. Example: 40 x 20 = 800 becomes 20 x 20 = 400, with pw' = 2pw + gx.
+    // Caps the grid at 500 panels by halving the count; the panels widen so the grid keeps its
+    // overall size. Example: 40 x 20 = 800 becomes 20 x 20 = 400, with pw' = 2pw + gx.
     while ((long)nx * ny > 500)
     {
-        nx = Math.Max(1, nx / 2); pw = pw * 2 + gx;
-        if ((long)nx * ny > 500) { ny = Math.Max(1, ny / 2); ph = ph * 2 + gy; }
+        double tw = nx * pw + (nx - 1) * gx;
+        nx = Math.Max(1, nx / 2); pw = (tw - (nx - 1) * gx) / nx;
+        if ((long)nx * ny > 500) { double th = ny * ph + (ny - 1) * gy; ny = Math.Max(1, ny / 2); ph = (th - (ny - 1) * gy) / ny; }
     }
     if (pw < 0.05 || ph < 0.05) return;        // the gaps left no panel
     var rnd = new Random(p.Seed);
@@ -184,7 +185,7 @@ private static List<Piece> Panel(FacadeParameters p, double w, double h, double 
     {
         double period = p.SlatWidth + p.SlatGap;
         double x = p.SlatWidth + (w - Math.Floor((w + p.SlatGap) / period) * period + p.SlatGap) / 2;
-        while (x < w - 0.01)
+        while (x + period <= w + 1e-9)
         {
             // Slat rectangles overshoot top and bottom by 0.01 so the cut runs cleanly through the
             // panel edge.
