@@ -714,7 +714,7 @@ namespace RevitParametricFacade.Core
                         break;
                     }
                 case ScreenMotif.InterlockingCrosses: // 交错的十字形
-                    for (int j = r0; j <= r1; j++)
+                    for (int j = (int)Math.Floor(y0 / (s * 0.5)) - 1; j <= (int)Math.Ceiling(y1 / (s * 0.5)) + 1; j++)
                         for (int i = c0; i <= c1; i++)
                         {
                             // Each arm reaches s/2 from the centre and is s/3 wide, since e = s/6.
@@ -795,7 +795,7 @@ namespace RevitParametricFacade.Core
                         break;
                     }
                 case ScreenMotif.LinkedRings:
-                    for (int i = c0; i <= c1; i++) for (int j = r0; j <= r1; j++)
+                    for (int i = (int)Math.Floor(x0 / (s * 0.75)) - 1; i <= (int)Math.Ceiling(x1 / (s * 0.75)) + 1; i++) for (int j = (int)Math.Floor(y0 / (s * 0.75)) - 1; j <= (int)Math.Ceiling(y1 / (s * 0.75)) + 1; j++)
                         {
                             bool h = ((i + j) % 2 + 2) % 2 == 0;
                             double cx = i * s * 0.75, cy = j * s * 0.75;
