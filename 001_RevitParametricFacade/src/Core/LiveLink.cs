@@ -1066,7 +1066,11 @@ namespace RevitParametricFacade.Core
                 docs.Push(ld);
                 // For example, "L1a2b3c_" plus the id. Ids in the host document stay unprefixed
                 // and so match the ids DocumentChanged reports.
-                prefix.Push("L" + Fnv(ld.Title ?? "link").Substring(0, 6) + "_");
+                Transform lt = world.Peek();
+                StringBuilder ls = new StringBuilder(ld.Title ?? "link").Append('|').Append(ld.PathName);
+                foreach (XYZ v in new[] { lt.Origin, lt.BasisX, lt.BasisY, lt.BasisZ })
+                    Num(Num(Num(ls.Append('|'), v.X).Append(','), v.Y).Append(','), v.Z);
+                prefix.Push("L" + Fnv(ls.ToString()).Substring(0, 6) + "_");
                 return RenderNodeAction.Proceed;
             }
 
