@@ -338,7 +338,7 @@ namespace RevitParametricFacade.Core
                 r0.Roof=true; c.M.Lofts.Add(r0);
                 // planted strip on the terrace, on the setback side
                 if (p.OBase && set>0.3){
-                    var pk2=Prism(RectPts(cx-sx,cy-sy,alongX? w:set, alongX?set:d, 0), zc+h+slab, zc+h+slab+0.35, 2, 2);
+                    var pk2=Prism(RectPts(cx-sx*(w/set-1),cy-sy*(d/set-1),alongX? w:set, alongX?set:d, 0), zc+h+slab, zc+h+slab+0.35, 2, 2);
                     c.M.Lofts.Add(pk2);
                 }
                 // exterior columns along the long faces, under the overhang
