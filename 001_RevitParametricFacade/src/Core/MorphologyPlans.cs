@@ -90,7 +90,7 @@ namespace RevitParametricFacade.Core
                     }
                 }
                 // No loop with three or more points means no box; the cell gets no dot or arrow.
-                if (x0 > x1) continue;
+                if (x0 > x1) { boxes.Add(null); continue; }
                 boxes.Add(new double[] { x0, y0, x1, y1 });
                 top = Math.Min(top, y0); bottom = Math.Max(bottom, y1);
             }
@@ -98,6 +98,7 @@ namespace RevitParametricFacade.Core
             for (int t = from; t < v.Count && k < boxes.Count; t++, k++)
             {
                 double[] bx = boxes[k];
+                if (bx == null) continue;
                 SketchShape dot = SketchShape.FromPoints(SketchKind.Circle,
                     new List<Pt2> { new Pt2((bx[0] + bx[2]) / 2, top - outer * 0.22) }, true);
                 dot.R = Math.Max(0.1, outer * 0.02);
@@ -107,6 +108,7 @@ namespace RevitParametricFacade.Core
                 // Directional arrow between consecutive cells
                 if (k + 1 >= boxes.Count) continue;
                 double[] nx = boxes[k + 1];
+                if (nx == null) continue;
                 double gap = nx[0] - bx[2];
                 double mid = (top + bottom) / 2;
                 // An arrow needs a gap above 0.15 × outer (4.5 for outer 30) and spans the middle
