@@ -162,6 +162,9 @@ namespace RevitParametricFacade.Core
                             // = 1. On open surfaces, segments that drift past 0..1 are dropped by
                             // add.
                             add(s + tw * t0, t0, s + tw * t1, t1);
+                            // Lamella adds the mirrored family so the two cross into a diamond lattice.
+                            // Without twist it would lie on the first, so it is left out.
+                            if (pat == MullionPattern.Lamella && Math.Abs(tw) > 1e-9) add(s - tw * t0, t0, s - tw * t1, t1);
                         }
                         if (pat == MullionPattern.Spiral) rings();
                         // Open surfaces lose the drifted pieces at the edges, so the straight ribs
