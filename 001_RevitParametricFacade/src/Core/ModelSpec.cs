@@ -98,7 +98,7 @@ namespace RevitParametricFacade.Core
             if (p.Type == "cylinder" || p.Type == "cone")
             {
                 P3 along = p.Axis == "x" ? xd : p.Axis == "y" ? yd : nd;
-                P3 side = p.Axis == "z" ? xd : nd;
+                P3 side = p.Axis == "x" || p.Axis == "y" ? nd : xd;
                 P3 rd = Cross(along, side).Unit;
                 double r1 = Math.Max(0.002, p.Radius), hh = Math.Max(0.005, p.H);
                 double r2 = p.Type == "cone" ? Math.Max(0, p.Radius2) : r1;

@@ -81,7 +81,7 @@ namespace RevitParametricFacade.Core
             {
                 // the part's length runs along the chosen axis — z by default, x/y when the spec says so
                 XYZ along = (p.Axis == "x") ? xd : ((p.Axis == "y") ? yd : nd);
-                XYZ side = (p.Axis == "z") ? xd : nd;                                   // the in-plane axis the radius is measured along
+                XYZ side = (p.Axis == "x" || p.Axis == "y") ? nd : xd;                  // the in-plane axis the radius is measured along
                 // rd is perpendicular to both and completes the frame used for the circle and the
                 // revolve.
                 XYZ rd = along.CrossProduct(side).Normalize();
