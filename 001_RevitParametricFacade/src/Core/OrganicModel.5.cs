@@ -236,6 +236,7 @@ public static partial class OrganicModel
                             // arc back, which closes the cell.
                             for (int j = 0; j <= 3; j++) { double aa = a0 + (a1 - a0) * j / 3; raw.Add(new Pt2(cx + R * Math.Cos(aa), cy + R * Math.Sin(aa))); }
                             for (int j = 3; j >= 0; j--) { double aa = a0 + (a1 - a0) * j / 3; raw.Add(new Pt2(cx + R2 * Math.Cos(aa), cy + R2 * Math.Sin(aa))); }
+                            if (SketchModel.SignedArea(raw) < 0) raw.Reverse();
                         }
                         var fit = Fit(raw, Lu, Lv, round);
                         if (fit != null) yield return fit;
