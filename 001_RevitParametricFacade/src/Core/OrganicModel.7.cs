@@ -421,9 +421,9 @@ namespace RevitParametricFacade.Core
             if (estimate > cap) cs *= Math.Sqrt(estimate / cap);
             var pts = new List<Pt2>();
             double g = cs * 0.5;
-            // The bins are half a cell wide, plus two for the margin. Samples reach cs beyond the
+            // The bins are half a cell wide, plus four for the margin. Samples reach cs beyond the
             // outline so that edge cells have neighbours to clip against.
-            int gx = (int)Math.Ceiling(p.Width / g) + 2, gy = (int)Math.Ceiling(p.Depth / g) + 2;
+            int gx = (int)Math.Ceiling(p.Width / g) + 4, gy = (int)Math.Ceiling(p.Depth / g) + 4;
             var grid = new List<int>[gx, gy];
             // Spacing shrinks by up to 80% near columns, which makes the cells denser there.
             Func<double, double, double> spacing = (sx, sy) => cs * (1 - Math.Min(0.8, p.CellGradient) * c.Near(sx, sy));
