@@ -32,7 +32,7 @@ namespace RevitParametricFacade.Core
             foreach (var s in solids)
             {
                 double sz = double.MinValue;
-                foreach (var f in s) foreach (P3 p in f) sz = Math.Max(sz, p.Z);
+                foreach (var f in s) if (f != null) foreach (P3 p in f) sz = Math.Max(sz, p.Z);
                 // E.g. a solid whose highest point is 2.4 is dropped when any other solid reaches
                 // 2.5.
                 if (sz >= 2.5) massOnly.Add(s);

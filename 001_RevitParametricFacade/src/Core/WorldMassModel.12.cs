@@ -81,7 +81,7 @@ namespace RevitParametricFacade.Core
             System.Collections.Generic.List<Pt2[]> segs = new System.Collections.Generic.List<Pt2[]>();
             foreach (P3[] q in quads)
             {
-                if (q.Length < 3) continue;
+                if (q == null || q.Length < 3) continue;
                 // fan triangulation just for the cut
                 for (int k = 1; k + 1 < q.Length; k++) Cut(q[0], q[k], q[k + 1], z, segs);
             }
