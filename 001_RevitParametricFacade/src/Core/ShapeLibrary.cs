@@ -149,9 +149,10 @@ namespace RevitParametricFacade.Core
                 // The horizontal radius stays 0.5 while the rise is 0.5-spring, so a nonzero
                 // spring gives an elliptical rather than circular head.
                 double yud = spring + (R - spring) * Math.Sin(a);
-                // Raising |cos| to 1+1.5*pointed sharpens the crown. With pointed=1 the exponent
-                // is 2.5, and the crown still reaches y=0.5.
-                double yp = spring + (R - spring) * (1 - Math.Pow(Math.Abs(Math.Cos(a)), 1.0 + 1.5 * pointed));
+                // Raising 1-|cos| to 1/(1+1.5*pointed) gives a pointed crown with sides bowed out
+                // and rising upright from the springs. With pointed=1 the exponent is 0.4, and the
+                // crown still reaches y=0.5.
+                double yp = spring + (R - spring) * Math.Pow(1 - Math.Abs(Math.Cos(a)), 1.0 / (1.0 + 1.5 * pointed));
                 pts.Add(new Pt2(ax, pointed > 0 ? yp : yud));
             }
             pts.Add(new Pt2(-0.5, spring));
