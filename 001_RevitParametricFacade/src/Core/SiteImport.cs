@@ -212,11 +212,13 @@ namespace RevitParametricFacade.Core
             double tx = fx - i;
             double ty = fy - j;
             // Z is row-major with rows along Y: the sample for row j and column i is Z[j·N + i].
-            // NaN samples are not checked here and carry into the result.
+            // A NaN sample takes the mean of the cell's valid corners; with none valid the
+            // ground lies at the base.
             double z00 = g.Z[j * g.N + i];
             double z10 = g.Z[j * g.N + i + 1];
             double z01 = g.Z[(j + 1) * g.N + i];
             double z11 = g.Z[(j + 1) * g.N + i + 1];
+            if (!FillMissing(ref z00, ref z10, ref z11, ref z01)) return 0;
             return (z00 * (1 - tx) + z10 * tx) * (1 - ty) + (z01 * (1 - tx) + z11 * tx) * ty - g.Base;
         }
 
@@ -557,15 +559,33 @@ namespace RevitParametricFacade.Core
             double z10 = g.Z[j * g.N + i + 1];
             double z11 = g.Z[(j + 1) * g.N + i + 1];
             double z01 = g.Z[(j + 1) * g.N + i];
-            // With a corner missing, neither split is defined, so the bilinear value is used
-            // instead.
-            if (double.IsNaN(z00) || double.IsNaN(z10) || double.IsNaN(z11) || double.IsNaN(z01)) return At(g, x, y);
+            // With a corner missing, the mean of the valid corners stands in for it; with none
+            // valid the ground lies at the base.
+            if (!FillMissing(ref z00, ref z10, ref z11, ref z01)) return 0;
             // a uses the cell diagonal from corner 00 to 11, and b the one from 10 to 01. Example:
             // with z00 = z11 = 0 and z10 = z01 = 2, the cell centre gives a = 0 and b = 2. High
             // then returns 2 and low returns 0, where bilinear At would return 1.
             double a = tx >= ty ? z00 + (z10 - z00) * tx + (z11 - z10) * ty : z00 + (z11 - z01) * tx + (z01 - z00) * ty;
             double b = tx + ty <= 1 ? z00 + (z10 - z00) * tx + (z01 - z00) * ty : z11 + (z01 - z11) * (1 - tx) + (z10 - z11) * (1 - ty);
             return (high ? Math.Max(a, b) : Math.Min(a, b)) - g.Base;
+        }
+
+        // Puts the mean of the valid corners in place of NaN ones; false when none is valid.
+        private static bool FillMissing(ref double z00, ref double z10, ref double z11, ref double z01)
+        {
+            double sum = 0;
+            int cnt = 0;
+            foreach (double z in new double[] { z00, z10, z11, z01 })
+            {
+                if (!double.IsNaN(z)) { sum += z; cnt++; }
+            }
+            if (cnt == 0) return false;
+            double fill = sum / cnt;
+            if (double.IsNaN(z00)) z00 = fill;
+            if (double.IsNaN(z10)) z10 = fill;
+            if (double.IsNaN(z11)) z11 = fill;
+            if (double.IsNaN(z01)) z01 = fill;
+            return true;
         }
 
         private static bool PickedHere(SiteSession s)
