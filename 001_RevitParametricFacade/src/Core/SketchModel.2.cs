@@ -144,6 +144,10 @@ namespace RevitParametricFacade.Core
                     P[2 * i] = old[2 * (Count - 1 - i)];
                     P[2 * i + 1] = old[2 * (Count - 1 - i) + 1];
                 }
+                // Segment i now runs along the old segment Count - 2 - i (wrapping), in reverse.
+                var nb = new double[Count];
+                for (int i = 0; i < Count; i++) nb[i] = BulgeAt((2 * Count - 2 - i) % Count);
+                Bulge = nb;
             }
         }
 
