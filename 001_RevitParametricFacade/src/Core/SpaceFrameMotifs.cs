@@ -892,8 +892,8 @@ namespace RevitParametricFacade.Core {
          lam.Add(2, 1, 1, 2);
          lam.Add(1, 1, 2, 0);
          lam.Add(0, 1, 1, 2);
-         lam.Add(0, 1, 1, 0);
-         lam.Add(1, 2, 2, 1);
+         lam.Add(1, 0, 2, 1);
+         lam.Add(1, 1, 0, 2);
          lam.Planar = false;
          L.Add(lam);
 
@@ -955,6 +955,7 @@ namespace RevitParametricFacade.Core {
          knot.Add(1, 0, 2, 1);
          knot.Add(0, 1, 1, 2);
          knot.Add(2, 1, 1, 2);
+         knot.Planar = false;
          L.Add(knot);
 
          var star = M("Nets", "Star net (squares with crossed diagonals)", 2, 2);
