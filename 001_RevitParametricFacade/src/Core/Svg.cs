@@ -126,9 +126,9 @@ namespace RevitParametricFacade.Core {
                     default: i++; break;        // skip unknown byte
                 }
                 lastCmd = cmd;
-                // Z consumes no arguments, so a stray character that is neither a number nor a
-                // letter is dropped here; otherwise the loop would re-read it forever.
-                if (char.ToUpperInvariant(cmd) == 'Z' && (!hasNum()) && i < n && !char.IsLetter(d[i])) i++;
+                // Z consumes no arguments, so a stray character that is not a command letter is
+                // dropped here; otherwise the loop would re-read it forever.
+                if (char.ToUpperInvariant(cmd) == 'Z' && i < n && (!char.IsLetter(d[i]) || d[i] == 'e' || d[i] == 'E')) i++;
             }
             return loops;
         }
