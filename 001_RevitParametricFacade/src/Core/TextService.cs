@@ -140,11 +140,23 @@ namespace RevitParametricFacade.Core
         // The same, keyed by the host spec.
         public static FamilyInstance Rebuild(Document doc, string spec, TextParameters tp, FamilyInstance old)
         {
-            // The old instance is gone before Create runs. If Create fails, the result is null and
-            // nothing replaces it.
-            Delete(doc, old);
-            string ignored;
-            return Create(doc, spec, tp, out ignored);
+            // The old instance is removed before Create runs. If Create fails, both steps are rolled
+            // back, the old instance stays and the result is null.
+            using (var grp = new TransactionGroup(doc, "Pelvatra - rebuild text"))
+            {
+                grp.Start();
+                Delete(doc, old);
+                string ignored;
+                var fi = Create(doc, spec, tp, out ignored);
+                if (fi == null)
+                {
+                    grp.RollBack();
+                    Log.Write("text rebuild failed: " + ignored);
+                    return null;
+                }
+                grp.Assimilate();
+                return fi;
+            }
         }
 
         public static void Delete(Document doc, FamilyInstance old)
@@ -245,8 +257,7 @@ namespace RevitParametricFacade.Core
             // zero-length wall. Example: hu 12 m on a 10 m wall gives 120.
             tp.PosX = System.Math.Max(-50, System.Math.Min(150, hu / System.Math.Max(0.01, hLen) * 100));
             tp.PosY = v / Ft;
-            Rebuild(doc, home, tp, inst);
-            return true;
+            return Rebuild(doc, home, tp, inst) != null;
         }
 
         // Is this point over this wall's footprint (plus half a metre at either end)?
