@@ -341,6 +341,7 @@ namespace RevitParametricFacade.Core
 
         // Use a real generic AppearanceAssetElement as the template
         private static ElementId genericBase;
+        private static Document genericBaseDoc;
         /// <summary>
         /// The cached id is reused while it still resolves in this document. Otherwise the first
         /// asset element whose rendering asset has generic_diffuse is taken. Null means Apply and
@@ -348,14 +349,14 @@ namespace RevitParametricFacade.Core
         /// </summary>
         private static ElementId GenericBase(Document doc, Type aae)
         {
-            if (genericBase != null && doc.GetElement(genericBase) != null) return genericBase;
+            if (genericBase != null && doc.Equals(genericBaseDoc) && doc.GetElement(genericBase) != null) return genericBase;
             foreach (var a in new FilteredElementCollector(doc).OfClass(aae).ToElements())
             {
                 try
                 {
                     var ga = a.GetType().GetMethod("GetRenderingAsset", Type.EmptyTypes);
                     var asset = ga.Invoke(a, null);
-                    if (Find(asset, "generic_diffuse") != null) { genericBase = a.Id; return genericBase; }
+                    if (Find(asset, "generic_diffuse") != null) { genericBase = a.Id; genericBaseDoc = doc; return genericBase; }
                 }
                 catch { }
             }
