@@ -352,7 +352,8 @@ namespace RevitParametricFacade.Core
                 // Past it the clamp below cannot change z, so the bounding-box test only saves
                 // work. The 0.5 m is slack.
                 double reach = p.Margin + wallT
-                    + Math.Abs(zNat - site.Pad) * Math.Max(Math.Max(0.2, p.BatterCut), Math.Max(0.2, p.Batter)) + 0.5;
+                    + (Math.Abs(zNat - site.Pad) + (p.Edge == EdgeTerraces ? Math.Max(0.2, p.TerraceH) : 0))
+                    * Math.Max(Math.Max(0.2, p.BatterCut), Math.Max(0.2, p.Batter)) + 0.5;
                 if (x < site.X0 - reach || x > site.X1 + reach || y < site.Y0 - reach || y > site.Y1 + reach) continue;
                 double dOut = -HeightField.SignedDistance(new List<List<Pt2>> { site.Loop }, x, y);
                 double sd = -HeightField.SignedDistance(site.PadEdge(p.Margin), x, y);
@@ -435,8 +436,10 @@ namespace RevitParametricFacade.Core
                             if (!double.IsNaN(nat)) grade = Math.Max(grade, Math.Abs(nat - padZ));
                         }
                     }
-                // Reach: just past the wall, or out to where the batter meets the ground — capped at 80 m.
-                double horizon = reach[sIdx] = p.Edge == EdgeWalls ? p.Margin + wallT + 1 : Math.Min(80, p.Margin + grade * maxRun + 1);
+                // Reach: just past the wall, or out to where the batter meets the ground (terraces lag
+                // the batter by up to one tread) — capped at 80 m.
+                double horizon = reach[sIdx] = p.Edge == EdgeWalls ? p.Margin + wallT + 1
+                    : Math.Min(80, p.Margin + (grade + (p.Edge == EdgeTerraces ? Math.Max(0.2, p.TerraceH) : 0)) * maxRun + 1);
                 // Mesh vertices inside this ring are deleted. New points are only laid from this
                 // ring outward and over the site.
                 double inner = p.Edge == EdgeWalls ? p.Margin + wallT + 1 : p.Margin + 0.6;
