@@ -432,6 +432,11 @@ public static class TopoService {
                 // same shift.
                 HoldTops(doc, ids, dz * Ft);
                 MoveRigid(doc, ids, new XYZ(0.0, 0.0, dz * Ft), failed);
+                // A refused element keeps its base, so its top offset goes back as well.
+                foreach (ElementId fid in failed) {
+                    Element fe = doc.GetElement(fid);
+                    if (fe != null) Add(TopTie(fe), -dz * Ft);
+                }
                 // KeepShape reads bounding boxes, so the move has to be regenerated first.
                 try { doc.Regenerate(); } catch { }
                 KeepShape(doc, group, before, dz * Ft, failed);
