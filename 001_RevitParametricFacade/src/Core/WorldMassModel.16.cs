@@ -436,7 +436,7 @@ namespace RevitParametricFacade.Core
             double a = L / 2, b = W / 2;
             double sat = Math.Min(a, b) * R(r, 0.3, 0.42);   // section width
             double tilt = lean * H * 0.6;       // the outer wall leans out
-            R(r, 0.3, 0.6);    // keeps seed rolls aligned across strategies
+            double ph = R(r, 0, 6.28);    // phase of the crest wave along the course
             var loft = new OrgLoft { Mat = 0, Stage = 1, Wrap = true };
             for (int i = 0; i < n; i++)
             {
@@ -450,7 +450,7 @@ namespace RevitParametricFacade.Core
                 double nlen = Math.Sqrt(nx * nx + ny * ny);
                 nx /= nlen; ny /= nlen;
                 // crest height waves along the course
-                double crest = H * (1 + 0.12 * Math.Sin(2 * t + r.Next(3)));
+                double crest = H * (1 + 0.12 * Math.Sin(2 * t + ph));
                 var sec = new List<P3>(m);
                 // section: u in [0,1) across the section width: inner wall, middle, outer wall, base
                 double rin = sat / 2, rout = -sat / 2;
