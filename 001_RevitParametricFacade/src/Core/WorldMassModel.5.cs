@@ -460,7 +460,9 @@ namespace RevitParametricFacade.Core
             double ridgeZ = Hip(c, 0, 0, w, d, zEave, pitch, 0.5, 2);
             // Front gabled projection
             c.M.Lofts.Add(Prism(RectPts(w * 0.12, -d / 2 - 1, porch, 2.4), 0, zEave, 0, 1));
-            Gable(c, w * 0.12, -d / 2 - 0.2 - d * 0.25 / 2, porch, d * 0.5 + 2, zEave, pitch + 4, 0.5, true, 2);
+            // Its roof starts flush with the projection's front wall and runs d / 8 + 0.8 back
+            // into the main roof.
+            Gable(c, w * 0.12, -d / 2 - 0.7 + d * 0.125 / 2, porch, 3 + d * 0.125, zEave, pitch + 4, 0.5, true, 2);
             // Tower (round) on front corner
             double turrR = turr / 2;
             // The tower centre sits 0.6 of its radius in from both front faces, so it projects 0.4
