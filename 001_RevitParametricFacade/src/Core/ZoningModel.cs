@@ -415,6 +415,9 @@ namespace RevitParametricFacade.Core
                                 if (glow.Fill.Count > 0) draws.Add(glow);
                             }
                             // A stepped gradient shows its label once, on the innermost step
+                            // that still has something to draw
+                            if (site != null) foreach (var m in more) m.Fill = Clip(m.Fill, site);
+                            more.RemoveAll(m => m.Fill.Count == 0);
                             if (more.Count > 0)
                             {
                                 var last = more[more.Count - 1];
