@@ -253,9 +253,13 @@ namespace RevitParametricFacade.Core
                     + ((style & 1) != 0 ? " Bold" : "") + ((style & 2) != 0 ? " Italic" : "")
                     + " " + (size * 304.8).ToString("0.#", CultureInfo.InvariantCulture) + " mm";
                 ElementId cached;
-                // A cached id is used only while it still resolves in this document. Otherwise the
-                // type is looked up by name and then made.
-                if (fontTypes.TryGetValue(name, out cached) && doc.GetElement(cached) != null) return cached;
+                // A cached id is used only while it still resolves to a text note type of this name
+                // in this document. Otherwise the type is looked up by name and then made.
+                if (fontTypes.TryGetValue(name, out cached))
+                {
+                    var ce = doc.GetElement(cached) as TextNoteType;
+                    if (ce != null && ce.Name == name) return cached;
+                }
                 foreach (Element te in new FilteredElementCollector(doc).OfClass(typeof(TextNoteType)).ToElements())
                     if (te.Name == name) { fontTypes[name] = te.Id; return te.Id; }
                 var made = (TextNoteType)baseType.Duplicate(name);
