@@ -118,7 +118,7 @@ namespace RevitParametricFacade.Core
                     Arrow(P(c, k, -1.2,-0.3, 1,-0.3), false, 1, 9, "Winter wind") } },
             new Stamp { Group = "Climate", Name = "Sun path (east to west)",
                 Make = (c, k) => new List<SketchShape> {
-                    Arrow(ArcPts(c, 1.1*k, 190, -10, 16), true, 0, 2, "Sun path") } },
+                    Arrow(ArcPts(c, 1.1*k, -10, 190, 16), true, 0, 2, "Sun path") } },
             new Stamp { Group = "Climate", Name = "Morning sun",
                 Make = (c, k) => new List<SketchShape> {
                     Arrow(P(c, k, 1.6,0.6, -0.4,0), false, 1, 2, "Morning sun") } },
