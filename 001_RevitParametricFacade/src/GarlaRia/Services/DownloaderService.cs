@@ -686,7 +686,7 @@ namespace GarlaRia.Services
 
                     if (File.Exists(tempZip))
                     {
-                        if (remoteSize <= 0 || new FileInfo(tempZip).Length == remoteSize)
+                        if (remoteSize > 0 && new FileInfo(tempZip).Length == remoteSize)
                         {
                             SafeDelete(finalZip);
                             File.Move(tempZip, finalZip);
@@ -1287,7 +1287,7 @@ namespace GarlaRia.Services
 
                 if (IsUptade)
                 {
-                    Size += int.Parse(filesInfos[1]);
+                    Size += long.Parse(filesInfos[1]);
                 }
                 else if (File.Exists(pathLocalFile))
                 {
@@ -1307,7 +1307,7 @@ namespace GarlaRia.Services
 
                             if (filesInfos[1] == size.ToString() && fileHashMd5 == filesInfos[2])
                             {
-                                SizeAlreadyDownloaded += int.Parse(filesInfos[1]);
+                                SizeAlreadyDownloaded += long.Parse(filesInfos[1]);
                                 indexFilesAlreadyDownload++;
                                 continue;
                             }
@@ -1391,7 +1391,7 @@ namespace GarlaRia.Services
                     }
                 }
 
-                Size += int.Parse(filesInfos[1]);
+                Size += long.Parse(filesInfos[1]);
                 fileSizes.Add(filesInfos[1]);
 
                 fileWork.Add(new FileGame()
