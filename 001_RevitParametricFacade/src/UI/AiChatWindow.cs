@@ -43,7 +43,13 @@ namespace RevitParametricFacade.UI
         Image attachedThumb;
         byte[] attachedPdf;
         string attachedPdfName;
-        bool busy;
+        /// <summary>
+        /// Static, so a window reopened while a request runs cannot start another on the shared
+        /// session.
+        /// </summary>
+        static bool busy;
+        /// <summary>1 while a request's finish is queued to this window and has not run; 2 once the window is closed.</summary>
+        int finish;
         WorkItem work;
 
         static readonly string[] Tips = new[] {
@@ -214,9 +220,11 @@ namespace RevitParametricFacade.UI
                 if (work != null && work.Running) work.Invalidate();
             };
             // Clearing Instance lets Open create a fresh window next time.
-            FormClosed += (a, b) => { Instance = null; anim.Stop(); };
+            // A finish still queued is dropped with the window, so busy is cleared here.
+            FormClosed += (a, b) => { Instance = null; anim.Stop(); if (System.Threading.Interlocked.Exchange(ref finish, 2) == 1) busy = false; };
 
             HookSession();
+            if (busy) SetBusy(true);
             if (history.Count == 0) ShowWelcome();
             else foreach (var restore in history.ToList()) Add(restore(), remember: false);
         }
@@ -472,9 +480,18 @@ namespace RevitParametricFacade.UI
                 string error = null;
                 try { session.Ask(send, img, pdf, pdfName); }
                 catch (Exception ex) { error = ex.Message; Log.Write("AI chat error: " + ex); }
+                // A closed window gets no finish: busy is cleared here and a window opened since
+                // is reset.
+                if (System.Threading.Interlocked.CompareExchange(ref finish, 1, 0) != 0)
+                {
+                    busy = false;
+                    var w = Instance;
+                    if (w != null) w.Ui(() => { w.SetBusy(false); w.hint.Text = "Enter to send  ·  Esc to stop"; });
+                    return;
+                }
                 Ui(() =>
                 {
-                    busy = false; SetBusy(false); anim.Stop();
+                    finish = 0; busy = false; SetBusy(false); anim.Stop();
                     myWork.Finish(session.Cancel, error != null);
                     // Errors and the out-of-steps notice are not remembered either.
                     if (error != null) Add(new AiTextItem("⚠  " + error), false);
