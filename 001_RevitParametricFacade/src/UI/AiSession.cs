@@ -244,7 +244,8 @@ namespace RevitParametricFacade.UI
                     "type", "base64", "media_type", "image/jpeg",
                     "data", Convert.ToBase64String(reference))));
                 var snapObj = MiniJson.Parse(snap) as Dictionary<string, object>;
-                var snapImgs = snapObj?["_images"] as List<object>;
+                var snapImgs = snapObj != null && snapObj.ContainsKey("_images")
+                    ? snapObj["_images"] as List<object> : null;
                 if (snapImgs != null)
                 {
                     snapObj.Remove("_images");
