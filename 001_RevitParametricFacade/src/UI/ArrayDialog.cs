@@ -875,7 +875,7 @@ namespace RevitParametricFacade.UI
                 tierNote = "   ·   " + lv.Length + " rows, back row +" + (lv[lv.Length - 1] - lv[0]).ToString("0.00") + " m"
                          + "   ·   row " + layout.Depth.ToString("0.00") + " m = seat " + layout.SeatDepth.ToString("0.00")
                          + " + legroom " + Math.Max(0, legroom).ToString("0.00")
-                         + (selRow >= 0 && selRow < lv.Length ? "   ·   R" + (selRow + 1) + ": " + layout.PerRow[selRow] + " seats at +" + (lv[selRow] - lv[0]).ToString("0.00") + " m" : "")
+                         + (selRow >= 0 && selRow < lv.Length ? "   ·   R" + (selRow + 1) + ": " + (selRow < layout.PerRow.Length ? layout.PerRow[selRow] + " seats " : "") + "at +" + (lv[selRow] - lv[0]).ToString("0.00") + " m" : "")
                          + (layout.Warning.Length > 0 ? "   ·   ⚠ " + layout.Warning : "");
             }
             Info.Text = pl.Count + (tiered ? " seats" : " elements") + (ghost ? " · original stays (dashed)" : " · first = original")
