@@ -963,7 +963,7 @@ namespace RevitParametricFacade.UI
             // Missing settings fields read as 0.
             Func<int, double> num = i => Num(set.Length > i ? set[i] : "0", 0);
             var setting = rep.Settings;
-            if (set.Length >= 15)
+            if (set.Length >= 14)
             {
                 rep.Currency = set[0];
                 setting.Standard = (int)num(1);
