@@ -381,6 +381,7 @@ namespace RevitParametricFacade.UI
             float rowH = c.F.Height * 1.75f;
             Action<string, string, bool, Color?> sumRow = (label, amount, bold, back) =>
             {
+                if (c.Y + rowH > Bottom) NewPage(c);
                 if (back != null) Fill(c, back.Value, sx, c.Y, sw, rowH);
                 Font f = bold ? c.FB : c.F;
                 // Text switches to the header colour only on rows filled with HeadBack. Other
@@ -415,6 +416,7 @@ namespace RevitParametricFacade.UI
 
             if (rep.FromModel)
             {
+                if (c.Y + Mm(4) + c.FS.Height * 1.3f > Bottom) NewPage(c);
                 c.Y += Mm(4);
                 Text(c,
                     Loc.T("Reinforcement, formwork, earthworks and room finishes are estimated from the model; check them before tender."),
