@@ -229,7 +229,7 @@ namespace RevitParametricFacade.UI
                 cur.HeightRelative = rel;
                 // MaxHeight is in cm while the run is in metres, hence the ×100. Example: a 4.8 m
                 // run raises the limit to at least 480 cm.
-                if (rel) cur.MaxHeight = Math.Max(cur.MaxHeight, run * 100.0);
+                if (rel) { cur.MaxHeight = Math.Max(cur.MaxHeight, run * 100.0); Set(nMax, cur.MaxHeight); }
                 else Set(nMax, Math.Max((double)nMax.Value, run * 100.0));
                 Select(sel); Changed();
             };
