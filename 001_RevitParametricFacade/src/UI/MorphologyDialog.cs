@@ -725,7 +725,7 @@ namespace RevitParametricFacade.UI
             cur.Smooth = Math.Max(0, cSmooth.SelectedIndex) + 1;
             cur.MassMaterial = MatName(cMass);
             cur.AccentMaterial = MatName(cAccent);
-            cur.Arrows = false;
+            cur.Arrows = chkArrows.Checked;
             cur.Drivers = chkDrivers.Checked;
             cur.StepMetrics = chkMetrics.Checked;
             if (cur.UserArrows == null) cur.UserArrows = new List<UserArrow>();
