@@ -287,19 +287,20 @@ namespace RevitParametricFacade.UI
             bar.Visible = true; bar.Maximum = Math.Max(1, frames); bar.Value = 0;
 
             Mp4Writer mp4 = null; string pngDir = null;
-            if (!Mp4Writer.TryOpen(path, s.Width, s.Height, s.Fps, out mp4, out string why))
-            {
-                // MP4 is the requested format, but if the encoder is missing the user keeps the
-                // material as PNG frames instead of losing the run.
-                pngDir = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(path),
-                    System.IO.Path.GetFileNameWithoutExtension(path) + " frames");
-                System.IO.Directory.CreateDirectory(pngDir);
-            }
-
-            var t0 = DateTime.UtcNow;
-            var ex = new VideoExporter(p, s);
+            VideoExporter ex = null;
             try
             {
+                if (!Mp4Writer.TryOpen(path, s.Width, s.Height, s.Fps, out mp4, out string why))
+                {
+                    // MP4 is the requested format, but if the encoder is missing the user keeps the
+                    // material as PNG frames instead of losing the run.
+                    pngDir = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(path),
+                        System.IO.Path.GetFileNameWithoutExtension(path) + " frames");
+                    System.IO.Directory.CreateDirectory(pngDir);
+                }
+
+                var t0 = DateTime.UtcNow;
+                ex = new VideoExporter(p, s);
                 ex.Run(frames, c => cancel,
                     (bmp, i) => { if (mp4 != null) mp4.AddFrame(bmp); else bmp.Save(System.IO.Path.Combine(pngDir, "frame_" + i.ToString("00000") + ".png"), System.Drawing.Imaging.ImageFormat.Png); },
                     (i, bmp) =>
@@ -339,7 +340,7 @@ namespace RevitParametricFacade.UI
                 }
             }
             catch (Exception e) { status.Text = "The video could not be made: " + e.Message; }
-            finally { ex.Dispose(); if (mp4 != null) mp4.Dispose(); busy = false; go.Text = "Export MP4"; bar.Visible = false; }
+            finally { if (ex != null) ex.Dispose(); if (mp4 != null) mp4.Dispose(); busy = false; go.Text = "Export MP4"; bar.Visible = false; }
         }
     }
 }
