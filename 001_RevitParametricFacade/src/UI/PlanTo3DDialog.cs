@@ -426,7 +426,7 @@ namespace RevitParametricFacade.UI
             // The AI answers in this sheet's pixels, so the width and height are taken now,
             // together with the picture sent.
             byte[] img = WithGrid(); int w = plan.Width, h = plan.Height; string notes = tNotes.Text; bool check = chkCheck.Checked;
-            Bitmap pic = new Bitmap(plan);                       // for the furniture check
+            Bitmap pic = new Bitmap(plan), sheet = plan;         // for the furniture check; the sheet read
             Bitmap hi = hiRes != null ? new Bitmap(hiRes) : new Bitmap(plan);
             DateTime t0 = DateTime.Now;
             // stage is written by the worker and only read by the timer, to show progress.
@@ -463,6 +463,8 @@ namespace RevitParametricFacade.UI
                     {
                         tick.Stop(); tick.Dispose();
                         busy = false; Cursor = Cursors.Default;
+                        // A plan chosen meanwhile has other pixels, so this reading is dropped.
+                        if (plan != sheet) { Info.Text = "Click \"Read the plan\"."; return; }
                         if (r == null) { Info.Text = "Error: " + err; return; }
                         // A new reading resets every wall edit, because those indices belong to
                         // the old walls.
