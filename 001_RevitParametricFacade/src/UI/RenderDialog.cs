@@ -388,13 +388,15 @@ namespace RevitParametricFacade.UI
 
         private void LoadSource(string path)
         {
-            // The previous source is disposed before it is replaced.
-            if (source != null) source.Dispose();
             // Reading the bytes first means the file is not held open. The Bitmap copy lets the
             // stream be disposed.
+            System.Drawing.Image loaded;
             using (var ms = new MemoryStream(File.ReadAllBytes(path)))
             using (var tmp = System.Drawing.Image.FromStream(ms))
-                source = new Bitmap(tmp);
+                loaded = new Bitmap(tmp);
+            // The previous source is disposed before it is replaced.
+            if (source != null) source.Dispose();
+            source = loaded;
             // From here on the source is sent as JPEG, whatever format the captured file had.
             sourceBytes = AiChatWindow.Jpeg(source, 2048);
             sourceMime = "image/jpeg";
