@@ -429,7 +429,7 @@ namespace RevitParametricFacade.UI
             {
                 // Double-click a vertex of the selected shape to delete it; elsewhere on an edge to add one.
                 int v = VertexAt(e.Location);
-                if (v >= 0) DeleteVertex(v); else InsertVertex(e.Location);
+                if (v >= 0) { dragVertex = -1; DeleteVertex(v); } else InsertVertex(e.Location);
             }
         }
 
@@ -627,7 +627,7 @@ namespace RevitParametricFacade.UI
                 pts.RemoveAt(pts.Count - 1);
                 if (bulges.Count > 0) bulges.RemoveAt(bulges.Count - 1);
                 // Removing a point abandons any pending arc middle.
-                awaitingArcMid = false; Invalidate(); return true;
+                awaitingArcMid = false; closingArc = false; Invalidate(); return true;
             }
             if (k == Keys.Escape) { if (Busy) { Cancel(); return true; } if (Selected >= 0) { Selected = -1; Raise(SelectionChanged); Invalidate(); return true; } return false; }
             // Delete removes the clicked vertex only when it belongs to the selected shape.
