@@ -155,6 +155,7 @@ namespace RevitParametricFacade.UI
                     // The grab point is kept in the same view coordinates that MouseMove compares
                     // against.
                     dragText = true; dragLast = ViewPoint(e.Location);
+                    dragRemX = 0; dragRemY = 0;
                     Preview.Cursor = Cursors.Hand;
                 }
             };
@@ -179,9 +180,11 @@ namespace RevitParametricFacade.UI
                 {
                     // NumericUpDown.Value throws outside Minimum..Maximum, so each value is
                     // clamped first. Rounding to one decimal keeps small drags from piling up long
-                    // fractions.
-                    nX.Value = Math.Round(Math.Min(nX.Maximum, Math.Max(nX.Minimum, nX.Value + (decimal)dx)), 1);
-                    nY.Value = Math.Round(Math.Min(nY.Maximum, Math.Max(nY.Minimum, nY.Value + (decimal)dy)), 1);
+                    // fractions; the part lost to rounding is carried into the next move.
+                    decimal tx = nX.Value + (decimal)(dx + dragRemX), ty = nY.Value + (decimal)(dy + dragRemY);
+                    dragRemX = (double)(tx - Math.Round(tx, 1)); dragRemY = (double)(ty - Math.Round(ty, 1));
+                    nX.Value = Math.Round(Math.Min(nX.Maximum, Math.Max(nX.Minimum, tx)), 1);
+                    nY.Value = Math.Round(Math.Min(nY.Maximum, Math.Max(nY.Minimum, ty)), 1);
                 }
                 finally { Loading = was; }
                 Changed();
@@ -374,6 +377,7 @@ namespace RevitParametricFacade.UI
         private string logoName = "";
         private bool dragText;
         private Point dragLast;
+        private double dragRemX, dragRemY;
         private float lastSc;
 
         private void LoadLogo()
