@@ -74,7 +74,9 @@ namespace RevitParametricFacade.UI
                 {
                     // Every filter change throws away all rows and builds them again. Each row's
                     // handlers capture only their own uid and swatch.
-                    list.SuspendLayout(); list.Controls.Clear(); swatches.Clear();
+                    list.SuspendLayout();
+                    var old = new List<Control>(); foreach (Control oc in list.Controls) old.Add(oc);
+                    list.Controls.Clear(); foreach (var oc in old) oc.Dispose(); swatches.Clear();
                     // Rows start at 4. The check after the loop depends on that start to tell that
                     // no row was added.
                     int y = 4, row = HiDpi.P(28);
