@@ -21,7 +21,7 @@ namespace PelvatraScripting
         private static readonly string[] BadTypes = new[] {
             "System.Type", "System.Activator", "System.AppDomain", "System.Environment",
             "System.GC", "System.Console", "System.Runtime.CompilerServices.RuntimeHelpers",
-            "System.Delegate", "System.MulticastDelegate" };
+            "System.Delegate", "System.MulticastDelegate", "System.Runtime.CompilerServices.Unsafe" };
 
         // Tells whether a symbol is forbidden; `what` names the offending construct.
         private static bool Bad(ISymbol s, out string what)
