@@ -137,6 +137,40 @@ namespace Pelvatra.Tests
         }
 
         [Fact]
+        public void Boq_RoomFinishesSumEveryRoom()
+        {
+            var rep = new BoqReport { FromModel = true };
+            rep.Rooms.Add(new BoqRoomRow { Area = 20, Perimeter = 18, Height = 3 });
+            rep.Rooms.Add(new BoqRoomRow { Area = 30, Perimeter = 22, Height = 3 });
+            rep.Rebuild();
+            Assert.Equal(50, rep.Rows.Single(r => r.Kind == "floorfinish").NetQty, 6);
+        }
+
+        [Fact]
+        public void Boq_RatesFileReadFailsOnce_KeepsItsRates()
+        {
+            // a new session: the rates are read from this test's file
+            var cache = typeof(BoqRates).GetField("cache", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            cache.SetValue(null, null);
+            try
+            {
+                string file = Path.Combine(home, "Pelvatra", "boq-rates.txt");
+                Directory.CreateDirectory(Path.GetDirectoryName(file));
+                File.WriteAllText(file, "|Walls|Old wall|W1|m2\t25\n");
+                var row = new BoqRow { Section = "Floors", Family = "New floor", Type = "F1", Unit = "m2" };
+                // another program holds the file while the window opens
+                using (File.Open(file, FileMode.Open, FileAccess.Read, FileShare.None))
+                    BoqRates.Apply(new[] { row });
+                row.Rate = 40;
+                BoqRates.Remember(new[] { row });
+                string kept = File.ReadAllText(file);
+                Assert.Contains("|Walls|Old wall|W1|m2\t25", kept);
+                Assert.Contains("|Floors|New floor|F1|m2\t40", kept);
+            }
+            finally { cache.SetValue(null, null); }
+        }
+
+        [Fact]
         public void Boq_StandardGroupsTheBills()
         {
             var rep = BoqService.Collect(TestHost.Starter().Document);
