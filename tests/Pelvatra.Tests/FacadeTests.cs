@@ -187,6 +187,30 @@ namespace Pelvatra.Tests
             }
         }
 
+        // A screen grid over 500 panels is halved (41 x 13 panels of 1 m with 0.1 m gaps become
+        // 20 columns), and the wider panels still reach both ends of the wall.
+        [Fact]
+        public void Screen_capped_at_500_panels_still_spans_the_wall()
+        {
+            double x0 = double.MaxValue, x1 = double.MinValue;
+            foreach (var pc in LayoutEngine.Build(new FacadeParameters { Type = FacadeType.LaserScreen, Motif = ScreenMotif.CircleLattice }, 45, 14.2).Pieces)
+            {
+                double a, b, c, d;
+                LayoutEngine.Bounds(pc.Outer, out a, out b, out c, out d);
+                x0 = Math.Min(x0, a); x1 = Math.Max(x1, b);
+            }
+            Assert.True(x0 < 0.01 && x1 > 44.99, x0 + ".." + x1);
+        }
+
+        // The default style's preset keeps its drawn height curve (already in %), not full height.
+        [Fact]
+        public void Kinetic_timber_tube_valley_preset_keeps_its_height_curve()
+        {
+            KineticFinParameters k = KineticFinsModel.Presets()["Timber tube valley"];
+            Assert.False(k.FillHeight);
+            Assert.Equal(new[] { 51.0, 24, 54, 100 }, k.Height.Points.Select(q => q[1]));
+        }
+
         // Text and cornices count on the trial quota (LiveGate asks it on OK): offline the quota
         // cannot be read, the user is told why and the build is refused.
         [Fact]

@@ -205,6 +205,13 @@ namespace Pelvatra.Tests
             Assert.Throws<InvalidOperationException>(() => SpaceFrameService.Build(doc, new SpaceFrameParameters(), null, out one));
         }
 
+        // A stepped dome closes at its apex instead of ending in an open ring.
+        [Fact]
+        public void Stepped_dome_closes_at_the_top()
+        {
+            Assert.Equal(0, DomeModel.R(new DomeParameters { Profile = DomeProfile.Stepped, Radius = 10 }, 1), 6);
+        }
+
         // Every dome of every collection gets a mullion grid within the family's limit.
         [Fact]
         public void Every_catalogue_dome_has_a_mullion_grid()
