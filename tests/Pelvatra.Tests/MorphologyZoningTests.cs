@@ -78,6 +78,19 @@ namespace Pelvatra.Tests
             Assert.Equal(55, SettingsStore.Deserialize<MorphologyParameters>(SettingsStore.Load(now[0]).Settings).Height);
         }
 
+        // "Automatic arrows" ticked in a stored study stays ticked through the window's OK.
+        [Fact]
+        public void Morphology_window_keeps_automatic_arrows()
+        {
+            UIDocument uidoc = TestHost.Starter();
+            using (var dialog = new MorphologyDialog(new MorphologyParameters { Arrows = true }, FacadeRunner.CollectMaterials(uidoc.Document), "Edit morphology"))
+            {
+                TestHost.OnShown<MorphologyDialog>(TestHost.Ok);
+                Assert.Equal(DialogResult.OK, dialog.ShowDialog());
+                Assert.True(dialog.Result.Arrows);
+            }
+        }
+
         // Edit (behind its gate) on a morphology with steps: its stored study reopens the window,
         // which shows each step with its hints, and OK builds the mass again in place.
         [Fact]

@@ -241,5 +241,15 @@ namespace Pelvatra.Tests
             }
             Assert.True(bad.Count == 0, string.Join("\n", bad));
         }
+
+        // The dome's default pattern, Lamella: its ribs lean both ways and so cross into diamonds.
+        [Fact]
+        public void Lamella_ribs_lean_both_ways()
+        {
+            var p = new DomeParameters();
+            List<UVSeg> uv = Mullions.Generate(Mullions.FromName(p.Pattern.ToString()), p.Ribs, p.Rings, p.Twist / 360.0, true, false, p.Seed);
+            Assert.Contains(uv, g => g.B.S > g.A.S + 1e-9);
+            Assert.Contains(uv, g => g.B.S < g.A.S - 1e-9);
+        }
 }
 }
