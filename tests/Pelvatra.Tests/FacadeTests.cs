@@ -138,6 +138,10 @@ namespace Pelvatra.Tests
             var again = Made(doc, TextService.KindText);
             Assert.Single(again);
             Assert.NotEqual(made[0].Key.Id, again[0].Key.Id);
+            // A rebuild that cannot build (nothing to letter) keeps the text it would replace.
+            stored.Text = "";
+            Assert.Null(TextService.Rebuild(doc, again[0].Value.WallId, stored, again[0].Key));
+            Assert.Equal(again[0].Key.Id, Assert.Single(Made(doc, TextService.KindText)).Key.Id);
         }
 
         [Fact]

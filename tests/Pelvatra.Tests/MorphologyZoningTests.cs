@@ -231,5 +231,14 @@ namespace Pelvatra.Tests
             Assert.Equal(4.0, a0 / a1, 1);
             Assert.All(made.Take(3), b => Assert.True(SketchModel.Inside(land[0], SketchModel.Centroid(SketchModel.Outline(b, 0.08)))));
         }
+
+        // An icon path with a number after its Z ends instead of reading that number forever.
+        [Fact]
+        public void Icon_path_with_a_number_after_Z_is_read_to_its_end()
+        {
+            var run = System.Threading.Tasks.Task.Run(() => Svg.Parse("M0 0 L10 0 L10 10 Z 5 M20 20 L30 20 L30 30 Z", 6));
+            Assert.True(run.Wait(5000));
+            Assert.Equal(2, run.Result.Count);
+        }
     }
 }

@@ -247,6 +247,17 @@ namespace Pelvatra.Tests
             finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", old); Directory.Delete(data, true); }
         }
 
+        // A grid cell with one sample the elevation server had no height for still gives the
+        // ground a height, for the draped shells and for the terrain's edge points.
+        [Fact]
+        public void Ground_WithAMissingSample_StillHasAHeight()
+        {
+            var g = new SiteImport.Ground { X0 = 0, Y0 = 0, X1 = 10, Y1 = 10, N = 2, Z = new[] { 1.0, 2.0, double.NaN, 4.0 } };
+            Assert.False(double.IsNaN(SiteImport.GroundSplit(g, 5, 5, true)));
+            Assert.False(double.IsNaN(SiteImport.GroundSplit(g, 5, 5, false)));
+            Assert.False(double.IsNaN(SiteImport.At(g, 5, 5)));
+        }
+
         // ---- On Topography
 
         /// <summary>A terrain over the starter building rising 1 in 5 eastwards.</summary>
