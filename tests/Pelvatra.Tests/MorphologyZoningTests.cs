@@ -209,6 +209,18 @@ namespace Pelvatra.Tests
             Assert.Equal("400 m²", whole.Text);
         }
 
+        // A gradient zone mostly off the land: its inner steps are clipped away, and the label
+        // goes on the step that is left.
+        [Fact]
+        public void A_gradient_zone_at_the_land_edge_keeps_its_label()
+        {
+            var zone = SketchShape.FromPoints(SketchKind.Polygon,
+                new List<Pt2> { new Pt2(18, 0), new Pt2(38, 0), new Pt2(38, 20), new Pt2(18, 20) }, true);
+            zone.Style = 12;
+            var p = new ZoningParameters { Shapes = { zone }, Site = { new double[] { 0, 0, 20, 0, 20, 20, 0, 20 } } };
+            Assert.Equal("40 m²", Assert.Single(ZoningModel.Draw(p), d => d.Text != null).Text);
+        }
+
         // A room list as the window reads it (bad lines left out), made into bubbles sized by area
         // on the land, tied where the rooms want to be near.
         [Fact]

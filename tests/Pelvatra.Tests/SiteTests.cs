@@ -341,6 +341,21 @@ namespace Pelvatra.Tests
             Assert.InRange(cut, 16, 36);
         }
 
+        [Fact]
+        public void Terraces_HoldTheirTreadPastWhereAStraightBatterMeetsTheGround()
+        {
+            // flat ground at 0, a 4 m pad at 2.5 m, terraces of 2 m at 1 : 2
+            TopoParameters p = new TopoParameters { X0 = -20, Y0 = -20, Nx = 45, Ny = 45, Step = 1.0, Margin = 0, Fall = 0, Edge = 2, TerraceH = 2, Batter = 2, BatterCut = 1.5 };
+            p.Z = new double[p.Nx * p.Ny];
+            p.Pads.Add(new TopoPad { Loop = new double[] { 0, 0, 4, 0, 4, 4, 0, 4 }, Base = 2.5, Z = 2.5 });
+            p.Place = TopoPlace.Keep;
+            List<TopoSite> sites = TopoModel.Sites(p);
+            TopoSite site = sites[0];
+            // 6.5 m out the batter would be down at the ground (at 5 m), but the first tread runs
+            // to 7 m before its front drops to the ground
+            Assert.Equal(site.Pad - 2, TopoModel.Graded(p, site.X1 + 6.5, (site.Y0 + site.Y1) / 2, sites), 3);
+        }
+
         // ---- Landscape
 
         [Fact]
