@@ -26,6 +26,15 @@ namespace Pelvatra.Tests
         }
 
         [Fact]
+        public void Refuses_Unsafe()
+        {
+            string[] refs = { typeof(object).Assembly.Location, typeof(System.Runtime.CompilerServices.Unsafe).Assembly.Location };
+            var dll = Compiler.Compile("public static class S { public static int Run(object o) { return System.Runtime.CompilerServices.Unsafe.As<int[]>(o).Length; } }", refs, out var errors);
+            Assert.Null(dll);
+            Assert.StartsWith("Not allowed in Pelvatra scripts: System.Runtime.CompilerServices.Unsafe ", errors);
+        }
+
+        [Fact]
         public void Errors_name_their_line_and_loops_get_the_guard()
         {
             Assert.Null(Compiler.Compile("public static class S {\n  static int x = ;\n}", Refs, out var errors));
