@@ -349,7 +349,7 @@ namespace RevitParametricFacade.Core
         }
 
         /// <summary>Scale and rotate a ring around a centre.</summary>
-        private static PathD Transform2(PathD p, PointD c, double scale, double deg)
+        private static PathD ScaleRotate(PathD p, PointD c, double scale, double deg)
         {
             var r = deg * Math.PI / 180.0;
             var cos = Math.Cos(r);
@@ -438,7 +438,7 @@ namespace RevitParametricFacade.Core
             if (poly == null) return null;
 
             var rot = Num(p, "rotate", 0);
-            if (Math.Abs(rot) > 1e-6) poly = Transform2(poly, Centroid(poly), 1.0, rot);
+            if (Math.Abs(rot) > 1e-6) poly = ScaleRotate(poly, Centroid(poly), 1.0, rot);
             // Made CCW before rounding and again after, because the offsets here and the outer /
             // hole roles in Prism assume CCW rings and Clipper output may wind either way.
             poly = Rounded(Ccw(poly, true), Num(p, "corner_radius", 0));
@@ -742,7 +742,7 @@ namespace RevitParametricFacade.Core
                     if (Math.Abs(scale - 1) > 0.001 || Math.Abs(twist) > 0.001)
                     {
                         const int steps = 24;
-                        Transform2(outer, Centroid(outer), scale, twist);
+                        ScaleRotate(outer, Centroid(outer), scale, twist);
                         // One loft slice per 7.5 degrees of twist, at least 1 and at most 24:
                         // twist 90 gives 12 slices, twist 200 gives ceil(26.7) = 27 capped to 24.
                         // A pure taper is a single loft.
@@ -751,8 +751,8 @@ namespace RevitParametricFacade.Core
                         {
                             var t0 = (double)i / n;
                             var t1 = (double)(i + 1) / n;
-                            var r0 = Transform2(outer, Centroid(outer), 1 + (scale - 1) * t0, twist * t0);
-                            var r1 = Transform2(outer, Centroid(outer), 1 + (scale - 1) * t1, twist * t1);
+                            var r0 = ScaleRotate(outer, Centroid(outer), 1 + (scale - 1) * t0, twist * t0);
+                            var r1 = ScaleRotate(outer, Centroid(outer), 1 + (scale - 1) * t1, twist * t1);
                             var l0 = Loop(r0, z + h * t0);
                             var l1 = Loop(r1, z + h * t1);
                             // A slice is lofted only when both rings still have the same number of

@@ -42,7 +42,7 @@ namespace RevitParametricFacade.UI
             Add("delete", "Delete the selected shape", false, true, SketchTool.Select);
             Add("|", null, false, false, SketchTool.Select);
             Add("zoom", "Zoom to all", false, false, SketchTool.Select);
-            Layout2();
+            LayoutItems();
             // Repaint on selection or shape changes so the shape actions switch between dimmed and
             // active.
             canvas.SelectionChanged += () => Invalidate();
@@ -77,7 +77,7 @@ namespace RevitParametricFacade.UI
         /// middle. For example, with 7 tools the first separator line sits at x = 8 + 7·34 + 3 =
         /// 249.
         /// </summary>
-        private void Layout2()
+        private void LayoutItems()
         {
             int x = 8;
             foreach (Item a in items)
