@@ -59,8 +59,8 @@ namespace RevitParametricFacade.Core
         }
 
         /// <summary>
-        /// mode: 0 darkness, 1 luminance, 2 opacity. Darkness falls back to
-        /// alpha when more than a fiftieth of the pixels are transparent.
+        /// mode: 0 auto (the dark parts), 1 the dark parts, 2 the light opaque parts. Auto falls back
+        /// to alpha when more than a fiftieth of the pixels are transparent.
         /// Returns mask[x][y] with y measured from the bottom.
         /// </summary>
         public static bool[,] Mask(Bitmap b, int mode, double threshold)
@@ -72,11 +72,11 @@ namespace RevitParametricFacade.Core
             byte[] raw = new byte[d.Stride * h];
             Marshal.Copy(d.Scan0, raw, 0, raw.Length);
             b.UnlockBits(d);
-            int opaque = 0;
+            int transparent = 0;
             for (int y = 0; y < h; y++)
                 for (int x = 0; x < w; x++)
-                    if (raw[y * d.Stride + x * 4 + 3] < 128) opaque++;
-            bool fallBackToAlpha = mode == 0 && opaque > (w * h) / 50;
+                    if (raw[y * d.Stride + x * 4 + 3] < 128) transparent++;
+            bool fallBackToAlpha = mode == 0 && transparent > (w * h) / 50;
             double thr = Math.Max(1, Math.Min(99, threshold)) / 100.0 * 255.0;
             for (int y = 0; y < h; y++)
                 for (int x = 0; x < w; x++)
