@@ -6,7 +6,7 @@ require_relative 'sketchup'
 
 base = File.expand_path(ARGV[0])
 ENV['APPDATA'] = File.dirname(File.dirname(base))
-load(ARGV[1] || File.expand_path('../../001_RevitParametricFacade/resources/connect.rb', __dir__))
+load(ARGV[1] || File.expand_path('../../RevitParametricFacade/resources/connect.rb', __dir__))
 UI::Toolbar.all.each { |t| puts "toolbar #{t.name}: " + t.items.map { |c| "#{c.menu_text} (#{File.exist?(c.small_icon) ? 'icon' : 'no icon'})" }.join(', ') }
 
 def step(title)
