@@ -78,9 +78,9 @@ public static partial class OrganicModel
         switch (hole)
         {
             // Ranges from 0.58 to 1.0, with the full radius where |cos 4a| = 1.
-            case 0: { double ca = Math.Abs(Math.Cos(4 * a)); return 0.58 + 0.42 * Math.Pow(ca, 2.6); }   // Six Petals
+            case 0: { double ca = Math.Abs(Math.Cos(4 * a)); return 0.58 + 0.42 * Math.Pow(ca, 2.6); }   // 8-point star
 
-            case 1: { double ca = Math.Abs(Math.Cos(3 * a)); return 0.6 + 0.4 * Math.Pow(ca, 2.4); }     // Three Petals
+            case 1: { double ca = Math.Abs(Math.Cos(3 * a)); return 0.6 + 0.4 * Math.Pow(ca, 2.4); }     // 6-point star
 
             case 2:                                                                                       // Spiked Hole: limited by the panel's inner radius
             {
