@@ -242,6 +242,16 @@ namespace Pelvatra.Tests
             Assert.True(bad.Count == 0, string.Join("\n", bad));
         }
 
+        // A tension ring on a rectangular canopy runs round all four sides, not along the back edge alone.
+        [Fact]
+        public void Tension_ring_runs_round_a_rectangular_canopy()
+        {
+            var p = new OrganicParameters { Kind = OrganicKind.Architectural, Form = CanopyForm.Flat, Support = CanopySupport.TensionRing, Width = 12, Depth = 8 };
+            OrganicResult r = OrganicModel.Build(p);
+            Assert.True(r.Tubes.Min(t => Math.Min(t.A.Y, t.B.Y)) < -3.5);
+            Assert.True(r.Tubes.Max(t => Math.Max(t.A.Y, t.B.Y)) > 3.5);
+        }
+
         // The dome's default pattern, Lamella: its ribs lean both ways and so cross into diamonds.
         [Fact]
         public void Lamella_ribs_lean_both_ways()

@@ -600,11 +600,19 @@ namespace RevitParametricFacade.Core
                     break;
                 case CanopySupport.TensionRing:
                     {
+                        // rim(t): t in [0, 1] once round the edge. Round forms run along v = 1;
+                        // other forms take the four sides of the covered band in turn, a quarter
+                        // of t each.
+                        Func<double, P3> rim = t =>
+                        {
+                            double q = 4 * (t - Math.Floor(t)), f = q - Math.Floor(q); int side = (int)q;
+                            return round ? S(t, 1) : side == 0 ? Sc(f, 0) : side == 1 ? Sc(1, f) : side == 2 ? Sc(1 - f, 1) : Sc(0, 1 - f);
+                        };
                         int seg = 36;
                         for (int i = 0; i < seg; i++)
                         {
-                            P3 a = S((double)i / seg, 1) - new P3(0, 0, 0.1);
-                            P3 c = S((double)(i + 1) / seg, 1) - new P3(0, 0, 0.1);
+                            P3 a = rim((double)i / seg) - new P3(0, 0, 0.1);
+                            P3 c = rim((double)(i + 1) / seg) - new P3(0, 0, 0.1);
                             r.Tubes.Add(new Tube3(a, c, 0.12, 0.12));
                         }
 
@@ -618,13 +626,13 @@ namespace RevitParametricFacade.Core
                         int rays = Math.Max(8, p.Columns * 4);
                         for (int i = 0; i < rays; i++)
                         {
-                            P3 t = S((double)i / rays, 1);
+                            P3 t = rim((double)i / rays);
                             r.Tubes.Add(new Tube3(mast, t, 0.02, 0.02));
                             r.Lines.Add(new List<P3> { mast, t });
                         }
 
                         int rn = Math.Max(4, segs(Math.PI * (W + D) / 2));
-                        for (int i = 0; i < rn; i++) { col(S((double)i / rn, 1) - new P3(0, 0, 0.2), colR); }
+                        for (int i = 0; i < rn; i++) { col(rim((double)i / rn) - new P3(0, 0, 0.2), colR); }
 
                         break;
                     }
