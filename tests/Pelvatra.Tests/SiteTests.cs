@@ -413,6 +413,18 @@ namespace Pelvatra.Tests
             Assert.Equal(floor.UniqueId, SettingsStore.Deserialize<LandscapeParameters>(SettingsStore.Load(main).Settings).FloorId);
         }
 
+        // Grid lamps over a triangular floor: half of its box's 729 grid spots fall off the floor and
+        // take none of the 600 lamps, so the lamps reach its far corner.
+        [Fact]
+        public void GridLamps_StandAcrossALargeFloor()
+        {
+            LandscapeParameters p = new LandscapeParameters { Floor = new List<double[]> { new double[] { -20, -20, 20, -20, 20, 20 } },
+                LampType = 1, LampWhere = 2, LampSpacing = 1.5 };
+            List<LandCell> cells = LandscapeModel.Cells(p, LandscapeModel.Pieces(p), 5000);
+            // Mat 10 is a lamp's light
+            Assert.Contains(cells, c => c.Mat == 10 && c.Outer.Average(q => q.X) > 16);
+        }
+
         [Fact]
         public void LandscapeProfile_RisesOrDipsInsideItsZone()
         {

@@ -842,7 +842,8 @@ namespace RevitParametricFacade.Core
                     }
                 }
                 double H = Math.Max(0.4, p.LampHeight); int type = p.LampType;
-                for (int n = 0; n < pts.Count && n < 600; n++)
+                // At most 600 lamps stand; spots that do not fit use none of them.
+                for (int n = 0, placed = 0; n < pts.Count && placed < 600; n++)
                 {
                     var c = pts[n]; var dir = dirs[n];
                     double gz = gAt(c.X, c.Y) + pave;
@@ -854,7 +855,7 @@ namespace RevitParametricFacade.Core
                     var hole = Square(c, 0.4);
                     if (!fits(hole)) continue;
                     added.AddRange(lamp);
-                    keep.Add(hole);
+                    keep.Add(hole); placed++;
                 }
             }
             cells.AddRange(added);
