@@ -223,6 +223,14 @@ namespace Pelvatra.Tests
             for (int i = 1; i < 40; i++) Assert.True(pl[i].Scale > pl[i - 1].Scale);
         }
 
+        // A group member turned a quarter shows its side, not its front, in the section through it.
+        [Fact]
+        public void Footprint_turned_a_quarter_shows_its_side_in_profile()
+        {
+            List<Pt2> loop = Footprint.Box(2, 1, 1).Rotated(Math.PI / 2).Profile(0).Single();
+            Assert.Equal(1, loop.Max(q => q.X) - loop.Min(q => q.X), 6);
+        }
+
         [Fact]
         public void Seats_fill_each_step_of_a_tier()
         {

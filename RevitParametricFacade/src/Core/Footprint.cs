@@ -204,11 +204,16 @@ public class Footprint {
   }
 
   public Footprint Rotated(double rot) {
-    // Front and Side are the same list objects as in the source, so changing one footprint's lists
-    // changes the other's.
+    // Front and Side turn with the plan by the nearest quarter turn: a quarter turn shows the old
+    // side from the front. Loops not mirrored are the same list objects as in the source, so
+    // changing one footprint's lists changes the other's.
+    int k = ((int)Math.Round(rot / (Math.PI / 2)) % 4 + 4) % 4;
+    Func<List<List<Pt2>>, List<List<Pt2>>> mirror = ls => ls.ConvertAll(lp => lp.ConvertAll(p => new Pt2(-p.X, p.Y)));
     var f = new Footprint { MinX = MinX, MaxX = MaxX, MinY = MinY, MaxY = MaxY,
-                            MinZ = MinZ, MaxZ = MaxZ, Real = Real, Name = Name, Front = Front,
-                            Side = Side, FrontAngle = double.IsNaN(FrontAngle) ? double.NaN : FrontAngle + rot };
+                            MinZ = MinZ, MaxZ = MaxZ, Real = Real, Name = Name,
+                            Front = k == 0 ? Front : k == 1 ? mirror(Side) : k == 2 ? mirror(Front) : Side,
+                            Side = k == 0 ? Side : k == 1 ? Front : k == 2 ? mirror(Side) : mirror(Front),
+                            FrontAngle = double.IsNaN(FrontAngle) ? double.NaN : FrontAngle + rot };
     double c = Math.Cos(rot), s = Math.Sin(rot);
     foreach (var lp in Plan) {
       var q = new List<Pt2>();
