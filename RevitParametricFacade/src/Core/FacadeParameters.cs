@@ -100,7 +100,7 @@ namespace RevitParametricFacade.Core
         public double ImageTiles = 3;
         public double ImageContrast = 1.2;
         public double ImageThreshold = 0.5;
-        public int ImageFit = 0;                      // 0 stretch, 1 cover and crop, 2 whole image
+        public int ImageFit = 0;                      // 0 cover and crop, 1 whole image, 2 tiles
         public bool ImageExact = false;                // keep the pixel lights and darks, no contrast pass
         public bool ImageSwap = false;                 // flip which value reads as the holes
         public bool ImageRepeat = false;               // tile the image instead of stretching it once

@@ -172,7 +172,7 @@ namespace RevitParametricFacade.Core
 
         /// <summary>Szarość 0..1 dla uv (0..1 wewnątrz dziury), cover zabiera
         /// nadmiar z krótszej osi (jak w HTML). 1 = poza obrazkiem.</summary>
-        /// <summary>fit: 0=contain(oba pasy, reszta 1), 1=cover, 2=tile (stała gęstość).
+        /// <summary>fit: 0=cover, 1=contain(oba pasy, reszta 1), 2=tile (stała gęstość).
         /// contrast 1=płasko (0.5), >1 mocniej, <1 łagodniej.</summary>
         public static double Value(string data, double u, double v, double aspect, int fit, double tiles, double contrast)
         {
@@ -198,11 +198,11 @@ namespace RevitParametricFacade.Core
             {
                 bool wide = asp > imgAsp;
                 double sx, sy;                              // półoś obrazka względem dziury
-                if (fit == 0)                               // contain: nie utnij, reszta tła=1
+                if (fit == 0)                               // cover: utnij nadmiar
                 {
                     if (wide) { sx = 1; sy = imgAsp / asp; } else { sx = asp / imgAsp; sy = 1; }
                 }
-                else                                        // cover: utnij nadmiar
+                else                                        // contain: nie utnij, reszta tła=1
                 {
                     if (wide) { sx = asp / imgAsp; sy = 1; } else { sx = 1; sy = imgAsp / asp; }
                 }

@@ -84,7 +84,7 @@ namespace RevitParametricFacade.Core
         public double ImageContrast = 1.2;  // how hard black vs white push
 
         // --- Shape recognition ---
-        public int ImageFit = 0;          // 0 shape's own size / 1 square lobe
+        public int ImageFit = 0;          // 0 cover and crop / 1 whole picture / 2 tiles
         public bool ShapeLight = false;   // drawn on the light paper
         public string ShapeImage = "";
         public string ShapePts = "";
